@@ -1,0 +1,45 @@
+using System;
+
+using System.Drawing;
+using System.Windows.Forms;
+
+namespace AetherHelperLib
+{
+    /// <summary>
+    /// Captures the primary screen only, scaled to the requested size.
+    /// </summary>
+    public class AetherWindowsSnapShot
+    {
+
+        /// <summary>
+        /// Returns null on any failure; aspect ratio is not kept, so width and height should match
+        /// the screen's ratio to avoid stretching.
+        /// </summary>
+        public Bitmap GetSnapShot(int width, int height)
+        {
+            try
+            {
+                // Take a dump of the screen.
+                Rectangle screenSize = Screen.PrimaryScreen.Bounds;
+                Bitmap screenDump = new Bitmap(screenSize.Width, Screen.PrimaryScreen.Bounds.Height);
+
+                Graphics memoryGraphics = Graphics.FromImage(screenDump);
+                memoryGraphics.CopyFromScreen(0, 0, 0, 0, screenDump.Size);
+
+                // Resize image
+                Bitmap resized = new Bitmap(screenDump, width, height);
+                return resized;
+            }
+            catch (System.Exception ex)
+            {
+            }
+
+            return null;
+        }
+
+        public AetherWindowsSnapShot()
+        {
+
+        }
+    }
+}
