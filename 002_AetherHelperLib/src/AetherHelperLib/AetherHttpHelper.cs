@@ -806,7 +806,7 @@ namespace AetherHelperLib
         /// <summary>
         /// Built once per process; it goes into every request and transfer this class sends.
         /// </summary>
-        static string userAgent = "PocketCloud Desktop Windows, v" + AetherHelperLib.AetherVersions.VersionString + ", " + System.Environment.OSVersion.ToString();
+        static string userAgent = "PocketCloud Desktop Windows, v" + PocketCloudAgent.PocketCloudVersion.version + ", " + System.Environment.OSVersion.ToString();
 
     }
 

@@ -302,7 +302,7 @@ namespace AetherHelperLib
                 }
                 if ((attr & FileAttributes.Archive) == FileAttributes.Archive)
                 {
-                    returnattr = returnattr | (int)AetherHelperFileAttribute.FILEATTR_ARCHIVE;
+                    returnattr = returnattr | (int)AetherHelperFileAttribute.FILEATTR_ARCHIVED;
                 }
                 if ((attr & FileAttributes.ReadOnly) == FileAttributes.ReadOnly)
                 {
