@@ -207,12 +207,12 @@ namespace AetherHelperLib
         }
 
         /// <summary>
-        /// Despite the name, newer files sort first here, and the Desc comparer puts older first;
+        /// Older files sort first here, and the Desc comparer puts newer first;
         /// neither returns 0 on equal times.
         /// </summary>
         private int CompareFilesByDateAsc(FileSystemInfo a, FileSystemInfo b)
         {
-            if (a.LastWriteTimeUtc <= b.LastWriteTimeUtc)
+            if (a.LastWriteTimeUtc >= b.LastWriteTimeUtc)
             {
                 return 1;
             }
@@ -221,7 +221,7 @@ namespace AetherHelperLib
 
         private int CompareFilesByDateDesc(FileSystemInfo a, FileSystemInfo b)
         {
-            if (a.LastWriteTimeUtc >= b.LastWriteTimeUtc)
+            if (a.LastWriteTimeUtc <= b.LastWriteTimeUtc)
             {
                 return 1;
             }
@@ -293,24 +293,24 @@ namespace AetherHelperLib
                     attr = File.GetAttributes(filepath);
                 }
 
-                // Only hidden, archive, read-only and system flags are mapped; any other
-                // attributes give 0.
+                // Only hidden, archive, read-only and system flags are mapped, and only the first
+                // that is set is reported; any other attributes give 0.
                 int returnattr = 0;
                 if ((attr & FileAttributes.Hidden) == FileAttributes.Hidden)
                 {
-                    returnattr = returnattr | (int)AetherHelperFileAttribute.FILEATTR_HIDDEN;
+                    return AetherHelperFileAttribute.FILEATTR_HIDDEN;
                 }
                 if ((attr & FileAttributes.Archive) == FileAttributes.Archive)
                 {
-                    returnattr = returnattr | (int)AetherHelperFileAttribute.FILEATTR_ARCHIVED;
+                    return AetherHelperFileAttribute.FILEATTR_ARCHIVED;
                 }
                 if ((attr & FileAttributes.ReadOnly) == FileAttributes.ReadOnly)
                 {
-                    returnattr = returnattr | (int)AetherHelperFileAttribute.FILEATTR_READONLY;
+                    return AetherHelperFileAttribute.FILEATTR_READONLY;
                 }
                 if ((attr & FileAttributes.System) == FileAttributes.System)
                 {
-                    returnattr = returnattr | (int)AetherHelperFileAttribute.FILEATTR_SYSTEM;
+                    return AetherHelperFileAttribute.FILEATTR_SYSTEM;
                 }
 
                 return (AetherHelperFileAttribute)returnattr;

@@ -499,7 +499,7 @@ namespace AetherHelperLib
         // Windows doesn't provide an API to get recently opened files
         public int GetRecentFiles(ref List<String> results)
         {
-            // The post-decrement check fires after the add, so up to 21 entries are added, not 20.
+            // The pre-decrement check fires after the add, so at most 20 entries are added.
             int limitcount = 20;
             FileSystemInfo[] files = null;
 
@@ -514,7 +514,7 @@ namespace AetherHelperLib
                 if ((file.Attributes & FileAttributes.Hidden) != FileAttributes.Hidden)
                 {
                     results.Add(file.FullName);
-                    if (limitcount-- <= 0)
+                    if (--limitcount <= 0)
                     {
                         break;
                     }
