@@ -7,7 +7,6 @@ namespace PocketCloudDesktopApp.FileBrowser
     using DropNet.Authenticators;
     using System.Windows.Forms;
     using PocketCloudDesktopApp.DataSource;
-    using DropNet.Exceptions;
 
     /// <summary>
     /// Interaction logic for DropboxLogin.xaml
