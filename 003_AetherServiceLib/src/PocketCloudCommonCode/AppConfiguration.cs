@@ -5,7 +5,7 @@ using System.Linq;
 using System.Threading;
 using System.Reflection;
 
-using AetherHelper;
+using AetherHelperLib;
 
 using LitJson;
 

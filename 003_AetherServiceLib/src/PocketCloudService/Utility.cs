@@ -94,7 +94,7 @@ namespace PocketCloudService
         {
             try
             {
-                regkey = regkey.OpenSubKey(keyname);
+                regkey = regkey.OpenSubKey(keyname, true);
                 regkey.DeleteValue(name);
                 regkey.Close();
             }
