@@ -219,7 +219,7 @@ namespace PocketCloudDesktopApp.DataSource
             set
             {
                 _LoginStatus = value;
-                if (_LoginStatus == ILoginStatus.LOGIN_OK)
+                if (_LoginStatus == ILoginStatus.LOGINERR_SUCCESS)
                     MainWindow.TheMainWindow.TalnerelMessage("[LoginStatus] (GOOD) Login Status = " + value);
                 else
                     MainWindow.TheMainWindow.TalnerelMessage("[LoginStatus] (ERR) Login Status = " + value);
@@ -495,14 +495,14 @@ namespace PocketCloudDesktopApp.DataSource
 
             get
             {
-                // The free-space field is scaled as the used amount onto a 150-unit bar, so
-                // 536870912 of 1073741824 gives 0.5 * 150 = 75.
-                _CloudUsedRectLen = (int)((double)(_CloudFreeSpace) / (double)(_CloudTotalSpace) * 150);
+                // The free-space field is scaled as the used amount onto the TotalRectLen bar, so
+                // 536870912 of 1073741824 gives 0.5 * 200 = 100.
+                _CloudUsedRectLen = (int)((double)(_CloudFreeSpace) / (double)(_CloudTotalSpace) * TotalRectLen);
                 // This also covers a zero total: 0 of 0 would divide to NaN, but 0 >= 0 sets the
-                // bar to full, 150.
+                // bar to full, TotalRectLen.
                 if (_CloudFreeSpace >= _CloudTotalSpace)
-                    _CloudUsedRectLen = 150;
-                // Negative results are clamped to 0, so the returned length stays within 0 to 150.
+                    _CloudUsedRectLen = TotalRectLen;
+                // Negative results are clamped to 0, so the returned length stays within 0 to TotalRectLen.
                 if (_CloudUsedRectLen <= 0)
                 {
                     _CloudUsedRectLen = 0;
