@@ -403,6 +403,7 @@ namespace PocketCloudDesktopApp.DataSource
             set
             {
                 _AuthCode = value;
+                OnPropertyChangedAuthCodeObtained("AuthCodeObtained");
             }
         }
 
