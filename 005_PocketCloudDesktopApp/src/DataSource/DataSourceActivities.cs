@@ -2,8 +2,6 @@ using System;
 using System.ComponentModel;
 using System.Collections.ObjectModel;
 using System.Windows;
-using PocketCloudDesktopApp.UiEvents;
-using Network = PocketCloudDesktopApp.Network;
 
 namespace PocketCloudDesktopApp.DataSource
 {

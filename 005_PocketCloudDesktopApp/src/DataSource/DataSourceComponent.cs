@@ -6,15 +6,9 @@ using System.Windows;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
-using AetherLib;
-using AetherIconHelperLib;
 using AetherServiceLib;
-using PocketCloudDesktopApp.Connection;
-using PocketCloudDesktopApp.Controls;
 using PocketCloudDesktopApp.Miscellaneous;
-using PocketCloudDesktopLib.Connection.ConnectionUtils;
 
-using PocketCloudManagedService;
 
 namespace PocketCloudDesktopApp.DataSource
 {
@@ -76,13 +70,13 @@ namespace PocketCloudDesktopApp.DataSource
             }
             if (item.Category == ItemCategory.FOLDER)
             {
-                return new BitmapImage(new Uri(new Uri("ms-appx:///"), "Images/folder.png"));
+                return new BitmapImage(new Uri(new Uri("pack://application:,,,/"), "Images/folder.png"));
             }
             else if (item.Category == ItemCategory.FILE)
             {
-                return new BitmapImage(new Uri(new Uri("ms-appx:///"), "Images/files.png"));
+                return new BitmapImage(new Uri(new Uri("pack://application:,,,/"), "Images/files.png"));
             }
-            return new BitmapImage(new Uri(new Uri("ms-appx:///"), "Images/lightred.png"));
+            return new BitmapImage(new Uri(new Uri("pack://application:,,,/"), "Images/lightred.png"));
         }
         /// <summary>
         /// The first image stored for an index is kept. Later calls with the same index are ignored
@@ -169,7 +163,7 @@ namespace PocketCloudDesktopApp.DataSource
             DataSourceComputers searchResult = new DataSourceComputers(false);
             foreach (ItemComputer item in m_myComputersList.Collection)
             {
-                if (item.CurrentSearchStatus != ItemSearch.Status.NONE)
+                if (item.CurrentSearchStatus != SearchStatusType.NONE)
                 {
                     if (item.Category == ItemCategory.COMPUTER)
                     {
@@ -177,7 +171,7 @@ namespace PocketCloudDesktopApp.DataSource
                         {
                             searchResult.Collection.Add(item);
                         }
-                        else if (item.ComputerPresence == IPresenceState.USER_AVAILABLE)   //or machine is online
+                        else if (item.ComputerPresence == IPresenceState.USER_ONLINE)   //or machine is online
                         {
                             searchResult.Collection.Add(item);
                         }

@@ -92,7 +92,7 @@ namespace PocketCloudDesktopApp.DataSource
     {
       foreach (ItemComputer computer in this.Collection)
       {
-        if (computer.ComputerPresence == AetherServiceLib.IPresenceState.USER_CONNECTED)
+        if (computer.ComputerPresence == AetherServiceLib.IPresenceState.USER_ONLINE)
         {
           return true;
         }

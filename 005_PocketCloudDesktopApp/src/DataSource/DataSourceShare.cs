@@ -1,8 +1,6 @@
 using System.ComponentModel;
 using System.Collections.ObjectModel;
 using System.Windows;
-using PocketCloudDesktopApp.UiEvents;
-using Network = PocketCloudDesktopApp.Network;
 
 namespace PocketCloudDesktopApp.DataSource
 {
@@ -65,7 +63,7 @@ namespace PocketCloudDesktopApp.DataSource
 
         public void RemoveAllItem()
         {
-            foreach (ItemShare item in this.Collection)
+            foreach (ItemShare item in new System.Collections.Generic.List<ItemShare>(this.Collection))
             {
                 this.Collection.Remove(item);
             }

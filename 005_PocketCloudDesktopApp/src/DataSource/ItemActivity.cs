@@ -173,10 +173,9 @@ namespace PocketCloudDesktopApp.DataSource
                 }
                 if (totalToDownload_ > 0)
                 {
-                    // The percentage comes from the stored value before the new one is saved, so
-                    // it trails one update behind; for example 40 of 200 bytes gives 20 even when
-                    // the incoming value is 60.
-                    ProgressCurrentValue_ = (double)((double)currentDownloaded_ / (double)totalToDownload_) * (double)100;
+                    // The percentage comes from the incoming value; for example 60 of 200 bytes
+                    // gives 30.
+                    ProgressCurrentValue_ = (double)((double)value / (double)totalToDownload_) * (double)100;
                 }
                 else
                 {

@@ -1620,9 +1620,9 @@ namespace PocketCloudDesktopApp.DataSource
             }
             AnnexFileFolderLabel(rootFolders);
 
-            // The count is taken after AnnexFileFolderLabel, so it includes the "Folders" and
-            // "Files" label rows; for example 3 folders and 2 files give 7, not 5.
-            rootFolder.FetchedCount = (uint)rootFolders.Collection.Count();
+            // The count leaves out the "Folders" and "Files" label rows that AnnexFileFolderLabel
+            // adds; for example 3 folders and 2 files give 5.
+            rootFolder.FetchedCount = (uint)rootFolders.Collection.Count(item => item.Category != ItemCategory.LABEL);
 
             BrowsingHistory.Add(rootFolder.Id, rootFolders);
 

@@ -1,7 +1,6 @@
 using System;
 using System.Windows.Media;
 using System.IO;
-using PocketCloudDesktopApp.Network;
 using System.ComponentModel;
 
 namespace PocketCloudDesktopApp.DataSource

@@ -7,7 +7,6 @@ namespace PocketCloudDesktopApp.FileBrowser
     using System.Windows.Controls;
     using PocketCloudDesktopApp.DataSource;
     using System.Diagnostics;
-    using PocketCloudDesktopApp.Miscellaneous.Service;
 
     /// <summary>
     /// Interaction logic for ActivityManager.xaml
@@ -243,7 +242,7 @@ namespace PocketCloudDesktopApp.FileBrowser
                 ItemActivity = MainWindow.TheMainWindow.TheDataSourceComponent.MyActivityList.Collection.ElementAt(num - 1);
             }
 
-            if (ItemActivity != null && ItemActivity.Exists())
+            if (ItemActivity != null && ItemActivity.TransferItem.Exists())
             {
                 Miscellaneous.Utils.LaucnhExe("explorer.exe", "/select," + ItemActivity.TransferItem.LocalPath());
             }
@@ -283,7 +282,7 @@ namespace PocketCloudDesktopApp.FileBrowser
                 {
                     // The path is built by plain concatenation, so AppDownloadArea and
                     // DownloadLocation must already carry their trailing separators.
-                    string file = Miscellaneous.Utils.AppDownloadArea + transferItem.DownloadLocation + item.Filename;
+                    string file = Miscellaneous.Utils.AppDownloadArea + transferItem.DownloadLocation + transferItem.FilenameOnly;
                     Miscellaneous.Utils.LaucnhExe("explorer.exe", file);
                 }
                 else // upload

@@ -356,7 +356,7 @@ namespace PocketCloudDesktopApp.FileBrowser
                 if (computer.IsWakable)
                 {
                     m_FileBrowserWindow.MySleepButton.Visibility = Visibility.Visible;
-                    if (computer.ComputerPresence == PresenceType.DISCONNECTED)
+                    if (computer.ComputerPresence == IPresenceState.USER_OFFLINE)
                     {
                         m_FileBrowserWindow.MySleepButton.IsEnabled = true;
                     }
@@ -823,10 +823,10 @@ namespace PocketCloudDesktopApp.FileBrowser
                 }
                 else
                 {
-                    // Only the "unsupported" code (12) is reported to the user. Other failures
-                    // leave the prepare status as it is.
+                    // Every failure clears the prepare status. Only the "unsupported" code (12) is
+                    // reported to the user.
+                    ClearPrepare();
                     if (result == TransErrUnSupport) {
-                        ClearPrepare();
                         MessageBox.Show(Resources.Inf_DownloadFolderUnSupported, Resources.Lbl_PocketCloud);
                         MainWindow.TheMainWindow.DisplayStatusPanel(MainWindow.TheMainWindow.TheMiscellStuff.LoginStateFooter, false);
                     }
@@ -2198,9 +2198,8 @@ namespace PocketCloudDesktopApp.FileBrowser
 
                     if (m_SearchResultWindow != null)
                     {
-                        // This call runs directly on the timer thread, unlike the two list updates
-                        // above it, which are dispatched to the window threads.
-                        m_SearchResultWindow.PopulateSearchListTxn();
+                        // Dispatched to the window thread like the two list updates above it.
+                        m_SearchResultWindow.Dispatcher.BeginInvoke(new Action(() => { m_SearchResultWindow.PopulateSearchListTxn(); }));
                     }
                 }
                 catch (Exception ex)
@@ -2505,7 +2504,7 @@ namespace PocketCloudDesktopApp.FileBrowser
                 {
                     foreach (ItemActivity thisActivity in MainWindow.TheMainWindow.TheDataSourceComponent.MyActivityList.Collection)
                     {
-                        bUpdateUI = UpdateForThisActivity(thisActivity, "for-loop");
+                        bUpdateUI |= UpdateForThisActivity(thisActivity, "for-loop");
                     }
                 }
                 if (bUpdateUI)

@@ -42,7 +42,7 @@ namespace PocketCloudDesktopApp.UserControls
 
 		private void RemoteLoginWindow_Loaded(object sender, RoutedEventArgs e)
 		{
-			MySignInLabel.Text = Resources.Lbl_LoginInfo;
+			MySignInLabel.Text = Properties.Resources.Lbl_LoginInfo;
 			MyComputerName.Text = m_CurrComputer.TitleClean;
 				
 			PopulateUIControls();

@@ -60,7 +60,7 @@ namespace PocketCloudDesktopApp.UserControls
 			m_CurrentComputer = computer;
 			// The waiting window stays up until ShowThisWindow, GiveFailureMessage or CleanUp
 			// closes it.
-			m_Waiting = new RemoteWindowWaiting(computer, Resources.Lbl_ConnectingTo + " " + m_CurrentComputer.TitleClean + "...", false);
+			m_Waiting = new RemoteWindowWaiting(computer, Properties.Resources.Lbl_ConnectingTo + " " + m_CurrentComputer.TitleClean + "...", false);
 			m_Waiting.Show();
 			ConstructRdp();
 
@@ -116,9 +116,9 @@ namespace PocketCloudDesktopApp.UserControls
 		/// </summary>
 		private void rdp_OnConfirmClose(object sender, AxMSTSCLib.IMsTscAxEvents_OnConfirmCloseEvent e)
 		{
-			string			msg				= Resources.Wrn_SessionDisconnected;
+			string			msg				= Properties.Resources.Wrn_SessionDisconnected;
 			// Cancel leaves the session connected and the window open.
-			MessageBoxResult result			= MessageBox.Show(msg, Resources.Lbl_PocketCloud, MessageBoxButton.OKCancel);
+			MessageBoxResult result			= MessageBox.Show(msg, Properties.Resources.Lbl_PocketCloud, MessageBoxButton.OKCancel);
 			if (result == MessageBoxResult.Cancel) return;
 			ShutDownRemoteWindow("2. rdp_OnConfirmClose");
 		}
@@ -272,7 +272,7 @@ namespace PocketCloudDesktopApp.UserControls
 				MainWindow.TheMainWindow.TalnerelMessage("[?InitRdp] " + x.Message);
 				// Any failure above aborts setup and clears the connecting flag. The port lookup
 				// is then never started.
-				GiveFailureMessage(Resources.Lbl_NoInitialization);
+				GiveFailureMessage(Properties.Resources.Lbl_NoInitialization);
 				computer.IsConnecting = false;
 			}
 		}
@@ -289,7 +289,7 @@ namespace PocketCloudDesktopApp.UserControls
 
 		private void DisplayError(string message)
 		{
-			MessageBox.Show(message, Resources.Lbl_PocketCloud, MessageBoxButton.OK, MessageBoxImage.Hand);
+			MessageBox.Show(message, Properties.Resources.Lbl_PocketCloud, MessageBoxButton.OK, MessageBoxImage.Hand);
 		}
 
 		private void rdp_OnLogonError(object sender, AxMSTSCLib.IMsTscAxEvents_OnLogonErrorEvent e)
@@ -298,17 +298,17 @@ namespace PocketCloudDesktopApp.UserControls
 			int				errorCode					= e.lError;
 			switch (errorCode)
 			{
-				case RemoteWindow.STATUS_ACCOUNT_RESTRICTION	:	DisplayError(Resources.Err_AuthenticationBlocked);
+				case RemoteWindow.STATUS_ACCOUNT_RESTRICTION	:	DisplayError(Properties.Resources.Err_AuthenticationBlocked);
 																break;
-				case RemoteWindow.STATUS_LOGON_FAILURE			:	DisplayError(Resources.Err_LogonFailed);
+				case RemoteWindow.STATUS_LOGON_FAILURE			:	DisplayError(Properties.Resources.Err_LogonFailed);
 																break;
-				case RemoteWindow.STATUS_PASSWORD_MUST_CHANGE	:	DisplayError(Resources.Err_PasswordExpired);
+				case RemoteWindow.STATUS_PASSWORD_MUST_CHANGE	:	DisplayError(Properties.Resources.Err_PasswordExpired);
 																break;
-				case RemoteWindow.LOGON_FAILED_BAD_PASSWORD		:	DisplayError(Resources.Inf_InvalidCredentials);
+				case RemoteWindow.LOGON_FAILED_BAD_PASSWORD		:	DisplayError(Properties.Resources.Inf_InvalidCredentials);
 																break;
-				case RemoteWindow.LOGON_FAILED_UPDATE_PASSWORD	:	DisplayError(Resources.Err_PasswordExpired);
+				case RemoteWindow.LOGON_FAILED_UPDATE_PASSWORD	:	DisplayError(Properties.Resources.Err_PasswordExpired);
 																break;
-				case RemoteWindow.ERROR_CODE_ACCESS_DENIED		:	DisplayError(Resources.Err_DeniedAccess);
+				case RemoteWindow.ERROR_CODE_ACCESS_DENIED		:	DisplayError(Properties.Resources.Err_DeniedAccess);
 																break;
 				default											:	break;
 			}
@@ -321,34 +321,34 @@ namespace PocketCloudDesktopApp.UserControls
 			// logon failure clears the remembered credentials.
 			switch (e.discReason)
 			{
-				case disconnectReasonConnectionTimedOut			:	DisplayError(Resources.Err_ConnectionTimedOut);
+				case disconnectReasonConnectionTimedOut			:	DisplayError(Properties.Resources.Err_ConnectionTimedOut);
 																	break;
-				case disconnectReasonLicensingFailed			:	DisplayError(Resources.Err_LicenseNegotiationFailed);
+				case disconnectReasonLicensingFailed			:	DisplayError(Properties.Resources.Err_LicenseNegotiationFailed);
 																	break;
-				case disconnectReasonByServer					:	DisplayError(Resources.Err_ConnectionLost);
+				case disconnectReasonByServer					:	DisplayError(Properties.Resources.Err_ConnectionLost);
 																	break;
-				case disconnectReasonTimeoutOccurred			:	DisplayError(Resources.Err_TimeOut);
+				case disconnectReasonTimeoutOccurred			:	DisplayError(Properties.Resources.Err_TimeOut);
 																	break;
-				case disconnectReasonPasswordRequired			:	DisplayError(Resources.Err_NLAEnabled);
+				case disconnectReasonPasswordRequired			:	DisplayError(Properties.Resources.Err_NLAEnabled);
 																	break;
-				case SSL_ERR_ACCOUNT_DISABLED					:	DisplayError(Resources.Err_AccountDisabled);
+				case SSL_ERR_ACCOUNT_DISABLED					:	DisplayError(Properties.Resources.Err_AccountDisabled);
 																	break;
-				case SSL_ERR_ACCOUNT_EXPIRED					:	DisplayError(Resources.Err_AccountExpired);
+				case SSL_ERR_ACCOUNT_EXPIRED					:	DisplayError(Properties.Resources.Err_AccountExpired);
 																	break;
-				case SSL_ERR_ACCOUNT_LOCKED_OUT					:	DisplayError(Resources.Err_AccountLockedOut);
+				case SSL_ERR_ACCOUNT_LOCKED_OUT					:	DisplayError(Properties.Resources.Err_AccountLockedOut);
 																	break;
-				case SSL_ERR_ACCOUNT_RESTRICTION				:	DisplayError(Resources.Err_AccountRestricted);
+				case SSL_ERR_ACCOUNT_RESTRICTION				:	DisplayError(Properties.Resources.Err_AccountRestricted);
 																	break;
-				case SSL_ERR_LOGON_FAILURE						:	DisplayError(Resources.Inf_InvalidCredentials);
+				case SSL_ERR_LOGON_FAILURE						:	DisplayError(Properties.Resources.Inf_InvalidCredentials);
 																	ClearSaveInfo();
 																	break;
-				case SSL_ERR_NO_AUTHENTICATING_AUTHORITY		:	DisplayError(Resources.Err_NoAuthorityBeContacted);
+				case SSL_ERR_NO_AUTHENTICATING_AUTHORITY		:	DisplayError(Properties.Resources.Err_NoAuthorityBeContacted);
 																	break;
-				case SSL_ERR_NO_SUCH_USER						:	DisplayError(Resources.Err_NoAccount);
+				case SSL_ERR_NO_SUCH_USER						:	DisplayError(Properties.Resources.Err_NoAccount);
 																	break;
-				case SSL_ERR_PASSWORD_EXPIRED					:	DisplayError(Resources.Err_PasswordIsExpired);
+				case SSL_ERR_PASSWORD_EXPIRED					:	DisplayError(Properties.Resources.Err_PasswordIsExpired);
 																	break;
-				case SSL_ERR_PASSWORD_MUST_CHANGE				:	DisplayError(Resources.Err_PasswordMustBeChanged);
+				case SSL_ERR_PASSWORD_MUST_CHANGE				:	DisplayError(Properties.Resources.Err_PasswordMustBeChanged);
 																	break;
 				default											:	MainWindow.TheMainWindow.TalnerelMessage("[~*~] Default reason of disconnect. Reason #: " + e.discReason);
 																	break;
@@ -423,7 +423,7 @@ namespace PocketCloudDesktopApp.UserControls
 			{
 				// The message box is marshalled to the UI thread, but the connecting flag is
 				// cleared from the worker thread.
-				Dispatcher.BeginInvoke(new Action(() =>GiveFailureMessage(Resources.Lbl_NoPort)));
+				Dispatcher.BeginInvoke(new Action(() =>GiveFailureMessage(Properties.Resources.Lbl_NoPort)));
 				computer.IsConnecting = false;
 			}
 		}

@@ -47,8 +47,7 @@ namespace PocketCloudDesktopApp.UserControls
 
         void KillMeIn3Sec()
         {
-            // Waits 2000 ms even though the method name says three seconds.
-            System.Threading.Thread.Sleep(2000);
+            System.Threading.Thread.Sleep(3000);
             try
             {
                 // Close must run on the window's UI thread, so the call is marshalled through the

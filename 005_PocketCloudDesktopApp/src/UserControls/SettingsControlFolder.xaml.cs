@@ -6,7 +6,6 @@ using FolderBrowserDialog = System.Windows.Forms.FolderBrowserDialog;
 using DialogResult = System.Windows.Forms.DialogResult;
 using System;
 using System.Linq;
-using PocketCloudDesktopApp.Classes;
 
 namespace PocketCloudDesktopApp.UserControls
 {
