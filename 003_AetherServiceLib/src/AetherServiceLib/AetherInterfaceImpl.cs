@@ -26,6 +26,7 @@ namespace AetherServiceLib
         public static readonly string LogFile = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "PocketCloudService.log");
 
         static readonly object lock_ = new object();
+        static readonly object log_lock_ = new object();
         static readonly AppConfiguration appconfig_ = new AppConfiguration(LogMessage);
         static readonly List<IAetherCallbacks> clients_ = new List<IAetherCallbacks>();
         static readonly Dictionary<int, bool> transfers_ = new Dictionary<int, bool>();
@@ -75,7 +76,7 @@ namespace AetherServiceLib
 
         public static void LogMessage(string message)
         {
-            lock (LogFile)
+            lock (log_lock_)
                 File.AppendAllText(LogFile, DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff") + " " + message + Environment.NewLine);
         }
 
@@ -236,9 +237,10 @@ namespace AetherServiceLib
 
         static IConnectionStatus CreateProxy(string uniqueid, bool vnc, out int connectionid, out int portnum)
         {
-            int result = Relay.CreateProxy(username_, uniqueid, vnc, out connectionid, out portnum);
+            connectionid = portnum = 0;
             if (state_ != ILoginState.LOGGED_IN)
                 return IConnectionStatus.CONNERR_USERLOGGEDOUT;
+            int result = Relay.CreateProxy(username_, uniqueid, vnc, out connectionid, out portnum);
             return result == 0 ? IConnectionStatus.CONERR_SUCCESS : result == -1 ? IConnectionStatus.CONERR_PEERINVALID : IConnectionStatus.CONERR_PORTINVALID;
         }
 
