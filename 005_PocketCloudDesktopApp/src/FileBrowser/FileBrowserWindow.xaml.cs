@@ -99,9 +99,14 @@ namespace PocketCloudDesktopApp.FileBrowser
 
         private void MyFileFolderList_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
+            // A rebind clears the selection; the util then selects its item again.
             Item item = MyFileFolderList.SelectedItem as Item;
+            if (item == null)
+            {
+                return;
+            }
             m_FileBrowserUtil.CurrentSelectedFileItem = item;
-            MySelectedFile.Text = (item == null) ? "" : item.Title;
+            MySelectedFile.Text = item.Title;
         }
 
         private void MyFileFolderList_MouseDoubleClick(object sender, MouseButtonEventArgs e)
@@ -111,7 +116,7 @@ namespace PocketCloudDesktopApp.FileBrowser
 
         private void MyFileFolderList_MouseRightButtonUp(object sender, MouseButtonEventArgs e)
         {
-            ShowPopup(m_FileBrowserUtil, MyFileFolderList.SelectedItem as Item);
+            ShowPopup(m_FileBrowserUtil, ItemUnderMouse(e));
         }
 
         private void MyFileFolderList_ScrollChanged(object sender, ScrollChangedEventArgs e)
@@ -161,6 +166,15 @@ namespace PocketCloudDesktopApp.FileBrowser
             {
                 fileBrowserUtil.GetMoreUponScroll = true;
             }
+        }
+
+        /// <summary>
+        /// The entry under the mouse; null on the free space of the list.
+        /// </summary>
+        internal static Item ItemUnderMouse(MouseButtonEventArgs e)
+        {
+            FrameworkElement element = e.OriginalSource as FrameworkElement;
+            return (element == null) ? null : element.DataContext as Item;
         }
 
         /// <summary>

@@ -39,6 +39,10 @@ namespace PocketCloudDesktopApp.FileBrowser
         public void DisplayTreeView()
         {
             ItemComputer computer = m_FileBrowserUtil.DisplayedComputer;
+            if (computer.FolderNavigation == null)
+            {
+                return;
+            }
             List<Item> folders = computer.FolderNavigation.Collection.ToList();
             ItemCollection<Item> subfolders = computer.GetCurrentFolderCollection();
             if (subfolders != null)
@@ -47,6 +51,10 @@ namespace PocketCloudDesktopApp.FileBrowser
             }
             MyFolderTree.ItemsSource = folders;
             MyFolderTree.SelectedItem = computer.GetVisitedFolder();
+            if (MyFileFolderList.SelectedItem == null)
+            {
+                DisplayActionBar(computer.GetVisitedFolder(), true);
+            }
         }
 
         public void InvisibleActionBar()
@@ -135,10 +143,15 @@ namespace PocketCloudDesktopApp.FileBrowser
 
         private void MyFileFolderList_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
+            // A rebind clears the selection; the util then selects its item again.
             Item item = MyFileFolderList.SelectedItem as Item;
+            if (item == null)
+            {
+                return;
+            }
             m_FileBrowserUtil.CurrentSelectedFileItem = item;
-            MySelectedFile.Text = (item == null) ? "" : item.Title;
-            if (item != null && (item.Category == ItemCategory.FILE || item.Category == ItemCategory.FOLDER))
+            MySelectedFile.Text = item.Title;
+            if (item.Category == ItemCategory.FILE || item.Category == ItemCategory.FOLDER)
             {
                 DisplayActionBar(item, false);
             }
@@ -155,7 +168,7 @@ namespace PocketCloudDesktopApp.FileBrowser
 
         private void MyFileFolderList_MouseRightButtonUp(object sender, MouseButtonEventArgs e)
         {
-            FileBrowserWindow.ShowPopup(m_FileBrowserUtil, MyFileFolderList.SelectedItem as Item);
+            FileBrowserWindow.ShowPopup(m_FileBrowserUtil, FileBrowserWindow.ItemUnderMouse(e));
         }
 
         private void MyFileFolderList_ScrollChanged(object sender, ScrollChangedEventArgs e)
