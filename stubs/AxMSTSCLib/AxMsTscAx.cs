@@ -89,6 +89,7 @@ namespace AxMSTSCLib
 
 		private readonly Ocx m_ocx = new Ocx();
 		private TcpClient m_connection;
+		private SynchronizationContext m_context;
 
 		public event IMsTscAxEvents_OnConfirmCloseEventHandler OnConfirmClose;
 		public event IMsTscAxEvents_OnDisconnectedEventHandler OnDisconnected;
@@ -100,7 +101,7 @@ namespace AxMSTSCLib
 		public string UserName { get; set; }
 		public string Domain { get; set; }
 		public object AdvancedSettings { get { return m_ocx; } }
-		public bool Connected { get { return m_connection != null; } }
+		private bool Connected { get { return m_connection != null; } }
 
 		public object GetOcx()
 		{
@@ -127,7 +128,7 @@ namespace AxMSTSCLib
 
 			string server = Server;
 			int port = m_ocx.RDPPort;
-			SynchronizationContext context = SynchronizationContext.Current ?? new SynchronizationContext();
+			m_context = SynchronizationContext.Current ?? new SynchronizationContext();
 			Task.Run(() =>
 			{
 				var client = new TcpClient();
@@ -139,11 +140,14 @@ namespace AxMSTSCLib
 				catch (SocketException)
 				{
 					client.Close();
-					context.Post(_ => RaiseDisconnected(DISC_SOCKET_CONNECT_FAILED), null);
+					RaiseDisconnected(DISC_SOCKET_CONNECT_FAILED);
 				}
 			});
 		}
 
+		/// <summary>
+		/// Ends the connection; OnDisconnected follows later, as with the real control.
+		/// </summary>
 		public void Disconnect()
 		{
 			TcpClient connection = Interlocked.Exchange(ref m_connection, null);
@@ -154,7 +158,10 @@ namespace AxMSTSCLib
 
 		private void RaiseDisconnected(int reason)
 		{
-			if (OnDisconnected != null) OnDisconnected(this, new IMsTscAxEvents_OnDisconnectedEvent(reason));
+			m_context.Post(_ =>
+			{
+				if (!IsDisposed && OnDisconnected != null) OnDisconnected(this, new IMsTscAxEvents_OnDisconnectedEvent(reason));
+			}, null);
 		}
 
 		/// <summary>The control's scriptable object: the credential and advanced settings it is given.</summary>
