@@ -49,13 +49,19 @@ namespace PocketCloudDesktopApp
             }
         }
 
+        /// <summary>
+        /// The first-run pages keep ConfigureOnProgress set: until the connection is set up, login
+        /// states do not move the app, and closing the wizard ends it.
+        /// </summary>
         public void Show01MainPage()
         {
+            MiscellStuff.ConfigureOnProgress = true;
             ShowPage(MyPage01);
         }
 
         public void Show02EULA()
         {
+            MiscellStuff.ConfigureOnProgress = true;
             ShowPage(MyPage02);
         }
 
@@ -71,7 +77,10 @@ namespace PocketCloudDesktopApp
 
         public void Show06SigInReturn()
         {
-            MySignInError.Text = "";
+            MiscellStuff.ConfigureOnProgress = false;
+            // Back here after a refused login, the page says why.
+            MySignInError.Text = (MainWindow.TheMainWindow.TheMiscellStuff.LoginStatus == ILoginStatus.LOGINERR_INVALID_CREDS)
+                ? Properties.Resources.Inf_InvalidCredentials : "";
             MyEmail.Text = MiscellStuff.UserEmailDisplay;
             ShowPage(MyPage06);
         }
@@ -155,8 +164,8 @@ namespace PocketCloudDesktopApp
         }
 
         /// <summary>
-        /// Closing while the connection is being set up ends the app; otherwise the wizard only
-        /// hides, and the tray icon brings it back.
+        /// Closing during the first run or while the connection is being set up ends the app;
+        /// otherwise the wizard only hides, and the tray icon brings it back.
         /// </summary>
         private void MyClose_Click(object sender, RoutedEventArgs e)
         {
