@@ -194,32 +194,56 @@ namespace PocketCloudDesktopApp.FileBrowser
                 {
                     return;
                 }
-                if (s_PopupGenericFolder == null) { s_PopupGenericFolder = new PopupGenericFolder(); s_PopupGenericFolder.ButtonClicked += Popup_ButtonClicked; }
+                if (s_PopupGenericFolder == null)
+                {
+                    s_PopupGenericFolder = new PopupGenericFolder();
+                    s_PopupGenericFolder.ButtonClicked += Popup_ButtonClicked;
+                }
                 s_PopupGenericFolder.ShowAsPopup(mouse.X, mouse.Y);
             }
             else if (storage == ItemCategory.CLOUBIN)
             {
-                if (s_PopupCloudbinFile == null) { s_PopupCloudbinFile = new PopupCloudbinFile(); s_PopupCloudbinFile.ButtonClicked += Popup_ButtonClicked; }
+                if (s_PopupCloudbinFile == null)
+                {
+                    s_PopupCloudbinFile = new PopupCloudbinFile();
+                    s_PopupCloudbinFile.ButtonClicked += Popup_ButtonClicked;
+                }
                 s_PopupCloudbinFile.ShowAsPopup(mouse.X, mouse.Y);
             }
             else if (storage == ItemCategory.DROPBOX && item.IsFile)
             {
-                if (s_PopupDropboxFile == null) { s_PopupDropboxFile = new PopupDropboxFile(); s_PopupDropboxFile.ButtonClicked += Popup_ButtonClicked; }
+                if (s_PopupDropboxFile == null)
+                {
+                    s_PopupDropboxFile = new PopupDropboxFile();
+                    s_PopupDropboxFile.ButtonClicked += Popup_ButtonClicked;
+                }
                 s_PopupDropboxFile.ShowAsPopup(mouse.X, mouse.Y);
             }
             else if (storage == ItemCategory.DROPBOX)
             {
-                if (s_PopupDropboxFolder == null) { s_PopupDropboxFolder = new PopupDropboxFolder(); s_PopupDropboxFolder.ButtonClicked += Popup_ButtonClicked; }
+                if (s_PopupDropboxFolder == null)
+                {
+                    s_PopupDropboxFolder = new PopupDropboxFolder();
+                    s_PopupDropboxFolder.ButtonClicked += Popup_ButtonClicked;
+                }
                 s_PopupDropboxFolder.ShowAsPopup(mouse.X, mouse.Y);
             }
             else if (item.IsFile)
             {
-                if (s_PopupComputerFile == null) { s_PopupComputerFile = new PopupComputerFile(); s_PopupComputerFile.ButtonClicked += Popup_ButtonClicked; }
+                if (s_PopupComputerFile == null)
+                {
+                    s_PopupComputerFile = new PopupComputerFile();
+                    s_PopupComputerFile.ButtonClicked += Popup_ButtonClicked;
+                }
                 s_PopupComputerFile.ShowAsPopup(mouse.X, mouse.Y);
             }
             else
             {
-                if (s_PopupComputerFolder == null) { s_PopupComputerFolder = new PopupComputerFolder(); s_PopupComputerFolder.ButtonClicked += Popup_ButtonClicked; }
+                if (s_PopupComputerFolder == null)
+                {
+                    s_PopupComputerFolder = new PopupComputerFolder();
+                    s_PopupComputerFolder.ButtonClicked += Popup_ButtonClicked;
+                }
                 s_PopupComputerFolder.ShowAsPopup(mouse.X, mouse.Y);
             }
         }
