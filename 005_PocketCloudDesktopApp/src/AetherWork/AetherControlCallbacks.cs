@@ -11,7 +11,8 @@ namespace PocketCloudDesktopApp.AetherWork
     /// What PocketCloudService calls back on the desktop: login, presence and transfer news, and the
     /// file operations it asks of the user's session, which AetherHelperLib does on this computer.
     /// Calls arrive on WCF threads, several at a time; the service may call back while a call of
-    /// this client is still waiting for its answer.
+    /// this client is still waiting for its answer. An exception out of a one-way call would fault
+    /// the channel, so those log it instead.
     /// </summary>
     [CallbackBehavior(ConcurrencyMode = ConcurrencyMode.Multiple, UseSynchronizationContext = false)]
     public class AetherControlCallbacks : IAetherCallbacks, IAetherFileExplorerCallbacks
@@ -26,8 +27,15 @@ namespace PocketCloudDesktopApp.AetherWork
 
         public void NotifyLogin(ILoginStatus status)
         {
-            MainWindow.TheMainWindow.TalnerelMessage("[NotifyLogin] " + status);
-            MainWindow.TheMainWindow.TheMiscellStuff.LoginStatus = status;
+            try
+            {
+                MainWindow.TheMainWindow.TalnerelMessage("[NotifyLogin] " + status);
+                MainWindow.TheMainWindow.TheMiscellStuff.LoginStatus = status;
+            }
+            catch (Exception ex)
+            {
+                MainWindow.TheMainWindow.TalnerelMessage("[?NotifyLogin] " + ex.Message);
+            }
         }
 
         /// <summary>
@@ -44,7 +52,14 @@ namespace PocketCloudDesktopApp.AetherWork
 
         public void NotifyTransaction(int transid, int transStatus, long bytesTransfered, long totalBytes, long bitrate, string actualpath)
         {
-            m_aetherControlComponent.TransactionNotified(transid, transStatus, bytesTransfered, totalBytes);
+            try
+            {
+                m_aetherControlComponent.TransactionNotified(transid, transStatus, bytesTransfered, totalBytes);
+            }
+            catch (Exception ex)
+            {
+                MainWindow.TheMainWindow.TalnerelMessage("[?NotifyTransaction] " + ex.Message);
+            }
         }
 
         public int Search(string pattern, List<string> folders, ref List<string> results)
