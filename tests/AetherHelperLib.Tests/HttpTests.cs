@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -21,10 +22,13 @@ namespace AetherHelperLib.Tests
         [Fact]
         public void GetAndPostSendTheRequestAndGiveTheReply()
         {
+            BlockingCollection<string> seen = new BlockingCollection<string>();
             using (LoopbackServer server = new LoopbackServer(c =>
             {
                 c.Response.StatusCode = c.Request.Url.AbsolutePath == "/missing" ? 404 : 200;
-                LoopbackServer.Reply(c, Echo(c));
+                string echo = Echo(c);
+                seen.Add(echo);
+                LoopbackServer.Reply(c, echo);
             }))
             {
                 AetherHttpHelper http = new AetherHttpHelper();
@@ -42,6 +46,11 @@ namespace AetherHelperLib.Tests
                 Assert.Equal("POST /p [{\"a\":1}] tok" + agent, http.HttpPostResponseString(server.Url + "p", "{\"a\":1}", header));
                 Assert.Equal("POST /p [k=v&n=1] tok" + agent, http.HttpPostResponseString(server.Url + "p", new Dictionary<string, string> { { "k", "v" }, { "n", "1" } }, header));
                 Assert.Null(http.HttpPostResponseString(server.Url + "missing", "m"));
+                while (seen.TryTake(out string _)) { }
+                Assert.Equal(0, http.HttpGetAsynchronous(server.Url + "async"));
+                Assert.Equal(0, http.HttpPostAsynchronous(server.Url + "async", "later"));
+                string[] late = { seen.Take(new CancellationTokenSource(20000).Token), seen.Take(new CancellationTokenSource(20000).Token) };
+                Assert.Equal(new[] { "GET /async [] " + agent, "POST /async [later] " + agent }, late.OrderBy(t => t));
             }
         }
 
@@ -88,13 +97,15 @@ namespace AetherHelperLib.Tests
                 string file = PathOf("part.bin");
                 AetherHttpHelper http = new AetherHttpHelper();
                 int error = 0;
-                ManualResetEvent done = new ManualResetEvent(false);
+                ManualResetEvent started = new ManualResetEvent(false), done = new ManualResetEvent(false);
                 http.HttpGetFile("t2", server.Url + "f", file, (id, err, got, total, complete) =>
                 {
                     if (complete) { error = err; done.Set(); }
-                    else http.HttpCancelRequest(id);
+                    else started.Set();
                 });
 
+                Assert.True(started.WaitOne(20000));
+                http.HttpCancelRequest("t2");
                 Assert.True(done.WaitOne(20000));
                 release.Set();
                 for (int i = 0; i < 50 && File.Exists(file); i++) Thread.Sleep(100);

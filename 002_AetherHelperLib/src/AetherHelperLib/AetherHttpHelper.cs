@@ -25,7 +25,7 @@ namespace AetherHelperLib
             try {
                 HttpWebRequest b = (HttpWebRequest)WebRequest.Create(url);
                 b.UserAgent = userAgent;
-                b.GetResponse();
+                b.GetResponse().Close();
                 return 0;
             }
             catch {
@@ -38,7 +38,7 @@ namespace AetherHelperLib
         /// </summary>
         private void FinishWebRequest(IAsyncResult result) {
             var w = result.AsyncState as HttpWebRequest;
-            w.EndGetResponse(result);
+            w.EndGetResponse(result).Close();
         }
 
         /// <summary>
