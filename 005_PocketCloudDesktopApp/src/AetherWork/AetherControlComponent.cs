@@ -744,8 +744,26 @@ namespace PocketCloudDesktopApp.AetherWork
                     miscellStuff.DropBoxUniqueId = profile.Uid.ToString();
                 }
                 miscellStuff.DropBoxDisplayedName = profile.Display_name;
+                TakeDropboxUid(miscellStuff.DropBoxUniqueId);
             }
             return loggedIn;
+        }
+
+        /// <summary>
+        /// The Dropbox computer's id is the account's uid: its items name it as their computer,
+        /// which the Dropbox copy and rename pass on as the account. What was listed under another
+        /// account is forgotten.
+        /// </summary>
+        void TakeDropboxUid(string uid)
+        {
+            ItemComputer dropbox = m_dataSourceComponent.GetDropbox();
+            if (dropbox != null && dropbox.Id != uid)
+            {
+                dropbox.Id = uid;
+                dropbox.BrowsingHistory.Clear();
+                dropbox.FolderNavigation.Collection.RemoveAll();
+                dropbox.RootFoldersUpdated = false;
+            }
         }
         #endregion
 
