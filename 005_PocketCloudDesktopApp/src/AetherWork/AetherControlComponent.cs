@@ -51,29 +51,22 @@ namespace PocketCloudDesktopApp.AetherWork
         #region Connection
         /// <summary>
         /// Opens both channels when they are not open (again after the service went away) and
-        /// reads the service's login state. Returns 0 when the service answered, -1 otherwise.
+        /// reads the service's login state. Returns 0 when the service answered, -1 otherwise;
+        /// AetherInitializeCompleted is raised either way.
         /// </summary>
         public int InitAetherControlComponent(out ILoginState state)
         {
             state = ILoginState.INAVLID_STATE;
-            bool newConnection = false;
+            int result = 0;
             string username = "";
             try
             {
-                newConnection = Connect();
+                bool newConnection = Connect();
                 state = m_aether.GetLoginState(out username);
-            }
-            catch (Exception ex)
-            {
-                ServiceCallFailed("InitAetherControlComponent", ex);
-                return -1;
-            }
-            MainWindow.TheMainWindow.TalnerelMessage("[InitAetherControlComponent] Connected to PocketCloudService, login state: " + state);
-            MainWindow.TheMainWindow.TheMiscellStuff.IsServiceRunning = true;
-            if (newConnection)
-            {
+                MainWindow.TheMainWindow.TalnerelMessage("[InitAetherControlComponent] Connected to PocketCloudService, login state: " + state);
+                MainWindow.TheMainWindow.TheMiscellStuff.IsServiceRunning = true;
                 // The service may still be signed in from an earlier run of the app.
-                if (state == ILoginState.LOGGED_IN)
+                if (newConnection && state == ILoginState.LOGGED_IN)
                 {
                     if (!string.IsNullOrEmpty(username))
                     {
@@ -81,9 +74,14 @@ namespace PocketCloudDesktopApp.AetherWork
                     }
                     MainWindow.TheMainWindow.TheMiscellStuff.LoginState = ILoginState.LOGGED_IN;
                 }
-                OnPropertyChangedAetherInitializeCompleted("[AetherInitializeCompleted]");
             }
-            return 0;
+            catch (Exception ex)
+            {
+                ServiceCallFailed("InitAetherControlComponent", ex);
+                result = -1;
+            }
+            OnPropertyChangedAetherInitializeCompleted("[AetherInitializeCompleted]");
+            return result;
         }
 
         /// <summary>
@@ -97,17 +95,7 @@ namespace PocketCloudDesktopApp.AetherWork
                 {
                     return false;
                 }
-                if (m_aetherFactory != null)
-                {
-                    m_aetherFactory.Abort();
-                }
-                if (m_fileExplorerFactory != null)
-                {
-                    m_fileExplorerFactory.Abort();
-                }
-                m_aether = null;
-                m_fileExplorer = null;
-
+                Disconnect();
                 m_aetherFactory = new DuplexChannelFactory<IAetherInterface>(new InstanceContext(new AetherControlCallbacks(this)),
                     ServiceEndpoint.CreateBinding(), new EndpointAddress(ServiceEndpoint.Address("AetherInterface")));
                 m_fileExplorerFactory = new DuplexChannelFactory<IAetherFileExplorerInterface>(new InstanceContext(new AetherControlCallbacks(this)),
@@ -119,6 +107,26 @@ namespace PocketCloudDesktopApp.AetherWork
                 m_aether = aether;
                 m_fileExplorer = fileExplorer;
                 return true;
+            }
+        }
+
+        /// <summary>
+        /// The next call opens new channels.
+        /// </summary>
+        void Disconnect()
+        {
+            lock (m_connectLock)
+            {
+                if (m_aetherFactory != null)
+                {
+                    m_aetherFactory.Abort();
+                }
+                if (m_fileExplorerFactory != null)
+                {
+                    m_fileExplorerFactory.Abort();
+                }
+                m_aether = null;
+                m_fileExplorer = null;
             }
         }
 
@@ -147,13 +155,16 @@ namespace PocketCloudDesktopApp.AetherWork
 
         /// <summary>
         /// A fault is the service's own answer; any other communication failure means the service
-        /// is not there.
+        /// is not there (Mono reports a refused connection as a SocketException, a channel the
+        /// service dropped as disposed).
         /// </summary>
         void ServiceCallFailed(string fromWhere, Exception ex)
         {
             MainWindow.TheMainWindow.TalnerelMessage("[?" + fromWhere + "] " + ex.Message);
-            if ((ex is CommunicationException && !(ex is FaultException)) || ex is TimeoutException)
+            if ((ex is CommunicationException && !(ex is FaultException)) || ex is TimeoutException
+                || ex is System.Net.Sockets.SocketException || ex is ObjectDisposedException)
             {
+                Disconnect();
                 MainWindow.TheMainWindow.TheMiscellStuff.IsServiceRunning = false;
             }
         }
