@@ -233,14 +233,19 @@ namespace PocketCloudDesktopApp.AetherWork
             });
         }
 
+        /// <summary>
+        /// The login state is the service's after the logout (logged out already when it
+        /// refuses).
+        /// </summary>
         public void Logout()
         {
             Call("Logout", () =>
             {
-                if (Aether.Logout())
-                {
-                    MainWindow.TheMainWindow.TheMiscellStuff.LoginState = ILoginState.LOGGED_OUT_USER;
-                }
+                string username;
+                bool loggedOut = Aether.Logout();
+                ILoginState state = Aether.GetLoginState(out username);
+                MainWindow.TheMainWindow.TalnerelMessage("[Logout] " + loggedOut + ", login state: " + state);
+                MainWindow.TheMainWindow.TheMiscellStuff.LoginState = state;
             });
         }
 
