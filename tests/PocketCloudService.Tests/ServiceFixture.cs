@@ -11,7 +11,7 @@ using Xunit;
 namespace PocketCloudService.Tests
 {
     /// <summary>
-    /// The service's hosts started as Main starts them, on a free port, with the cloud stand-in in a folder of its own.
+    /// The service's hosts started as Main starts them, on free ports (one per host), with the cloud stand-in in a folder of its own.
     /// Test classes share it through [Collection("Service")].
     /// </summary>
     public class ServiceFixture : IDisposable
@@ -20,12 +20,31 @@ namespace PocketCloudService.Tests
 
         public ServiceFixture()
         {
-            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            ServiceEndpoint.Port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
+            do
+            {
+                TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+                listener.Start();
+                ServiceEndpoint.Port = ((IPEndPoint)listener.LocalEndpoint).Port;
+                listener.Stop();
+            }
+            while (!IsFree(ServiceEndpoint.Address("AetherInterface").Port) || !IsFree(ServiceEndpoint.Address("FileExplorer").Port));
             CloudStore.Root = Path.Combine(Path.GetTempPath(), "AetherCloudTests-" + Guid.NewGuid().ToString("N"));
             Hosts = Program.StartHosts();
+        }
+
+        static bool IsFree(int port)
+        {
+            try
+            {
+                TcpListener listener = new TcpListener(IPAddress.Loopback, port);
+                listener.Start();
+                listener.Stop();
+                return true;
+            }
+            catch (SocketException)
+            {
+                return false;
+            }
         }
 
         public void Dispose()
