@@ -246,7 +246,9 @@ namespace AetherServiceLib
 
         public void GetCloudbinStorage(out ulong totalspace, out ulong usedspace)
         {
-            CloudBin.GetStorage(username_, out totalspace, out usedspace);
+            totalspace = usedspace = 0;
+            if (state_ == ILoginState.LOGGED_IN)
+                CloudBin.GetStorage(username_, out totalspace, out usedspace);
         }
 
         public void GetPremiumInfo(out bool subscribed, out uint computercount, out string expirationdate, out ulong uploadlimit, out ulong cloudbinlimit)
