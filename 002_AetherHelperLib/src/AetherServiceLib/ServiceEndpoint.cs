@@ -24,11 +24,14 @@ namespace AetherServiceLib
         }
 
         /// <summary>
-        /// The address of one contract's endpoint, e.g. "AetherInterface" or "FileExplorer".
+        /// The address of one contract's endpoint, e.g. "AetherInterface" or "FileExplorer". Mono's
+        /// net.tcp transport cannot share a port between two hosts, so FileExplorer listens on the
+        /// port after Port.
         /// </summary>
         public static Uri Address(string name)
         {
-            return new Uri("net.tcp://127.0.0.1:" + Port + "/PocketCloudService/" + name);
+            int port = name == "FileExplorer" ? Port + 1 : Port;
+            return new Uri("net.tcp://127.0.0.1:" + port + "/PocketCloudService/" + name);
         }
 
         public static NetTcpBinding CreateBinding()

@@ -30,6 +30,7 @@ namespace PocketCloudService
             AetherController.SetAetherHelper(new AetherHelper(AetherInterfaceImpl.GetClientCallbacks));
             List<ServiceHost> hosts = new List<ServiceHost>();
             hosts.Add(OpenHost(typeof(AetherInterfaceImpl), typeof(IAetherInterface), "AetherInterface"));
+            hosts.Add(OpenHost(typeof(AetherFileExplorerImpl), typeof(IAetherFileExplorerInterface), "FileExplorer"));
             return hosts;
         }
 
