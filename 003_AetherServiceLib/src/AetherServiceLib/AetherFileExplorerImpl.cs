@@ -45,6 +45,15 @@ namespace AetherServiceLib
         static readonly List<string> icon_paths_ = new List<string>();
         static readonly Dictionary<string, int> icon_index_ = new Dictionary<string, int>();
 
+        /// <summary>
+        /// The folders this computer shows at its root, one "name|path" a line; the desktop client
+        /// keeps the file, machine-wide so that the service reads it too.
+        /// </summary>
+        public static string ExposedFoldersFile
+        {
+            get { return Path.Combine(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "PocketCloud"), "ExposedFolders.txt"); }
+        }
+
         static AetherHelper Helper()
         {
             return AetherController.GetAetherHelper();
@@ -144,9 +153,18 @@ namespace AetherServiceLib
             if (err != SUCCESS)
                 return err;
             List<string> paths = new List<string>();
-            err = ToStatus(Helper().GetFolderEntries(folder_path, (AetherHelperLib.AetherHelperFileType)filetype, (AetherHelperLib.AetherHelperOrderBy)orderby, asc, ref paths));
-            if (err != SUCCESS)
-                return err;
+            if (String.IsNullOrEmpty(folder_path))
+            {
+                // The root of this computer: its exposed folders.
+                if (File.Exists(ExposedFoldersFile))
+                    paths = File.ReadAllLines(ExposedFoldersFile).Select(line => line.Substring(line.IndexOf('|') + 1)).Where(Directory.Exists).ToList();
+            }
+            else
+            {
+                err = ToStatus(Helper().GetFolderEntries(folder_path, (AetherHelperLib.AetherHelperFileType)filetype, (AetherHelperLib.AetherHelperOrderBy)orderby, asc, ref paths));
+                if (err != SUCCESS)
+                    return err;
+            }
             totalCount = (uint)paths.Count;
             results = Page(paths, offset, entries);
             return SUCCESS;
