@@ -507,7 +507,8 @@ namespace AetherServiceLib
                     int err = CheckCompanion(srcuniqueid);
                     if (err == SUCCESS)
                         err = CheckCompanion(destuniqueid);
-                    return err != SUCCESS ? err : StartTransfer(srcpath, Path.Combine(destpath, name), isfolder, null, out transid);
+                    // The desktop client names the whole target path (folder and file) here.
+                    return err != SUCCESS ? err : StartTransfer(srcpath, destpath, isfolder, null, out transid);
                 }
                 case IRemoteOperation.REMOTEOP_DOWNLOAD_CLOUD:
                 {
