@@ -31,9 +31,9 @@ namespace PocketCloudService.Tests
         }
 
         /// <summary>
-        /// Waits for the transfer to report status; returns what it reported before and with it.
+        /// Waits for the transfer to report one of the statuses; returns what it reported before and with it.
         /// </summary>
-        public List<long[]> WaitFor(int transid, ITransactionStatus status)
+        public List<long[]> WaitFor(int transid, params ITransactionStatus[] statuses)
         {
             DateTime end = DateTime.Now.AddSeconds(20);
             while (true)
@@ -41,10 +41,10 @@ namespace PocketCloudService.Tests
                 lock (this)
                 {
                     List<long[]> notes = Notes.Where(n => n[0] == transid).ToList();
-                    if (notes.Exists(n => n[1] == (int)status))
+                    if (notes.Exists(n => statuses.Contains((ITransactionStatus)n[1])))
                         return notes;
                 }
-                Assert.True(DateTime.Now < end, "no " + status + " for transaction " + transid);
+                Assert.True(DateTime.Now < end, "no " + string.Join("/", statuses) + " for transaction " + transid);
                 System.Threading.Thread.Sleep(20);
             }
         }
@@ -174,7 +174,9 @@ namespace PocketCloudService.Tests
                 }
                 int transid;
                 Assert.Equal(0, client_.Service.DownloadFile(me_, source, target, false, out transid));
-                if (client_.Service.SuspendTransaction(me_, transid) == 0)
+                // A suspend that arrives while the last chunk is written finds the download complete.
+                if (client_.Service.SuspendTransaction(me_, transid) == 0
+                    && client_.WaitFor(transid, ITransactionStatus.TRANSACTION_SUSPENDED, ITransactionStatus.TRANSACTION_COMPLETED).Exists(n => n[1] == (int)ITransactionStatus.TRANSACTION_SUSPENDED))
                 {
                     long[] suspended = client_.WaitFor(transid, ITransactionStatus.TRANSACTION_SUSPENDED).Last();
                     Assert.True(suspended[2] < suspended[3]);
