@@ -54,7 +54,8 @@ namespace PocketCloudDesktopApp
         }
 
         /// <summary>
-        /// A second start of the program brings the running one's main window up.
+        /// A second start of the program opens the running one as the tray does: the main window
+        /// when signed in, else the wizard.
         /// </summary>
         public bool SignalExternalCommandLineArgs(IList<string> args)
         {
@@ -62,7 +63,7 @@ namespace PocketCloudDesktopApp
             {
                 return false;
             }
-            PocketCloudDesktopApp.MainWindow.TheMainWindow.ShowMe();
+            PocketCloudDesktopApp.MainWindow.TheMainWindow.OpenUpApp();
             return true;
         }
     }

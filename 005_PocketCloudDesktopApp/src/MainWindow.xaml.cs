@@ -422,6 +422,7 @@ namespace PocketCloudDesktopApp
         /// </summary>
         public void OpenUpApp()
         {
+            m_HiddenByUser = false;
             if (MiscellStuff.ConfigureOnProgress)
             {
                 if (m_Wizard != null)
