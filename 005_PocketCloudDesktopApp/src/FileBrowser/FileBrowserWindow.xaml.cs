@@ -24,6 +24,7 @@ namespace PocketCloudDesktopApp.FileBrowser
         private static PopupDropboxFolder s_PopupDropboxFolder;
         private static PopupCloudbinFile s_PopupCloudbinFile;
         private static PopupGenericFolder s_PopupGenericFolder;
+        internal static Point DragStart;
 
         public FileBrowserWindow()
         {
@@ -119,6 +120,21 @@ namespace PocketCloudDesktopApp.FileBrowser
             ShowPopup(m_FileBrowserUtil, ItemUnderMouse(e));
         }
 
+        private void MyFileFolderList_PreviewMouseLeftButtonDown(object sender, MouseButtonEventArgs e)
+        {
+            DragStart = e.GetPosition(null);
+        }
+
+        private void MyFileFolderList_MouseMove(object sender, MouseEventArgs e)
+        {
+            DragItem(MyFileFolderList, e);
+        }
+
+        private void MyFileFolderList_Drop(object sender, DragEventArgs e)
+        {
+            DropItem(m_FileBrowserUtil, e);
+        }
+
         private void MyFileFolderList_ScrollChanged(object sender, ScrollChangedEventArgs e)
         {
             ScrollForMore(m_FileBrowserUtil, e);
@@ -171,10 +187,48 @@ namespace PocketCloudDesktopApp.FileBrowser
         /// <summary>
         /// The entry under the mouse; null on the free space of the list.
         /// </summary>
-        internal static Item ItemUnderMouse(MouseButtonEventArgs e)
+        internal static Item ItemUnderMouse(RoutedEventArgs e)
         {
             FrameworkElement element = e.OriginalSource as FrameworkElement;
             return (element == null) ? null : element.DataContext as Item;
+        }
+
+        /// <summary>
+        /// Dragging an entry with the left button carries its DragFileObject JSON: computer, item and path.
+        /// </summary>
+        internal static void DragItem(ListView list, MouseEventArgs e)
+        {
+            Vector moved = e.GetPosition(null) - DragStart;
+            if (e.LeftButton != MouseButtonState.Pressed ||
+                (Math.Abs(moved.X) < SystemParameters.MinimumHorizontalDragDistance && Math.Abs(moved.Y) < SystemParameters.MinimumVerticalDragDistance))
+            {
+                return;
+            }
+            Item item = ItemUnderMouse(e);
+            if (item == null || (item.Category != ItemCategory.FILE && item.Category != ItemCategory.FOLDER))
+            {
+                return;
+            }
+            string json = LitJson.JsonMapper.ToJson(new DragFileObject(item.ComputerId, item.Id, item.Pathname));
+            DragDrop.DoDragDrop(list, json, DragDropEffects.Copy);
+        }
+
+        /// <summary>
+        /// A file from Explorer or an entry of the app dropped on the list goes to the folder under
+        /// the mouse, else to the open folder.
+        /// </summary>
+        internal static void DropItem(FileBrowserUtil fileBrowserUtil, DragEventArgs e)
+        {
+            Item droppedItem = fileBrowserUtil.GetDroppedItem(e);
+            Item targetFolder = ItemUnderMouse(e);
+            if (targetFolder == null || targetFolder.Category != ItemCategory.FOLDER)
+            {
+                targetFolder = fileBrowserUtil.DisplayedComputer.GetVisitedFolder();
+            }
+            if (droppedItem != null && targetFolder != null)
+            {
+                fileBrowserUtil.TransferItemFromTo(droppedItem, targetFolder);
+            }
         }
 
         /// <summary>

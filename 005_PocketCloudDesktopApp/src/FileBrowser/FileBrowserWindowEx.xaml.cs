@@ -171,6 +171,21 @@ namespace PocketCloudDesktopApp.FileBrowser
             FileBrowserWindow.ShowPopup(m_FileBrowserUtil, FileBrowserWindow.ItemUnderMouse(e));
         }
 
+        private void MyFileFolderList_PreviewMouseLeftButtonDown(object sender, MouseButtonEventArgs e)
+        {
+            FileBrowserWindow.DragStart = e.GetPosition(null);
+        }
+
+        private void MyFileFolderList_MouseMove(object sender, MouseEventArgs e)
+        {
+            FileBrowserWindow.DragItem(MyFileFolderList, e);
+        }
+
+        private void MyFileFolderList_Drop(object sender, DragEventArgs e)
+        {
+            FileBrowserWindow.DropItem(m_FileBrowserUtil, e);
+        }
+
         private void MyFileFolderList_ScrollChanged(object sender, ScrollChangedEventArgs e)
         {
             FileBrowserWindow.ScrollForMore(m_FileBrowserUtil, e);
