@@ -1,7 +1,10 @@
 // Stand-in for the DropNet Dropbox client (DropNet.DropNetClient, DropNet.Authenticators): only the sign-in
-// members the desktop client's DropboxLogin window calls. It builds Dropbox's authorize URLs from the app key,
-// the redirect and the state it is given; the OAuth1 request token, which the real client fetches from
-// Dropbox's API, is derived from the app key and secret.
+// members the desktop client's DropboxLogin window calls. Dropbox's sign-in service can't be had, so the
+// OAuth2 token flow answers at once with the redirect URI carrying what Dropbox would append after the user
+// signs in: #access_token (derived from the app key and state), token_type=bearer, uid (derived from the app
+// key) and the state. The code flow's URL and the OAuth1 authorize URL are built from the app key, the
+// redirect and the state; the OAuth1 request token, which the real client fetches from Dropbox's API, is
+// derived from the app key and secret.
 using System;
 using System.Security.Cryptography;
 using System.Text;
@@ -45,8 +48,14 @@ namespace DropNet
 		public string BuildAuthorizeUrl(OAuth2AuthorizationFlow oAuth2AuthorizationFlow, string redirectUri, string state = null)
 		{
 			if (m_method != AuthenticationMethod.OAuth2) throw new InvalidOperationException("This client signs in with OAuth1.");
+			if (oAuth2AuthorizationFlow == OAuth2AuthorizationFlow.Token)
+			{
+				string fragment = "#access_token=" + Hash("token|" + m_apiKey + "|" + state)
+					+ "&token_type=bearer&uid=" + Convert.ToUInt32(Hash("uid|" + m_apiKey).Substring(0, 7), 16);
+				return redirectUri + fragment + (state != null ? "&state=" + Uri.EscapeDataString(state) : "");
+			}
 			string url = AuthorizeUrl
-				+ "?response_type=" + (oAuth2AuthorizationFlow == OAuth2AuthorizationFlow.Token ? "token" : "code")
+				+ "?response_type=code"
 				+ "&client_id=" + Uri.EscapeDataString(m_apiKey)
 				+ "&redirect_uri=" + Uri.EscapeDataString(redirectUri);
 			if (state != null) url += "&state=" + Uri.EscapeDataString(state);
@@ -56,15 +65,18 @@ namespace DropNet
 		/// <summary>OAuth1: gets a request token and builds the page that authorizes it, returning to callback.</summary>
 		public string GetTokenAndBuildUrl(string callback = null)
 		{
-			string token;
-			using (var sha = SHA1.Create())
-			{
-				byte[] hash = sha.ComputeHash(Encoding.UTF8.GetBytes(m_apiKey + "&" + m_appSecret));
-				token = BitConverter.ToString(hash).Replace("-", "").ToLowerInvariant();
-			}
-			string url = OAuth1AuthorizeUrl + "?oauth_token=" + token;
+			string url = OAuth1AuthorizeUrl + "?oauth_token=" + Hash(m_apiKey + "&" + m_appSecret);
 			if (callback != null) url += "&oauth_callback=" + Uri.EscapeDataString(callback);
 			return url;
+		}
+
+		private static string Hash(string text)
+		{
+			using (var sha = SHA1.Create())
+			{
+				byte[] hash = sha.ComputeHash(Encoding.UTF8.GetBytes(text));
+				return BitConverter.ToString(hash).Replace("-", "").ToLowerInvariant();
+			}
 		}
 	}
 }
