@@ -1966,6 +1966,8 @@ namespace PocketCloudDesktopApp
 
         public  void GetQuerySleepTask()
         {
+            TheMainWindow.TalnerelMessage("[GetQuerySleepTask] Querying sleep state of all computers...");
+            Task.Factory.StartNew(() => { TheAetherControlComponent.QueryAllRWState(); });
         }
 
         List<string> m_RemoteWakeActivities = new List<string>();

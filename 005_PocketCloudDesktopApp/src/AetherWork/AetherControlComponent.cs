@@ -387,6 +387,14 @@ namespace PocketCloudDesktopApp.AetherWork
             return Call("IsRemoteWakeCouldBeEnbale", () => Aether.IsRemoteWakeCouldBeEnbale(), false);
         }
 
+        /// <summary>
+        /// The remote wake state of every computer; the answers arrive as NotifyPresence.
+        /// </summary>
+        public void QueryAllRWState()
+        {
+            Call("QueryAllRWState", () => Aether.QueryAllRWState(m_TimeoutMs));
+        }
+
         public void WakeupMachine(ItemComputer computer)
         {
             bool sent = Call("WakeupMachine", () => Aether.WakeupSleepingCompanion(computer.Id, m_TimeoutMs), false);
