@@ -69,6 +69,7 @@ namespace PocketCloudDesktopApp
 
         public void CloudBinObtained()
         {
+            MainWindow.TheMainWindow.TheDataSourceComponent.UpdateCloudbinUsage(MainWindow.TheMainWindow.TheMiscellStuff.CloudUsageLabelPercentage);
             UpdateComputerList("[CloudBinObtained]");
         }
 
