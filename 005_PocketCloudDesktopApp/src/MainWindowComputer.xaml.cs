@@ -195,6 +195,10 @@ namespace PocketCloudDesktopApp
         private void BrowseComputer(FileBrowserUtil fileBrowserUtil, ItemComputer computer)
         {
             fileBrowserUtil.InitUtil(computer);
+            if (computer.Category == ItemCategory.COMPUTER)
+            {
+                Task.Factory.StartNew(() => { MainWindow.TheMainWindow.TheAetherControlComponent.GetSnapshot(computer); });
+            }
             if (computer.GetVisitedFolder() == null)
             {
                 if (computer.Category == ItemCategory.DROPBOX)

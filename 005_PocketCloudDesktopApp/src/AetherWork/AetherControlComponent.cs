@@ -446,6 +446,24 @@ namespace PocketCloudDesktopApp.AetherWork
 
         #region Browsing
         /// <summary>
+        /// The computer's desktop as a PNG (the height the browsers show) into SnapshotImage;
+        /// SetSnapshotAether tells the browsers showing the computer.
+        /// </summary>
+        public void GetSnapshot(ItemComputer computer)
+        {
+            byte[] image = null;
+            int err = Call("GetSnapshot", () => FileExplorer.GetSnapShot(computer.Id, 192, 120, out image), -1);
+            MainWindow.TheMainWindow.TalnerelMessage("[GetSnapshot] " + computer.Title + " result: " + err);
+            if (err != 0 || image == null)
+            {
+                return;
+            }
+            computer.SnapshotImage = image;
+            computer.SnapshotImageObtained = true;
+            computer.SetSnapshotAether();
+        }
+
+        /// <summary>
         /// Fetches the next page of the folder (from its FetchedCount) into the list that the
         /// caller put into the computer's browsing history, and updates FetchedCount/TotalCount.
         /// A Dropbox folder comes whole.
