@@ -1282,6 +1282,10 @@ namespace PocketCloudDesktopApp
 
         public void OpenXactoWindow(ItemComputer computer)
         {
+            if (OpenPremiumIfLocked(computer))
+            {
+                return;
+            }
             RemoteWindowWaiting winWait = new RemoteWindowWaiting(computer, Properties.Resources.Inf_LaunchingPCWeb, true);
             winWait.Show();
 
@@ -1363,8 +1367,27 @@ namespace PocketCloudDesktopApp
             premiumTask.Start();
         }
 
+        /// <summary>
+        /// A computer past the free plan's limit (NonPremiumLock) is not opened: the premium
+        /// purchase is.
+        /// </summary>
+        public bool OpenPremiumIfLocked(ItemComputer computer)
+        {
+            if (computer.NonPremiumLock != Visibility.Visible)
+            {
+                return false;
+            }
+            TalnerelMessage("[OpenPremiumIfLocked] " + computer.Title + " is locked");
+            OpenPremiumPurchaseWindow();
+            return true;
+        }
+
         public void OpenDesktop(ItemComputer computer)
         {
+            if (OpenPremiumIfLocked(computer))
+            {
+                return;
+            }
             if (!computer.RdpEnabled && !computer.VncEnabled)
             {
                 string caponline = Properties.Resources.Err_FailedOpenDesktop;
@@ -1932,6 +1955,7 @@ namespace PocketCloudDesktopApp
                         }
                     }
                 }
+                MyMainWindowComputer.UpdateComputerList("[GetPremiumInfoTask]");
             });
         }
 

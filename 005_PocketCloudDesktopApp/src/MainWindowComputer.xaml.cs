@@ -161,6 +161,10 @@ namespace PocketCloudDesktopApp
             {
                 return;
             }
+            if (MainWindow.TheMainWindow.OpenPremiumIfLocked(computer))
+            {
+                return;
+            }
             if (m_FileBrowserWindow == null)
             {
                 m_FileBrowserWindow = new FileBrowserWindow();
@@ -180,6 +184,10 @@ namespace PocketCloudDesktopApp
         /// </summary>
         public void OpenFileBrowserEx(ItemComputer computer)
         {
+            if (MainWindow.TheMainWindow.OpenPremiumIfLocked(computer))
+            {
+                return;
+            }
             FileBrowserWindowEx fileBrowserWindowEx = new FileBrowserWindowEx();
             m_OpenedFileBrowsers.Add(fileBrowserWindowEx);
             fileBrowserWindowEx.Closed += (sender, e) => { m_OpenedFileBrowsers.Remove(fileBrowserWindowEx); };
