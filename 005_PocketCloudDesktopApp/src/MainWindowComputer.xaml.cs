@@ -180,6 +180,31 @@ namespace PocketCloudDesktopApp
         }
 
         /// <summary>
+        /// The menu of the computer under the click: its desktop, its web access, its remote login.
+        /// </summary>
+        private void MyComputerList_MouseRightButtonUp(object sender, MouseButtonEventArgs e)
+        {
+            ItemComputer computer = FileBrowserWindow.ItemUnderMouse(e) as ItemComputer;
+            if (computer == null || computer.Category != ItemCategory.COMPUTER)
+            {
+                return;
+            }
+            ContextMenu menu = new ContextMenu();
+            AddMenuItem(menu, Properties.Resources.Lbl_ConnectDesktop, () => { MainWindow.TheMainWindow.OpenDesktop(computer); });
+            AddMenuItem(menu, Properties.Resources.Lbl_PocketCloudLink, () => { MainWindow.TheMainWindow.OpenXactoWindow(computer); });
+            AddMenuItem(menu, Properties.Resources.Lbl_RemoteLogin, () => { MainWindow.TheMainWindow.OpenRemoteComputerSetting(computer); });
+            menu.IsOpen = true;
+        }
+
+        private void AddMenuItem(ContextMenu menu, string header, Action action)
+        {
+            MenuItem item = new MenuItem();
+            item.Header = header;
+            item.Click += (sender, e) => { action(); };
+            menu.Items.Add(item);
+        }
+
+        /// <summary>
         /// Opens a large browser of the computer, one more in OpenedFileBrowsers until it closes.
         /// </summary>
         public void OpenFileBrowserEx(ItemComputer computer)
