@@ -175,6 +175,8 @@ namespace PocketCloudDesktopApp
                 // The pointer next to the browser points at the computer's row.
                 m_FileBrowserWindow.TheFileBrowserUtil.BlackTriangleTop = MainWindow.TheMainWindow.Top + row.TranslatePoint(new Point(0, 0), MainWindow.TheMainWindow).Y;
             }
+            // The snapshot of the computer shown before goes; this one's arrives through SetSnapshotAether.
+            m_FileBrowserWindow.MyRemoteSnapShot.Source = null;
             BrowseComputer(m_FileBrowserWindow.TheFileBrowserUtil, computer);
             m_FileBrowserWindow.TheFileBrowserUtil.DisplayViewUtil(m_FileBrowserWindow, true, false);
         }

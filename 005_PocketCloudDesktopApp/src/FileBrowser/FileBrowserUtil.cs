@@ -280,6 +280,10 @@ namespace PocketCloudDesktopApp.FileBrowser
             {
                 m_FileBrowserWindow.Dispatcher.BeginInvoke(new Action(() => { ReloadDisplayComputerSnapshotImpl(m_DisplayedComputer, propertyId); }));
             }
+            if (m_FileBrowserWindowEx != null)
+            {
+                m_FileBrowserWindowEx.Dispatcher.BeginInvoke(new Action(() => { ReloadDisplayComputerSnapshotImpl(m_DisplayedComputer, propertyId); }));
+            }
         }
 
         /// <summary>
@@ -311,10 +315,15 @@ namespace PocketCloudDesktopApp.FileBrowser
                 return;
             }
             
-            if (computer.SnapshotImage != null)
+            if (computer.SnapshotImage != null && m_FileBrowserWindow != null)
             {
                 m_FileBrowserWindow.MyDesktopSnapshot.Background = TalnerelImages.TorritixLightBlue;
                 m_FileBrowserWindow.MyRemoteSnapShot.Source = ConvertImageBytetoBitmap(computer.SnapshotImage);
+            }
+            if (computer.SnapshotImage != null && m_FileBrowserWindowEx != null)
+            {
+                m_FileBrowserWindowEx.MyDesktopSnapshot.Background = TalnerelImages.TorritixLightBlue;
+                m_FileBrowserWindowEx.MyRemoteSnapShot.Source = ConvertImageBytetoBitmap(computer.SnapshotImage);
             }
         }
         private void DisplayComputerFileExplore(string propertyId)

@@ -86,6 +86,14 @@ namespace PocketCloudDesktopApp.FileBrowser
             m_FileBrowserUtil.HandleUploadfile();
         }
 
+        /// <summary>
+        /// A click on the computer's desktop snapshot opens its desktop.
+        /// </summary>
+        private void MyDesktopSnapshot_MouseLeftButtonUp(object sender, MouseButtonEventArgs e)
+        {
+            MainWindow.TheMainWindow.OpenDesktop(m_FileBrowserUtil.DisplayedComputer);
+        }
+
         private void MyBackNavigateBack_Click(object sender, RoutedEventArgs e)
         {
             NavigateBack(m_FileBrowserUtil);

@@ -127,6 +127,14 @@ namespace PocketCloudDesktopApp.FileBrowser
             FileBrowserWindow.RunAction(m_FileBrowserUtil, action, item);
         }
 
+        /// <summary>
+        /// A click on the computer's desktop snapshot opens its desktop.
+        /// </summary>
+        private void MyDesktopSnapshot_MouseLeftButtonUp(object sender, MouseButtonEventArgs e)
+        {
+            MainWindow.TheMainWindow.OpenDesktop(m_FileBrowserUtil.DisplayedComputer);
+        }
+
         private void MyBackNavigateBack_Click(object sender, RoutedEventArgs e)
         {
             FileBrowserWindow.NavigateBack(m_FileBrowserUtil);
