@@ -1283,6 +1283,10 @@ namespace PocketCloudDesktopApp
 
         public void OpenXactoWindow(ItemComputer computer)
         {
+            if (OpenPremiumIfLocked(computer))
+            {
+                return;
+            }
             RemoteWindowWaiting winWait = new RemoteWindowWaiting(computer, Properties.Resources.Inf_LaunchingPCWeb, true);
             winWait.Show();
 
@@ -1364,8 +1368,27 @@ namespace PocketCloudDesktopApp
             premiumTask.Start();
         }
 
+        /// <summary>
+        /// A computer past the free plan's limit (NonPremiumLock) is not opened: the premium
+        /// purchase is.
+        /// </summary>
+        public bool OpenPremiumIfLocked(ItemComputer computer)
+        {
+            if (computer.NonPremiumLock != Visibility.Visible)
+            {
+                return false;
+            }
+            TalnerelMessage("[OpenPremiumIfLocked] " + computer.Title + " is locked");
+            OpenPremiumPurchaseWindow();
+            return true;
+        }
+
         public void OpenDesktop(ItemComputer computer)
         {
+            if (OpenPremiumIfLocked(computer))
+            {
+                return;
+            }
             if (!computer.RdpEnabled && !computer.VncEnabled)
             {
                 string caponline = Properties.Resources.Err_FailedOpenDesktop;
@@ -1933,6 +1956,7 @@ namespace PocketCloudDesktopApp
                         }
                     }
                 }
+                MyMainWindowComputer.UpdateComputerList("[GetPremiumInfoTask]");
             });
         }
 
@@ -1967,6 +1991,8 @@ namespace PocketCloudDesktopApp
 
         public  void GetQuerySleepTask()
         {
+            TheMainWindow.TalnerelMessage("[GetQuerySleepTask] Querying sleep state of all computers...");
+            Task.Factory.StartNew(() => { TheAetherControlComponent.QueryAllRWState(); });
         }
 
         List<string> m_RemoteWakeActivities = new List<string>();

@@ -69,6 +69,7 @@ namespace PocketCloudDesktopApp
 
         public void CloudBinObtained()
         {
+            MainWindow.TheMainWindow.TheDataSourceComponent.UpdateCloudbinUsage(MainWindow.TheMainWindow.TheMiscellStuff.CloudUsageLabelPercentage);
             UpdateComputerList("[CloudBinObtained]");
         }
 
@@ -160,6 +161,10 @@ namespace PocketCloudDesktopApp
             {
                 return;
             }
+            if (MainWindow.TheMainWindow.OpenPremiumIfLocked(computer))
+            {
+                return;
+            }
             if (m_FileBrowserWindow == null)
             {
                 m_FileBrowserWindow = new FileBrowserWindow();
@@ -170,8 +175,35 @@ namespace PocketCloudDesktopApp
                 // The pointer next to the browser points at the computer's row.
                 m_FileBrowserWindow.TheFileBrowserUtil.BlackTriangleTop = MainWindow.TheMainWindow.Top + row.TranslatePoint(new Point(0, 0), MainWindow.TheMainWindow).Y;
             }
+            // The snapshot of the computer shown before goes; this one's arrives through SetSnapshotAether.
+            m_FileBrowserWindow.MyRemoteSnapShot.Source = null;
             BrowseComputer(m_FileBrowserWindow.TheFileBrowserUtil, computer);
             m_FileBrowserWindow.TheFileBrowserUtil.DisplayViewUtil(m_FileBrowserWindow, true, false);
+        }
+
+        /// <summary>
+        /// The menu of the computer under the click: its desktop, its web access, its remote login.
+        /// </summary>
+        private void MyComputerList_MouseRightButtonUp(object sender, MouseButtonEventArgs e)
+        {
+            ItemComputer computer = FileBrowserWindow.ItemUnderMouse(e) as ItemComputer;
+            if (computer == null || computer.Category != ItemCategory.COMPUTER)
+            {
+                return;
+            }
+            ContextMenu menu = new ContextMenu();
+            AddMenuItem(menu, Properties.Resources.Lbl_ConnectDesktop, () => { MainWindow.TheMainWindow.OpenDesktop(computer); });
+            AddMenuItem(menu, Properties.Resources.Lbl_PocketCloudLink, () => { MainWindow.TheMainWindow.OpenXactoWindow(computer); });
+            AddMenuItem(menu, Properties.Resources.Lbl_RemoteLogin, () => { MainWindow.TheMainWindow.OpenRemoteComputerSetting(computer); });
+            menu.IsOpen = true;
+        }
+
+        private void AddMenuItem(ContextMenu menu, string header, Action action)
+        {
+            MenuItem item = new MenuItem();
+            item.Header = header;
+            item.Click += (sender, e) => { action(); };
+            menu.Items.Add(item);
         }
 
         /// <summary>
@@ -179,6 +211,10 @@ namespace PocketCloudDesktopApp
         /// </summary>
         public void OpenFileBrowserEx(ItemComputer computer)
         {
+            if (MainWindow.TheMainWindow.OpenPremiumIfLocked(computer))
+            {
+                return;
+            }
             FileBrowserWindowEx fileBrowserWindowEx = new FileBrowserWindowEx();
             m_OpenedFileBrowsers.Add(fileBrowserWindowEx);
             fileBrowserWindowEx.Closed += (sender, e) => { m_OpenedFileBrowsers.Remove(fileBrowserWindowEx); };
@@ -194,6 +230,10 @@ namespace PocketCloudDesktopApp
         private void BrowseComputer(FileBrowserUtil fileBrowserUtil, ItemComputer computer)
         {
             fileBrowserUtil.InitUtil(computer);
+            if (computer.Category == ItemCategory.COMPUTER)
+            {
+                Task.Factory.StartNew(() => { MainWindow.TheMainWindow.TheAetherControlComponent.GetSnapshot(computer); });
+            }
             if (computer.GetVisitedFolder() == null)
             {
                 if (computer.Category == ItemCategory.DROPBOX)

@@ -387,6 +387,14 @@ namespace PocketCloudDesktopApp.AetherWork
             return Call("IsRemoteWakeCouldBeEnbale", () => Aether.IsRemoteWakeCouldBeEnbale(), false);
         }
 
+        /// <summary>
+        /// The remote wake state of every computer; the answers arrive as NotifyPresence.
+        /// </summary>
+        public void QueryAllRWState()
+        {
+            Call("QueryAllRWState", () => Aether.QueryAllRWState(m_TimeoutMs));
+        }
+
         public void WakeupMachine(ItemComputer computer)
         {
             bool sent = Call("WakeupMachine", () => Aether.WakeupSleepingCompanion(computer.Id, m_TimeoutMs), false);
@@ -437,6 +445,24 @@ namespace PocketCloudDesktopApp.AetherWork
         #endregion
 
         #region Browsing
+        /// <summary>
+        /// The computer's desktop as a PNG (the height the browsers show) into SnapshotImage;
+        /// SetSnapshotAether tells the browsers showing the computer.
+        /// </summary>
+        public void GetSnapshot(ItemComputer computer)
+        {
+            byte[] image = null;
+            int err = Call("GetSnapshot", () => FileExplorer.GetSnapShot(computer.Id, 192, 120, out image), -1);
+            MainWindow.TheMainWindow.TalnerelMessage("[GetSnapshot] " + computer.Title + " result: " + err);
+            if (err != 0 || image == null)
+            {
+                return;
+            }
+            computer.SnapshotImage = image;
+            computer.SnapshotImageObtained = true;
+            computer.SetSnapshotAether();
+        }
+
         /// <summary>
         /// Fetches the next page of the folder (from its FetchedCount) into the list that the
         /// caller put into the computer's browsing history, and updates FetchedCount/TotalCount.
