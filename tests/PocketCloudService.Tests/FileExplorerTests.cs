@@ -160,6 +160,23 @@ namespace PocketCloudService.Tests
             Assert.Equal(File.ReadAllBytes(source), File.ReadAllBytes(target));
         }
 
+        [Fact]
+        public void TransfersOfBothContractsTakeIdsFromOneSequence()
+        {
+            string source = MakeFile("one.txt", 10);
+            using (TestClient desktop = new TestClient())
+            {
+                int first, second, third;
+                Assert.Equal(ILoginStatus.LOGINERR_SUCCESS, desktop.Service.DropboxLogin("7", "token", "bearer"));
+                Assert.Equal(0, client_.Service.DownloadFile(me_, source, Path.Combine(dir_, "two.txt"), false, out first));
+                Assert.Equal(0, desktop.Service.DropboxUploadFile("7", source, "/", out second));
+                Assert.Equal(0, client_.Service.DownloadFile(me_, source, Path.Combine(dir_, "three.txt"), false, out third));
+                client_.WaitFor(first, ITransactionStatus.TRANSACTION_COMPLETED);
+                client_.WaitFor(third, ITransactionStatus.TRANSACTION_COMPLETED);
+                Assert.Equal(new[] { first + 1, first + 2 }, new[] { second, third });
+            }
+        }
+
         /// <summary>
         /// Starts downloads of ever larger (sparse) files until one is suspended before its end.
         /// </summary>

@@ -41,7 +41,6 @@ namespace AetherServiceLib
 
         static readonly object lock_ = new object();
         static readonly Dictionary<int, Transfer> transfers_ = new Dictionary<int, Transfer>();
-        static int last_transid_ = 0;
         static readonly List<string> icon_paths_ = new List<string>();
         static readonly Dictionary<string, int> icon_index_ = new Dictionary<string, int>();
 
@@ -320,7 +319,7 @@ namespace AetherServiceLib
                 transfer.Total += (long)helper.GetFileSize(file);
             lock (lock_)
             {
-                transfer.Id = transid = ++last_transid_;
+                transfer.Id = transid = AetherInterfaceImpl.NextTransactionId();
                 transfers_[transid] = transfer;
             }
             new Thread(() => Run(transfer)) { IsBackground = true }.Start();

@@ -74,6 +74,14 @@ namespace AetherServiceLib
             return username_;
         }
 
+        /// <summary>
+        /// The next transaction id: one sequence for the transfers of both contracts, which the desktop client keeps in one list.
+        /// </summary>
+        public static int NextTransactionId()
+        {
+            return Interlocked.Increment(ref transactions_);
+        }
+
         public static void LogMessage(string message)
         {
             lock (log_lock_)
@@ -588,7 +596,7 @@ namespace AetherServiceLib
         /// </summary>
         static int StartTransfer(string source, string target)
         {
-            int transid = Interlocked.Increment(ref transactions_);
+            int transid = NextTransactionId();
             lock (transfers_)
                 transfers_[transid] = false;
             ThreadPool.QueueUserWorkItem(o =>
