@@ -122,6 +122,10 @@ namespace PocketCloudService.Tests
             Assert.Equal(0, client_.Service.Search(me_, IFileType.FILETYPE_ALL, 0, 10, "report", dir_, out total, out found));
             Assert.Equal(2u, total);
             Assert.Equal(new[] { "report1.txt", "report2.txt" }, found.Select(e => e.FileName).OrderBy(n => n));
+            AetherFileExplorerImpl.ExposedFoldersFile = Path.Combine(dir_, "exposed.txt");
+            File.WriteAllText(AetherFileExplorerImpl.ExposedFoldersFile, "Sub|" + Path.Combine(dir_, "sub"));
+            Assert.Equal(0, client_.Service.Search(me_, IFileType.FILETYPE_ALL, 0, 10, "report", "", out total, out found));
+            Assert.Equal("report2.txt", found.Single().FileName);
         }
 
         [Fact]

@@ -46,11 +46,18 @@ namespace AetherServiceLib
 
         /// <summary>
         /// The folders this computer shows at its root, one "name|path" a line; the desktop client
-        /// keeps the file, machine-wide so that the service reads it too.
+        /// keeps the file, machine-wide so that the service reads it too; tests point it elsewhere.
         /// </summary>
-        public static string ExposedFoldersFile
+        public static string ExposedFoldersFile = Path.Combine(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "PocketCloud"), "ExposedFolders.txt");
+
+        /// <summary>
+        /// The root of this computer: its exposed folders that exist.
+        /// </summary>
+        static List<string> ExposedFolders()
         {
-            get { return Path.Combine(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "PocketCloud"), "ExposedFolders.txt"); }
+            if (!File.Exists(ExposedFoldersFile))
+                return new List<string>();
+            return File.ReadAllLines(ExposedFoldersFile).Select(line => line.Substring(line.IndexOf('|') + 1)).Where(Directory.Exists).ToList();
         }
 
         static AetherHelper Helper()
@@ -155,8 +162,7 @@ namespace AetherServiceLib
             if (String.IsNullOrEmpty(folder_path))
             {
                 // The root of this computer: its exposed folders.
-                if (File.Exists(ExposedFoldersFile))
-                    paths = File.ReadAllLines(ExposedFoldersFile).Select(line => line.Substring(line.IndexOf('|') + 1)).Where(Directory.Exists).ToList();
+                paths = ExposedFolders();
             }
             else
             {
@@ -207,7 +213,8 @@ namespace AetherServiceLib
             if (err != SUCCESS)
                 return err;
             List<string> paths = new List<string>();
-            err = ToStatus(Helper().Search(pattern, new List<string> { search_folder }, ref paths));
+            // An empty folder is this computer's root: the search goes through its exposed folders.
+            err = ToStatus(Helper().Search(pattern, String.IsNullOrEmpty(search_folder) ? ExposedFolders() : new List<string> { search_folder }, ref paths));
             if (err != SUCCESS)
                 return err;
             totalCount = (uint)paths.Count;
