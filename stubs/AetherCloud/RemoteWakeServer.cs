@@ -1,5 +1,6 @@
-// Stand-in for the PocketCloud remote-wake server: which computers take part in remote wake, which of them
-// sleep, their power mode and the client action sessions open on them, in memory.
+// Stand-in for the PocketCloud remote-wake server: which computers can take part in remote wake (a signed-in
+// computer of this machine), which take part, which of them sleep, their power mode and the client action
+// sessions open on them, in memory.
 using System.Collections.Generic;
 
 namespace AetherCloud
@@ -14,6 +15,15 @@ namespace AetherCloud
         }
 
         static readonly Dictionary<string, Companion> companions_ = new Dictionary<string, Companion>();
+
+        /// <summary>
+        /// Whether the computer can take part in remote wake: the server reaches a signed-in computer of this machine.
+        /// </summary>
+        public static bool IsCapable(string username, string uniqueid)
+        {
+            Presence presence = TalkServer.Find(username, uniqueid);
+            return presence != null && presence.Online && presence.DeviceName == System.Environment.MachineName;
+        }
 
         public static void Enable(string uniqueid)
         {

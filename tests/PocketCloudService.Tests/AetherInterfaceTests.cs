@@ -139,8 +139,10 @@ namespace PocketCloudService.Tests
         {
             using (TestClient client = new TestClient())
             {
-                client.Service.SetSettings(ISettingsKey.SETTING_ENABLEREMOTEWAKE, 1);
+                // Off in the settings: whether remote wake can be switched on is this computer's capability.
+                client.Service.SetSettings(ISettingsKey.SETTING_ENABLEREMOTEWAKE, 0);
                 string self = SignIn(client, "frank");
+                Assert.True(client.Service.IsRemoteWakeCouldBeEnbale());
                 Assert.Equal(0, client.Service.EnableRemoteWake());
                 Assert.True(client.Service.IsRemoteWakeEnbale());
                 RemoteWakeupState state = new RemoteWakeupState();

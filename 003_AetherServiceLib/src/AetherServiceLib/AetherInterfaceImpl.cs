@@ -409,7 +409,7 @@ namespace AetherServiceLib
 
         public bool IsRemoteWakeCouldBeEnbale()
         {
-            return appconfig_.ReadSettingsInteger("EnableRemoteWake", 0) != 0;
+            return RemoteWakeServer.IsCapable(username_, uniqueid_);
         }
 
         public bool QueryRWState(ref List<RemoteWakeupState> query_request, int timeout_ms)
