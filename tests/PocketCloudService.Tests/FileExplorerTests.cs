@@ -267,7 +267,7 @@ namespace PocketCloudService.Tests
         }
 
         [Fact]
-        public void AnotherComputerIsOffline()
+        public void AnotherComputerOrThisOneSignedOutIsOffline()
         {
             uint total;
             List<IFolderEntry> entries;
@@ -276,6 +276,10 @@ namespace PocketCloudService.Tests
                 client_.Service.GetFolderEntries("erin/elsewhere", IFileType.FILETYPE_ALL, IOrderBy.ORDERBY_NAME, true, 0, 10, dir_, out total, out entries));
             Assert.Equal((int)FileExploreErrorStatus.FILEEXPLORE_ERR_COMPANION_OFFLINE,
                 client_.Service.DownloadFile("erin/elsewhere", MakeFile("x.txt", 1), Path.Combine(dir_, "y.txt"), false, out transid));
+            using (TestClient desktop = new TestClient())
+                Assert.True(desktop.Service.Logout());
+            Assert.Equal((int)FileExploreErrorStatus.FILEEXPLORE_ERR_COMPANION_OFFLINE,
+                client_.Service.GetFolderEntries(me_, IFileType.FILETYPE_ALL, IOrderBy.ORDERBY_NAME, true, 0, 10, dir_, out total, out entries));
         }
     }
 }

@@ -62,11 +62,11 @@ namespace AetherServiceLib
         }
 
         /// <summary>
-        /// The unique id the talk server gave this computer at the last sign-in, "" before it.
+        /// The unique id the talk server gave this computer at its sign-in, "" while it is not signed in.
         /// </summary>
         public static string ThisComputerId()
         {
-            return uniqueid_;
+            return state_ == ILoginState.LOGGED_IN ? uniqueid_ : "";
         }
 
         public static string ThisUsername()
