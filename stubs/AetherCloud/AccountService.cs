@@ -5,7 +5,7 @@ namespace AetherCloud
     public static class AccountService
     {
         public const uint FreeComputerCount = 2;
-        public const ulong FreeUploadLimit = 100UL * 1024 * 1024;
+        public const ulong FreeUploadLimit = 1024UL * 1024 * 1024; // a day
         public const ulong FreeCloudBinLimit = 1024UL * 1024 * 1024;
 
         public static void GetPremiumInfo(string username, out bool subscribed, out uint computercount, out string expirationdate, out ulong uploadlimit, out ulong cloudbinlimit)
