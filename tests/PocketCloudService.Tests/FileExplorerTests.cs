@@ -111,6 +111,21 @@ namespace PocketCloudService.Tests
         }
 
         [Fact]
+        public void ListingAndFileInfoGiveAFileTheSameDate()
+        {
+            string file = MakeFile("dated.txt", 1);
+            File.SetLastWriteTime(file, new DateTime(2015, 9, 28, 6, 22, 13));
+            uint total;
+            List<IFolderEntry> entries;
+            IFileInfoRecord info;
+            Assert.Equal(0, client_.Service.GetFolderEntries(me_, IFileType.FILETYPE_ALL, IOrderBy.ORDERBY_NAME, true, 0, 10, dir_, out total, out entries));
+            Assert.Equal(0, client_.Service.GetFileInfo(me_, file, out info));
+            Assert.Equal(DateTimeKind.Local, entries.Single().ModifiedDate.Kind);
+            // Compared as the desktop client compares them before it opens its copy of the file.
+            Assert.Equal(entries.Single().ModifiedDate.ToString("G"), DateTime.Parse(info.ModifiedDateTime).ToString("G"));
+        }
+
+        [Fact]
         public void SearchFindsFilesBelowTheFolder()
         {
             MakeFile("report1.txt", 1);

@@ -114,7 +114,7 @@ namespace AetherServiceLib
             entry.FileType = isfolder ? IFileType.FILETYPE_FOLDER : IFileType.FILETYPE_FILE;
             entry.FileName = Path.GetFileName(path);
             entry.FilePath = path;
-            entry.ModifiedDate = isfolder ? Directory.GetLastWriteTimeUtc(path) : File.GetLastWriteTimeUtc(path);
+            entry.ModifiedDate = isfolder ? Directory.GetLastWriteTime(path) : File.GetLastWriteTime(path);
             entry.FileSize = isfolder ? 0 : (long)helper.GetFileSize(path);
             entry.IconIndex = IconIndex(path);
             if (!isfolder)
@@ -146,7 +146,8 @@ namespace AetherServiceLib
             fileinfo.FileName = Path.GetFileName(filepath);
             fileinfo.FilePath = filepath;
             fileinfo.FileSize = isfolder ? 0 : (UInt32)helper.GetFileSize(filepath);
-            fileinfo.ModifiedDateTime = helper.GetModifiedDate(filepath);
+            // The local time in full, as GetFolderEntries gives ModifiedDate: the desktop client compares the two.
+            fileinfo.ModifiedDateTime = (isfolder ? Directory.GetLastWriteTime(filepath) : File.GetLastWriteTime(filepath)).ToString("o");
             fileinfo.Md5Hash = isfolder ? "" : helper.GetFileMD5(filepath);
             return SUCCESS;
         }
