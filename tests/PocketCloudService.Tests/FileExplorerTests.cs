@@ -111,6 +111,21 @@ namespace PocketCloudService.Tests
         }
 
         [Fact]
+        public void ListingAndFileInfoGiveAFileTheSameDate()
+        {
+            string file = MakeFile("dated.txt", 1);
+            File.SetLastWriteTime(file, new DateTime(2015, 9, 28, 6, 22, 13));
+            uint total;
+            List<IFolderEntry> entries;
+            IFileInfoRecord info;
+            Assert.Equal(0, client_.Service.GetFolderEntries(me_, IFileType.FILETYPE_ALL, IOrderBy.ORDERBY_NAME, true, 0, 10, dir_, out total, out entries));
+            Assert.Equal(0, client_.Service.GetFileInfo(me_, file, out info));
+            Assert.Equal(DateTimeKind.Local, entries.Single().ModifiedDate.Kind);
+            // Compared as the desktop client compares them before it opens its copy of the file.
+            Assert.Equal(entries.Single().ModifiedDate.ToString("G"), DateTime.Parse(info.ModifiedDateTime).ToString("G"));
+        }
+
+        [Fact]
         public void SearchFindsFilesBelowTheFolder()
         {
             MakeFile("report1.txt", 1);
@@ -122,6 +137,10 @@ namespace PocketCloudService.Tests
             Assert.Equal(0, client_.Service.Search(me_, IFileType.FILETYPE_ALL, 0, 10, "report", dir_, out total, out found));
             Assert.Equal(2u, total);
             Assert.Equal(new[] { "report1.txt", "report2.txt" }, found.Select(e => e.FileName).OrderBy(n => n));
+            AetherFileExplorerImpl.ExposedFoldersFile = Path.Combine(dir_, "exposed.txt");
+            File.WriteAllText(AetherFileExplorerImpl.ExposedFoldersFile, "Sub|" + Path.Combine(dir_, "sub"));
+            Assert.Equal(0, client_.Service.Search(me_, IFileType.FILETYPE_ALL, 0, 10, "report", "", out total, out found));
+            Assert.Equal("report2.txt", found.Single().FileName);
         }
 
         [Fact]
@@ -158,6 +177,23 @@ namespace PocketCloudService.Tests
             Assert.Contains(notes, n => n[1] == (int)ITransactionStatus.TRANSACTION_INPROGRESS && n[2] > 0 && n[2] < 1000000);
             Assert.Equal(new long[] { transid, (int)ITransactionStatus.TRANSACTION_COMPLETED, 1000000, 1000000 }, notes.Last());
             Assert.Equal(File.ReadAllBytes(source), File.ReadAllBytes(target));
+        }
+
+        [Fact]
+        public void TransfersOfBothContractsTakeIdsFromOneSequence()
+        {
+            string source = MakeFile("one.txt", 10);
+            using (TestClient desktop = new TestClient())
+            {
+                int first, second, third;
+                Assert.Equal(ILoginStatus.LOGINERR_SUCCESS, desktop.Service.DropboxLogin("7", "token", "bearer"));
+                Assert.Equal(0, client_.Service.DownloadFile(me_, source, Path.Combine(dir_, "two.txt"), false, out first));
+                Assert.Equal(0, desktop.Service.DropboxUploadFile("7", source, "/", out second));
+                Assert.Equal(0, client_.Service.DownloadFile(me_, source, Path.Combine(dir_, "three.txt"), false, out third));
+                client_.WaitFor(first, ITransactionStatus.TRANSACTION_COMPLETED);
+                client_.WaitFor(third, ITransactionStatus.TRANSACTION_COMPLETED);
+                Assert.Equal(new[] { first + 1, first + 2 }, new[] { second, third });
+            }
         }
 
         /// <summary>
@@ -246,7 +282,7 @@ namespace PocketCloudService.Tests
         }
 
         [Fact]
-        public void AnotherComputerIsOffline()
+        public void AnotherComputerOrThisOneSignedOutIsOffline()
         {
             uint total;
             List<IFolderEntry> entries;
@@ -255,6 +291,10 @@ namespace PocketCloudService.Tests
                 client_.Service.GetFolderEntries("erin/elsewhere", IFileType.FILETYPE_ALL, IOrderBy.ORDERBY_NAME, true, 0, 10, dir_, out total, out entries));
             Assert.Equal((int)FileExploreErrorStatus.FILEEXPLORE_ERR_COMPANION_OFFLINE,
                 client_.Service.DownloadFile("erin/elsewhere", MakeFile("x.txt", 1), Path.Combine(dir_, "y.txt"), false, out transid));
+            using (TestClient desktop = new TestClient())
+                Assert.True(desktop.Service.Logout());
+            Assert.Equal((int)FileExploreErrorStatus.FILEEXPLORE_ERR_COMPANION_OFFLINE,
+                client_.Service.GetFolderEntries(me_, IFileType.FILETYPE_ALL, IOrderBy.ORDERBY_NAME, true, 0, 10, dir_, out total, out entries));
         }
     }
 }

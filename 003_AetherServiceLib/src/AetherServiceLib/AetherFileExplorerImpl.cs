@@ -41,17 +41,23 @@ namespace AetherServiceLib
 
         static readonly object lock_ = new object();
         static readonly Dictionary<int, Transfer> transfers_ = new Dictionary<int, Transfer>();
-        static int last_transid_ = 0;
         static readonly List<string> icon_paths_ = new List<string>();
         static readonly Dictionary<string, int> icon_index_ = new Dictionary<string, int>();
 
         /// <summary>
         /// The folders this computer shows at its root, one "name|path" a line; the desktop client
-        /// keeps the file, machine-wide so that the service reads it too.
+        /// keeps the file, machine-wide so that the service reads it too; tests point it elsewhere.
         /// </summary>
-        public static string ExposedFoldersFile
+        public static string ExposedFoldersFile = Path.Combine(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "PocketCloud"), "ExposedFolders.txt");
+
+        /// <summary>
+        /// The root of this computer: its exposed folders that exist.
+        /// </summary>
+        static List<string> ExposedFolders()
         {
-            get { return Path.Combine(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "PocketCloud"), "ExposedFolders.txt"); }
+            if (!File.Exists(ExposedFoldersFile))
+                return new List<string>();
+            return File.ReadAllLines(ExposedFoldersFile).Select(line => line.Substring(line.IndexOf('|') + 1)).Where(Directory.Exists).ToList();
         }
 
         static AetherHelper Helper()
@@ -108,7 +114,7 @@ namespace AetherServiceLib
             entry.FileType = isfolder ? IFileType.FILETYPE_FOLDER : IFileType.FILETYPE_FILE;
             entry.FileName = Path.GetFileName(path);
             entry.FilePath = path;
-            entry.ModifiedDate = isfolder ? Directory.GetLastWriteTimeUtc(path) : File.GetLastWriteTimeUtc(path);
+            entry.ModifiedDate = isfolder ? Directory.GetLastWriteTime(path) : File.GetLastWriteTime(path);
             entry.FileSize = isfolder ? 0 : (long)helper.GetFileSize(path);
             entry.IconIndex = IconIndex(path);
             if (!isfolder)
@@ -140,7 +146,8 @@ namespace AetherServiceLib
             fileinfo.FileName = Path.GetFileName(filepath);
             fileinfo.FilePath = filepath;
             fileinfo.FileSize = isfolder ? 0 : (UInt32)helper.GetFileSize(filepath);
-            fileinfo.ModifiedDateTime = helper.GetModifiedDate(filepath);
+            // The local time in full, as GetFolderEntries gives ModifiedDate: the desktop client compares the two.
+            fileinfo.ModifiedDateTime = (isfolder ? Directory.GetLastWriteTime(filepath) : File.GetLastWriteTime(filepath)).ToString("o");
             fileinfo.Md5Hash = isfolder ? "" : helper.GetFileMD5(filepath);
             return SUCCESS;
         }
@@ -156,8 +163,7 @@ namespace AetherServiceLib
             if (String.IsNullOrEmpty(folder_path))
             {
                 // The root of this computer: its exposed folders.
-                if (File.Exists(ExposedFoldersFile))
-                    paths = File.ReadAllLines(ExposedFoldersFile).Select(line => line.Substring(line.IndexOf('|') + 1)).Where(Directory.Exists).ToList();
+                paths = ExposedFolders();
             }
             else
             {
@@ -208,7 +214,8 @@ namespace AetherServiceLib
             if (err != SUCCESS)
                 return err;
             List<string> paths = new List<string>();
-            err = ToStatus(Helper().Search(pattern, new List<string> { search_folder }, ref paths));
+            // An empty folder is this computer's root: the search goes through its exposed folders.
+            err = ToStatus(Helper().Search(pattern, String.IsNullOrEmpty(search_folder) ? ExposedFolders() : new List<string> { search_folder }, ref paths));
             if (err != SUCCESS)
                 return err;
             totalCount = (uint)paths.Count;
@@ -320,7 +327,7 @@ namespace AetherServiceLib
                 transfer.Total += (long)helper.GetFileSize(file);
             lock (lock_)
             {
-                transfer.Id = transid = ++last_transid_;
+                transfer.Id = transid = AetherInterfaceImpl.NextTransactionId();
                 transfers_[transid] = transfer;
             }
             new Thread(() => Run(transfer)) { IsBackground = true }.Start();

@@ -62,16 +62,24 @@ namespace AetherServiceLib
         }
 
         /// <summary>
-        /// The unique id the talk server gave this computer at the last sign-in, "" before it.
+        /// The unique id the talk server gave this computer at its sign-in, "" while it is not signed in.
         /// </summary>
         public static string ThisComputerId()
         {
-            return uniqueid_;
+            return state_ == ILoginState.LOGGED_IN ? uniqueid_ : "";
         }
 
         public static string ThisUsername()
         {
             return username_;
+        }
+
+        /// <summary>
+        /// The next transaction id: one sequence for the transfers of both contracts, which the desktop client keeps in one list.
+        /// </summary>
+        public static int NextTransactionId()
+        {
+            return Interlocked.Increment(ref transactions_);
         }
 
         public static void LogMessage(string message)
@@ -401,7 +409,7 @@ namespace AetherServiceLib
 
         public bool IsRemoteWakeCouldBeEnbale()
         {
-            return appconfig_.ReadSettingsInteger("EnableRemoteWake", 0) != 0;
+            return RemoteWakeServer.IsCapable(username_, uniqueid_);
         }
 
         public bool QueryRWState(ref List<RemoteWakeupState> query_request, int timeout_ms)
@@ -588,7 +596,7 @@ namespace AetherServiceLib
         /// </summary>
         static int StartTransfer(string source, string target)
         {
-            int transid = Interlocked.Increment(ref transactions_);
+            int transid = NextTransactionId();
             lock (transfers_)
                 transfers_[transid] = false;
             ThreadPool.QueueUserWorkItem(o =>
