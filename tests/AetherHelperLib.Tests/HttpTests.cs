@@ -48,9 +48,12 @@ namespace AetherHelperLib.Tests
                 Assert.Null(http.HttpPostResponseString(server.Url + "missing", "m"));
                 while (seen.TryTake(out string _)) { }
                 Assert.Equal(0, http.HttpGetAsynchronous(server.Url + "async"));
+                Assert.Equal(0, http.HttpGetAsynchronous(server.Url + "missing"));
                 Assert.Equal(0, http.HttpPostAsynchronous(server.Url + "async", "later"));
-                string[] late = { seen.Take(new CancellationTokenSource(20000).Token), seen.Take(new CancellationTokenSource(20000).Token) };
-                Assert.Equal(new[] { "GET /async [] " + agent, "POST /async [later] " + agent }, late.OrderBy(t => t));
+                string[] late = { seen.Take(new CancellationTokenSource(20000).Token), seen.Take(new CancellationTokenSource(20000).Token), seen.Take(new CancellationTokenSource(20000).Token) };
+                Assert.Equal(new[] { "GET /async [] " + agent, "GET /missing [] " + agent, "POST /async [later] " + agent }, late.OrderBy(t => t, StringComparer.Ordinal));
+                // The 404 of the asynchronous GET ends on a pool thread; it must not end the process.
+                Thread.Sleep(1000);
             }
         }
 

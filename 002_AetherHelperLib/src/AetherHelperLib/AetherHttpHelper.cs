@@ -34,11 +34,16 @@ namespace AetherHelperLib
         }
 
         /// <summary>
-        /// Completes the request begun in HttpGetAsynchronous; the result is discarded.
+        /// Completes the request begun in HttpGetAsynchronous; the result, or the failure, is
+        /// discarded.
         /// </summary>
         private void FinishWebRequest(IAsyncResult result) {
             var w = result.AsyncState as HttpWebRequest;
-            w.EndGetResponse(result).Close();
+            try {
+                w.EndGetResponse(result).Close();
+            }
+            catch {
+            }
         }
 
         /// <summary>
@@ -217,17 +222,18 @@ namespace AetherHelperLib
         {
             try
             {
-                HttpWebResponse httpWebResponse = (HttpWebResponse)e.Response;
-
-                StreamReader Reader = new StreamReader(httpWebResponse.GetResponseStream());
-                if (url.Contains("/rw_list?index=") || url.Contains("/rw_wake?index=") || url.Contains("/rw_state?index="))
+                using (HttpWebResponse httpWebResponse = (HttpWebResponse)e.Response)
+                using (StreamReader Reader = new StreamReader(httpWebResponse.GetResponseStream()))
                 {
-                    var httpError = "[" + ((int)httpWebResponse.StatusCode) + "]" + Reader.ReadToEnd();
-                    var jsonError = "{\"error\":\"" + httpError + "\"}";
-                    return jsonError;
+                    if (url.Contains("/rw_list?index=") || url.Contains("/rw_wake?index=") || url.Contains("/rw_state?index="))
+                    {
+                        var httpError = "[" + ((int)httpWebResponse.StatusCode) + "]" + Reader.ReadToEnd();
+                        var jsonError = "{\"error\":\"" + httpError + "\"}";
+                        return jsonError;
+                    }
+                    var result = Reader.ReadToEnd();
+                    return result;
                 }
-                var result = Reader.ReadToEnd();
-                return result;
 
             }
             catch {
@@ -595,8 +601,10 @@ namespace AetherHelperLib
                     error_ = -1;
                     var exc = (WebException)e.Error;
                     var webResponse = (HttpWebResponse)exc.Response;
-                    StreamReader Reader = new StreamReader(webResponse.GetResponseStream());
-                    var httperr = "[" + ((int)webResponse.StatusCode) + "]" + Reader.ReadToEnd();
+                    using (StreamReader Reader = new StreamReader(webResponse.GetResponseStream()))
+                    {
+                        var httperr = "[" + ((int)webResponse.StatusCode) + "]" + Reader.ReadToEnd();
+                    }
                 }
                 triparam = (TransactionParams)e.UserState;
                 if (triparam != null)
@@ -640,9 +648,11 @@ namespace AetherHelperLib
                     error_ = -1;
                     var exc = (WebException)e.Error;
                     var webResponse = (HttpWebResponse)exc.Response;
-                    StreamReader Reader = new StreamReader(webResponse.GetResponseStream());
-                    // Built and then dropped; the listener receives only -1.
-                    var httperr = "[" + ((int)webResponse.StatusCode) + "]" + Reader.ReadToEnd();
+                    using (StreamReader Reader = new StreamReader(webResponse.GetResponseStream()))
+                    {
+                        // Built and then dropped; the listener receives only -1.
+                        var httperr = "[" + ((int)webResponse.StatusCode) + "]" + Reader.ReadToEnd();
+                    }
                 }
                 if (triparam != null)
                 {
@@ -712,8 +722,10 @@ namespace AetherHelperLib
                     error_ = -1;
                     var exc = (WebException)e.Error;
                     var webResponse = (HttpWebResponse)exc.Response;
-                    StreamReader Reader = new StreamReader(webResponse.GetResponseStream());
-                    var httperr = "[" + ((int)webResponse.StatusCode) + "]" + Reader.ReadToEnd();
+                    using (StreamReader Reader = new StreamReader(webResponse.GetResponseStream()))
+                    {
+                        var httperr = "[" + ((int)webResponse.StatusCode) + "]" + Reader.ReadToEnd();
+                    }
 
                 }
 
@@ -801,7 +813,7 @@ namespace AetherHelperLib
          
         }
 
-        private Hashtable webclients = new Hashtable();
+        private Hashtable webclients = Hashtable.Synchronized(new Hashtable());
 
         /// <summary>
         /// Built once per process; it goes into every request and transfer this class sends.
