@@ -118,8 +118,14 @@ namespace AetherHelperLib.Tests
             Assert.Equal("9/28/2015 6:22 AM", helper_.GetModifiedDate(file));
             Assert.Equal("1443421320", helper_.GetModifiedDateSince1970(file));
             Assert.Equal("5d41402abc4b2a76b9719d911017c592", helper_.GetFileMD5(file));
+            using (new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.Read))
+            {
+                Assert.Equal("5d41402abc4b2a76b9719d911017c592", helper_.GetFileMD5(file));
+            }
             Assert.Equal(7, helper_.GetFileWidth(image));
             Assert.Equal(5, helper_.GetFileHeight(image));
+            File.Copy(image, PathOf("CAMERA.PNG"));
+            Assert.Equal(7, helper_.GetFileWidth(PathOf("CAMERA.PNG")));
             Assert.Equal(0, helper_.GetFileWidth(file));
         }
 
@@ -185,6 +191,7 @@ namespace AetherHelperLib.Tests
             {
                 Assert.Equal(-101, helper_.ReadFile(locked, ref buffer, 0, 4));
                 Assert.Equal(-101, helper_.WriteFile(locked, buffer, 0, 4));
+                Assert.Equal(-101, helper_.AppendFile(locked, buffer, 4));
             }
         }
     }

@@ -32,14 +32,18 @@ namespace AetherHelperLib
             try
             {
                 // FileMode.Append creates the file when it is missing.
-                System.IO.FileStream stream = new FileStream(filename, FileMode.Append, FileAccess.Write);
-                stream.Write(data, 0, datalength);
-                stream.Close();
+                using (System.IO.FileStream stream = new FileStream(filename, FileMode.Append, FileAccess.Write))
+                {
+                    stream.Write(data, 0, datalength);
+                    stream.Close();
+                }
             }
             catch (System.ArgumentNullException) { return CompanionErrors.ERR_PARAMETER_INVALID; }
             catch (FileNotFoundException) { return CompanionErrors.ERR_PATH_INVALID; }
             catch (DirectoryNotFoundException) { return CompanionErrors.ERR_PATH_INVALID; }
             catch (AccessViolationException) { return CompanionErrors.ERR_ACCESS_DENIED; }
+            catch (IOException) { return CompanionErrors.ERR_ACCESS_DENIED; }
+            catch { return CompanionErrors.ERROR_UNKNOWN; }
             return datalength;
         }
 
@@ -49,9 +53,11 @@ namespace AetherHelperLib
             {
                 // FileMode.Create truncates an existing file, so this replaces the whole content
                 // rather than writing at an offset in the file; startoffset indexes into data.
-                FileStream stream = new FileStream(filename, FileMode.Create, FileAccess.Write);
-                stream.Write(data, startoffset, datalength);
-                stream.Close();
+                using (FileStream stream = new FileStream(filename, FileMode.Create, FileAccess.Write))
+                {
+                    stream.Write(data, startoffset, datalength);
+                    stream.Close();
+                }
             }
             catch (System.ArgumentNullException) { return CompanionErrors.ERR_PARAMETER_INVALID; }
             catch (FileNotFoundException) { return CompanionErrors.ERR_PATH_INVALID; }
@@ -72,10 +78,12 @@ namespace AetherHelperLib
             int readlength = 0;
             try
             {
-                FileStream stream = new FileStream(filename, FileMode.Open, FileAccess.Read);
-                stream.Seek(offset, SeekOrigin.Begin);
-                readlength = stream.Read(data, 0, datalength);
-                stream.Close();
+                using (FileStream stream = new FileStream(filename, FileMode.Open, FileAccess.Read))
+                {
+                    stream.Seek(offset, SeekOrigin.Begin);
+                    readlength = stream.Read(data, 0, datalength);
+                    stream.Close();
+                }
 
             }
             catch (System.ArgumentNullException) { return CompanionErrors.ERR_PARAMETER_INVALID; }
@@ -405,7 +413,7 @@ namespace AetherHelperLib
         {
             try
             {
-                var fs = new System.IO.FileStream(filepath, System.IO.FileMode.Open);
+                var fs = new System.IO.FileStream(filepath, System.IO.FileMode.Open, System.IO.FileAccess.Read);
                 var md5 = new System.Security.Cryptography.MD5CryptoServiceProvider();
 
                 var bs = md5.ComputeHash(fs);
@@ -528,7 +536,7 @@ namespace AetherHelperLib
         {
             try
             {
-                string extn = Path.GetExtension(filepath);
+                string extn = Path.GetExtension(filepath).ToLowerInvariant();
 
                 // Contains matches substrings, so ".jpeg" matches ".jpg" and ".tiff" matches
                 // ".tif"; the image is fully loaded just to read its width.
@@ -560,7 +568,7 @@ namespace AetherHelperLib
         {
             try
             {
-                string extn = Path.GetExtension(filepath);
+                string extn = Path.GetExtension(filepath).ToLowerInvariant();
                 if (imageextns_.Any(s => extn.Contains(s)))
                 {
                     System.Drawing.Image image = System.Drawing.Image.FromFile(filepath);
@@ -597,7 +605,7 @@ namespace AetherHelperLib
         {
             try
             {
-                string extn = Path.GetExtension(filepath);
+                string extn = Path.GetExtension(filepath).ToLowerInvariant();
 
                 if (audioextns_.Any(s => extn.Contains(s)) ||
                     videoextns_.Any(s => extn.Contains(s)))
