@@ -54,6 +54,12 @@ namespace AetherHelperLib.Tests
                 Assert.Equal("alice", new AppConfiguration().ReadSettings("Username"));
                 Assert.Equal(5901, config.ReadSettingsInteger("VncPort", 0));
                 Assert.Equal(7, config.ReadSettingsInteger("TalkPort", 7));
+                // Held open by a reader that lets others write but not read: the write must not erase the file.
+                using (new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.Write))
+                {
+                    config.WriteSettings("VncPort", "5902");
+                }
+                Assert.Equal("alice", config.ReadSettings("Username"));
             }
             finally
             {

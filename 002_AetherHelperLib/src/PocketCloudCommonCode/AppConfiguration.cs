@@ -16,10 +16,10 @@ namespace PocketCloudCommonCode
         public delegate void DebugLogMessage(string message);
 
         /// <summary>
-        /// Used only as a lock target through Monitor; it is never signalled. The lock is per
-        /// instance, so two AppConfiguration objects do not serialize access to the same file.
+        /// Used only as a lock target through Monitor; it is never signalled. The lock is shared by
+        /// every instance, so two AppConfiguration objects serialize access to the same file.
         /// </summary>
-        AutoResetEvent readwritelock = new AutoResetEvent(false);
+        static AutoResetEvent readwritelock = new AutoResetEvent(false);
 
         DebugLogMessage debug_callback_ = null;
 
@@ -60,7 +60,11 @@ namespace PocketCloudCommonCode
         public void WriteSettings(string key, string value)
         {
             LogDebugMessage("AppConfiguration: WriteSettings - " + key);
-            SetValueToConfigurationFile(key, value);
+            // The read-modify-write is one step, so concurrent writers keep each other's changes.
+            lock (readwritelock)
+            {
+                SetValueToConfigurationFile(key, value);
+            }
         }
 
         /// <summary>
@@ -95,19 +99,16 @@ namespace PocketCloudCommonCode
         {
             try
             {
-                // The lock covers only the file write. A read-modify-write done through
-                // SetValueToConfigurationFile is not atomic, so concurrent writers can lose each
-                // other's changes.
                 lock (readwritelock)
                 {
                     string path = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
-                    // The StreamWriter truncates the file, and Close sits inside the try; if Write
-                    // throws, the writer stays open until it is finalized.
-                    TextWriter sr = new StreamWriter(path + "\\PocketCloudConfig.txt");
+                    // The StreamWriter truncates the file; it is closed even if Write throws.
+                    using (TextWriter sr = new StreamWriter(path + "\\PocketCloudConfig.txt"))
+                    {
+                        sr.Write(data);
 
-                    sr.Write(data);
-
-                    sr.Close();
+                        sr.Close();
+                    }
                 }
             }
             catch (Exception ex)
@@ -155,7 +156,8 @@ namespace PocketCloudCommonCode
         /// <summary>
         /// Unknown keys fall through the switch, and the file is then rewritten unchanged.
         /// TalkServer, TalkPort, DownloadChunkSize, ConnectMeUrl and VideoUrl cannot be set here,
-        /// only read. It always returns 0, even on failure.
+        /// only read. When the file is there but cannot be read it returns -1 and leaves the file
+        /// as it is; other failures still return 0.
         /// </summary>
         private int SetValueToConfigurationFile(string key, string value)
         {
@@ -164,9 +166,13 @@ namespace PocketCloudCommonCode
 
                 string jsondata = ReadConfigFile();
                 ConfigClass cc = null;
-                // A missing or unreadable file reads as empty, so the first write starts from an
-                // all-null ConfigClass.
-                if (jsondata == null || jsondata.Length == 0)
+                // A missing file reads as empty, so the first write starts from an all-null
+                // ConfigClass; writing over an unreadable one would erase its other settings.
+                if (jsondata == null)
+                {
+                    return (-1);
+                }
+                if (jsondata.Length == 0)
                 {
                     cc = new ConfigClass();
                 }
@@ -174,7 +180,15 @@ namespace PocketCloudCommonCode
                 {
                     cc = new ConfigClass();
                     object o = cc;
-                    AppConfiguration.GetObjectFromJson(jsondata, ref o);
+                    try
+                    {
+                        AppConfiguration.GetObjectFromJson(jsondata, ref o);
+                    }
+                    catch (Exception ex)
+                    {
+                        // Malformed JSON reads back as no settings at all, so the write starts afresh.
+                        LogDebugMessage("SetValueToConfigurationFile(Exception) : " + ex.Message);
+                    }
                 }
 
                 switch (key)
@@ -236,8 +250,8 @@ namespace PocketCloudCommonCode
         }
 
         /// <summary>
-        /// Returns "" when the file is missing or cannot be read; the error goes only to the debug
-        /// callback.
+        /// Returns "" when the file is missing and null when it is there but cannot be read; the
+        /// error goes only to the debug callback.
         /// </summary>
         private string ReadConfigFile()
         {           
@@ -258,6 +272,10 @@ namespace PocketCloudCommonCode
             {
                 LogDebugMessage("ReadConfigFile(Exception) : " + ex.Message);
                 LogDebugMessage(ex.StackTrace);
+                if (!(ex is FileNotFoundException))
+                {
+                    str = null;
+                }
             }
             return (str);
         }
