@@ -21,14 +21,15 @@ namespace AetherHelperLib
             {
                 // Take a dump of the screen.
                 Rectangle screenSize = Screen.PrimaryScreen.Bounds;
-                Bitmap screenDump = new Bitmap(screenSize.Width, Screen.PrimaryScreen.Bounds.Height);
+                using (Bitmap screenDump = new Bitmap(screenSize.Width, Screen.PrimaryScreen.Bounds.Height))
+                using (Graphics memoryGraphics = Graphics.FromImage(screenDump))
+                {
+                    memoryGraphics.CopyFromScreen(0, 0, 0, 0, screenDump.Size);
 
-                Graphics memoryGraphics = Graphics.FromImage(screenDump);
-                memoryGraphics.CopyFromScreen(0, 0, 0, 0, screenDump.Size);
-
-                // Resize image
-                Bitmap resized = new Bitmap(screenDump, width, height);
-                return resized;
+                    // Resize image
+                    Bitmap resized = new Bitmap(screenDump, width, height);
+                    return resized;
+                }
             }
             catch (System.Exception ex)
             {
