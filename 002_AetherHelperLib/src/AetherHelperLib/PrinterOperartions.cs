@@ -56,7 +56,10 @@ namespace AetherHelperLib
                 AddPrinterConnection(printername);
                 if (!printerOrigin.Equals(printername))
                 {
-                    SetDefaultPrinter(printername);
+                    if (!SetDefaultPrinter(printername))
+                    {
+                        return CompanionErrors.ERROR_UNKNOWN;
+                    }
                 }
 
                 process.StartInfo.FileName = filepath;
@@ -65,9 +68,12 @@ namespace AetherHelperLib
                 process.StartInfo.UseShellExecute = true;
                 process.StartInfo.CreateNoWindow = true;
                 
-                // Start returns as soon as the handler launches; the finally block may restore the
-                // default before the handler has printed.
-                process.Start();
+                // Start returns as soon as the handler launches; waiting for it to exit lets it print
+                // before the finally block restores the default.
+                if (process.Start())
+                {
+                    process.WaitForExit(60000);
+                }
 
                 return CompanionErrors.ERROR_SUCCESS;
             }
