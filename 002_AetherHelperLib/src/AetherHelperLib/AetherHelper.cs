@@ -156,6 +156,7 @@ namespace AetherHelperLib
                 if (File.Exists(processname))
                 {
                     Process proc = Process.Start(processname);
+                    proc.WaitForInputIdle();
                     windowhandle = proc.MainWindowHandle;
                 }
                 else
@@ -607,10 +608,10 @@ namespace AetherHelperLib
 
                 DirectoryInfo info = new DirectoryInfo(srcfile);
                 DirectorySecurity ds = info.GetAccessControl();
-                ds.AddAccessRule(new FileSystemAccessRule(new SecurityIdentifier(WellKnownSidType.WorldSid, null), FileSystemRights.FullControl, InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit, PropagationFlags.NoPropagateInherit, AccessControlType.Allow));
+                ds.AddAccessRule(new FileSystemAccessRule(new SecurityIdentifier(WellKnownSidType.AuthenticatedUserSid, null), FileSystemRights.Modify, InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit, PropagationFlags.NoPropagateInherit, AccessControlType.Allow));
                 info.SetAccessControl(ds);
             }
-            catch { }
+            catch { return CompanionErrors.ERROR_UNKNOWN; }
 
             return 0;
         }
