@@ -29,6 +29,7 @@ namespace AetherHelperLib
                 if (regkey != null)
                 {
                     status = true;
+                    regkey.Close();
                 }
                 localMachine.Close();
             }

@@ -123,7 +123,7 @@ namespace Dropbox
                          bytes = UploadChunkedFile4Dropbox(uri_ext, local_filename, ref upload_id, ref token, bytes, upload_size_);
                      }
 
-                     string uri_ext_commit = "https://api-content.dropbox.com/1/commit_chunked_upload/auto/" + dropbox_filename + "?upload_id=" + upload_id;
+                     string uri_ext_commit = "https://api-content.dropbox.com/1/commit_chunked_upload/auto/" + String.Join("/", Array.ConvertAll(dropbox_filename.Split('/'), Uri.EscapeDataString)) + "?upload_id=" + upload_id;
 
                      UploadChunkedFileCommit4Dropbox(uri_ext_commit);
 
@@ -212,7 +212,16 @@ namespace Dropbox
             // ContentLength must equal the bytes written, which is why the loop stops once count
             // is reached.
             webRequest.ContentLength = count;
-            Stream stream = webRequest.GetRequestStream();
+            Stream stream;
+            try
+            {
+                stream = webRequest.GetRequestStream();
+            }
+            catch
+            {
+                fileStream.Close();
+                throw;
+            }
             var bytes = new byte[stream_size_];
             int bytesRead = 0;
 
