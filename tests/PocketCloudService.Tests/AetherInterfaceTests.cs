@@ -74,6 +74,13 @@ namespace PocketCloudService.Tests
                 client.Service.SetSettings(ISettingsKey.SETTING_RFBPORTREGISTRYVALUE, 28801);
                 client.Service.SetSettings(ISettingsKey.SETTING_DEBUGLEVEL, 3);
                 Assert.Equal(5901, client.Service.GetSettings(ISettingsKey.SETTING_EXTERNALVNCPORT));
+                // Held open by a reader that lets others write but not read: the write must not erase the file.
+                string config = Path.Combine(Path.GetDirectoryName(typeof(AetherInterfaceImpl).Assembly.Location), "PocketCloudConfig.txt");
+                using (new FileStream(config, FileMode.Open, FileAccess.Read, FileShare.Write))
+                {
+                    client.Service.SetSettings(ISettingsKey.SETTING_STARTUPTYPE, 1);
+                }
+                Assert.Equal(5901, client.Service.GetSettings(ISettingsKey.SETTING_EXTERNALVNCPORT));
                 Assert.Equal(28801, client.Service.GetSettings(ISettingsKey.SETTING_RFBPORTREGISTRYVALUE));
                 Assert.Equal(3, client.Service.GetSettings(ISettingsKey.SETTING_DEBUGLEVEL));
                 client.Service.SetSettings(ISettingsKey.SETTING_DEBUGLEVEL, 0);

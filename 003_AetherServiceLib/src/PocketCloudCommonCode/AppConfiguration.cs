@@ -55,7 +55,11 @@ namespace PocketCloudCommonCode
         public void WriteSettings(string key, string value)
         {
             LogDebugMessage("AppConfiguration: WriteSettings - " + key);
-            SetValueToConfigurationFile(key, value);
+            // The read-modify-write is one step, so concurrent writers keep each other's changes.
+            lock (readwritelock)
+            {
+                SetValueToConfigurationFile(key, value);
+            }
         }
 
         public string ReadSettings(string key)
@@ -96,9 +100,11 @@ namespace PocketCloudCommonCode
 				lock(readwritelock)
 				{
 					String path = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
-					TextWriter sw = new StreamWriter(path + "\\PocketCloudConfig.txt");
-					sw.Write(data);
-					sw.Close();
+					using(TextWriter sw = new StreamWriter(path + "\\PocketCloudConfig.txt"))
+					{
+						sw.Write(data);
+						sw.Close();
+					}
 				}
 			}
 			catch(Exception ex)
@@ -148,11 +154,14 @@ namespace PocketCloudCommonCode
 			try
 			{
 				// Read-modify-write: every existing field is loaded first so that updating one key
-				// keeps the others. The read and the write take the lock separately, so two
-				// concurrent writers can lose one update.
+				// keeps the others. WriteSettings holds the lock around both, so two concurrent
+				// writers keep each other's update.
 				String json_data = ReadConfigFile();
 				ConfigClass cls = null;
-				if(json_data == null || json_data.Length == 0)
+				// Writing over a file that is there but cannot be read would erase its other settings.
+				if(json_data == null)
+					return -1;
+				if(json_data.Length == 0)
 				{
 					//No configuration data is present. Create a new one.
 					cls = new ConfigClass();
@@ -164,7 +173,15 @@ namespace PocketCloudCommonCode
 					object cls_from_data = cls;
 					// cls and cls_from_data refer to the same object, so fields set through the
 					// ref parameter land in cls.
-					GetObjectFromJson(json_data, ref cls_from_data);
+					try
+					{
+						GetObjectFromJson(json_data, ref cls_from_data);
+					}
+					catch(Exception ex)
+					{
+						// Malformed JSON reads back as no settings at all, so the write starts afresh.
+						LogDebugMessage("SetValueToConfigurationFile(Exception) : " + ex.Message);
+					}
 				}
 
 				//Write the value which needs to be updated.
@@ -241,7 +258,7 @@ namespace PocketCloudCommonCode
 			catch(Exception)
 			{
 			}
-			// Always 0, even when serialization or the write failed.
+			// 0 even when serialization or the write failed; -1 only for an unreadable file.
 			return 0;
 		}
 
@@ -267,9 +284,11 @@ namespace PocketCloudCommonCode
 			{
 				LogDebugMessage("ReadConfigFile(Exception) : " + ex.Message);
 				LogDebugMessage(ex.StackTrace);
+				if(!(ex is FileNotFoundException))
+					return null;
 			}
-			// A missing or unreadable file yields an empty string. Callers treat that as "no
-			// configuration" rather than an error.
+			// A missing file yields an empty string, which callers treat as "no configuration";
+			// a file that is there but cannot be read yields null.
 			return "";
 		}
 
