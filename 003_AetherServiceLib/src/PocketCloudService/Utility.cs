@@ -35,6 +35,7 @@ namespace PocketCloudService
                 // CreateSubKey makes the subkey when it is absent, so the OpenSubKey that follows
                 // finds it.
                 RegistryKey newkey = regkey.CreateSubKey(keyname);
+                newkey.Close();
                 newkey = regkey.OpenSubKey(keyname, RegistryKeyPermissionCheck.ReadWriteSubTree);
                 newkey.SetValue(name, value);
                 newkey.Close();
@@ -55,6 +56,7 @@ namespace PocketCloudService
             try
             {
                 RegistryKey newkey = regkey.CreateSubKey(keyname);
+                newkey.Close();
                 newkey = regkey.OpenSubKey(keyname, RegistryKeyPermissionCheck.ReadWriteSubTree);
                 // The value is always stored as a registry string, whatever the text holds.
                 newkey.SetValue(name, value, RegistryValueKind.String);
@@ -80,7 +82,10 @@ namespace PocketCloudService
                 regkey = regkey.OpenSubKey(keyname);
                 // A missing value yields def_value. A value of another type throws on the cast and
                 // also yields def_value.
-                return (string)regkey.GetValue(name, def_value);
+                using (regkey)
+                {
+                    return (string)regkey.GetValue(name, def_value);
+                }
             }
             catch (Exception e)
             {
@@ -110,8 +115,10 @@ namespace PocketCloudService
         {
             try
             {
-                RegistryKey key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("SOFTWARE\\Talnerel\\PocketCloud Windows Companion\\RemoteAccess", false);
-                return (int)key.GetValue("RfbPort", 28790);
+                using (RegistryKey key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("SOFTWARE\\Talnerel\\PocketCloud Windows Companion\\RemoteAccess", false))
+                {
+                    return (int)key.GetValue("RfbPort", 28790);
+                }
             }
             catch
             { }
