@@ -451,12 +451,15 @@ namespace AetherServiceLib
 			PowerRequestType RequestType
 		);
 
+		[DllImport("kernel32.dll")]
+		static extern bool	CloseHandle(IntPtr hObject);
+
 		private static IntPtr wpcPowerRequest = System.IntPtr.Zero;
 		private static object obj_lock = new object();
 
 		/// <summary>
-		/// Returns 0 only if an active request existed and was cleared. The handle is forgotten
-		/// even when the clear fails, and it is not closed.
+		/// Returns 0 only if an active request existed and was cleared. The handle is closed and
+		/// forgotten even when the clear fails.
 		/// </summary>
 		public static int EnableAutoSleep()
 		{
@@ -466,6 +469,7 @@ namespace AetherServiceLib
 				if(wpcPowerRequest != System.IntPtr.Zero)
 				{
 					Boolean bRet = PowerClearRequest(wpcPowerRequest, PowerRequestType.PowerRequestSystemRequired);
+					CloseHandle(wpcPowerRequest);
 					wpcPowerRequest = System.IntPtr.Zero;
 					if(bRet)
 						return 0;
@@ -493,6 +497,9 @@ namespace AetherServiceLib
 					wpcPowerInp.Flags = POWER_REQUEST_CONTEXT_SIMPLE_STRING;
 					wpcPowerInp.SimpleReasonString = "PocketCloud need computer to be awake for remote connections.";
 					wpcPowerRequest = PowerCreateRequest(ref wpcPowerInp);
+					// A failed create gives INVALID_HANDLE_VALUE; nothing is held then.
+					if(wpcPowerRequest == new IntPtr(-1))
+						wpcPowerRequest = System.IntPtr.Zero;
 
 					if(wpcPowerRequest != System.IntPtr.Zero)
 					{
