@@ -24,8 +24,7 @@ namespace AetherLibrary
             NetworkChange.NetworkAvailabilityChanged -= new NetworkAvailabilityChangedEventHandler(NetworkAvailabilityChangedProc);
             NetworkChange.NetworkAddressChanged -= new NetworkAddressChangedEventHandler(NetworkAddressChangedProc);
 
-            // Nulled after unsubscribing, so an availability callback still in flight skips the
-            // native call.
+            // Nulled after unsubscribing, so a callback still in flight skips the native call.
             listener_instance_ = null;
         }
 
@@ -48,7 +47,10 @@ namespace AetherLibrary
 
         public unsafe void NetworkAddressChangedProc(object sender, EventArgs e)
         {
-            NetworkMonitorWindows_v0_01.ConnectedListner(listener_instance_, NetworkState.Network_State_Modified, NetworkType.Network_Ethernet);
+            if (listener_instance_ != null)
+            {
+                NetworkMonitorWindows_v0_01.ConnectedListner(listener_instance_, NetworkState.Network_State_Modified, NetworkType.Network_Ethernet);
+            }
         }
 
         protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
