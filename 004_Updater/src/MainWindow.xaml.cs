@@ -245,6 +245,11 @@ namespace Updater
             startInfo.Verb = "runas";
             try
             {
+                // The installer runs elevated: only a file whose signature Windows trusts is started.
+                if (!PocketCloudCommonCode.InstallerSignature.IsTrusted(userinfo.filepath))
+                {
+                    throw new System.Security.SecurityException("The installer's digital signature could not be verified.");
+                }
                 System.Diagnostics.Process.Start(startInfo);
                 return true;
             }
