@@ -237,7 +237,7 @@ namespace PocketCloudDesktopApp.UserControls
             var i = 1;
             while (i <= m_iter)
             {
-                if (Visibility == Visibility.Hidden) // 2014.06.09 When a user clicked on the app link to launch, the preference-menu is closed by calling Close() method.
+                if (Dispatcher.Invoke(() => Visibility) == Visibility.Hidden) // 2014.06.09 When a user clicked on the app link to launch, the preference-menu is closed by calling Close() method.
                     return; // When this function is executed the second time, we experienced the following crash....
                 // So, for simplicity avoid crash if the menu is closed before it automatically fades away.
                 // The exception: "Invalid Cross-thread access"
