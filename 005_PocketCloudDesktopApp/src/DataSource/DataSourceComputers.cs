@@ -54,7 +54,7 @@ namespace PocketCloudDesktopApp.DataSource
     /// </summary>
     public void AnnexLabelXtra()
     {
-      lock (m_CollectionLock)
+      lock (m_CollObj)
       {
         if (Collection.Count() != 0 && Collection.ElementAt(0).Category == ItemCategory.LABEL)
         {
@@ -178,7 +178,7 @@ namespace PocketCloudDesktopApp.DataSource
     {
       try
       {
-        lock (Collection)
+        lock (m_CollObj)
         {
           // Separate the regular device names from the the labels.
           List<ItemComputer> notComputers = new List<ItemComputer>();
@@ -379,7 +379,7 @@ namespace PocketCloudDesktopApp.DataSource
         return;
       }
 
-      lock (Collection)
+      lock (m_CollObj)
       {
         Boolean exists = false;
         foreach (ItemComputer computer in Collection)
