@@ -1512,6 +1512,10 @@ namespace PocketCloudDesktopApp.DataSource
             DataSourceCommon<Item> c = GetCurrentFileFolderList();
             DataSourceCommon<Item> p = new DataSourceCommon<Item>();
             List<string> validpics = Utils.GetFileTypeExtensionList(Utils.FileExtType.IMAGEFILES);
+            if (c == null)
+            {
+                return p;
+            }
             foreach (Item f in c.Collection)
             {
                 if (
