@@ -159,6 +159,16 @@ namespace PocketCloudDesktopApp.FileBrowser
                         }
                     }
 
+                    // A refused sign-in redirects with an error and no token: nothing is stored.
+                    if (string.IsNullOrEmpty(accesstoken))
+                    {
+                        this.Dispatcher.BeginInvoke((System.Action)(() =>
+                        {
+                            this.Close();
+                        }));
+                        return;
+                    }
+
                     try
                     {
                        // Signs the embedded browser out of the web session once the token has been
