@@ -146,7 +146,7 @@ namespace PocketCloudDesktopApp.UserControls
 		{
 			try
 			{
-				if (e.Key == Key.Return) HandleOK();
+				if (e.Key == Key.Return && MyOk.IsEnabled) HandleOK();
 				if (e.Key == Key.Escape) Close();
 			}
 			catch { }
@@ -156,7 +156,7 @@ namespace PocketCloudDesktopApp.UserControls
 		{
 			try
 			{
-				if (e.Key == Key.Return) HandleOK();
+				if (e.Key == Key.Return && MyOk.IsEnabled) HandleOK();
 				if (e.Key == Key.Escape) Close();
 			}
 			catch { }
