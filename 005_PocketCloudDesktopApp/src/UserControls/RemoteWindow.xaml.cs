@@ -62,11 +62,12 @@ namespace PocketCloudDesktopApp.UserControls
 			// closes it.
 			m_Waiting = new RemoteWindowWaiting(computer, Properties.Resources.Lbl_ConnectingTo + " " + m_CurrentComputer.TitleClean + "...", false);
 			m_Waiting.Show();
+			// Subscribed before ConstructRdp starts the port lookup, which may finish at once.
+			ComputerPortObtained += ItemComputer_ComputerPortObtained;
 			ConstructRdp();
 
 			MouseDown += (param0, param1) => DragMove();
 			Loaded += RemoteWindow_Loaded;
-			ComputerPortObtained += ItemComputer_ComputerPortObtained;
 		}
 
 		/// <summary>
