@@ -178,12 +178,14 @@ namespace PocketCloudDesktopApp.Miscellaneous
                 if (e.Cancelled)
                 {
                     CloseSpinner();
+                    MainWindow.TheMainWindow.ShowMainApp();
                     return;
                 }
 
                 if (e.Error != null)
                 {
                     CloseSpinner();
+                    MainWindow.TheMainWindow.ShowMainApp();
                     return;
                 }
 
