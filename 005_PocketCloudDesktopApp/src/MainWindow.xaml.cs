@@ -216,7 +216,7 @@ namespace PocketCloudDesktopApp
         /// </summary>
         public void SetHasBeenUsed()
         {
-            DisableFirstTimeUsedToRegistry();
+            DisableFirstTimeUsedToRegistry().Wait();
             ClearMutex();
             ConfigApp.ExitThisAppAndRelaunch();
             this.Dispatcher.BeginInvoke((Action)(() => { ShutdownForced(); }));
@@ -2044,9 +2044,9 @@ namespace PocketCloudDesktopApp
             });
         }
 
-        public void DisableFirstTimeUsedToRegistry()
+        public Task DisableFirstTimeUsedToRegistry()
         {
-            Task.Factory.StartNew(() =>
+            return Task.Factory.StartNew(() =>
             {
                 TheAetherControlComponent.DisableFirstTimeLaunchFlagAether();
             });
