@@ -286,6 +286,9 @@ namespace PocketCloudDesktopApp.FileBrowser
             }
         }
 
+        [System.Runtime.InteropServices.DllImport("gdi32.dll")]
+        private static extern bool DeleteObject(IntPtr hObject);
+
         /// <summary>
         /// Returns null when there are no bytes. Otherwise it goes through a GDI bitmap handle to
         /// build a WPF BitmapSource.
@@ -300,6 +303,10 @@ namespace PocketCloudDesktopApp.FileBrowser
                  Bitmap img = new Bitmap(image);
                  IntPtr hBitmap = img.GetHbitmap();
                  BitmapSource bs = System.Windows.Interop.Imaging.CreateBitmapSourceFromHBitmap(hBitmap, IntPtr.Zero, Int32Rect.Empty, BitmapSizeOptions.FromEmptyOptions());
+                 // The BitmapSource holds its own copy of the pixels.
+                 DeleteObject(hBitmap);
+                 img.Dispose();
+                 image.Dispose();
 
                  bitmap = bs;
              }
