@@ -1247,7 +1247,7 @@ namespace PocketCloudDesktopApp.DataSource
         {
             if (operationFileFolder != null)
             {
-                OnPropertyChangedCollectionItems("FileFoldersOperationChanged|" + Id + "VisitedFolder=" + operationFileFolder.Id);
+                OnPropertyChangedCollectionItems("FileFoldersOperationChanged|" + Id + "|VisitedFolder=" + operationFileFolder.Id);
             }
             else
             {
