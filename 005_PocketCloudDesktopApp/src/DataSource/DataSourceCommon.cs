@@ -117,6 +117,8 @@ namespace PocketCloudDesktopApp.DataSource
         {
             _Collection = new ItemCollection<T>();
             _Collection.DataSourceItemsType = itemType;
+            _Collection.VirtualCount = virtualcount;
+            _Collection.KeyOfSearch = kos;
         }
         
         public ItemCollection<T> Collection
