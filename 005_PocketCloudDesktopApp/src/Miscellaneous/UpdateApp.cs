@@ -204,6 +204,8 @@ namespace PocketCloudDesktopApp.Miscellaneous
                 {
                     CloseSpinner();
                     MainWindow.TheMainWindow.TalnerelMessage("[?Installer_DownloadFileCompleted] " + ex.Message);
+                    MainWindow.TheMainWindow.ShowMainApp();
+                    return;
                 }
 
                 //execute installer file
