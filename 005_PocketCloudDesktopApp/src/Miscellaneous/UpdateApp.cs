@@ -137,7 +137,11 @@ namespace PocketCloudDesktopApp.Miscellaneous
 
         private static void BeginUpgradeTaskImpl()
         {
-            DownloadWindowsCompanion(m_comp_class.binarypath, m_comp_class.version);
+            if (!DownloadWindowsCompanion(m_comp_class.binarypath, m_comp_class.version))
+            {
+                CloseSpinner();
+                MainWindow.TheMainWindow.ShowMainApp();
+            }
         }
          
 
