@@ -239,7 +239,11 @@ namespace PocketCloudDesktopApp.Miscellaneous
         private static void Installer_DownloadProgressChanged(object sender, DownloadProgressChangedEventArgs e)
         {
             int progress = e.ProgressPercentage;
-            m_waiting.ShowPercentage(progress);
+            // Queued behind ShowSpinner, which creates m_waiting on the UI thread.
+            MainWindow.TheMainWindow.Dispatcher.BeginInvoke(new Action(() =>
+            {
+                m_waiting.ShowPercentage(progress);
+            }));
         }
 
         private static bool StartInstallerProcessAsAdmin(DownloadUserInfo userinfo)
