@@ -79,8 +79,13 @@ namespace PocketCloudDesktopApp
 
         private void MyTaskTimer()
         {
-            // Each ShowMe creates a new source and overwrites the old one, so HideMe can cancel
-            // only the latest timer; earlier timers still run their full 10 seconds.
+            // Each ShowMe cancels and releases the previous source before creating a new one, so
+            // only the latest timer can run out; HideMe cancels that one.
+            if (m_tokenSource != null)
+            {
+                m_tokenSource.Cancel();
+                m_tokenSource.Dispose();
+            }
             m_tokenSource = new CancellationTokenSource();
             var token = m_tokenSource.Token;
 
@@ -88,8 +93,9 @@ namespace PocketCloudDesktopApp
             {
                 try
                 {
-                    // Waits up to 10 seconds but wakes early when HideMe cancels the token; the
-                    // next line then throws and the empty catch ends the task quietly.
+                    // Waits up to 10 seconds but wakes early when HideMe or a later ShowMe cancels
+                    // the token; the next line then throws and the empty catch ends the task
+                    // quietly.
                     token.WaitHandle.WaitOne(10000);
                     token.ThrowIfCancellationRequested();
 
