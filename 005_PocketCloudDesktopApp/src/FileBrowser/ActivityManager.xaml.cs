@@ -385,8 +385,11 @@ namespace PocketCloudDesktopApp.FileBrowser
         #region Window Events
         private void MyActivityManagerWindow_Closed(object sender, EventArgs e)
         {
-            // Clears the main window's reference once this window has closed.
+            // Clears the main window's reference once this window has closed; a closed window is
+            // not shown again, so it also lets go of the activity list and stops its timer.
             MainWindow.TheMainWindow.ActivityManager = null;
+            MainWindow.TheMainWindow.TheDataSourceComponent.MyActivityList.ActivityChanged -= AhaActivity_Changed;
+            m_Timer.Dispose();
         }
         #endregion
 
