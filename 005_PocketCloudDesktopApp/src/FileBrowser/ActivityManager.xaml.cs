@@ -359,14 +359,17 @@ namespace PocketCloudDesktopApp.FileBrowser
             try
             {
                 // The in-memory cleanse runs before CleanActivityManually; any exception from
-                // either is swallowed, so a failure leaves no message.
+                // either is logged.
                 MainWindow.TheMainWindow.TheDataSourceComponent.CleanseOldActivities();
                 m_UpdateUI = true;
 
                 // Save to file.
                 MainWindow.TheMainWindow.TheDataSourceComponent.MyActivityList.CleanActivityManually();
             }
-            catch { }
+            catch (Exception ex)
+            {
+                MainWindow.TheMainWindow.TalnerelMessage("[?ClearHistory] " + ex.Message);
+            }
         }
 
         public void HideMe()
