@@ -220,9 +220,10 @@ namespace Updater
         /// </summary>
         private void DiminishMe()
         {
-            // Fifty ticks of 100 ms make about five seconds of fading while the mouse stays away.
+            // Fifty ticks of 100 ms make about five seconds of fading while the mouse stays away; a
+            // click, which closes the window, ends the loop.
             int i = 1;
-            while (i <= 50)
+            while (i <= 50 && !isSelected)
             {
                 // The lambda captures the variable i, not its value, so the posted call can see a
                 // later i or a reset to 1.
