@@ -16,6 +16,7 @@ namespace PocketCloudDesktopApp.UserControls
         {
             InitializeComponent();
             Loaded += SettingsControlAdvanced_Loaded;
+            Unloaded += SettingsControlAdvanced_Unloaded;
         }
 
         /// <summary>
@@ -30,10 +31,14 @@ namespace PocketCloudDesktopApp.UserControls
             MyCheckInsomnia.IsChecked = MiscellStuff.DisableSleep;
             MyCheckRemoteWake.IsChecked = MiscellStuff.EnabledRemoteWake;
 
-            // Subscribes on every Loaded event and never unsubscribes, so a page loaded more than
-            // once gets the handler added more than once.
+            // Subscribes on every Loaded event; Unloaded removes the handler again.
             MainWindow.TheMainWindow.TheMiscellStuff.RemoteWakeInfoObtained += MiscellStuff_RemoteWakeInfoObtained;
             ShowRemoteWakeInfo();
+        }
+
+        void SettingsControlAdvanced_Unloaded(object sender, RoutedEventArgs e)
+        {
+            MainWindow.TheMainWindow.TheMiscellStuff.RemoteWakeInfoObtained -= MiscellStuff_RemoteWakeInfoObtained;
         }
 
         /// <summary>
