@@ -20,15 +20,16 @@ namespace PocketCloudDesktopApp.UserControls
         {
             InitializeComponent();
             this.Loaded += new RoutedEventHandler(SettingsControlCloudStorage_Loaded);
-            // Subscribes to events on a shared object with no matching unsubscribe, so the control
-            // stays referenced for as long as that object lives.
-            MainWindow.TheMainWindow.TheMiscellStuff.CloudBinObtained += new PropertyChangedEventHandler(MiscellStuff_CloudBinObtained);
-            MainWindow.TheMainWindow.TheMiscellStuff.DropboxLoginChanged += new PropertyChangedEventHandler(TheMiscellStuff_DropboxLoginChanged);
+            this.Unloaded += new RoutedEventHandler(SettingsControlCloudStorage_Unloaded);
 
         }
 
         private void SettingsControlCloudStorage_Loaded(object sender, RoutedEventArgs e)
         {
+            // Subscribes to events on a shared object on every Loaded event; Unloaded removes the
+            // handlers again, so the control is not kept alive by that object.
+            MainWindow.TheMainWindow.TheMiscellStuff.CloudBinObtained += new PropertyChangedEventHandler(MiscellStuff_CloudBinObtained);
+            MainWindow.TheMainWindow.TheMiscellStuff.DropboxLoginChanged += new PropertyChangedEventHandler(TheMiscellStuff_DropboxLoginChanged);
             try
             {
                 // Usage is drawn only when free space is already known; otherwise CloudBinObtained
@@ -40,6 +41,12 @@ namespace PocketCloudDesktopApp.UserControls
                 this.UpdateDropboxUI();
             }
             catch { }
+        }
+
+        private void SettingsControlCloudStorage_Unloaded(object sender, RoutedEventArgs e)
+        {
+            MainWindow.TheMainWindow.TheMiscellStuff.CloudBinObtained -= new PropertyChangedEventHandler(MiscellStuff_CloudBinObtained);
+            MainWindow.TheMainWindow.TheMiscellStuff.DropboxLoginChanged -= new PropertyChangedEventHandler(TheMiscellStuff_DropboxLoginChanged);
         }
 
         private void MiscellStuff_CloudBinObtained(Object sender, PropertyChangedEventArgs e)
