@@ -19,6 +19,7 @@ namespace PocketCloudDesktopApp.UserControls
         {
             InitializeComponent();
             Loaded += SettingsControlGeneral_Loaded;
+            Unloaded += SettingsControlGeneral_Unloaded;
         }
 
         /// <summary>
@@ -42,7 +43,8 @@ namespace PocketCloudDesktopApp.UserControls
 
         /// <summary>
         /// Subscribes before requesting the premium information so the reply event is not missed.
-        /// Each Loaded adds the handler again, and any failure leaves the fields as they are.
+        /// Each Loaded adds the handler again and Unloaded removes it; any failure leaves the
+        /// fields as they are.
         /// </summary>
         void SettingsControlGeneral_Loaded(object sender, RoutedEventArgs e)
         {
@@ -59,6 +61,11 @@ namespace PocketCloudDesktopApp.UserControls
             {
 
             }
+        }
+
+        void SettingsControlGeneral_Unloaded(object sender, RoutedEventArgs e)
+        {
+            MainWindow.TheMainWindow.TheMiscellStuff.PremiumInfoObtained -= MiscellStuff_PremiumInfoObtained;
         }
 
         /// <summary>
