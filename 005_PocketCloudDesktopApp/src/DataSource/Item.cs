@@ -517,7 +517,7 @@ namespace PocketCloudDesktopApp.DataSource
 	{
 		get { 
 			// An empty transfer text means no transfer status, so the plain size is shown instead.
-			if (_FilesizeStrTxn == "")
+			if (string.IsNullOrEmpty(_FilesizeStrTxn))
 				return this.FilesizeStr; 
 			return _FilesizeStrTxn; 
 		}
