@@ -89,6 +89,20 @@ namespace PocketCloudDesktopApp.DataSource
       public Item() 
       {
       }
+
+	/// <summary>
+	/// Field initializers do not run on deserialization; the panels and transfer controls start
+	/// collapsed as on a new item.
+	/// </summary>
+	[System.Runtime.Serialization.OnDeserialized]
+	private void OnItemDeserialized(System.Runtime.Serialization.StreamingContext context)
+	{
+		_OptionsWhenSelected = Visibility.Collapsed;
+		_IsTxnProgressVisible = Visibility.Collapsed;
+		_IsTxnSuspendVisible = Visibility.Collapsed;
+		_IsTxnResumeVisible = Visibility.Collapsed;
+		_IsTxnCancelVisible = Visibility.Collapsed;
+	}
      
       public Item(string title) 
       {
