@@ -1640,14 +1640,18 @@ namespace PocketCloudDesktopApp
 
                 vnc.StartInfo.CreateNoWindow = true;
                 vnc.Start();
-                if (m_RemoteWindowsVnc.Keys.Contains(computer.Id))
+                // Runs on the launch task; the dictionary is only used on the UI thread.
+                this.Dispatcher.Invoke((Action)(() =>
                 {
-                    m_RemoteWindowsVnc[computer.Id] = vnc.Id;
-                }
-                else
-                {
-                    m_RemoteWindowsVnc.Add(computer.Id, vnc.Id);
-                }
+                    if (m_RemoteWindowsVnc.Keys.Contains(computer.Id))
+                    {
+                        m_RemoteWindowsVnc[computer.Id] = vnc.Id;
+                    }
+                    else
+                    {
+                        m_RemoteWindowsVnc.Add(computer.Id, vnc.Id);
+                    }
+                }));
                 vncPath = vnc.StartInfo.FileName;
                 vncArgs = vnc.StartInfo.Arguments;
 
