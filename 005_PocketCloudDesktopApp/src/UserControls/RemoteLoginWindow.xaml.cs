@@ -67,9 +67,10 @@ namespace PocketCloudDesktopApp.UserControls
 			MyPartofDomain.IsChecked = !string.IsNullOrEmpty(MyDomainName.Text);
 			MyDomainName.IsEnabled = !string.IsNullOrEmpty(MyDomainName.Text);
 
-			// This is subscribed after the fields are filled, so filling them does not run the
-			// handler. Password edits never re-run the OK check.
+			// These are subscribed after the fields are filled, so filling them does not run the
+			// handlers. Password edits re-run the OK check too.
 			MyUsername.TextChanged			+= MyUsername_TextChanged;
+			MyPassword.PasswordChanged		+= (param0, param1) => MyOk.IsEnabled = IsGoodToOK(MyUsername.Text, MyPassword.Password);
 		}
 		
 		private void MyOk_Click(object sender, RoutedEventArgs e)
