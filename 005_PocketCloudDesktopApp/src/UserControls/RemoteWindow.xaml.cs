@@ -108,7 +108,7 @@ namespace PocketCloudDesktopApp.UserControls
 
 		private void rdp_OnRequestContainerMinimize(object sender, EventArgs e)
 		{
-			WindowState		= WindowState.Normal;
+			WindowState		= WindowState.Minimized;
 			WindowStyle		= WindowStyle.SingleBorderWindow;
 		}
 
