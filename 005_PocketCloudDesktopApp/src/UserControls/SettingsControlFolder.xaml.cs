@@ -98,9 +98,10 @@ namespace PocketCloudDesktopApp.UserControls
                 }
                 computer.OptionsWhenSelected = System.Windows.Visibility.Visible;
                 computer.OptionsNotSelected = System.Windows.Visibility.Collapsed;
+                // Set before the rebind, which restores the selection from this field.
+                m_CurrentSelectedItem = computer;
                 ItemCollection<Item> MyCollection = MainWindow.TheMainWindow.TheDataSourceComponent.MyExposedFolders.Collection;
                 UpdateListViewItems(MyCollection);
-                m_CurrentSelectedItem = computer;
             }
             catch
             {
