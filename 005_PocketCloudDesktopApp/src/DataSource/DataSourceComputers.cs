@@ -116,8 +116,8 @@ namespace PocketCloudDesktopApp.DataSource
 
     /// <summary>
     /// Copies the fields into an existing entry with the same Id, or appends the computer if no
-    /// entry matches. Either way ordinals are renumbered. Returns the Id, or null when any
-    /// exception is swallowed.
+    /// entry matches. Either way ordinals are renumbered. Returns the Id, or null when an
+    /// exception is caught and logged.
     /// </summary>
     public String AddOrModifyComputer(ItemComputer computer)
     {
@@ -163,8 +163,9 @@ namespace PocketCloudDesktopApp.DataSource
 
         return computer.Id;
       }
-      catch
+      catch (Exception e)
       {
+        MainWindow.TheMainWindow.TalnerelMessage("[?AddOrModifyComputer] " + e.Message);
       }
 
       return null;
