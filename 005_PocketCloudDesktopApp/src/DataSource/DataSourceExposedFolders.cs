@@ -85,9 +85,9 @@ namespace PocketCloudDesktopApp.DataSource
           Utils.ApplyChangesToConfigFile(processedFolderList);
         }
       }
-      catch
+      catch (Exception e)
       {
-        // Ignore.
+        MainWindow.TheMainWindow.TalnerelMessage("[?LoadFolderListFromConfigFileOrDefault] " + e.Message);
       }
     }
 
