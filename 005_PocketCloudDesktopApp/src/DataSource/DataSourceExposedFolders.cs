@@ -99,7 +99,7 @@ namespace PocketCloudDesktopApp.DataSource
     {
       String folderList = "";
 
-      foreach (ItemComputer folder in Collection)
+      foreach (Item folder in Collection)
       {
         folderList += folder.Pathname + "|";
       }
