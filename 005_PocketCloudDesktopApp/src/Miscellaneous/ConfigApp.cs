@@ -404,7 +404,8 @@ namespace PocketCloudDesktopApp.Miscellaneous
 
                 if (DataSource.MiscellStuff.VncChociceConfig)
                 {
-                    port = int.Parse(DataSource.MiscellStuff.VncPortConfig);
+                    // A port that is not a number counts as 0, an invalid port.
+                    int.TryParse(DataSource.MiscellStuff.VncPortConfig, out port);
                     if (port <= 0)
                     {
                         StatusMsg.Add(m_RemoteAccessMsg);
