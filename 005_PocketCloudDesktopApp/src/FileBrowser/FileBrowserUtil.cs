@@ -2584,8 +2584,8 @@ namespace PocketCloudDesktopApp.FileBrowser
             }
         }
         /// <summary>
-        /// Exceptions are swallowed, so a browser that has no computer yet cannot stop the others
-        /// from clearing.
+        /// A browser that has no computer yet is skipped, so it cannot stop the others from
+        /// clearing.
         /// </summary>
         private void ClearUploadStatusAll(Item visitedFolder)
         {
@@ -2593,7 +2593,7 @@ namespace PocketCloudDesktopApp.FileBrowser
             {
                 foreach (FileBrowserWindowEx fileBrowserWindowEx in MainWindow.TheMainWindow.MyMainWindowComputer.OpenedFileBrowsers)
                 {
-                    if (fileBrowserWindowEx.FileBrowserUtil.DisplayedComputer.Id == visitedFolder.ComputerId)
+                    if (fileBrowserWindowEx.FileBrowserUtil.DisplayedComputer != null && fileBrowserWindowEx.FileBrowserUtil.DisplayedComputer.Id == visitedFolder.ComputerId)
                     {
                         fileBrowserWindowEx.FileBrowserUtil.ClearUploadStatus(visitedFolder);
                     }
