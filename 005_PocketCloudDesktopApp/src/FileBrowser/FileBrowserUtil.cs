@@ -1179,9 +1179,10 @@ namespace PocketCloudDesktopApp.FileBrowser
             else {
                 if (srcItem.Category == ItemCategory.FOLDER)
                 {
-                    // A folder cannot be pasted into a target whose path contains the folder's
-                    // path, which covers the folder itself and its descendants.
-                    if (targetFolderItem.Pathname.Contains(srcItem.Pathname))
+                    // A folder cannot be pasted into itself or its descendants; a sibling whose
+                    // name merely begins with the folder's name is not one of them.
+                    string srcPath = srcItem.Pathname.TrimEnd('\\', '/');
+                    if (targetFolderItem.Pathname == srcPath || targetFolderItem.Pathname.StartsWith(srcPath + "\\") || targetFolderItem.Pathname.StartsWith(srcPath + "/"))
                     {
                         string mess = "Invalid copy paste operation.  Parent cannot be copied inside child folder.\r\n";
                         mess += "Parent: " + srcItem.Pathname +"\r\n";
