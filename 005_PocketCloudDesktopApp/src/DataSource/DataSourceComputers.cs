@@ -54,7 +54,7 @@ namespace PocketCloudDesktopApp.DataSource
     /// </summary>
     public void AnnexLabelXtra()
     {
-      lock (m_CollectionLock)
+      lock (m_CollObj)
       {
         if (Collection.Count() != 0 && Collection.ElementAt(0).Category == ItemCategory.LABEL)
         {
@@ -116,8 +116,8 @@ namespace PocketCloudDesktopApp.DataSource
 
     /// <summary>
     /// Copies the fields into an existing entry with the same Id, or appends the computer if no
-    /// entry matches. Either way ordinals are renumbered. Returns the Id, or null when any
-    /// exception is swallowed.
+    /// entry matches. Either way ordinals are renumbered. Returns the Id, or null when an
+    /// exception is caught and logged.
     /// </summary>
     public String AddOrModifyComputer(ItemComputer computer)
     {
@@ -163,8 +163,9 @@ namespace PocketCloudDesktopApp.DataSource
 
         return computer.Id;
       }
-      catch
+      catch (Exception e)
       {
+        MainWindow.TheMainWindow.TalnerelMessage("[?AddOrModifyComputer] " + e.Message);
       }
 
       return null;
@@ -178,7 +179,7 @@ namespace PocketCloudDesktopApp.DataSource
     {
       try
       {
-        lock (Collection)
+        lock (m_CollObj)
         {
           // Separate the regular device names from the the labels.
           List<ItemComputer> notComputers = new List<ItemComputer>();
@@ -379,7 +380,7 @@ namespace PocketCloudDesktopApp.DataSource
         return;
       }
 
-      lock (Collection)
+      lock (m_CollObj)
       {
         Boolean exists = false;
         foreach (ItemComputer computer in Collection)

@@ -85,9 +85,9 @@ namespace PocketCloudDesktopApp.DataSource
           Utils.ApplyChangesToConfigFile(processedFolderList);
         }
       }
-      catch
+      catch (Exception e)
       {
-        // Ignore.
+        MainWindow.TheMainWindow.TalnerelMessage("[?LoadFolderListFromConfigFileOrDefault] " + e.Message);
       }
     }
 
@@ -99,7 +99,7 @@ namespace PocketCloudDesktopApp.DataSource
     {
       String folderList = "";
 
-      foreach (ItemComputer folder in Collection)
+      foreach (Item folder in Collection)
       {
         folderList += folder.Pathname + "|";
       }

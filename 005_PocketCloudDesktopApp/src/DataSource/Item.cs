@@ -89,6 +89,20 @@ namespace PocketCloudDesktopApp.DataSource
       public Item() 
       {
       }
+
+	/// <summary>
+	/// Field initializers do not run on deserialization; the panels and transfer controls start
+	/// collapsed as on a new item.
+	/// </summary>
+	[System.Runtime.Serialization.OnDeserialized]
+	private void OnItemDeserialized(System.Runtime.Serialization.StreamingContext context)
+	{
+		_OptionsWhenSelected = Visibility.Collapsed;
+		_IsTxnProgressVisible = Visibility.Collapsed;
+		_IsTxnSuspendVisible = Visibility.Collapsed;
+		_IsTxnResumeVisible = Visibility.Collapsed;
+		_IsTxnCancelVisible = Visibility.Collapsed;
+	}
      
       public Item(string title) 
       {
@@ -517,7 +531,7 @@ namespace PocketCloudDesktopApp.DataSource
 	{
 		get { 
 			// An empty transfer text means no transfer status, so the plain size is shown instead.
-			if (_FilesizeStrTxn == "")
+			if (string.IsNullOrEmpty(_FilesizeStrTxn))
 				return this.FilesizeStr; 
 			return _FilesizeStrTxn; 
 		}

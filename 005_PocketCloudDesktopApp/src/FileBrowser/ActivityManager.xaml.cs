@@ -359,14 +359,17 @@ namespace PocketCloudDesktopApp.FileBrowser
             try
             {
                 // The in-memory cleanse runs before CleanActivityManually; any exception from
-                // either is swallowed, so a failure leaves no message.
+                // either is logged.
                 MainWindow.TheMainWindow.TheDataSourceComponent.CleanseOldActivities();
                 m_UpdateUI = true;
 
                 // Save to file.
                 MainWindow.TheMainWindow.TheDataSourceComponent.MyActivityList.CleanActivityManually();
             }
-            catch { }
+            catch (Exception ex)
+            {
+                MainWindow.TheMainWindow.TalnerelMessage("[?ClearHistory] " + ex.Message);
+            }
         }
 
         public void HideMe()
@@ -385,8 +388,11 @@ namespace PocketCloudDesktopApp.FileBrowser
         #region Window Events
         private void MyActivityManagerWindow_Closed(object sender, EventArgs e)
         {
-            // Clears the main window's reference once this window has closed.
+            // Clears the main window's reference once this window has closed; a closed window is
+            // not shown again, so it also lets go of the activity list and stops its timer.
             MainWindow.TheMainWindow.ActivityManager = null;
+            MainWindow.TheMainWindow.TheDataSourceComponent.MyActivityList.ActivityChanged -= AhaActivity_Changed;
+            m_Timer.Dispose();
         }
         #endregion
 

@@ -286,6 +286,9 @@ namespace PocketCloudDesktopApp.FileBrowser
             }
         }
 
+        [System.Runtime.InteropServices.DllImport("gdi32.dll")]
+        private static extern bool DeleteObject(IntPtr hObject);
+
         /// <summary>
         /// Returns null when there are no bytes. Otherwise it goes through a GDI bitmap handle to
         /// build a WPF BitmapSource.
@@ -300,6 +303,10 @@ namespace PocketCloudDesktopApp.FileBrowser
                  Bitmap img = new Bitmap(image);
                  IntPtr hBitmap = img.GetHbitmap();
                  BitmapSource bs = System.Windows.Interop.Imaging.CreateBitmapSourceFromHBitmap(hBitmap, IntPtr.Zero, Int32Rect.Empty, BitmapSizeOptions.FromEmptyOptions());
+                 // The BitmapSource holds its own copy of the pixels.
+                 DeleteObject(hBitmap);
+                 img.Dispose();
+                 image.Dispose();
 
                  bitmap = bs;
              }
@@ -1172,9 +1179,10 @@ namespace PocketCloudDesktopApp.FileBrowser
             else {
                 if (srcItem.Category == ItemCategory.FOLDER)
                 {
-                    // A folder cannot be pasted into a target whose path contains the folder's
-                    // path, which covers the folder itself and its descendants.
-                    if (targetFolderItem.Pathname.Contains(srcItem.Pathname))
+                    // A folder cannot be pasted into itself or its descendants; a sibling whose
+                    // name merely begins with the folder's name is not one of them.
+                    string srcPath = srcItem.Pathname.TrimEnd('\\', '/');
+                    if (targetFolderItem.Pathname == srcPath || targetFolderItem.Pathname.StartsWith(srcPath + "\\") || targetFolderItem.Pathname.StartsWith(srcPath + "/"))
                     {
                         string mess = "Invalid copy paste operation.  Parent cannot be copied inside child folder.\r\n";
                         mess += "Parent: " + srcItem.Pathname +"\r\n";
@@ -2577,8 +2585,8 @@ namespace PocketCloudDesktopApp.FileBrowser
             }
         }
         /// <summary>
-        /// Exceptions are swallowed, so a browser that has no computer yet cannot stop the others
-        /// from clearing.
+        /// A browser that has no computer yet is skipped, so it cannot stop the others from
+        /// clearing.
         /// </summary>
         private void ClearUploadStatusAll(Item visitedFolder)
         {
@@ -2586,7 +2594,7 @@ namespace PocketCloudDesktopApp.FileBrowser
             {
                 foreach (FileBrowserWindowEx fileBrowserWindowEx in MainWindow.TheMainWindow.MyMainWindowComputer.OpenedFileBrowsers)
                 {
-                    if (fileBrowserWindowEx.FileBrowserUtil.DisplayedComputer.Id == visitedFolder.ComputerId)
+                    if (fileBrowserWindowEx.FileBrowserUtil.DisplayedComputer != null && fileBrowserWindowEx.FileBrowserUtil.DisplayedComputer.Id == visitedFolder.ComputerId)
                     {
                         fileBrowserWindowEx.FileBrowserUtil.ClearUploadStatus(visitedFolder);
                     }

@@ -137,7 +137,11 @@ namespace PocketCloudDesktopApp.Miscellaneous
 
         private static void BeginUpgradeTaskImpl()
         {
-            DownloadWindowsCompanion(m_comp_class.binarypath, m_comp_class.version);
+            if (!DownloadWindowsCompanion(m_comp_class.binarypath, m_comp_class.version))
+            {
+                CloseSpinner();
+                MainWindow.TheMainWindow.ShowMainApp();
+            }
         }
          
 
@@ -178,12 +182,14 @@ namespace PocketCloudDesktopApp.Miscellaneous
                 if (e.Cancelled)
                 {
                     CloseSpinner();
+                    MainWindow.TheMainWindow.ShowMainApp();
                     return;
                 }
 
                 if (e.Error != null)
                 {
                     CloseSpinner();
+                    MainWindow.TheMainWindow.ShowMainApp();
                     return;
                 }
 
@@ -202,6 +208,8 @@ namespace PocketCloudDesktopApp.Miscellaneous
                 {
                     CloseSpinner();
                     MainWindow.TheMainWindow.TalnerelMessage("[?Installer_DownloadFileCompleted] " + ex.Message);
+                    MainWindow.TheMainWindow.ShowMainApp();
+                    return;
                 }
 
                 //execute installer file
@@ -231,7 +239,11 @@ namespace PocketCloudDesktopApp.Miscellaneous
         private static void Installer_DownloadProgressChanged(object sender, DownloadProgressChangedEventArgs e)
         {
             int progress = e.ProgressPercentage;
-            m_waiting.ShowPercentage(progress);
+            // Queued behind ShowSpinner, which creates m_waiting on the UI thread.
+            MainWindow.TheMainWindow.Dispatcher.BeginInvoke(new Action(() =>
+            {
+                m_waiting.ShowPercentage(progress);
+            }));
         }
 
         private static bool StartInstallerProcessAsAdmin(DownloadUserInfo userinfo)

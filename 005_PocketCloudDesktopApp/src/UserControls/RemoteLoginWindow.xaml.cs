@@ -67,9 +67,10 @@ namespace PocketCloudDesktopApp.UserControls
 			MyPartofDomain.IsChecked = !string.IsNullOrEmpty(MyDomainName.Text);
 			MyDomainName.IsEnabled = !string.IsNullOrEmpty(MyDomainName.Text);
 
-			// This is subscribed after the fields are filled, so filling them does not run the
-			// handler. Password edits never re-run the OK check.
+			// These are subscribed after the fields are filled, so filling them does not run the
+			// handlers. Password edits re-run the OK check too.
 			MyUsername.TextChanged			+= MyUsername_TextChanged;
+			MyPassword.PasswordChanged		+= (param0, param1) => MyOk.IsEnabled = IsGoodToOK(MyUsername.Text, MyPassword.Password);
 		}
 		
 		private void MyOk_Click(object sender, RoutedEventArgs e)
@@ -80,9 +81,9 @@ namespace PocketCloudDesktopApp.UserControls
 		private void HandleOK()
 		{
 			m_CurrComputer.UserName			= MyUsername.Text.Trim();
-			// Leading and trailing spaces are dropped from both the user name and the password
-			// before they are stored.
-			m_CurrComputer.Password			= MyPassword.Password.Trim();
+			// Leading and trailing spaces are dropped from the user name before it is stored; the
+			// password is stored as typed, since its spaces are part of it.
+			m_CurrComputer.Password			= MyPassword.Password;
 
 			// When the checkbox is cleared, the domain is stored as empty even if the text box
 			// still holds a name.
@@ -146,7 +147,7 @@ namespace PocketCloudDesktopApp.UserControls
 		{
 			try
 			{
-				if (e.Key == Key.Return) HandleOK();
+				if (e.Key == Key.Return && MyOk.IsEnabled) HandleOK();
 				if (e.Key == Key.Escape) Close();
 			}
 			catch { }
@@ -156,7 +157,7 @@ namespace PocketCloudDesktopApp.UserControls
 		{
 			try
 			{
-				if (e.Key == Key.Return) HandleOK();
+				if (e.Key == Key.Return && MyOk.IsEnabled) HandleOK();
 				if (e.Key == Key.Escape) Close();
 			}
 			catch { }
