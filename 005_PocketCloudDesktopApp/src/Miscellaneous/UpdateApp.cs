@@ -256,6 +256,11 @@ namespace PocketCloudDesktopApp.Miscellaneous
             MainWindow.TheMainWindow.TalnerelMessage("~*~ ~*~ Executing Installer file: " + startInfo.FileName);
             try
             {
+                // Only a file whose signature Windows trusts is started.
+                if (!PocketCloudCommonCode.InstallerSignature.IsTrusted(userinfo.filepath))
+                {
+                    throw new System.Security.SecurityException("The installer's digital signature could not be verified.");
+                }
                 Process.Start(startInfo);
                 return true;
                  
