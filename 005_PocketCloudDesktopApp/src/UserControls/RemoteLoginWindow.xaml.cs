@@ -81,9 +81,9 @@ namespace PocketCloudDesktopApp.UserControls
 		private void HandleOK()
 		{
 			m_CurrComputer.UserName			= MyUsername.Text.Trim();
-			// Leading and trailing spaces are dropped from the user name before it is stored; the
-			// password is stored as typed, since its spaces are part of it.
-			m_CurrComputer.Password			= MyPassword.Password;
+			// Leading and trailing spaces are dropped from both the user name and the password
+			// before they are stored.
+			m_CurrComputer.Password			= MyPassword.Password.Trim();
 
 			// When the checkbox is cleared, the domain is stored as empty even if the text box
 			// still holds a name.
