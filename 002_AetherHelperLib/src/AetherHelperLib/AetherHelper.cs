@@ -611,7 +611,7 @@ namespace AetherHelperLib
                 ds.AddAccessRule(new FileSystemAccessRule(new SecurityIdentifier(WellKnownSidType.AuthenticatedUserSid, null), FileSystemRights.Modify, InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit, PropagationFlags.NoPropagateInherit, AccessControlType.Allow));
                 info.SetAccessControl(ds);
             }
-            catch { return CompanionErrors.ERROR_UNKNOWN; }
+            catch { }
 
             return 0;
         }
