@@ -9,9 +9,6 @@ namespace PocketCloudCommonCode
     /// </summary>
     class InstallerSignature
     {
-        // WINTRUST_ACTION_GENERIC_VERIFY_V2
-        static readonly Guid verifyAction_ = new Guid("00AAC56B-CD44-11d0-8CC2-00C04FC295EE");
-
         [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
         struct WINTRUST_FILE_INFO
         {
@@ -59,7 +56,7 @@ namespace PocketCloudCommonCode
                 data.dwUIChoice = 2;       // WTD_UI_NONE
                 data.dwUnionChoice = 1;    // WTD_CHOICE_FILE
                 data.pFile = pfile;
-                Guid action = verifyAction_;
+                Guid action = new Guid("00AAC56B-CD44-11d0-8CC2-00C04FC295EE"); // WINTRUST_ACTION_GENERIC_VERIFY_V2
                 return WinVerifyTrust(IntPtr.Zero, ref action, ref data) == 0;
             }
             catch (Exception)
