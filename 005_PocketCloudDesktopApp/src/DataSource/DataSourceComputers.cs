@@ -123,38 +123,39 @@ namespace PocketCloudDesktopApp.DataSource
     {
       try
       {
-        foreach (ItemComputer item in Collection)
-        {
-          if (item.Id.Equals(computer.Id))
-          {
-            // Modify the existing item.
-            item.Title = computer.Title;
-            item.ComputerName = computer.ComputerName;
-            item.Category = computer.Category;
-            item.Gmail = computer.Gmail;
-            item.RdpEnabled = computer.RdpEnabled;
-            item.VncEnabled = computer.VncEnabled;
-            item.CompanionVersion = computer.CompanionVersion;
-            item.ClientOSVersion = computer.ClientOSVersion;
-            item.Wakeable = computer.Wakeable;
-            item.Bewakeup = computer.Bewakeup;
-            item.ComputerPresence = computer.ComputerPresence;
-            item.ComputerStatus = computer.ComputerStatus;
-            // Run after the presence and version fields are copied, because the version status is
-            // derived from them.
-            item.SetCompanionVersionStatus();
-
-            String prevUniqueId = item.Id;
-            EnumeratePremium();
-            MainWindow.TheMainWindow.TalnerelMessage("[AddOrModifyComputer] Modifying an existing computer: " + computer.Title);
-
-            return prevUniqueId;
-          }
-        }
-
-        // Else add a new item.
+        // The search and the add hold the lock that relabelling, sorting and the Dropbox entry take.
         lock (m_CollObj)
         {
+          foreach (ItemComputer item in Collection)
+          {
+            if (item.Id.Equals(computer.Id))
+            {
+              // Modify the existing item.
+              item.Title = computer.Title;
+              item.ComputerName = computer.ComputerName;
+              item.Category = computer.Category;
+              item.Gmail = computer.Gmail;
+              item.RdpEnabled = computer.RdpEnabled;
+              item.VncEnabled = computer.VncEnabled;
+              item.CompanionVersion = computer.CompanionVersion;
+              item.ClientOSVersion = computer.ClientOSVersion;
+              item.Wakeable = computer.Wakeable;
+              item.Bewakeup = computer.Bewakeup;
+              item.ComputerPresence = computer.ComputerPresence;
+              item.ComputerStatus = computer.ComputerStatus;
+              // Run after the presence and version fields are copied, because the version status is
+              // derived from them.
+              item.SetCompanionVersionStatus();
+
+              String prevUniqueId = item.Id;
+              EnumeratePremium();
+              MainWindow.TheMainWindow.TalnerelMessage("[AddOrModifyComputer] Modifying an existing computer: " + computer.Title);
+
+              return prevUniqueId;
+            }
+          }
+
+          // Else add a new item.
           Collection.Add(computer);
         }
 
