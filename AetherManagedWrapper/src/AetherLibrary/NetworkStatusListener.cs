@@ -17,7 +17,7 @@ namespace AetherLibrary
             NetworkChange.NetworkAddressChanged += new NetworkAddressChangedEventHandler(NetworkAddressChangedProc);
         }
 
-        private unsafe void __CreateOSDep()
+        private unsafe void ReleaseResources()
         {
             // A fresh delegate removes the earlier one because delegates compare by target and
             // method.
@@ -57,7 +57,7 @@ namespace AetherLibrary
         {
             if (disposing)
             {
-                this.__CreateOSDep();
+                this.ReleaseResources();
             }
         }
 

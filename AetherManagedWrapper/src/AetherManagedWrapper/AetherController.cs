@@ -96,7 +96,7 @@ namespace AetherManagedWrapper {
         /// </summary>
         protected unsafe AetherLibrary.NotificationListener* wrapper_object_;
 
-        private void __CreateOSDep (  )
+        private void ReleaseResources (  )
         {
         }
                 
@@ -117,7 +117,7 @@ namespace AetherManagedWrapper {
         protected virtual void Dispose ( [MarshalAs(UnmanagedType.U1)] bool disposing )
         {
             if (disposing) {
-                this.__CreateOSDep ();
+                this.ReleaseResources ();
             }
         }
 
@@ -165,7 +165,7 @@ namespace AetherManagedWrapper {
             account_info_ = record;
         }
 
-        private unsafe void __CreateOSDep ()
+        private unsafe void ReleaseResources ()
         {
             AetherLibrary.WPCWSAccountInfo* current = this.account_info_;
             if (current != null) {
@@ -183,7 +183,7 @@ namespace AetherManagedWrapper {
         protected virtual void Dispose ( [MarshalAs(UnmanagedType.U1)] bool disposing )
         {
             if (disposing) {
-                this.__CreateOSDep ();
+                this.ReleaseResources ();
             }
         }
 
@@ -206,7 +206,7 @@ namespace AetherManagedWrapper {
             profile_info_ = profile;
         }
 
-        private unsafe void __CreateOSDep ()
+        private unsafe void ReleaseResources ()
         {
             AetherLibrary.DropboxProfile* current = this.profile_info_;
             if (current != null) {
@@ -223,7 +223,7 @@ namespace AetherManagedWrapper {
         protected virtual void Dispose ( [MarshalAs(UnmanagedType.U1)] bool disposing )
         {
             if (disposing) {
-                this.__CreateOSDep ();
+                this.ReleaseResources ();
             }
         }
 
@@ -403,7 +403,7 @@ namespace AetherManagedWrapper {
         protected virtual void Dispose ( [MarshalAs(UnmanagedType.U1)] bool disposing )
         {
             if (disposing) {
-                this.__CreateOSDep ();
+                this.ReleaseResources ();
             }
         }
 

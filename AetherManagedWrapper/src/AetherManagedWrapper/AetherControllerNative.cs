@@ -54,7 +54,7 @@ namespace AetherManagedWrapper {
             this.aether_controller_->debug_level_ = level;
         }
 
-        private unsafe void __CreateOSDep ()
+        private unsafe void ReleaseResources ()
         {
             Operators.delete((void*)this.aether_controller_);
             this.aether_controller_ = null;
