@@ -100,9 +100,9 @@ namespace AetherManagedWrapper {
         {
         }
                 
-        public unsafe void SetWrapperObject(AetherLibrary.NotificationListener* obj)
+        public unsafe void SetWrapperObject(AetherLibrary.NotificationListener* listener)
         {
-            wrapper_object_ = obj;
+            wrapper_object_ = listener;
         }
 
         public unsafe AetherLibrary.NotificationListener* GetWrapperObject()
