@@ -167,9 +167,8 @@ namespace AetherManagedWrapper {
 
         private unsafe void ReleaseResources ()
         {
-            AetherLibrary.WPCWSAccountInfo* current = this.account_info_;
-            if (current != null) {
-                AetherLibrary.WPCWSAccountInfo* info = current;
+            AetherLibrary.WPCWSAccountInfo* info = this.account_info_;
+            if (info != null) {
                 // The passcode is freed through the record before the record is deleted. In the
                 // reverse order the record would already be gone.
                 WPCWSAccountInfo_v0_00.WPCWSAccountInfo_v0_00_free_passcode(info);
@@ -208,9 +207,8 @@ namespace AetherManagedWrapper {
 
         private unsafe void ReleaseResources ()
         {
-            AetherLibrary.DropboxProfile* current = this.profile_info_;
-            if (current != null) {
-                AetherLibrary.DropboxProfile* profile = current;
+            AetherLibrary.DropboxProfile* profile = this.profile_info_;
+            if (profile != null) {
                 // The profile's contents are freed before the profile itself is deleted, for the
                 // same reason as the passcode above.
                 DropboxProfile_v0_00.DropboxProfile_v0_00_freenull ( profile );
