@@ -172,7 +172,7 @@ namespace AetherManagedWrapper {
                 // The passcode is freed through the record before the record is deleted. In the
                 // reverse order the record would already be gone.
                 WPCWSAccountInfo_v0_00.WPCWSAccountInfo_v0_00_free_passcode(info);
-                Operators.delete((void*)info);
+                Operators.delete(info);
                 // Clearing the field turns a second Dispose into a no-op instead of a second
                 // delete.
                 this.account_info_ = null;
@@ -212,7 +212,7 @@ namespace AetherManagedWrapper {
                 // The profile's contents are freed before the profile itself is deleted, for the
                 // same reason as the passcode above.
                 DropboxProfile_v0_00.DropboxProfile_v0_00_freenull ( profile );
-                Operators.delete((void*)profile);
+                Operators.delete(profile);
                 // Cleared so that repeated Dispose calls skip the delete.
                 this.profile_info_ = null;
             }

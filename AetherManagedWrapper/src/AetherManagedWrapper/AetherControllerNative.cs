@@ -8,7 +8,7 @@ namespace AetherManagedWrapper {
         {
             AetherLibrary.TransactionList* list = this.recordlist_;
             if (list != null) {
-                Operators.delete((void*)list);
+                Operators.delete(list);
                 this.recordlist_ = null;
             }
         }
@@ -20,7 +20,7 @@ namespace AetherManagedWrapper {
         {
             AetherLibrary.FileRecordListInterface* list = this.recordlist_;
             if (list != null) {
-                Operators.delete((void*)list);
+                Operators.delete(list);
                 this.recordlist_ = null;
             }
         }
@@ -32,7 +32,7 @@ namespace AetherManagedWrapper {
         {
             AetherLibrary.SharedFileListInterface* list = this.recordlist_;
             if (list != null) {
-                Operators.delete((void*)list);
+                Operators.delete(list);
                 this.recordlist_ = null;
             }
         }
@@ -56,9 +56,9 @@ namespace AetherManagedWrapper {
 
         private unsafe void ReleaseResources ()
         {
-            Operators.delete((void*)this.aether_controller_);
+            Operators.delete(this.aether_controller_);
             this.aether_controller_ = null;
-            Operators.delete((void*)this.aether_remotewake_);
+            Operators.delete(this.aether_remotewake_);
             this.aether_remotewake_ = null;
         }
     }
