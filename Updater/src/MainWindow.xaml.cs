@@ -78,7 +78,7 @@ namespace Updater
             UpdaterNotification.UpdateRequested +=UpdaterNotification_UpdateRequested;
             UpdaterNotification.NotificationClosed += UpdaterNotification_NotificationClosed;
 
-            userAgent = "PocketCloud Desktop Windows, " + "v2.8.37" + ", " + Environment.OSVersion.ToString();
+            userAgent = "PocketCloud Desktop Windows, v" + PocketCloudAgent.PocketCloudVersion.version + ", " + Environment.OSVersion.ToString();
             Action<object> ac = delegate(object obj)
             {
                 UpdaterDebugLog.LogMessage("Preparing to check if new version is available");
