@@ -491,7 +491,7 @@ namespace AetherServiceLib
 				if(wpcPowerRequest == System.IntPtr.Zero)
 				{
 					POWER_REQUEST_CONTEXT wpcPowerInp;
-					wpcPowerInp.Version = 0;
+					wpcPowerInp.Version = POWER_REQUEST_CONTEXT_VERSION;
 					// Simple-string mode tells the OS to read SimpleReasonString as the reason
 					// shown to the user.
 					wpcPowerInp.Flags = POWER_REQUEST_CONTEXT_SIMPLE_STRING;
