@@ -78,8 +78,7 @@ namespace PocketCloudCommonCode
 				String sValue = GetValueFromConfigFile(key);
 				if(!String.IsNullOrEmpty(sValue))
 				{
-					int retVal = int.Parse(sValue);
-					return retVal;
+					return int.Parse(sValue);
 				}
 			}
 			catch
