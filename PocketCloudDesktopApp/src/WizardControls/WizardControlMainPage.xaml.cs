@@ -9,14 +9,14 @@ namespace PocketCloudDesktopApp.WizardControls
     using PocketCloudDesktopApp.UserControls;
 
     /// <summary>
-    /// Interaction logic for WizardControl01.xaml
+    /// Interaction logic for WizardControlMainPage.xaml
     /// </summary>
-    public partial class WizardControl01 : UserControl
+    public partial class WizardControlMainPage : UserControl
     {
         PremiumTour m_tour = null;
 
 
-        public WizardControl01()
+        public WizardControlMainPage()
         {
             InitializeComponent();
         }
