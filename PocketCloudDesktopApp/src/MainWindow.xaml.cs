@@ -1209,9 +1209,9 @@ namespace PocketCloudDesktopApp
                     TheMainWindow.SettingWindow.Close();
                 }
 
-                if (TheMainWindow.PreminuWindow != null)
+                if (TheMainWindow.PremiumWindow != null)
                 {
-                    TheMainWindow.PreminuWindow.Close();
+                    TheMainWindow.PremiumWindow.Close();
                 }
 
                 UpdateActivityManagerStatus(true);
@@ -1323,7 +1323,7 @@ namespace PocketCloudDesktopApp
             e1.Start();
         }
 
-        public PremiumPurchaseWindow PreminuWindow
+        public PremiumPurchaseWindow PremiumWindow
         {
             get { return this.m_premium_window; }
         }

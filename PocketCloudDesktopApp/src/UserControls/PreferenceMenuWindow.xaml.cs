@@ -56,9 +56,9 @@ namespace PocketCloudDesktopApp.UserControls
                 {
                     MainWindow.TheMainWindow.SettingWindow.Close();
                 }
-                if (MainWindow.TheMainWindow.PreminuWindow != null)
+                if (MainWindow.TheMainWindow.PremiumWindow != null)
                 {
-                    MainWindow.TheMainWindow.PreminuWindow.Close();
+                    MainWindow.TheMainWindow.PremiumWindow.Close();
                 }
                 MainWindow.TheMainWindow.LogoutTask();
             }
