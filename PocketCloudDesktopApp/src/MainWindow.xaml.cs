@@ -1319,8 +1319,8 @@ namespace PocketCloudDesktopApp
                 }
             };
 
-            Task e1 = new Task(action, computer.Id);
-            e1.Start();
+            Task xactoTask = new Task(action, computer.Id);
+            xactoTask.Start();
         }
 
         public PremiumPurchaseWindow PremiumWindow
@@ -1883,7 +1883,7 @@ namespace PocketCloudDesktopApp
             TheAetherControlComponent.SetVncPort(vncPort);
         }
 
-        private void SetIsEnabled(bool isEnabled)
+        private void SetDebugEnabled(bool isEnabled)
         {
             TheAetherControlComponent.SetEnableDebug(isEnabled);
         }
@@ -2066,7 +2066,7 @@ namespace PocketCloudDesktopApp
                     vncPort = MiscellStuff.VncPort;
                 }
                 SetVncPort(vncPort);
-                SetIsEnabled(MiscellStuff.IsDebugEnable);
+                SetDebugEnabled(MiscellStuff.IsDebugEnable);
                 SetKeepSignedIn(MiscellStuff.IsKeepSignedIn);
                 SetSleepState(MiscellStuff.DisableSleep);
                 SetAppLaunchFlag(MiscellStuff.LaunchApp);
@@ -2101,12 +2101,12 @@ namespace PocketCloudDesktopApp
             });
         }
 
-        public void SaveFileViaService(string path, string jason)
+        public void SaveFileViaService(string path, string json)
         {
-            TheMainWindow.TalnerelMessage("[SaveFileViaService] Path: " + path + " Content: " + jason);
+            TheMainWindow.TalnerelMessage("[SaveFileViaService] Path: " + path + " Content: " + json);
             Task.Factory.StartNew(() =>
             {
-                TheAetherControlComponent.SaveJasonToFile(path, jason);
+                TheAetherControlComponent.SaveJasonToFile(path, json);
             });
         }
 
