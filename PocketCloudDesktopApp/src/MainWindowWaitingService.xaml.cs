@@ -20,17 +20,17 @@ namespace PocketCloudDesktopApp
 
             // The control subscribes to its own completion event, which is raised on the worker
             // thread, so the UI update has to be marshalled onto the dispatcher.
-            ConnectionConfigureOver += WizardControl03Cnx_ConnectionConfigureOver;
+            ConnectionConfigureOver += MainWindowWaitingService_ConnectionConfigureOver;
 
         }
 
-        private void WizardControl03Cnx_ConnectionConfigureOver(object sender, PropertyChangedEventArgs e)
+        private void MainWindowWaitingService_ConnectionConfigureOver(object sender, PropertyChangedEventArgs e)
         {
             // set the Ui to be OK or not OK
             this.Dispatcher.BeginInvoke(new Action(() => { DisplayCorrectUI(e.PropertyName); }));
         }
 
-        void DisplayCorrectUI(string flag)
+        void DisplayCorrectUI(string result)
         {
             // The Repair button is enabled again whatever the result, so the user may retry.
             MyRepairx.IsEnabled = true;
@@ -38,7 +38,7 @@ namespace PocketCloudDesktopApp
             MyWaitCircle.Visibility = Visibility.Collapsed;
             // Only a result containing "[failure]" shows the Support button; on success the panels
             // stay as they were, with the icon visible again.
-            if (flag.Contains("[failure]"))
+            if (result.Contains("[failure]"))
             {
                 MyRepairPanel.Visibility = Visibility.Collapsed;
                 MySupport.Visibility = Visibility.Visible;
