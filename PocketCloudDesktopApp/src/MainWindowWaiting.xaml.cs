@@ -15,7 +15,7 @@ namespace PocketCloudDesktopApp
         public MainWindowWaiting()
         {
             InitializeComponent();
-            Loaded += MainWindowLogin_Loaded;
+            Loaded += MainWindowWaiting_Loaded;
         }
 
         void ButtonSupport_Click(object sender, RoutedEventArgs e)
@@ -72,7 +72,7 @@ namespace PocketCloudDesktopApp
             }
         }
 
-        void MainWindowLogin_Loaded(object sender, RoutedEventArgs e)
+        void MainWindowWaiting_Loaded(object sender, RoutedEventArgs e)
         {
         }
 

@@ -23,7 +23,7 @@ namespace PocketCloudDesktopApp
         {
             InitializeComponent();
 
-            Loaded += MainWindowWaitingCircle_Loaded;
+            Loaded += MainWindowWaitingDot_Loaded;
 
             try
             {
@@ -40,7 +40,7 @@ namespace PocketCloudDesktopApp
             }
         }
 
-        void MainWindowWaitingCircle_Loaded(object sender, RoutedEventArgs e)
+        void MainWindowWaitingDot_Loaded(object sender, RoutedEventArgs e)
         {
             // The outer canvas starts Hidden in XAML; visibility is then controlled through this
             // control's own Visibility.

@@ -18,10 +18,10 @@ namespace PocketCloudDesktopApp.UserControls
         public SettingsControlSupport()
         {
             InitializeComponent();
-            Loaded += SettingsControlSystemInfo_Loaded;
+            Loaded += SettingsControlSupport_Loaded;
         }
 
-        private void SettingsControlSystemInfo_Loaded(object sender, RoutedEventArgs e)
+        private void SettingsControlSupport_Loaded(object sender, RoutedEventArgs e)
         {
             MyEnableDebug.IsChecked = MiscellStuff.IsDebugEnable;
         }
