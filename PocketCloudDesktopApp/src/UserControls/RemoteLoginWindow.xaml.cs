@@ -28,7 +28,7 @@ namespace PocketCloudDesktopApp.UserControls
 
 			m_CurrComputer = computer;
 			Loaded += RemoteLoginWindow_Loaded;
-			MouseDown += (param0, param1) => DragMove();
+			MouseDown += (sender, e) => DragMove();
 		}
 		
 		/// <summary>
@@ -70,7 +70,7 @@ namespace PocketCloudDesktopApp.UserControls
 			// These are subscribed after the fields are filled, so filling them does not run the
 			// handlers. Password edits re-run the OK check too.
 			MyUsername.TextChanged			+= MyUsername_TextChanged;
-			MyPassword.PasswordChanged		+= (param0, param1) => MyOk.IsEnabled = IsGoodToOK(MyUsername.Text, MyPassword.Password);
+			MyPassword.PasswordChanged		+= (sender, e) => MyOk.IsEnabled = IsGoodToOK(MyUsername.Text, MyPassword.Password);
 		}
 		
 		private void MyOk_Click(object sender, RoutedEventArgs e)

@@ -66,7 +66,7 @@ namespace PocketCloudDesktopApp.UserControls
 			ComputerPortObtained += ItemComputer_ComputerPortObtained;
 			ConstructRdp();
 
-			MouseDown += (param0, param1) => DragMove();
+			MouseDown += (sender, e) => DragMove();
 			Loaded += RemoteWindow_Loaded;
 		}
 
