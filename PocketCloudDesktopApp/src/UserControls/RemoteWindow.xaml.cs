@@ -225,8 +225,6 @@ namespace PocketCloudDesktopApp.UserControls
 				advancedSettings.ContainerHandledFullScreen = 1;
 				Title										= computer.Title;
 
-				IMsRdpClientAdvancedSettings ipca			= (IMsRdpClientAdvancedSettings) rdp.AdvancedSettings;
-				
 				rdp.OnConfirmClose							+= rdp_OnConfirmClose;
 				rdp.OnDisconnected							+= rdp_OnDisconnected;
 				rdp.OnLogonError							+= rdp_OnLogonError;
