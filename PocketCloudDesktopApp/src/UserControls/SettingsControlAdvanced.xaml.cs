@@ -27,7 +27,6 @@ namespace PocketCloudDesktopApp.UserControls
         {
             MyThirdPartyVnc.IsChecked = MiscellStuff.VncChocice;
             MyVncPort.Text = MiscellStuff.VncPort;
-            bool powerStatus = Utils.IsPowerSupplyOn;
             MyCheckInsomnia.IsChecked = MiscellStuff.DisableSleep;
             MyCheckRemoteWake.IsChecked = MiscellStuff.EnabledRemoteWake;
 
