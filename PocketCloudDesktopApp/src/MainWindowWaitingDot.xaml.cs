@@ -82,7 +82,7 @@ namespace PocketCloudDesktopApp
                 {
                     DisableSpinnerImpl();
                 }
-            ), (System.Object[])null);
+            ), null);
         }
 
         private void DisableSpinnerImpl()
@@ -110,7 +110,7 @@ namespace PocketCloudDesktopApp
                 {
                     EnableSpinnerImpl(brush);
                 }
-            ), (System.Object[])null);
+            ), null);
         }
 
         private void EnableSpinnerImpl(Brush brush)
