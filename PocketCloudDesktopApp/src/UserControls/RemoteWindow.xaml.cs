@@ -66,7 +66,7 @@ namespace PocketCloudDesktopApp.UserControls
 			ComputerPortObtained += ItemComputer_ComputerPortObtained;
 			ConstructRdp();
 
-			MouseDown += (param0, param1) => DragMove();
+			MouseDown += (sender, e) => DragMove();
 			Loaded += RemoteWindow_Loaded;
 		}
 
@@ -225,8 +225,6 @@ namespace PocketCloudDesktopApp.UserControls
 				advancedSettings.ContainerHandledFullScreen = 1;
 				Title										= computer.Title;
 
-				IMsRdpClientAdvancedSettings ipca			= (IMsRdpClientAdvancedSettings) rdp.AdvancedSettings;
-				
 				rdp.OnConfirmClose							+= rdp_OnConfirmClose;
 				rdp.OnDisconnected							+= rdp_OnDisconnected;
 				rdp.OnLogonError							+= rdp_OnLogonError;
