@@ -113,7 +113,7 @@ namespace PocketCloudDesktopApp.FileBrowser
         
         public BlackTriangle TheBlackTriangle { get { return m_BlackTriangle; } }
         public double BlackTriangleTop { get { return m_BlackTriangle.Top; } set { m_BlackTriangle.Top = value; } }
-        public void BlackTrinagleLoaded()
+        public void BlackTriangleLoaded()
         {
             m_BlackTriangle.Owner = GetBlackParent();
             m_BlackTriangle.Left = GetBlackParentLeft() - m_BlackTriangle.Width;
@@ -2167,7 +2167,7 @@ namespace PocketCloudDesktopApp.FileBrowser
             m_NavigationFolder.DisplayView(x, y);
 
         }
-        public void PopluateNavigationBar()
+        public void PopulateNavigationBar()
         {
             m_NavigationFolder.PopulateComputerList();
         }

@@ -46,7 +46,7 @@ namespace PocketCloudDesktopApp.FileBrowser
 
         private void FileBrowserWindow_Loaded(object sender, RoutedEventArgs e)
         {
-            m_FileBrowserUtil.BlackTrinagleLoaded();
+            m_FileBrowserUtil.BlackTriangleLoaded();
         }
 
         private void MyClose_Click(object sender, RoutedEventArgs e)
