@@ -50,7 +50,7 @@ namespace PocketCloudDesktopApp.FileBrowser
         public FileBrowserWindowEx FileBrowserWindowEx { get { return m_FileBrowserWindowEx; } }
         public FileBrowserWindow FileBrowserWindow { get { return m_FileBrowserWindow; } }
 
-        public readonly int TransErrUnSupport = 12;
+        public readonly int TransErrUnSupport = (int)FileExploreErrorStatus.FILEEXPLORE_ERR_UNSUPPORTED;
         private object m_LockObj = new object();
         private bool m_RightView = true;
         private object m_updateLock = new object();
@@ -1439,15 +1439,15 @@ namespace PocketCloudDesktopApp.FileBrowser
                     }
                 }
             }
-            else if (err == 3)
+            else if (err == (int)FileExploreErrorStatus.FILEEXPLORE_ERR_ACCESS_DENIED)
             {
                 exp = Resources.Err_DeleteFileAccessDenied;
             }
-            else if (err == 2)
+            else if (err == (int)FileExploreErrorStatus.FILEEXPLORE_ERR_PATH_INVALID)
             {
                 exp = Resources.Err_DeleteFileNotFound;
             }
-            else if (err == 8)
+            else if (err == (int)FileExploreErrorStatus.FILEEXPLORE_ERR_PARAMETER_INVALID)
             {
                 exp = Resources.Err_DeleteFileNotFound;
             }
@@ -1726,16 +1726,16 @@ namespace PocketCloudDesktopApp.FileBrowser
                         // found, 8 invalid parameter.
                         switch (err)
                         {
-                            case 2:
+                            case (int)FileExploreErrorStatus.FILEEXPLORE_ERR_PATH_INVALID:
                                 message = Resources.Err_RenamePathInvalid;
                                 break;
-                            case 3:
+                            case (int)FileExploreErrorStatus.FILEEXPLORE_ERR_ACCESS_DENIED:
                                 message = Resources.Err_RenameAccessDenied;
                                 break;
-                            case 5:
+                            case (int)FileExploreErrorStatus.FILEEXPLORE_ERR_FILERECORD_NOTFOUND:
                                 message = Resources.Err_RenameFileRecordNotFound;
                                 break;
-                            case 8:
+                            case (int)FileExploreErrorStatus.FILEEXPLORE_ERR_PARAMETER_INVALID:
                                 message = Resources.Err_RenameParameterInvalid;
                                 break;
                             default:
@@ -1901,7 +1901,7 @@ namespace PocketCloudDesktopApp.FileBrowser
                     else
                     {
                         // Code 13 means the folder already exists.
-                        if (13 == err)
+                        if ((int)FileExploreErrorStatus.FILEEXPLORE_ERR_DIRECTORY_EXIST == err)
                         {
                             MessageBox.Show(Resources.Err_CreateFolderExist, Resources.Lbl_PocketCloud);
                         }
