@@ -127,7 +127,7 @@ namespace PocketCloudDesktopApp.FileBrowser
         /// </summary>
         private double GetBlackParentLeft() { double left = 0.0; if (m_FileBrowserWindow != null) { left = m_FileBrowserWindow.Left; } if (m_SearchResultWindow != null) { left = m_SearchResultWindow.Left; } if (m_DropboxLoginWindow != null) { left = m_DropboxLoginWindow.Left; } return left; }
         private double GetBlackParentTop() { double top = 0.0; if (m_FileBrowserWindow != null) { top = m_FileBrowserWindow.Top; } if (m_SearchResultWindow != null) { top = m_SearchResultWindow.Top; } if (m_DropboxLoginWindow != null) { top = m_DropboxLoginWindow.Top; } return top; }
-        private double GetBlackParentHeight() { double he = 0.0; if (m_FileBrowserWindow != null) { he = m_FileBrowserWindow.Height; } if (m_SearchResultWindow != null) { he = m_SearchResultWindow.Height; } if (m_DropboxLoginWindow != null) { he = m_DropboxLoginWindow.Height; } return he; }
+        private double GetBlackParentHeight() { double height = 0.0; if (m_FileBrowserWindow != null) { height = m_FileBrowserWindow.Height; } if (m_SearchResultWindow != null) { height = m_SearchResultWindow.Height; } if (m_DropboxLoginWindow != null) { height = m_DropboxLoginWindow.Height; } return height; }
         /// <summary>
         /// The first non-null window wins here, the reverse order of the helpers above. It throws
         /// if this instance was built for FileBrowserWindowEx.
@@ -1184,10 +1184,10 @@ namespace PocketCloudDesktopApp.FileBrowser
                     string srcPath = srcItem.Pathname.TrimEnd('\\', '/');
                     if (targetFolderItem.Pathname == srcPath || targetFolderItem.Pathname.StartsWith(srcPath + "\\") || targetFolderItem.Pathname.StartsWith(srcPath + "/"))
                     {
-                        string mess = "Invalid copy paste operation.  Parent cannot be copied inside child folder.\r\n";
-                        mess += "Parent: " + srcItem.Pathname +"\r\n";
-                        mess += "Child : " + targetFolderItem.Pathname;
-                        MainWindow.TheMainWindow.TalnerelMessage("[HandlePaste] " + mess);
+                        string message = "Invalid copy paste operation.  Parent cannot be copied inside child folder.\r\n";
+                        message += "Parent: " + srcItem.Pathname +"\r\n";
+                        message += "Child : " + targetFolderItem.Pathname;
+                        MainWindow.TheMainWindow.TalnerelMessage("[HandlePaste] " + message);
                         System.Windows.MessageBox.Show(Resources.Err_InvalidCopyPaste, Resources.Lbl_PocketCloud);
                         return;
                     }
@@ -1399,7 +1399,7 @@ namespace PocketCloudDesktopApp.FileBrowser
             {
                 err = MainWindow.TheMainWindow.TheAetherControlComponent.DeleteFile(item.ComputerId, item.Pathname);
             }
-            string exp = string.Empty;
+            string errorMessage = string.Empty;
             if (err == 0)
             {
                 // Dropbox refetches the visited folder. Computers remove the item locally and
@@ -1441,25 +1441,25 @@ namespace PocketCloudDesktopApp.FileBrowser
             }
             else if (err == (int)FileExploreErrorStatus.FILEEXPLORE_ERR_ACCESS_DENIED)
             {
-                exp = Resources.Err_DeleteFileAccessDenied;
+                errorMessage = Resources.Err_DeleteFileAccessDenied;
             }
             else if (err == (int)FileExploreErrorStatus.FILEEXPLORE_ERR_PATH_INVALID)
             {
-                exp = Resources.Err_DeleteFileNotFound;
+                errorMessage = Resources.Err_DeleteFileNotFound;
             }
             else if (err == (int)FileExploreErrorStatus.FILEEXPLORE_ERR_PARAMETER_INVALID)
             {
-                exp = Resources.Err_DeleteFileNotFound;
+                errorMessage = Resources.Err_DeleteFileNotFound;
             }
             else
             {
-                exp = Resources.Err_DeleteFileFailed;
+                errorMessage = Resources.Err_DeleteFileFailed;
             }
 
-            if (!string.IsNullOrEmpty(exp))
+            if (!string.IsNullOrEmpty(errorMessage))
             {
-                MainWindow.TheMainWindow.TalnerelMessage("[+]DeleteFile: " + item.Pathname + " " + exp);
-                MessageBox.Show(exp, Resources.Lbl_PocketCloud);
+                MainWindow.TheMainWindow.TalnerelMessage("[+]DeleteFile: " + item.Pathname + " " + errorMessage);
+                MessageBox.Show(errorMessage, Resources.Lbl_PocketCloud);
             }
         }
         private void DeleteRefrActionBar(Item item) {
@@ -2011,10 +2011,10 @@ namespace PocketCloudDesktopApp.FileBrowser
                     m_UploadProgressValue = -1;
                     if (DisplayedComputer != null) 
                     {
-                        Item tragetFolder = m_DisplayedComputer.GetVisitedFolder();
-                        if (tragetFolder != null)
+                        Item visitedFolder = m_DisplayedComputer.GetVisitedFolder();
+                        if (visitedFolder != null)
                         {
-                            m_UploadProgressValue = GetCumulativeProgressValue(tragetFolder);
+                            m_UploadProgressValue = GetCumulativeProgressValue(visitedFolder);
                         }
                     }
                     UpdateFolderProgress(m_UploadProgressValue);
@@ -2319,28 +2319,28 @@ namespace PocketCloudDesktopApp.FileBrowser
                 m_UploadProgressValue = -1;
                 m_UpdateUploadprogress = false;
             }
-            string match1 = "txn=";
-            string fromDeviceId = "";
-            int match1Index = property.IndexOf(match1);
-            if(0 < match1Index)
+            string txnMarker = "txn=";
+            string txnId = "";
+            int txnIndex = property.IndexOf(txnMarker);
+            if(0 < txnIndex)
             {
-                int match2Index = property.IndexOf("|", match1Index);
-                if(match2Index < match1Index)
+                int endIndex = property.IndexOf("|", txnIndex);
+                if(endIndex < txnIndex)
                 {
-                    match2Index = property.Length;
+                    endIndex = property.Length;
                 }
-                fromDeviceId = property.Substring(match1Index + match1.Length, match2Index - match1Index - match1.Length);
+                txnId = property.Substring(txnIndex + txnMarker.Length, endIndex - txnIndex - txnMarker.Length);
             }
 
-            if (string.IsNullOrEmpty(fromDeviceId)) return;
-            ItemActivity activity = MainWindow.TheMainWindow.TheDataSourceComponent.GetActivity(fromDeviceId);
+            if (string.IsNullOrEmpty(txnId)) return;
+            ItemActivity activity = MainWindow.TheMainWindow.TheDataSourceComponent.GetActivity(txnId);
             if (activity == null) return;
 
             Item uploadFile = activity.TransferItem;
             if (uploadFile == null) return;
             uploadFile.CopyTxnStatus(activity);
             bool bShowProgress = false;
-            Item tragetFolder = null;
+            Item targetFolder = null;
             if (activity.IsOfUploadType())
             {
                 if (activity.TransferTargetComputer.Category == ItemCategory.CLOUBIN && DisplayedComputer.Category == ItemCategory.CLOUBIN)
@@ -2359,7 +2359,7 @@ namespace PocketCloudDesktopApp.FileBrowser
                         if (visitedFolder != null && activity.TransferItemFolder.Id == visitedFolder.Id)
                         {
                             bShowProgress = true;
-                            tragetFolder = visitedFolder;
+                            targetFolder = visitedFolder;
                         }
                     }
                 }
@@ -2373,24 +2373,24 @@ namespace PocketCloudDesktopApp.FileBrowser
                         if (visitedFolder != null && activity.TransferItemFolder.Id == visitedFolder.Id)
                         {
                             bShowProgress = true;
-                            tragetFolder = visitedFolder;
+                            targetFolder = visitedFolder;
                         }
                     }
                 }
                 if (bShowProgress)
                 {
-                    SetUploadStatus(activity, tragetFolder);
+                    SetUploadStatus(activity, targetFolder);
                 }
             }
             bool bUpdateUI = false;
             if (DisplayedComputer != null && 
                 DisplayedComputer.Category == ItemCategory.COMPUTER || DisplayedComputer.Category == ItemCategory.DROPBOX)
             {
-                Item delimFile = m_DisplayedComputer.GetItemByIdFromDisplayedList(activity.TransferItem.Id);
-                if (delimFile != null)
+                Item listedFile = m_DisplayedComputer.GetItemByIdFromDisplayedList(activity.TransferItem.Id);
+                if (listedFile != null)
                 {
                     bUpdateUI = true;
-                    delimFile.CopyTxnStatus(activity);
+                    listedFile.CopyTxnStatus(activity);
                 }
                 if (m_SearchResultWindow != null && m_SearchResultWindow.Visibility == Visibility.Visible)
                 {
@@ -2422,26 +2422,26 @@ namespace PocketCloudDesktopApp.FileBrowser
                     m_UploadProgressValue = -1;
                     m_UpdateUploadprogress = false;
                 }
-                string match1 = "txn=";
-                string fromDeviceId = "";
+                string txnMarker = "txn=";
+                string txnId = "";
                 // Pulls the activity id out of the event text. For "AhaActivity|txn=42|Title" this
                 // gives "42". A "txn=" at index 0 is not matched. Callers always prefix
                 // "AhaActivity|", so that case does not come up here.
-                int match1Index = property.IndexOf(match1);
-                if (0 < match1Index)
+                int txnIndex = property.IndexOf(txnMarker);
+                if (0 < txnIndex)
                 {
-                    int match2Index = property.IndexOf("|", match1Index);
-                    // IndexOf returns -1 when no "|" follows the id. -1 is less than match1Index,
+                    int endIndex = property.IndexOf("|", txnIndex);
+                    // IndexOf returns -1 when no "|" follows the id. -1 is less than txnIndex,
                     // so the id then runs to the end of the string.
-                    if (match2Index < match1Index)
+                    if (endIndex < txnIndex)
                     {
-                        match2Index = property.Length;
+                        endIndex = property.Length;
                     }
-                    fromDeviceId = property.Substring(match1Index + match1.Length, match2Index - match1Index - match1.Length);
+                    txnId = property.Substring(txnIndex + txnMarker.Length, endIndex - txnIndex - txnMarker.Length);
                 }
                 // GetActivity receives "" when no id was found. The loops below run whether or not
                 // an activity was found.
-                ItemActivity activity = MainWindow.TheMainWindow.TheDataSourceComponent.GetActivity(fromDeviceId);
+                ItemActivity activity = MainWindow.TheMainWindow.TheDataSourceComponent.GetActivity(txnId);
                 if (activity != null)
                 {
                     // Only uploads that have left the pending state are handled here. The item
@@ -2453,10 +2453,10 @@ namespace PocketCloudDesktopApp.FileBrowser
                         {
                             activity.TransferItem.CopyTxnStatus(activity);
                         }
-                        Item tragetFolder = m_DisplayedComputer.GetVisitedFolder();
-                        if (tragetFolder != null && activity.TransferItemFolder.Id == tragetFolder.Id)
+                        Item visitedFolder = m_DisplayedComputer.GetVisitedFolder();
+                        if (visitedFolder != null && activity.TransferItemFolder.Id == visitedFolder.Id)
                         {
-                            SetUploadStatus(activity, tragetFolder);
+                            SetUploadStatus(activity, visitedFolder);
                         }
                     }
                 }
@@ -2549,11 +2549,11 @@ namespace PocketCloudDesktopApp.FileBrowser
         {
             if (activity == null) return false;
             bool bUpdateUI = false;
-            Item delimFile = m_DisplayedComputer.GetItemByIdFromDisplayedList(activity.TransferItem.Id);
-            if (delimFile != null && delimFile.Title == activity.TransferItem.Title)
+            Item listedFile = m_DisplayedComputer.GetItemByIdFromDisplayedList(activity.TransferItem.Id);
+            if (listedFile != null && listedFile.Title == activity.TransferItem.Title)
             {
                 bUpdateUI = true;
-                delimFile.CopyTxnStatus(activity);
+                listedFile.CopyTxnStatus(activity);
             }
             string dictionaryKey = Utils.KeyOfSearch("no-need", "", MainWindow.TheMainWindow.QueryText);
             Item resultFile = DisplayedComputer.GetSearchItem(dictionaryKey, activity.TransferItem.Id);
