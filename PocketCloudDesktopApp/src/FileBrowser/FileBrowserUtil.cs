@@ -1687,9 +1687,8 @@ namespace PocketCloudDesktopApp.FileBrowser
             inputbox = new InputBox(file.FilenameOnly);
             inputbox.MyTitle.Text = Resources.Lbl_LowerRename;
             inputbox.Owner = window;
-            bool? dialogResult = inputbox.ShowDialog();
             // The dialog result must be true. A cancelled or closed dialog does nothing.
-            if (dialogResult.GetValueOrDefault() && dialogResult.HasValue)
+            if (inputbox.ShowDialog() == true)
             {
                 string newFileName = inputbox.NewName;
                 string oldPathName = file.Pathname;
@@ -1784,7 +1783,7 @@ namespace PocketCloudDesktopApp.FileBrowser
             fileRecord.OnCloud = file.OnCloud;
             fileRecord.Path = file.Pathname;
             fileRecord.Url = file.Url;
-            string localPath = file.LocalPath(); int err = 0;
+            int err = 0;
             int result = MainWindow.TheMainWindow.TheAetherControlComponent.DownloadLinkedFile(fileRecord, file.LocalPath(), out err);
             if (result == 0)
             {
@@ -1857,8 +1856,7 @@ namespace PocketCloudDesktopApp.FileBrowser
             inputbox = new InputBox("");
             inputbox.MyTitle.Text = Resources.Lbl_SetUpFolder;
             inputbox.Owner = window;
-            bool? dialogResult = inputbox.ShowDialog();
-            if (dialogResult.GetValueOrDefault() && dialogResult.HasValue)
+            if (inputbox.ShowDialog() == true)
             {
                 // The folder path passed to the computer API ends in a trailing separator.
                 string filePath = file.Pathname + "\\";
@@ -2677,8 +2675,7 @@ namespace PocketCloudDesktopApp.FileBrowser
                     MainWindow.TheMainWindow.TalnerelMessage("Dropped " + dragFileObject.ComputerId + " : " + dragFileObject.ItemId + " - " + dragFileObject.FilePath);
                     ItemComputer fromComputer = MainWindow.TheMainWindow.TheDataSourceComponent.GetComputer(dragFileObject.ComputerId);
                     if (fromComputer == null) return null;
-                    Item uploadedFile = fromComputer.GetItemFromCurrentFolder(dragFileObject.ItemId);
-                    return uploadedFile;
+                    return fromComputer.GetItemFromCurrentFolder(dragFileObject.ItemId);
                 }
             }
             catch (Exception ex)
