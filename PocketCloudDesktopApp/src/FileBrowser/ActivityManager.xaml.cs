@@ -19,7 +19,7 @@ namespace PocketCloudDesktopApp.FileBrowser
 
             // Every mouse button press on the window surface starts a drag, since the window has
             // no system title bar to move it by.
-            this.MouseDown += (param0, param1) => DragMove();
+            this.MouseDown += (sender, e) => DragMove();
 
             this.Loaded += ActivityManager_Loaded;
         }
@@ -232,19 +232,19 @@ namespace PocketCloudDesktopApp.FileBrowser
 
         private void MyOpenPocketcloudLocation_Click(object sender, RoutedEventArgs e)
         {
-            ItemActivity ItemActivity = null;
+            ItemActivity lastActivity = null;
             // The last element of the collection is taken as the item to highlight in Explorer;
             // with no activities, or when its file is absent, the download folder opens instead.
-            int num = MainWindow.TheMainWindow.TheDataSourceComponent.MyActivityList.Collection.Count();
+            int count = MainWindow.TheMainWindow.TheDataSourceComponent.MyActivityList.Collection.Count();
 
-            if (num > 0)
+            if (count > 0)
             {
-                ItemActivity = MainWindow.TheMainWindow.TheDataSourceComponent.MyActivityList.Collection.ElementAt(num - 1);
+                lastActivity = MainWindow.TheMainWindow.TheDataSourceComponent.MyActivityList.Collection.ElementAt(count - 1);
             }
 
-            if (ItemActivity != null && ItemActivity.TransferItem.Exists())
+            if (lastActivity != null && lastActivity.TransferItem.Exists())
             {
-                Miscellaneous.Utils.LaucnhExe("explorer.exe", "/select," + ItemActivity.TransferItem.LocalPath());
+                Miscellaneous.Utils.LaucnhExe("explorer.exe", "/select," + lastActivity.TransferItem.LocalPath());
             }
             else
             {
@@ -260,10 +260,10 @@ namespace PocketCloudDesktopApp.FileBrowser
         private void MyDeleteActivity_Click(object sender, RoutedEventArgs e)
         {
             // Both the Delete and Remove buttons in the row template route here.
-            ItemActivity ItemActivity = this.GetItemActivity(sender as Button);
-            if (ItemActivity == null) return;
+            ItemActivity activity = this.GetItemActivity(sender as Button);
+            if (activity == null) return;
             
-            MainWindow.TheMainWindow.TheDataSourceComponent.MyActivityList.Collection.Remove(ItemActivity);
+            MainWindow.TheMainWindow.TheDataSourceComponent.MyActivityList.Collection.Remove(activity);
             MainWindow.TheMainWindow.UpdateActivityManagerStatus(false);
             // Only the flag is set, so the list on screen updates on the next timer tick, up to a
             // second later.
@@ -274,11 +274,11 @@ namespace PocketCloudDesktopApp.FileBrowser
         {
             try
             {
-                ItemActivity item = GetItemActivity(sender as Button);
-                if (item == null) return;
+                ItemActivity activity = GetItemActivity(sender as Button);
+                if (activity == null) return;
             
-                Item transferItem = item.TransferItem;
-                if (item.FileTransferType == ItemActivity.TransferType.Download)
+                Item transferItem = activity.TransferItem;
+                if (activity.FileTransferType == ItemActivity.TransferType.Download)
                 {
                     // The path is built by plain concatenation, so AppDownloadArea and
                     // DownloadLocation must already carry their trailing separators.

@@ -30,7 +30,7 @@ namespace PocketCloudDesktopApp.FileBrowser
         {
             InitializeComponent();
 
-            this.MouseDown += (param0, param1) => DragMove();
+            this.MouseDown += (sender, e) => DragMove();
 
             this.Loaded += DropboxLogin_Loaded;
 
