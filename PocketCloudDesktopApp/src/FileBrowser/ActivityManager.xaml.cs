@@ -220,9 +220,7 @@ namespace PocketCloudDesktopApp.FileBrowser
             if (button == null) return null;
 
             string actId = button.CommandParameter as string;
-            ItemActivity activityItem = MainWindow.TheMainWindow.TheDataSourceComponent.GetActivity(actId);
-
-            return activityItem;
+            return MainWindow.TheMainWindow.TheDataSourceComponent.GetActivity(actId);
         }
 
         private void MyCloseWindow_Click(object sender, RoutedEventArgs e)

@@ -122,8 +122,7 @@ namespace PocketCloudDesktopApp.FileBrowser
                 // through unchanged.
                 if (argUrl.Host.Contains("cloudapp.example"))
                 {
-                    string query;
-                    query = argUrl.ToString();
+                    string query = argUrl.ToString();
                     int index = query.IndexOf("#");
                     // Keeps only the text after '#', for example "a#access_token=X&uid=7" becomes
                     // "access_token=X&uid=7"; without a '#', the whole URL is split.
