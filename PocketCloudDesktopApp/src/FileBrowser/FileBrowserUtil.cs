@@ -792,7 +792,7 @@ namespace PocketCloudDesktopApp.FileBrowser
                     return;
                 }
                 ShowPrepare();
-                int err = 0;
+                int txnId = 0;
                 int result = -1;
 
                 MainWindow.TheMainWindow.TalnerelMessage("[DownloadFileOnDemand] Preparing to download: " + item.LocalPath());
@@ -802,24 +802,24 @@ namespace PocketCloudDesktopApp.FileBrowser
                 if (fromComputer.Category == ItemCategory.CLOUBIN)
                 {
                     result = MainWindow.TheMainWindow.TheAetherControlComponent.DownloadFileFromRemoteDevice(
-                    item.ComputerId, item.Pathname, item.LocalPath(), isFolder, out err);
+                    item.ComputerId, item.Pathname, item.LocalPath(), isFolder, out txnId);
                 }
                 if (fromComputer.Category == ItemCategory.COMPUTER)
                 {
                     result = MainWindow.TheMainWindow.TheAetherControlComponent.DownloadFileFromRemoteDevice(
-                    item.ComputerId, item.Pathname, item.LocalPath(), isFolder, out err);
+                    item.ComputerId, item.Pathname, item.LocalPath(), isFolder, out txnId);
                 }
                 if (fromComputer.Category == ItemCategory.DROPBOX)
                 {
                     result = MainWindow.TheMainWindow.TheAetherControlComponent.DownloadFileFromDropBox(
-                    MainWindow.TheMainWindow.TheMiscellStuff.DropBoxUniqueId, item.Pathname, item.Filesize, item.LocalPath(), out err);
+                    MainWindow.TheMainWindow.TheMiscellStuff.DropBoxUniqueId, item.Pathname, item.Filesize, item.LocalPath(), out txnId);
                 }
 
-                // A result of 0 means accepted. In that case err carries the transaction id, which
-                // is used as the activity key.
+                // A result of 0 means accepted. In that case the transaction id is used as the
+                // activity key.
                 if (result == 0)
                 {
-                    MainWindow.TheMainWindow.TalnerelMessage("[DownloadFileOnDemand] DownloadFile call accepted with txn id " + err);
+                    MainWindow.TheMainWindow.TalnerelMessage("[DownloadFileOnDemand] DownloadFile call accepted with txn id " + txnId);
                     RefreshActionBar();
                     ItemActivity.LaunchType launch = ItemActivity.LaunchType.Launch0_NoLaunch;
                     ItemActivity.PreviewDownloadType type = ItemActivity.PreviewDownloadType.Download0_Silent;
@@ -833,7 +833,7 @@ namespace PocketCloudDesktopApp.FileBrowser
                         onPreviewReady = new PropertyChangedEventHandler(PreviewFileReady);
                     }
                     MainWindow.TheMainWindow.TheDataSourceComponent.AddDownloadItem(
-                        err.ToString(), item.Title, MainWindow.TheMainWindow.TheDataSourceComponent.GetComputer(item.ComputerId),
+                        txnId.ToString(), item.Title, MainWindow.TheMainWindow.TheDataSourceComponent.GetComputer(item.ComputerId),
                         MainWindow.TheMainWindow.TheDataSourceComponent.GetThisComputer(), ItemActivity.TransferType.Download, item, null, launch, type, 
                         onPreviewReady, origTran);
                 }
@@ -921,7 +921,7 @@ namespace PocketCloudDesktopApp.FileBrowser
             sharedFileRequest.FileType = IFileType.FILETYPE_FILE;
             sharedFileRequest.OnCloud = true;
             sharedFileRequest.Path = uploadItem.Pathname;
-            ISharedLinkRecord sharedLinkRecord = null; int err = 0;
+            ISharedLinkRecord sharedLinkRecord = null; int txnId = 0;
             int result = -1;
             // Requests coming from a remote computer are not sent. result stays -1 and
             // sharedLinkRecord stays null, so these always end in the failure branch.
@@ -932,7 +932,7 @@ namespace PocketCloudDesktopApp.FileBrowser
             else
             {
                 ShowPrepare();
-                result = MainWindow.TheMainWindow.TheAetherControlComponent.ShareFromClient(sharedFileRequest, out sharedLinkRecord, out err);
+                result = MainWindow.TheMainWindow.TheAetherControlComponent.ShareFromClient(sharedFileRequest, out sharedLinkRecord, out txnId);
             }
             
             // A record with code 0 means the file is already in the cloud. An empty UploadUrl
@@ -956,12 +956,12 @@ namespace PocketCloudDesktopApp.FileBrowser
             else if(result == 0)
             {
                 // The log text in this branch reads sharedLinkRecord fields.
-                string message = "[UploadFileToCloudbinImpl] Call accepted with txn id " + err + "\r\n";
+                string message = "[UploadFileToCloudbinImpl] Call accepted with txn id " + txnId + "\r\n";
                 message += "SharedLink information: Code=" + sharedLinkRecord.Code + ", Message=" + sharedLinkRecord.Message
                     + ", Url=" + sharedLinkRecord.Url + ", UploadUrl=" + sharedLinkRecord.UploadUrl;
                 MainWindow.TheMainWindow.TalnerelMessage(message);
                 MainWindow.TheMainWindow.TheDataSourceComponent.AddUploadItem(
-                    err.ToString(), uploadItem.Title, fromComputer, MainWindow.TheMainWindow.TheDataSourceComponent.GetCloudBin(),
+                    txnId.ToString(), uploadItem.Title, fromComputer, MainWindow.TheMainWindow.TheDataSourceComponent.GetCloudBin(),
                     ItemActivity.TransferType.UploadToCloudbin, uploadItem, null, ItemActivity.LaunchType.Launch3_UpdateFolder, "", origTran);
             }
             else
@@ -991,7 +991,7 @@ namespace PocketCloudDesktopApp.FileBrowser
             Task.Factory.StartNew(() =>
             {
                 ShowPrepare();
-                int err = 0;
+                int txnId = 0;
                 int result = -1;
                 if (remoteDevice.Category == ItemCategory.COMPUTER)
                 {
@@ -1007,7 +1007,7 @@ namespace PocketCloudDesktopApp.FileBrowser
                         toPathname = targetFolderItem.Pathname;
                     }
                     result = MainWindow.TheMainWindow.TheAetherControlComponent.UploadFile(
-                        targetFolderItem.ComputerId, uploadItem.Pathname, toPathname, false, out err);
+                        targetFolderItem.ComputerId, uploadItem.Pathname, toPathname, false, out txnId);
                 }
                 if (remoteDevice.Category == ItemCategory.DROPBOX)
                 {
@@ -1023,23 +1023,23 @@ namespace PocketCloudDesktopApp.FileBrowser
                         toPathname = targetFolderItem.Pathname + "/" + uploadItem.Filename;
                     }
                     result = MainWindow.TheMainWindow.TheAetherControlComponent.UploadFileToDropbox(
-                        MainWindow.TheMainWindow.TheMiscellStuff.DropBoxUniqueId, uploadItem.Pathname, toPathname, out err);
+                        MainWindow.TheMainWindow.TheMiscellStuff.DropBoxUniqueId, uploadItem.Pathname, toPathname, out txnId);
                 }
                 if (result == 0)
                 {
-                    MainWindow.TheMainWindow.TalnerelMessage("[UploadFileToRemoteDevice] call accepted with txn id " + err);
+                    MainWindow.TheMainWindow.TalnerelMessage("[UploadFileToRemoteDevice] call accepted with txn id " + txnId);
                     // Both branches register the same upload activity with Launch3_UpdateFolder,
                     // so the target folder refreshes when it completes.
                     if (remoteDevice.Category == ItemCategory.DROPBOX)
                     {
-                        MainWindow.TheMainWindow.TheDataSourceComponent.AddUploadItem(err.ToString(), uploadItem.Title,
+                        MainWindow.TheMainWindow.TheDataSourceComponent.AddUploadItem(txnId.ToString(), uploadItem.Title,
                         MainWindow.TheMainWindow.TheDataSourceComponent.GetThisComputer(), remoteDevice,
                         ItemActivity.TransferType.Upload, uploadItem, targetFolderItem, ItemActivity.LaunchType.Launch3_UpdateFolder, 
                         "", origTran);
                     }
                     else
                     {
-                        MainWindow.TheMainWindow.TheDataSourceComponent.AddUploadItem(err.ToString(), uploadItem.Title,
+                        MainWindow.TheMainWindow.TheDataSourceComponent.AddUploadItem(txnId.ToString(), uploadItem.Title,
                         MainWindow.TheMainWindow.TheDataSourceComponent.GetThisComputer(), remoteDevice,
                         ItemActivity.TransferType.Upload, uploadItem, targetFolderItem, ItemActivity.LaunchType.Launch3_UpdateFolder, 
                         "", origTran);
@@ -1068,7 +1068,7 @@ namespace PocketCloudDesktopApp.FileBrowser
         {
             try
             {
-                int err = -1;
+                int txnId = -1;
                 int result = -1;
                 string toDest;
                 bool isFolder;
@@ -1128,14 +1128,14 @@ namespace PocketCloudDesktopApp.FileBrowser
                     ShowPrepare();
                     MainWindow.TheMainWindow.PopToast(Resources.Lbl_TransferToRemote, droppedItem.TitleEllipse + " to " + targetDevice.TitleEllipse);
                     result = MainWindow.TheMainWindow.TheAetherControlComponent.CompanionTransfer(
-                    targetDevice.Id, toDest, srcDevice.Id, droppedItem.Pathname, isFolder, out err);
+                    targetDevice.Id, toDest, srcDevice.Id, droppedItem.Pathname, isFolder, out txnId);
                     if (result == 0)
                     {
-                        MainWindow.TheMainWindow.TalnerelMessage("[CompanionTransferImpl] Companion transfer call accepted with txn id " + err);
+                        MainWindow.TheMainWindow.TalnerelMessage("[CompanionTransferImpl] Companion transfer call accepted with txn id " + txnId);
                         ItemActivity.TransferType transferType = ItemActivity.TransferType.CompanionTransferCopy;
                         // A cut becomes a move transfer. Otherwise the transfer is a copy.
                         if (isCut) { transferType = ItemActivity.TransferType.CompanionTransferMove; }
-                        MainWindow.TheMainWindow.TheDataSourceComponent.AddDownloadItem(err.ToString(), droppedItem.Title, srcDevice,
+                        MainWindow.TheMainWindow.TheDataSourceComponent.AddDownloadItem(txnId.ToString(), droppedItem.Title, srcDevice,
                             targetDevice, transferType, droppedItem, targetFolder, 
                             ItemActivity.LaunchType.Launch3_UpdateFolder, ItemActivity.PreviewDownloadType.Download0_Silent, null, null);
                         if (SelectedCutItem != null) { SelectedCutItem = null; RefreshAllExWindow(); }
@@ -1497,7 +1497,7 @@ namespace PocketCloudDesktopApp.FileBrowser
         }
         private void AddToCloudImpl(Item file)
         {
-            int err = -1;
+            int txnId = -1;
             int result = -1;
             ItemComputer cloudbin = MainWindow.TheMainWindow.TheDataSourceComponent.GetCloudBin();
             if (cloudbin == null) return;
@@ -1505,12 +1505,12 @@ namespace PocketCloudDesktopApp.FileBrowser
             if (fromComputer == null) return;
             ShowPrepare();
             result = MainWindow.TheMainWindow.TheAetherControlComponent.AddtoCloudbinTransfer(
-                file.ComputerId, file.Pathname, out err);
+                file.ComputerId, file.Pathname, out txnId);
             if (result == 0)
             {
-                MainWindow.TheMainWindow.TalnerelMessage("[AddToCloudImpl] Cloudbin transfer call accepted with txn id " + err);
+                MainWindow.TheMainWindow.TalnerelMessage("[AddToCloudImpl] Cloudbin transfer call accepted with txn id " + txnId);
                 ItemActivity.TransferType transferType = ItemActivity.TransferType.RemoteUploadToCloudbin;
-                MainWindow.TheMainWindow.TheDataSourceComponent.AddDownloadItem(err.ToString(), file.Title, fromComputer,
+                MainWindow.TheMainWindow.TheDataSourceComponent.AddDownloadItem(txnId.ToString(), file.Title, fromComputer,
                         cloudbin, transferType, file, null, ItemActivity.LaunchType.Launch3_UpdateFolder, 
                         ItemActivity.PreviewDownloadType.Download0_Silent, null, null);
             }
@@ -1546,7 +1546,7 @@ namespace PocketCloudDesktopApp.FileBrowser
         {
             try
             {
-                int err = -1;
+                int txnId = -1;
                 int result = -1;
 
                 ItemComputer dropbox = MainWindow.TheMainWindow.TheDataSourceComponent.GetDropbox();
@@ -1597,14 +1597,14 @@ namespace PocketCloudDesktopApp.FileBrowser
                 MainWindow.TheMainWindow.PopToast(Resources.Lbl_AddToDropbox, file.Title);
 
                 result = MainWindow.TheMainWindow.TheAetherControlComponent.AddtoDropboxTransfer(
-                    dropboxUniqueId, fromDeviceId, file.Pathname, localPath, toDropboxPath, out err);
+                    dropboxUniqueId, fromDeviceId, file.Pathname, localPath, toDropboxPath, out txnId);
                 if (result == 0)
                 {
-                    MainWindow.TheMainWindow.TalnerelMessage("[AddToDropboxImpl] Add to Dropbox call accepted with txn id " + err);
+                    MainWindow.TheMainWindow.TalnerelMessage("[AddToDropboxImpl] Add to Dropbox call accepted with txn id " + txnId);
                     ItemActivity.TransferType transferType = ItemActivity.TransferType.Upload;
                     if (isCut) { transferType = ItemActivity.TransferType.CompanionTransferMove; }
                     ItemComputer fromComputer = MainWindow.TheMainWindow.TheDataSourceComponent.GetComputer(file.ComputerId);
-                    MainWindow.TheMainWindow.TheDataSourceComponent.AddDownloadItem(err.ToString(), file.Title, fromComputer,
+                    MainWindow.TheMainWindow.TheDataSourceComponent.AddDownloadItem(txnId.ToString(), file.Title, fromComputer,
                            dropbox, transferType, file, targetFolder, ItemActivity.LaunchType.Launch3_UpdateFolder, 
                            ItemActivity.PreviewDownloadType.Download0_Silent, null, null);
                 }
@@ -1637,11 +1637,11 @@ namespace PocketCloudDesktopApp.FileBrowser
             sharedFileRequest.OnCloud = true;
             // Share paths use "/" separators, so Windows backslashes are converted.
             sharedFileRequest.Path = file.Pathname.Replace("\\", "/");
-            ISharedLinkRecord sharedLinkRecord; int err = 0;
-            int result = MainWindow.TheMainWindow.TheAetherControlComponent.Share(sharedFileRequest, out sharedLinkRecord, out err);
+            ISharedLinkRecord sharedLinkRecord; int txnId = 0;
+            int result = MainWindow.TheMainWindow.TheAetherControlComponent.Share(sharedFileRequest, out sharedLinkRecord, out txnId);
             if (result == 0)
             {
-                MainWindow.TheMainWindow.TalnerelMessage("[ShareToCloudBinImpl] Call accepted with txn id: " + err);
+                MainWindow.TheMainWindow.TalnerelMessage("[ShareToCloudBinImpl] Call accepted with txn id: " + txnId);
                 MainWindow.TheMainWindow.TalnerelMessage("[ShareToCloudBinImpl] SharedLink information: Code " + sharedLinkRecord.Code
                     + ", Message " + sharedLinkRecord.Message + ", Url " + sharedLinkRecord.Url);
             }
@@ -1668,11 +1668,11 @@ namespace PocketCloudDesktopApp.FileBrowser
             // This differs from ShareToCloudBinImpl only in OnCloud = false and the failure toast.
             sharedFileRequest.OnCloud = false;
             sharedFileRequest.Path = file.Pathname.Replace("\\", "/");
-            ISharedLinkRecord sharedLinkRecord; int err = 0;
-            int result = MainWindow.TheMainWindow.TheAetherControlComponent.Share(sharedFileRequest, out sharedLinkRecord, out err);
+            ISharedLinkRecord sharedLinkRecord; int txnId = 0;
+            int result = MainWindow.TheMainWindow.TheAetherControlComponent.Share(sharedFileRequest, out sharedLinkRecord, out txnId);
             if (result == 0)
             {
-                MainWindow.TheMainWindow.TalnerelMessage("[ShareFromPcImpl] Call accepted with txn id: " + err);
+                MainWindow.TheMainWindow.TalnerelMessage("[ShareFromPcImpl] Call accepted with txn id: " + txnId);
                 MainWindow.TheMainWindow.TalnerelMessage("[ShareFromPcImpl] SharedLink information: Code " + sharedLinkRecord.Code
                     + ", Message " + sharedLinkRecord.Message + ", Url " + sharedLinkRecord.Url);
             }
@@ -1783,12 +1783,12 @@ namespace PocketCloudDesktopApp.FileBrowser
             fileRecord.OnCloud = file.OnCloud;
             fileRecord.Path = file.Pathname;
             fileRecord.Url = file.Url;
-            int err = 0;
-            int result = MainWindow.TheMainWindow.TheAetherControlComponent.DownloadLinkedFile(fileRecord, file.LocalPath(), out err);
+            int txnId = 0;
+            int result = MainWindow.TheMainWindow.TheAetherControlComponent.DownloadLinkedFile(fileRecord, file.LocalPath(), out txnId);
             if (result == 0)
             {
-                MainWindow.TheMainWindow.TalnerelMessage("[DownloadSharedFileImpl] Call accepted with txn id " + err);
-                MainWindow.TheMainWindow.TheDataSourceComponent.AddDownloadItem(err.ToString(), file.Title, 
+                MainWindow.TheMainWindow.TalnerelMessage("[DownloadSharedFileImpl] Call accepted with txn id " + txnId);
+                MainWindow.TheMainWindow.TheDataSourceComponent.AddDownloadItem(txnId.ToString(), file.Title, 
                     MainWindow.TheMainWindow.TheDataSourceComponent.GetCloudBin(),
                     MainWindow.TheMainWindow.TheDataSourceComponent.GetThisComputer(), ItemActivity.TransferType.Download,
                     file, null, ItemActivity.LaunchType.Launch0_NoLaunch, ItemActivity.PreviewDownloadType.Download0_Silent, null, null);
