@@ -50,7 +50,7 @@ namespace PocketCloudDesktopApp.FileBrowser
         public FileBrowserWindowEx FileBrowserWindowEx { get { return m_FileBrowserWindowEx; } }
         public FileBrowserWindow FileBrowserWindow { get { return m_FileBrowserWindow; } }
 
-        public readonly int TransErrUnSupport = 12;
+        public readonly int TransErrUnSupport = (int)FileExploreErrorStatus.FILEEXPLORE_ERR_UNSUPPORTED;
         private object m_LockObj = new object();
         private bool m_RightView = true;
         private object m_updateLock = new object();
@@ -113,7 +113,7 @@ namespace PocketCloudDesktopApp.FileBrowser
         
         public BlackTriangle TheBlackTriangle { get { return m_BlackTriangle; } }
         public double BlackTriangleTop { get { return m_BlackTriangle.Top; } set { m_BlackTriangle.Top = value; } }
-        public void BlackTrinagleLoaded()
+        public void BlackTriangleLoaded()
         {
             m_BlackTriangle.Owner = GetBlackParent();
             m_BlackTriangle.Left = GetBlackParentLeft() - m_BlackTriangle.Width;
@@ -127,7 +127,7 @@ namespace PocketCloudDesktopApp.FileBrowser
         /// </summary>
         private double GetBlackParentLeft() { double left = 0.0; if (m_FileBrowserWindow != null) { left = m_FileBrowserWindow.Left; } if (m_SearchResultWindow != null) { left = m_SearchResultWindow.Left; } if (m_DropboxLoginWindow != null) { left = m_DropboxLoginWindow.Left; } return left; }
         private double GetBlackParentTop() { double top = 0.0; if (m_FileBrowserWindow != null) { top = m_FileBrowserWindow.Top; } if (m_SearchResultWindow != null) { top = m_SearchResultWindow.Top; } if (m_DropboxLoginWindow != null) { top = m_DropboxLoginWindow.Top; } return top; }
-        private double GetBlackParentHeight() { double he = 0.0; if (m_FileBrowserWindow != null) { he = m_FileBrowserWindow.Height; } if (m_SearchResultWindow != null) { he = m_SearchResultWindow.Height; } if (m_DropboxLoginWindow != null) { he = m_DropboxLoginWindow.Height; } return he; }
+        private double GetBlackParentHeight() { double height = 0.0; if (m_FileBrowserWindow != null) { height = m_FileBrowserWindow.Height; } if (m_SearchResultWindow != null) { height = m_SearchResultWindow.Height; } if (m_DropboxLoginWindow != null) { height = m_DropboxLoginWindow.Height; } return height; }
         /// <summary>
         /// The first non-null window wins here, the reverse order of the helpers above. It throws
         /// if this instance was built for FileBrowserWindowEx.
@@ -792,7 +792,7 @@ namespace PocketCloudDesktopApp.FileBrowser
                     return;
                 }
                 ShowPrepare();
-                int err = 0;
+                int txnId = 0;
                 int result = -1;
 
                 MainWindow.TheMainWindow.TalnerelMessage("[DownloadFileOnDemand] Preparing to download: " + item.LocalPath());
@@ -802,24 +802,24 @@ namespace PocketCloudDesktopApp.FileBrowser
                 if (fromComputer.Category == ItemCategory.CLOUBIN)
                 {
                     result = MainWindow.TheMainWindow.TheAetherControlComponent.DownloadFileFromRemoteDevice(
-                    item.ComputerId, item.Pathname, item.LocalPath(), isFolder, out err);
+                    item.ComputerId, item.Pathname, item.LocalPath(), isFolder, out txnId);
                 }
                 if (fromComputer.Category == ItemCategory.COMPUTER)
                 {
                     result = MainWindow.TheMainWindow.TheAetherControlComponent.DownloadFileFromRemoteDevice(
-                    item.ComputerId, item.Pathname, item.LocalPath(), isFolder, out err);
+                    item.ComputerId, item.Pathname, item.LocalPath(), isFolder, out txnId);
                 }
                 if (fromComputer.Category == ItemCategory.DROPBOX)
                 {
                     result = MainWindow.TheMainWindow.TheAetherControlComponent.DownloadFileFromDropBox(
-                    MainWindow.TheMainWindow.TheMiscellStuff.DropBoxUniqueId, item.Pathname, item.Filesize, item.LocalPath(), out err);
+                    MainWindow.TheMainWindow.TheMiscellStuff.DropBoxUniqueId, item.Pathname, item.Filesize, item.LocalPath(), out txnId);
                 }
 
-                // A result of 0 means accepted. In that case err carries the transaction id, which
-                // is used as the activity key.
+                // A result of 0 means accepted. In that case the transaction id is used as the
+                // activity key.
                 if (result == 0)
                 {
-                    MainWindow.TheMainWindow.TalnerelMessage("[DownloadFileOnDemand] DownloadFile call accepted with txn id " + err);
+                    MainWindow.TheMainWindow.TalnerelMessage("[DownloadFileOnDemand] DownloadFile call accepted with txn id " + txnId);
                     RefreshActionBar();
                     ItemActivity.LaunchType launch = ItemActivity.LaunchType.Launch0_NoLaunch;
                     ItemActivity.PreviewDownloadType type = ItemActivity.PreviewDownloadType.Download0_Silent;
@@ -833,7 +833,7 @@ namespace PocketCloudDesktopApp.FileBrowser
                         onPreviewReady = new PropertyChangedEventHandler(PreviewFileReady);
                     }
                     MainWindow.TheMainWindow.TheDataSourceComponent.AddDownloadItem(
-                        err.ToString(), item.Title, MainWindow.TheMainWindow.TheDataSourceComponent.GetComputer(item.ComputerId),
+                        txnId.ToString(), item.Title, MainWindow.TheMainWindow.TheDataSourceComponent.GetComputer(item.ComputerId),
                         MainWindow.TheMainWindow.TheDataSourceComponent.GetThisComputer(), ItemActivity.TransferType.Download, item, null, launch, type, 
                         onPreviewReady, origTran);
                 }
@@ -921,7 +921,7 @@ namespace PocketCloudDesktopApp.FileBrowser
             sharedFileRequest.FileType = IFileType.FILETYPE_FILE;
             sharedFileRequest.OnCloud = true;
             sharedFileRequest.Path = uploadItem.Pathname;
-            ISharedLinkRecord sharedLinkRecord = null; int err = 0;
+            ISharedLinkRecord sharedLinkRecord = null; int txnId = 0;
             int result = -1;
             // Requests coming from a remote computer are not sent. result stays -1 and
             // sharedLinkRecord stays null, so these always end in the failure branch.
@@ -932,7 +932,7 @@ namespace PocketCloudDesktopApp.FileBrowser
             else
             {
                 ShowPrepare();
-                result = MainWindow.TheMainWindow.TheAetherControlComponent.ShareFromClient(sharedFileRequest, out sharedLinkRecord, out err);
+                result = MainWindow.TheMainWindow.TheAetherControlComponent.ShareFromClient(sharedFileRequest, out sharedLinkRecord, out txnId);
             }
             
             // A record with code 0 means the file is already in the cloud. An empty UploadUrl
@@ -956,12 +956,12 @@ namespace PocketCloudDesktopApp.FileBrowser
             else if(result == 0)
             {
                 // The log text in this branch reads sharedLinkRecord fields.
-                string message = "[UploadFileToCloudbinImpl] Call accepted with txn id " + err + "\r\n";
+                string message = "[UploadFileToCloudbinImpl] Call accepted with txn id " + txnId + "\r\n";
                 message += "SharedLink information: Code=" + sharedLinkRecord.Code + ", Message=" + sharedLinkRecord.Message
                     + ", Url=" + sharedLinkRecord.Url + ", UploadUrl=" + sharedLinkRecord.UploadUrl;
                 MainWindow.TheMainWindow.TalnerelMessage(message);
                 MainWindow.TheMainWindow.TheDataSourceComponent.AddUploadItem(
-                    err.ToString(), uploadItem.Title, fromComputer, MainWindow.TheMainWindow.TheDataSourceComponent.GetCloudBin(),
+                    txnId.ToString(), uploadItem.Title, fromComputer, MainWindow.TheMainWindow.TheDataSourceComponent.GetCloudBin(),
                     ItemActivity.TransferType.UploadToCloudbin, uploadItem, null, ItemActivity.LaunchType.Launch3_UpdateFolder, "", origTran);
             }
             else
@@ -991,7 +991,7 @@ namespace PocketCloudDesktopApp.FileBrowser
             Task.Factory.StartNew(() =>
             {
                 ShowPrepare();
-                int err = 0;
+                int txnId = 0;
                 int result = -1;
                 if (remoteDevice.Category == ItemCategory.COMPUTER)
                 {
@@ -1007,7 +1007,7 @@ namespace PocketCloudDesktopApp.FileBrowser
                         toPathname = targetFolderItem.Pathname;
                     }
                     result = MainWindow.TheMainWindow.TheAetherControlComponent.UploadFile(
-                        targetFolderItem.ComputerId, uploadItem.Pathname, toPathname, false, out err);
+                        targetFolderItem.ComputerId, uploadItem.Pathname, toPathname, false, out txnId);
                 }
                 if (remoteDevice.Category == ItemCategory.DROPBOX)
                 {
@@ -1023,23 +1023,23 @@ namespace PocketCloudDesktopApp.FileBrowser
                         toPathname = targetFolderItem.Pathname + "/" + uploadItem.Filename;
                     }
                     result = MainWindow.TheMainWindow.TheAetherControlComponent.UploadFileToDropbox(
-                        MainWindow.TheMainWindow.TheMiscellStuff.DropBoxUniqueId, uploadItem.Pathname, toPathname, out err);
+                        MainWindow.TheMainWindow.TheMiscellStuff.DropBoxUniqueId, uploadItem.Pathname, toPathname, out txnId);
                 }
                 if (result == 0)
                 {
-                    MainWindow.TheMainWindow.TalnerelMessage("[UploadFileToRemoteDevice] call accepted with txn id " + err);
+                    MainWindow.TheMainWindow.TalnerelMessage("[UploadFileToRemoteDevice] call accepted with txn id " + txnId);
                     // Both branches register the same upload activity with Launch3_UpdateFolder,
                     // so the target folder refreshes when it completes.
                     if (remoteDevice.Category == ItemCategory.DROPBOX)
                     {
-                        MainWindow.TheMainWindow.TheDataSourceComponent.AddUploadItem(err.ToString(), uploadItem.Title,
+                        MainWindow.TheMainWindow.TheDataSourceComponent.AddUploadItem(txnId.ToString(), uploadItem.Title,
                         MainWindow.TheMainWindow.TheDataSourceComponent.GetThisComputer(), remoteDevice,
                         ItemActivity.TransferType.Upload, uploadItem, targetFolderItem, ItemActivity.LaunchType.Launch3_UpdateFolder, 
                         "", origTran);
                     }
                     else
                     {
-                        MainWindow.TheMainWindow.TheDataSourceComponent.AddUploadItem(err.ToString(), uploadItem.Title,
+                        MainWindow.TheMainWindow.TheDataSourceComponent.AddUploadItem(txnId.ToString(), uploadItem.Title,
                         MainWindow.TheMainWindow.TheDataSourceComponent.GetThisComputer(), remoteDevice,
                         ItemActivity.TransferType.Upload, uploadItem, targetFolderItem, ItemActivity.LaunchType.Launch3_UpdateFolder, 
                         "", origTran);
@@ -1068,7 +1068,7 @@ namespace PocketCloudDesktopApp.FileBrowser
         {
             try
             {
-                int err = -1;
+                int txnId = -1;
                 int result = -1;
                 string toDest;
                 bool isFolder;
@@ -1128,14 +1128,14 @@ namespace PocketCloudDesktopApp.FileBrowser
                     ShowPrepare();
                     MainWindow.TheMainWindow.PopToast(Resources.Lbl_TransferToRemote, droppedItem.TitleEllipse + " to " + targetDevice.TitleEllipse);
                     result = MainWindow.TheMainWindow.TheAetherControlComponent.CompanionTransfer(
-                    targetDevice.Id, toDest, srcDevice.Id, droppedItem.Pathname, isFolder, out err);
+                    targetDevice.Id, toDest, srcDevice.Id, droppedItem.Pathname, isFolder, out txnId);
                     if (result == 0)
                     {
-                        MainWindow.TheMainWindow.TalnerelMessage("[CompanionTransferImpl] Companion transfer call accepted with txn id " + err);
+                        MainWindow.TheMainWindow.TalnerelMessage("[CompanionTransferImpl] Companion transfer call accepted with txn id " + txnId);
                         ItemActivity.TransferType transferType = ItemActivity.TransferType.CompanionTransferCopy;
                         // A cut becomes a move transfer. Otherwise the transfer is a copy.
                         if (isCut) { transferType = ItemActivity.TransferType.CompanionTransferMove; }
-                        MainWindow.TheMainWindow.TheDataSourceComponent.AddDownloadItem(err.ToString(), droppedItem.Title, srcDevice,
+                        MainWindow.TheMainWindow.TheDataSourceComponent.AddDownloadItem(txnId.ToString(), droppedItem.Title, srcDevice,
                             targetDevice, transferType, droppedItem, targetFolder, 
                             ItemActivity.LaunchType.Launch3_UpdateFolder, ItemActivity.PreviewDownloadType.Download0_Silent, null, null);
                         if (SelectedCutItem != null) { SelectedCutItem = null; RefreshAllExWindow(); }
@@ -1184,10 +1184,10 @@ namespace PocketCloudDesktopApp.FileBrowser
                     string srcPath = srcItem.Pathname.TrimEnd('\\', '/');
                     if (targetFolderItem.Pathname == srcPath || targetFolderItem.Pathname.StartsWith(srcPath + "\\") || targetFolderItem.Pathname.StartsWith(srcPath + "/"))
                     {
-                        string mess = "Invalid copy paste operation.  Parent cannot be copied inside child folder.\r\n";
-                        mess += "Parent: " + srcItem.Pathname +"\r\n";
-                        mess += "Child : " + targetFolderItem.Pathname;
-                        MainWindow.TheMainWindow.TalnerelMessage("[HandlePaste] " + mess);
+                        string message = "Invalid copy paste operation.  Parent cannot be copied inside child folder.\r\n";
+                        message += "Parent: " + srcItem.Pathname +"\r\n";
+                        message += "Child : " + targetFolderItem.Pathname;
+                        MainWindow.TheMainWindow.TalnerelMessage("[HandlePaste] " + message);
                         System.Windows.MessageBox.Show(Resources.Err_InvalidCopyPaste, Resources.Lbl_PocketCloud);
                         return;
                     }
@@ -1399,7 +1399,7 @@ namespace PocketCloudDesktopApp.FileBrowser
             {
                 err = MainWindow.TheMainWindow.TheAetherControlComponent.DeleteFile(item.ComputerId, item.Pathname);
             }
-            string exp = string.Empty;
+            string errorMessage = string.Empty;
             if (err == 0)
             {
                 // Dropbox refetches the visited folder. Computers remove the item locally and
@@ -1439,27 +1439,27 @@ namespace PocketCloudDesktopApp.FileBrowser
                     }
                 }
             }
-            else if (err == 3)
+            else if (err == (int)FileExploreErrorStatus.FILEEXPLORE_ERR_ACCESS_DENIED)
             {
-                exp = Resources.Err_DeleteFileAccessDenied;
+                errorMessage = Resources.Err_DeleteFileAccessDenied;
             }
-            else if (err == 2)
+            else if (err == (int)FileExploreErrorStatus.FILEEXPLORE_ERR_PATH_INVALID)
             {
-                exp = Resources.Err_DeleteFileNotFound;
+                errorMessage = Resources.Err_DeleteFileNotFound;
             }
-            else if (err == 8)
+            else if (err == (int)FileExploreErrorStatus.FILEEXPLORE_ERR_PARAMETER_INVALID)
             {
-                exp = Resources.Err_DeleteFileNotFound;
+                errorMessage = Resources.Err_DeleteFileNotFound;
             }
             else
             {
-                exp = Resources.Err_DeleteFileFailed;
+                errorMessage = Resources.Err_DeleteFileFailed;
             }
 
-            if (!string.IsNullOrEmpty(exp))
+            if (!string.IsNullOrEmpty(errorMessage))
             {
-                MainWindow.TheMainWindow.TalnerelMessage("[+]DeleteFile: " + item.Pathname + " " + exp);
-                MessageBox.Show(exp, Resources.Lbl_PocketCloud);
+                MainWindow.TheMainWindow.TalnerelMessage("[+]DeleteFile: " + item.Pathname + " " + errorMessage);
+                MessageBox.Show(errorMessage, Resources.Lbl_PocketCloud);
             }
         }
         private void DeleteRefrActionBar(Item item) {
@@ -1497,7 +1497,7 @@ namespace PocketCloudDesktopApp.FileBrowser
         }
         private void AddToCloudImpl(Item file)
         {
-            int err = -1;
+            int txnId = -1;
             int result = -1;
             ItemComputer cloudbin = MainWindow.TheMainWindow.TheDataSourceComponent.GetCloudBin();
             if (cloudbin == null) return;
@@ -1505,12 +1505,12 @@ namespace PocketCloudDesktopApp.FileBrowser
             if (fromComputer == null) return;
             ShowPrepare();
             result = MainWindow.TheMainWindow.TheAetherControlComponent.AddtoCloudbinTransfer(
-                file.ComputerId, file.Pathname, out err);
+                file.ComputerId, file.Pathname, out txnId);
             if (result == 0)
             {
-                MainWindow.TheMainWindow.TalnerelMessage("[AddToCloudImpl] Cloudbin transfer call accepted with txn id " + err);
+                MainWindow.TheMainWindow.TalnerelMessage("[AddToCloudImpl] Cloudbin transfer call accepted with txn id " + txnId);
                 ItemActivity.TransferType transferType = ItemActivity.TransferType.RemoteUploadToCloudbin;
-                MainWindow.TheMainWindow.TheDataSourceComponent.AddDownloadItem(err.ToString(), file.Title, fromComputer,
+                MainWindow.TheMainWindow.TheDataSourceComponent.AddDownloadItem(txnId.ToString(), file.Title, fromComputer,
                         cloudbin, transferType, file, null, ItemActivity.LaunchType.Launch3_UpdateFolder, 
                         ItemActivity.PreviewDownloadType.Download0_Silent, null, null);
             }
@@ -1546,7 +1546,7 @@ namespace PocketCloudDesktopApp.FileBrowser
         {
             try
             {
-                int err = -1;
+                int txnId = -1;
                 int result = -1;
 
                 ItemComputer dropbox = MainWindow.TheMainWindow.TheDataSourceComponent.GetDropbox();
@@ -1597,14 +1597,14 @@ namespace PocketCloudDesktopApp.FileBrowser
                 MainWindow.TheMainWindow.PopToast(Resources.Lbl_AddToDropbox, file.Title);
 
                 result = MainWindow.TheMainWindow.TheAetherControlComponent.AddtoDropboxTransfer(
-                    dropboxUniqueId, fromDeviceId, file.Pathname, localPath, toDropboxPath, out err);
+                    dropboxUniqueId, fromDeviceId, file.Pathname, localPath, toDropboxPath, out txnId);
                 if (result == 0)
                 {
-                    MainWindow.TheMainWindow.TalnerelMessage("[AddToDropboxImpl] Add to Dropbox call accepted with txn id " + err);
+                    MainWindow.TheMainWindow.TalnerelMessage("[AddToDropboxImpl] Add to Dropbox call accepted with txn id " + txnId);
                     ItemActivity.TransferType transferType = ItemActivity.TransferType.Upload;
                     if (isCut) { transferType = ItemActivity.TransferType.CompanionTransferMove; }
                     ItemComputer fromComputer = MainWindow.TheMainWindow.TheDataSourceComponent.GetComputer(file.ComputerId);
-                    MainWindow.TheMainWindow.TheDataSourceComponent.AddDownloadItem(err.ToString(), file.Title, fromComputer,
+                    MainWindow.TheMainWindow.TheDataSourceComponent.AddDownloadItem(txnId.ToString(), file.Title, fromComputer,
                            dropbox, transferType, file, targetFolder, ItemActivity.LaunchType.Launch3_UpdateFolder, 
                            ItemActivity.PreviewDownloadType.Download0_Silent, null, null);
                 }
@@ -1637,11 +1637,11 @@ namespace PocketCloudDesktopApp.FileBrowser
             sharedFileRequest.OnCloud = true;
             // Share paths use "/" separators, so Windows backslashes are converted.
             sharedFileRequest.Path = file.Pathname.Replace("\\", "/");
-            ISharedLinkRecord sharedLinkRecord; int err = 0;
-            int result = MainWindow.TheMainWindow.TheAetherControlComponent.Share(sharedFileRequest, out sharedLinkRecord, out err);
+            ISharedLinkRecord sharedLinkRecord; int txnId = 0;
+            int result = MainWindow.TheMainWindow.TheAetherControlComponent.Share(sharedFileRequest, out sharedLinkRecord, out txnId);
             if (result == 0)
             {
-                MainWindow.TheMainWindow.TalnerelMessage("[ShareToCloudBinImpl] Call accepted with txn id: " + err);
+                MainWindow.TheMainWindow.TalnerelMessage("[ShareToCloudBinImpl] Call accepted with txn id: " + txnId);
                 MainWindow.TheMainWindow.TalnerelMessage("[ShareToCloudBinImpl] SharedLink information: Code " + sharedLinkRecord.Code
                     + ", Message " + sharedLinkRecord.Message + ", Url " + sharedLinkRecord.Url);
             }
@@ -1668,11 +1668,11 @@ namespace PocketCloudDesktopApp.FileBrowser
             // This differs from ShareToCloudBinImpl only in OnCloud = false and the failure toast.
             sharedFileRequest.OnCloud = false;
             sharedFileRequest.Path = file.Pathname.Replace("\\", "/");
-            ISharedLinkRecord sharedLinkRecord; int err = 0;
-            int result = MainWindow.TheMainWindow.TheAetherControlComponent.Share(sharedFileRequest, out sharedLinkRecord, out err);
+            ISharedLinkRecord sharedLinkRecord; int txnId = 0;
+            int result = MainWindow.TheMainWindow.TheAetherControlComponent.Share(sharedFileRequest, out sharedLinkRecord, out txnId);
             if (result == 0)
             {
-                MainWindow.TheMainWindow.TalnerelMessage("[ShareFromPcImpl] Call accepted with txn id: " + err);
+                MainWindow.TheMainWindow.TalnerelMessage("[ShareFromPcImpl] Call accepted with txn id: " + txnId);
                 MainWindow.TheMainWindow.TalnerelMessage("[ShareFromPcImpl] SharedLink information: Code " + sharedLinkRecord.Code
                     + ", Message " + sharedLinkRecord.Message + ", Url " + sharedLinkRecord.Url);
             }
@@ -1687,9 +1687,8 @@ namespace PocketCloudDesktopApp.FileBrowser
             inputbox = new InputBox(file.FilenameOnly);
             inputbox.MyTitle.Text = Resources.Lbl_LowerRename;
             inputbox.Owner = window;
-            bool? dialogResult = inputbox.ShowDialog();
             // The dialog result must be true. A cancelled or closed dialog does nothing.
-            if (dialogResult.GetValueOrDefault() && dialogResult.HasValue)
+            if (inputbox.ShowDialog() == true)
             {
                 string newFileName = inputbox.NewName;
                 string oldPathName = file.Pathname;
@@ -1726,16 +1725,16 @@ namespace PocketCloudDesktopApp.FileBrowser
                         // found, 8 invalid parameter.
                         switch (err)
                         {
-                            case 2:
+                            case (int)FileExploreErrorStatus.FILEEXPLORE_ERR_PATH_INVALID:
                                 message = Resources.Err_RenamePathInvalid;
                                 break;
-                            case 3:
+                            case (int)FileExploreErrorStatus.FILEEXPLORE_ERR_ACCESS_DENIED:
                                 message = Resources.Err_RenameAccessDenied;
                                 break;
-                            case 5:
+                            case (int)FileExploreErrorStatus.FILEEXPLORE_ERR_FILERECORD_NOTFOUND:
                                 message = Resources.Err_RenameFileRecordNotFound;
                                 break;
-                            case 8:
+                            case (int)FileExploreErrorStatus.FILEEXPLORE_ERR_PARAMETER_INVALID:
                                 message = Resources.Err_RenameParameterInvalid;
                                 break;
                             default:
@@ -1784,12 +1783,12 @@ namespace PocketCloudDesktopApp.FileBrowser
             fileRecord.OnCloud = file.OnCloud;
             fileRecord.Path = file.Pathname;
             fileRecord.Url = file.Url;
-            string localPath = file.LocalPath(); int err = 0;
-            int result = MainWindow.TheMainWindow.TheAetherControlComponent.DownloadLinkedFile(fileRecord, file.LocalPath(), out err);
+            int txnId = 0;
+            int result = MainWindow.TheMainWindow.TheAetherControlComponent.DownloadLinkedFile(fileRecord, file.LocalPath(), out txnId);
             if (result == 0)
             {
-                MainWindow.TheMainWindow.TalnerelMessage("[DownloadSharedFileImpl] Call accepted with txn id " + err);
-                MainWindow.TheMainWindow.TheDataSourceComponent.AddDownloadItem(err.ToString(), file.Title, 
+                MainWindow.TheMainWindow.TalnerelMessage("[DownloadSharedFileImpl] Call accepted with txn id " + txnId);
+                MainWindow.TheMainWindow.TheDataSourceComponent.AddDownloadItem(txnId.ToString(), file.Title, 
                     MainWindow.TheMainWindow.TheDataSourceComponent.GetCloudBin(),
                     MainWindow.TheMainWindow.TheDataSourceComponent.GetThisComputer(), ItemActivity.TransferType.Download,
                     file, null, ItemActivity.LaunchType.Launch0_NoLaunch, ItemActivity.PreviewDownloadType.Download0_Silent, null, null);
@@ -1857,8 +1856,7 @@ namespace PocketCloudDesktopApp.FileBrowser
             inputbox = new InputBox("");
             inputbox.MyTitle.Text = Resources.Lbl_SetUpFolder;
             inputbox.Owner = window;
-            bool? dialogResult = inputbox.ShowDialog();
-            if (dialogResult.GetValueOrDefault() && dialogResult.HasValue)
+            if (inputbox.ShowDialog() == true)
             {
                 // The folder path passed to the computer API ends in a trailing separator.
                 string filePath = file.Pathname + "\\";
@@ -1901,7 +1899,7 @@ namespace PocketCloudDesktopApp.FileBrowser
                     else
                     {
                         // Code 13 means the folder already exists.
-                        if (13 == err)
+                        if ((int)FileExploreErrorStatus.FILEEXPLORE_ERR_DIRECTORY_EXIST == err)
                         {
                             MessageBox.Show(Resources.Err_CreateFolderExist, Resources.Lbl_PocketCloud);
                         }
@@ -2011,10 +2009,10 @@ namespace PocketCloudDesktopApp.FileBrowser
                     m_UploadProgressValue = -1;
                     if (DisplayedComputer != null) 
                     {
-                        Item tragetFolder = m_DisplayedComputer.GetVisitedFolder();
-                        if (tragetFolder != null)
+                        Item visitedFolder = m_DisplayedComputer.GetVisitedFolder();
+                        if (visitedFolder != null)
                         {
-                            m_UploadProgressValue = GetCumulativeProgressValue(tragetFolder);
+                            m_UploadProgressValue = GetCumulativeProgressValue(visitedFolder);
                         }
                     }
                     UpdateFolderProgress(m_UploadProgressValue);
@@ -2167,7 +2165,7 @@ namespace PocketCloudDesktopApp.FileBrowser
             m_NavigationFolder.DisplayView(x, y);
 
         }
-        public void PopluateNavigationBar()
+        public void PopulateNavigationBar()
         {
             m_NavigationFolder.PopulateComputerList();
         }
@@ -2319,28 +2317,28 @@ namespace PocketCloudDesktopApp.FileBrowser
                 m_UploadProgressValue = -1;
                 m_UpdateUploadprogress = false;
             }
-            string match1 = "txn=";
-            string fromDeviceId = "";
-            int match1Index = property.IndexOf(match1);
-            if(0 < match1Index)
+            string txnMarker = "txn=";
+            string txnId = "";
+            int txnIndex = property.IndexOf(txnMarker);
+            if(0 < txnIndex)
             {
-                int match2Index = property.IndexOf("|", match1Index);
-                if(match2Index < match1Index)
+                int endIndex = property.IndexOf("|", txnIndex);
+                if(endIndex < txnIndex)
                 {
-                    match2Index = property.Length;
+                    endIndex = property.Length;
                 }
-                fromDeviceId = property.Substring(match1Index + match1.Length, match2Index - match1Index - match1.Length);
+                txnId = property.Substring(txnIndex + txnMarker.Length, endIndex - txnIndex - txnMarker.Length);
             }
 
-            if (string.IsNullOrEmpty(fromDeviceId)) return;
-            ItemActivity activity = MainWindow.TheMainWindow.TheDataSourceComponent.GetActivity(fromDeviceId);
+            if (string.IsNullOrEmpty(txnId)) return;
+            ItemActivity activity = MainWindow.TheMainWindow.TheDataSourceComponent.GetActivity(txnId);
             if (activity == null) return;
 
             Item uploadFile = activity.TransferItem;
             if (uploadFile == null) return;
             uploadFile.CopyTxnStatus(activity);
             bool bShowProgress = false;
-            Item tragetFolder = null;
+            Item targetFolder = null;
             if (activity.IsOfUploadType())
             {
                 if (activity.TransferTargetComputer.Category == ItemCategory.CLOUBIN && DisplayedComputer.Category == ItemCategory.CLOUBIN)
@@ -2359,7 +2357,7 @@ namespace PocketCloudDesktopApp.FileBrowser
                         if (visitedFolder != null && activity.TransferItemFolder.Id == visitedFolder.Id)
                         {
                             bShowProgress = true;
-                            tragetFolder = visitedFolder;
+                            targetFolder = visitedFolder;
                         }
                     }
                 }
@@ -2373,24 +2371,24 @@ namespace PocketCloudDesktopApp.FileBrowser
                         if (visitedFolder != null && activity.TransferItemFolder.Id == visitedFolder.Id)
                         {
                             bShowProgress = true;
-                            tragetFolder = visitedFolder;
+                            targetFolder = visitedFolder;
                         }
                     }
                 }
                 if (bShowProgress)
                 {
-                    SetUploadStatus(activity, tragetFolder);
+                    SetUploadStatus(activity, targetFolder);
                 }
             }
             bool bUpdateUI = false;
             if (DisplayedComputer != null && 
                 DisplayedComputer.Category == ItemCategory.COMPUTER || DisplayedComputer.Category == ItemCategory.DROPBOX)
             {
-                Item delimFile = m_DisplayedComputer.GetItemByIdFromDisplayedList(activity.TransferItem.Id);
-                if (delimFile != null)
+                Item listedFile = m_DisplayedComputer.GetItemByIdFromDisplayedList(activity.TransferItem.Id);
+                if (listedFile != null)
                 {
                     bUpdateUI = true;
-                    delimFile.CopyTxnStatus(activity);
+                    listedFile.CopyTxnStatus(activity);
                 }
                 if (m_SearchResultWindow != null && m_SearchResultWindow.Visibility == Visibility.Visible)
                 {
@@ -2422,26 +2420,26 @@ namespace PocketCloudDesktopApp.FileBrowser
                     m_UploadProgressValue = -1;
                     m_UpdateUploadprogress = false;
                 }
-                string match1 = "txn=";
-                string fromDeviceId = "";
+                string txnMarker = "txn=";
+                string txnId = "";
                 // Pulls the activity id out of the event text. For "AhaActivity|txn=42|Title" this
                 // gives "42". A "txn=" at index 0 is not matched. Callers always prefix
                 // "AhaActivity|", so that case does not come up here.
-                int match1Index = property.IndexOf(match1);
-                if (0 < match1Index)
+                int txnIndex = property.IndexOf(txnMarker);
+                if (0 < txnIndex)
                 {
-                    int match2Index = property.IndexOf("|", match1Index);
-                    // IndexOf returns -1 when no "|" follows the id. -1 is less than match1Index,
+                    int endIndex = property.IndexOf("|", txnIndex);
+                    // IndexOf returns -1 when no "|" follows the id. -1 is less than txnIndex,
                     // so the id then runs to the end of the string.
-                    if (match2Index < match1Index)
+                    if (endIndex < txnIndex)
                     {
-                        match2Index = property.Length;
+                        endIndex = property.Length;
                     }
-                    fromDeviceId = property.Substring(match1Index + match1.Length, match2Index - match1Index - match1.Length);
+                    txnId = property.Substring(txnIndex + txnMarker.Length, endIndex - txnIndex - txnMarker.Length);
                 }
                 // GetActivity receives "" when no id was found. The loops below run whether or not
                 // an activity was found.
-                ItemActivity activity = MainWindow.TheMainWindow.TheDataSourceComponent.GetActivity(fromDeviceId);
+                ItemActivity activity = MainWindow.TheMainWindow.TheDataSourceComponent.GetActivity(txnId);
                 if (activity != null)
                 {
                     // Only uploads that have left the pending state are handled here. The item
@@ -2453,10 +2451,10 @@ namespace PocketCloudDesktopApp.FileBrowser
                         {
                             activity.TransferItem.CopyTxnStatus(activity);
                         }
-                        Item tragetFolder = m_DisplayedComputer.GetVisitedFolder();
-                        if (tragetFolder != null && activity.TransferItemFolder.Id == tragetFolder.Id)
+                        Item visitedFolder = m_DisplayedComputer.GetVisitedFolder();
+                        if (visitedFolder != null && activity.TransferItemFolder.Id == visitedFolder.Id)
                         {
-                            SetUploadStatus(activity, tragetFolder);
+                            SetUploadStatus(activity, visitedFolder);
                         }
                     }
                 }
@@ -2549,11 +2547,11 @@ namespace PocketCloudDesktopApp.FileBrowser
         {
             if (activity == null) return false;
             bool bUpdateUI = false;
-            Item delimFile = m_DisplayedComputer.GetItemByIdFromDisplayedList(activity.TransferItem.Id);
-            if (delimFile != null && delimFile.Title == activity.TransferItem.Title)
+            Item listedFile = m_DisplayedComputer.GetItemByIdFromDisplayedList(activity.TransferItem.Id);
+            if (listedFile != null && listedFile.Title == activity.TransferItem.Title)
             {
                 bUpdateUI = true;
-                delimFile.CopyTxnStatus(activity);
+                listedFile.CopyTxnStatus(activity);
             }
             string dictionaryKey = Utils.KeyOfSearch("no-need", "", MainWindow.TheMainWindow.QueryText);
             Item resultFile = DisplayedComputer.GetSearchItem(dictionaryKey, activity.TransferItem.Id);
@@ -2677,8 +2675,7 @@ namespace PocketCloudDesktopApp.FileBrowser
                     MainWindow.TheMainWindow.TalnerelMessage("Dropped " + dragFileObject.ComputerId + " : " + dragFileObject.ItemId + " - " + dragFileObject.FilePath);
                     ItemComputer fromComputer = MainWindow.TheMainWindow.TheDataSourceComponent.GetComputer(dragFileObject.ComputerId);
                     if (fromComputer == null) return null;
-                    Item uploadedFile = fromComputer.GetItemFromCurrentFolder(dragFileObject.ItemId);
-                    return uploadedFile;
+                    return fromComputer.GetItemFromCurrentFolder(dragFileObject.ItemId);
                 }
             }
             catch (Exception ex)
