@@ -511,7 +511,7 @@ namespace AetherHelperLib
                     }
                 }
                 else
-                    return -108;
+                    return CompanionErrors.ERR_DIRECTORY_EXIST;
             }
             catch { }
 
