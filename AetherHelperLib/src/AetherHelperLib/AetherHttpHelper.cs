@@ -23,9 +23,9 @@ namespace AetherHelperLib
         /// </summary>
         public int HttpGetSynchronous(string url) {
             try {
-                HttpWebRequest b = (HttpWebRequest)WebRequest.Create(url);
-                b.UserAgent = userAgent;
-                b.GetResponse().Close();
+                HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url);
+                request.UserAgent = userAgent;
+                request.GetResponse().Close();
                 return 0;
             }
             catch {
@@ -38,9 +38,9 @@ namespace AetherHelperLib
         /// discarded.
         /// </summary>
         private void FinishWebRequest(IAsyncResult result) {
-            var w = result.AsyncState as HttpWebRequest;
+            var request = result.AsyncState as HttpWebRequest;
             try {
-                w.EndGetResponse(result).Close();
+                request.EndGetResponse(result).Close();
             }
             catch {
             }
@@ -52,9 +52,9 @@ namespace AetherHelperLib
         /// </summary>
         public int HttpGetAsynchronous(string url) {
             try {
-                HttpWebRequest b = (HttpWebRequest)WebRequest.Create(url);
-                b.UserAgent = userAgent;
-                b.BeginGetResponse(new AsyncCallback(FinishWebRequest), b);
+                HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url);
+                request.UserAgent = userAgent;
+                request.BeginGetResponse(new AsyncCallback(FinishWebRequest), request);
                 return 0;
             }
             catch {
@@ -67,24 +67,24 @@ namespace AetherHelperLib
         /// </summary>
         public int HttpPostSynchronous(string url, string message) {
             try {
-                HttpWebRequest b = (HttpWebRequest)WebRequest.Create(url);
-                b.UserAgent = userAgent;
-                b.Method = "POST";
+                HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url);
+                request.UserAgent = userAgent;
+                request.Method = "POST";
                 byte[] bytes = Encoding.UTF8.GetBytes(message);
-                b.ContentType = "application/x-www-form-urlencoded";
+                request.ContentType = "application/x-www-form-urlencoded";
                 // ContentLength counts UTF-8 bytes, not characters, so a message with non-ASCII
                 // text still matches the body length.
-                b.ContentLength = bytes.Length;
-                Stream e = b.GetRequestStream();
-                e.Write(bytes, 0, bytes.Length);
-                e.Close();
-                WebResponse w = (WebResponse)b.GetResponse();
-                e = w.GetResponseStream();
-                StreamReader r = new StreamReader(e);
-                String resp = r.ReadToEnd();
-                r.Close();
-                e.Close();
-                w.Close();
+                request.ContentLength = bytes.Length;
+                Stream stream = request.GetRequestStream();
+                stream.Write(bytes, 0, bytes.Length);
+                stream.Close();
+                WebResponse response = (WebResponse)request.GetResponse();
+                stream = response.GetResponseStream();
+                StreamReader reader = new StreamReader(stream);
+                String resp = reader.ReadToEnd();
+                reader.Close();
+                stream.Close();
+                response.Close();
                 return 0;
             }
             catch {
@@ -179,12 +179,12 @@ namespace AetherHelperLib
         /// send failures after this point are never reported.
         /// </summary>
         public int HttpPostAsynchronous(string url, string message) {
-                HttpWebRequest b = (HttpWebRequest)WebRequest.Create(url);
-                b.UserAgent = userAgent;
-                b.ContentType = "text/plain;charset=utf-8";
-                b.Method = "POST";
-                var pp = new PostAsyncParams(b, message);
-                b.BeginGetRequestStream(new AsyncCallback(GetRequestStreamCallback), pp);
+                HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url);
+                request.UserAgent = userAgent;
+                request.ContentType = "text/plain;charset=utf-8";
+                request.Method = "POST";
+                var postParams = new PostAsyncParams(request, message);
+                request.BeginGetRequestStream(new AsyncCallback(GetRequestStreamCallback), postParams);
 
             return 0;
         }
@@ -197,15 +197,15 @@ namespace AetherHelperLib
         {
             try
             {
-                HttpWebRequest b = (HttpWebRequest)WebRequest.Create(url);
-                b.UserAgent = userAgent;
-                WebResponse w = (WebResponse)b.GetResponse();
-                Stream e = w.GetResponseStream();
-                StreamReader r = new StreamReader(e);
-                String result = r.ReadToEnd();
-                e.Close();
-                r.Close();
-                w.Close();
+                HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url);
+                request.UserAgent = userAgent;
+                WebResponse response = (WebResponse)request.GetResponse();
+                Stream stream = response.GetResponseStream();
+                StreamReader reader = new StreamReader(stream);
+                String result = reader.ReadToEnd();
+                stream.Close();
+                reader.Close();
+                response.Close();
                 return result;
             }
             catch (Exception e)
@@ -249,21 +249,21 @@ namespace AetherHelperLib
         {
             try
             {
-                HttpWebRequest b = (HttpWebRequest)WebRequest.Create(url);
-                b.UserAgent = userAgent;
+                HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url);
+                request.UserAgent = userAgent;
                 // Each entry is set by indexer, so a later key replaces an earlier value;
                 // restricted headers make the setter throw, and the catch returns null.
                 foreach (KeyValuePair<string, string> t in header)
                 {
-                    b.Headers[t.Key] = t.Value;
+                    request.Headers[t.Key] = t.Value;
                 }
-                WebResponse w = (WebResponse)b.GetResponse();
-                Stream e = w.GetResponseStream();
-                StreamReader r = new StreamReader(e);
-                String result = r.ReadToEnd();
-                e.Close();
-                r.Close();
-                w.Close();
+                WebResponse response = (WebResponse)request.GetResponse();
+                Stream stream = response.GetResponseStream();
+                StreamReader reader = new StreamReader(stream);
+                String result = reader.ReadToEnd();
+                stream.Close();
+                reader.Close();
+                response.Close();
                 return result;
             }
             catch (WebException e) {
@@ -281,22 +281,22 @@ namespace AetherHelperLib
         {
             try
             {
-                HttpWebRequest b = (HttpWebRequest)WebRequest.Create(url);
-                b.UserAgent = userAgent;
-                b.Method = "POST";
+                HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url);
+                request.UserAgent = userAgent;
+                request.Method = "POST";
                 byte[] bytes = Encoding.UTF8.GetBytes(message);
-                b.ContentType = "application/x-www-form-urlencoded";
-                b.ContentLength = bytes.Length;
-                Stream e = b.GetRequestStream();
-                e.Write(bytes, 0, bytes.Length);
-                e.Close();
-                WebResponse w = (WebResponse)b.GetResponse();
-                e = w.GetResponseStream();
-                StreamReader r = new StreamReader(e);
-                String resp = r.ReadToEnd();
-                r.Close();
-                e.Close();
-                w.Close();
+                request.ContentType = "application/x-www-form-urlencoded";
+                request.ContentLength = bytes.Length;
+                Stream stream = request.GetRequestStream();
+                stream.Write(bytes, 0, bytes.Length);
+                stream.Close();
+                WebResponse response = (WebResponse)request.GetResponse();
+                stream = response.GetResponseStream();
+                StreamReader reader = new StreamReader(stream);
+                String resp = reader.ReadToEnd();
+                reader.Close();
+                stream.Close();
+                response.Close();
                 return resp;
             }
             catch
@@ -313,26 +313,26 @@ namespace AetherHelperLib
         {
             try
             {
-                HttpWebRequest b = (HttpWebRequest)WebRequest.Create(url);
-                b.UserAgent = userAgent;
-                b.Method = "POST";
+                HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url);
+                request.UserAgent = userAgent;
+                request.Method = "POST";
                 foreach (KeyValuePair<string, string> t in header)
                 {
-                    b.Headers[t.Key] = t.Value;
+                    request.Headers[t.Key] = t.Value;
                 }
                 byte[] bytes = Encoding.UTF8.GetBytes(message);
-                b.ContentType = "application/json";
-                b.ContentLength = bytes.Length;
-                Stream e = b.GetRequestStream();
-                e.Write(bytes, 0, bytes.Length);
-                e.Close();
-                WebResponse w = (WebResponse)b.GetResponse();
-                e = w.GetResponseStream();
-                StreamReader r = new StreamReader(e);
-                String resp = r.ReadToEnd();
-                r.Close();
-                e.Close();
-                w.Close();
+                request.ContentType = "application/json";
+                request.ContentLength = bytes.Length;
+                Stream stream = request.GetRequestStream();
+                stream.Write(bytes, 0, bytes.Length);
+                stream.Close();
+                WebResponse response = (WebResponse)request.GetResponse();
+                stream = response.GetResponseStream();
+                StreamReader reader = new StreamReader(stream);
+                String resp = reader.ReadToEnd();
+                reader.Close();
+                stream.Close();
+                response.Close();
                 return resp;
             }
             catch (WebException e) {
@@ -352,9 +352,9 @@ namespace AetherHelperLib
         {
             try
             {
-                HttpWebRequest b = (HttpWebRequest)WebRequest.Create(url);
-                b.UserAgent = userAgent;
-                b.Method = "POST";
+                HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url);
+                request.UserAgent = userAgent;
+                request.Method = "POST";
 
                 // Header failures are swallowed, so the request is still sent with whatever
                 // headers were set before the failing one.
@@ -364,7 +364,7 @@ namespace AetherHelperLib
                     {
                         foreach (KeyValuePair<string, string> t in header)
                         {
-                            b.Headers[t.Key] = t.Value;
+                            request.Headers[t.Key] = t.Value;
                         }
                     }
                 }
@@ -380,20 +380,20 @@ namespace AetherHelperLib
                 // Drops the trailing separator; an empty formparams gives an empty body.
                 var data = SendString.TrimEnd('&');
                 byte[] bytes = Encoding.UTF8.GetBytes(data);
-                b.ContentType = "application/x-www-form-urlencoded";
-                b.ContentLength = bytes.Length;
+                request.ContentType = "application/x-www-form-urlencoded";
+                request.ContentLength = bytes.Length;
 
-                Stream e = b.GetRequestStream();
-                e.Write(bytes, 0, bytes.Length);
-                e.Close();
+                Stream stream = request.GetRequestStream();
+                stream.Write(bytes, 0, bytes.Length);
+                stream.Close();
 
-                WebResponse w = (WebResponse)b.GetResponse();
-                e = w.GetResponseStream();
-                StreamReader r = new StreamReader(e);
-                String resp = r.ReadToEnd();
-                r.Close();
-                e.Close();
-                w.Close();
+                WebResponse response = (WebResponse)request.GetResponse();
+                stream = response.GetResponseStream();
+                StreamReader reader = new StreamReader(stream);
+                String resp = reader.ReadToEnd();
+                reader.Close();
+                stream.Close();
+                response.Close();
                 return resp;
             }
             catch
