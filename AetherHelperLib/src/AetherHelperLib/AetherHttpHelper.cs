@@ -78,7 +78,7 @@ namespace AetherHelperLib
                 Stream stream = request.GetRequestStream();
                 stream.Write(bytes, 0, bytes.Length);
                 stream.Close();
-                WebResponse response = (WebResponse)request.GetResponse();
+                WebResponse response = request.GetResponse();
                 stream = response.GetResponseStream();
                 StreamReader reader = new StreamReader(stream);
                 String resp = reader.ReadToEnd();
@@ -199,7 +199,7 @@ namespace AetherHelperLib
             {
                 HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url);
                 request.UserAgent = userAgent;
-                WebResponse response = (WebResponse)request.GetResponse();
+                WebResponse response = request.GetResponse();
                 Stream stream = response.GetResponseStream();
                 StreamReader reader = new StreamReader(stream);
                 String result = reader.ReadToEnd();
@@ -257,7 +257,7 @@ namespace AetherHelperLib
                 {
                     request.Headers[t.Key] = t.Value;
                 }
-                WebResponse response = (WebResponse)request.GetResponse();
+                WebResponse response = request.GetResponse();
                 Stream stream = response.GetResponseStream();
                 StreamReader reader = new StreamReader(stream);
                 String result = reader.ReadToEnd();
@@ -290,7 +290,7 @@ namespace AetherHelperLib
                 Stream stream = request.GetRequestStream();
                 stream.Write(bytes, 0, bytes.Length);
                 stream.Close();
-                WebResponse response = (WebResponse)request.GetResponse();
+                WebResponse response = request.GetResponse();
                 stream = response.GetResponseStream();
                 StreamReader reader = new StreamReader(stream);
                 String resp = reader.ReadToEnd();
@@ -326,7 +326,7 @@ namespace AetherHelperLib
                 Stream stream = request.GetRequestStream();
                 stream.Write(bytes, 0, bytes.Length);
                 stream.Close();
-                WebResponse response = (WebResponse)request.GetResponse();
+                WebResponse response = request.GetResponse();
                 stream = response.GetResponseStream();
                 StreamReader reader = new StreamReader(stream);
                 String resp = reader.ReadToEnd();
@@ -387,7 +387,7 @@ namespace AetherHelperLib
                 stream.Write(bytes, 0, bytes.Length);
                 stream.Close();
 
-                WebResponse response = (WebResponse)request.GetResponse();
+                WebResponse response = request.GetResponse();
                 stream = response.GetResponseStream();
                 StreamReader reader = new StreamReader(stream);
                 String resp = reader.ReadToEnd();
