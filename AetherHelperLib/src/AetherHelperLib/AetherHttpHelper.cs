@@ -403,10 +403,10 @@ namespace AetherHelperLib
         }
         
         /// <summary>
-        /// Listener signature for file transfers: errror is 0 or -1, and complete is true only on
+        /// Listener signature for file transfers: error is 0 or -1, and complete is true only on
         /// the final call, which passes 0 for both byte counts.
         /// </summary>
-        public delegate void AetherHttpTransactionStatus(string transid, int errror, long bytesreceived, long totalbytes, bool complete);
+        public delegate void AetherHttpTransactionStatus(string transid, int error, long bytesreceived, long totalbytes, bool complete);
 
         /// <summary>
         /// Starts a background download and returns 0 at once; a transid already in webclients
