@@ -295,7 +295,6 @@ namespace AetherHelperLib
 
                 // Only hidden, archive, read-only and system flags are mapped, and only the first
                 // that is set is reported; any other attributes give 0.
-                int returnattr = 0;
                 if ((attr & FileAttributes.Hidden) == FileAttributes.Hidden)
                 {
                     return AetherHelperFileAttribute.FILEATTR_HIDDEN;
@@ -313,7 +312,7 @@ namespace AetherHelperLib
                     return AetherHelperFileAttribute.FILEATTR_SYSTEM;
                 }
 
-                return (AetherHelperFileAttribute)returnattr;
+                return AetherHelperFileAttribute.FILEATTR_NORMAL;
             }
             catch (System.Exception)
             {
