@@ -227,7 +227,7 @@ namespace Dropbox
 
             if (offset != 0)
             {
-                fileStream.Seek((long)offset, SeekOrigin.Begin);
+                fileStream.Seek(offset, SeekOrigin.Begin);
             }
 
             try
