@@ -27,8 +27,7 @@ namespace AetherHelperLib
                     memoryGraphics.CopyFromScreen(0, 0, 0, 0, screenDump.Size);
 
                     // Resize image
-                    Bitmap resized = new Bitmap(screenDump, width, height);
-                    return resized;
+                    return new Bitmap(screenDump, width, height);
                 }
             }
             catch (System.Exception ex)
