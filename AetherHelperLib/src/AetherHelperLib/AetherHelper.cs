@@ -828,14 +828,14 @@ namespace AetherHelperLib
             }
             catch { }
 
-            ZipFileOperations wfo = new ZipFileOperations();
-            return wfo.ZipFile(sourceFolder);
+            ZipFileOperations zfo = new ZipFileOperations();
+            return zfo.ZipFile(sourceFolder);
         }
 
         public int UnzipFile(string zipFile, string targetFile)
         {
-            ZipFileOperations wfo = new ZipFileOperations();
-            return wfo.UnzipFile(zipFile, targetFile);
+            ZipFileOperations zfo = new ZipFileOperations();
+            return zfo.UnzipFile(zipFile, targetFile);
         }
 
         public int GetPrinterList(ref List<string> results)
