@@ -89,11 +89,11 @@ namespace AetherHelperLib
             return appconfig.ReadSettings("TalnerelWebUrl");
         }
 
-        private bool IsSearchFoldersAccessible(List<string> foldername)
+        private bool IsSearchFoldersAccessible(List<string> folders)
         {
             try
             {
-                foreach(string folder in foldername)
+                foreach(string folder in folders)
                     if(Directory.Exists(folder) == false)
                         return false;
             }
