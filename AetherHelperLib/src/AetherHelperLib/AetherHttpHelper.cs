@@ -228,11 +228,9 @@ namespace AetherHelperLib
                     if (url.Contains("/rw_list?index=") || url.Contains("/rw_wake?index=") || url.Contains("/rw_state?index="))
                     {
                         var httpError = "[" + ((int)httpWebResponse.StatusCode) + "]" + Reader.ReadToEnd();
-                        var jsonError = "{\"error\":\"" + httpError + "\"}";
-                        return jsonError;
+                        return "{\"error\":\"" + httpError + "\"}";
                     }
-                    var result = Reader.ReadToEnd();
-                    return result;
+                    return Reader.ReadToEnd();
                 }
 
             }
@@ -462,8 +460,7 @@ namespace AetherHelperLib
         /// after a failure or cancel.
         /// </summary>
         private void web_client_DownloadFileCompleted(object sender, AsyncCompletedEventArgs e) {
-            TransactionParams triparam = null;
-            triparam = (TransactionParams)e.UserState;
+            TransactionParams triparam = (TransactionParams)e.UserState;
             try
             {
                 Int32 error_ = 0;
@@ -638,8 +635,7 @@ namespace AetherHelperLib
         /// </summary>
         private void web_client_UploadFileCompleted(object sender, UploadFileCompletedEventArgs e)
         {
-            TransactionParams triparam = null;
-            triparam = (TransactionParams)e.UserState;
+            TransactionParams triparam = (TransactionParams)e.UserState;
             try
             {
                 Int32 error_ = 0;
@@ -710,9 +706,7 @@ namespace AetherHelperLib
         /// </summary>
         private void web_client_UploadFileCompleted4Dropbox(global::Dropbox.AsyncCompletedEventArgs4Dropbox e)
         {
-            TransactionParams triparam = null;
-
-            triparam = (TransactionParams)e.UserState;
+            TransactionParams triparam = (TransactionParams)e.UserState;
 
             try
             {
