@@ -445,8 +445,7 @@ namespace AetherHelperLib
                 DateTime dtStart = new DateTime(1970, 1, 1, 0, 0, 0);
                 FileInfo info = new FileInfo(filepath);
                 TimeSpan ts = info.LastWriteTime - dtStart;
-                string time = ((UInt64)ts.TotalSeconds).ToString();
-                return time;
+                return ((UInt64)ts.TotalSeconds).ToString();
             }
             catch (System.Exception)
             {
