@@ -86,8 +86,7 @@ namespace PocketCloudCommonCode
                 string value = GetValueFromConfigFile(key);
                 if (!string.IsNullOrEmpty(value))
                 {
-                    int intval = Int32.Parse(value);
-                    return intval;
+                    return Int32.Parse(value);
                 }
             }
             catch
