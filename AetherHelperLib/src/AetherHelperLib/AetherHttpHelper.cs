@@ -100,10 +100,10 @@ namespace AetherHelperLib
         {
             try
             {
-                HttpWebRequest httpWebRequest1 = (HttpWebRequest)asynchronousResult.AsyncState;
-                httpWebRequest1.UserAgent = userAgent;
+                HttpWebRequest httpWebRequest = (HttpWebRequest)asynchronousResult.AsyncState;
+                httpWebRequest.UserAgent = userAgent;
                 // End the operation
-                HttpWebResponse httpResponse = (HttpWebResponse)httpWebRequest1.EndGetResponse(asynchronousResult);
+                HttpWebResponse httpResponse = (HttpWebResponse)httpWebRequest.EndGetResponse(asynchronousResult);
                 Stream responseStream = httpResponse.GetResponseStream();
                 StreamReader streamRead = new StreamReader(responseStream);
                 streamRead.ReadToEnd();
