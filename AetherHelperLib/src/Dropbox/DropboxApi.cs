@@ -98,9 +98,9 @@ namespace Dropbox
              {
                  try
                  {
-                     var t_fileStream = new FileStream(local_filename, FileMode.Open, FileAccess.Read);
-                     long fileLength_ = t_fileStream.Length;
-                     t_fileStream.Close();
+                     var fileStream = new FileStream(local_filename, FileMode.Open, FileAccess.Read);
+                     long fileLength = fileStream.Length;
+                     fileStream.Close();
 
                      int bytes = 0;
 
@@ -114,7 +114,7 @@ namespace Dropbox
                      // Loops on the server's offset, not on bytes sent, so a chunk the server only
                      // partly accepts is resent from that point. Example: a 2.5 MB file gives
                      // chunks at 0, 1048576 and 2097152.
-                     while (bytes < fileLength_ )
+                     while (bytes < fileLength )
                      {
                          token.ThrowIfCancellationRequested();
 
@@ -247,8 +247,8 @@ namespace Dropbox
                     {
                         // Progress counts the whole file, so chunk bytes are added to offset.
                         // Example: 256 KB into the chunk at 1048576 reports 1310720.
-                        UploadProgressChangedEventArgs4Dropbox pro = new UploadProgressChangedEventArgs4Dropbox(bytesUpload + offset, fileSize, user_token_);
-                        UploadProgressChanged(pro);
+                        UploadProgressChangedEventArgs4Dropbox progress = new UploadProgressChangedEventArgs4Dropbox(bytesUpload + offset, fileSize, user_token_);
+                        UploadProgressChanged(progress);
                     }
                 }
                 fileStream.Close();
