@@ -47,14 +47,14 @@ namespace Dropbox
             {
                 // Each piece must split into exactly one key and one value on colon-space; a value
                 // holding ": " makes the whole decode fail.
-                String[] arr = fields[i].Split(new string[] { ": " }, StringSplitOptions.RemoveEmptyEntries);
-                if (2 != arr.Count())
+                String[] keyValue = fields[i].Split(new string[] { ": " }, StringSplitOptions.RemoveEmptyEntries);
+                if (2 != keyValue.Count())
                 {
                     return false;
                 }
 
-                string key = arr[0];
-                string value = arr[1];
+                string key = keyValue[0];
+                string value = keyValue[1];
 
                 if (!Purify(ref key) || !Purify(ref value))
                 {
@@ -96,24 +96,24 @@ namespace Dropbox
         /// </summary>
         private static bool Purify(ref string input)
         {
-            int p1 = input.IndexOf('\"');
-            if (-1 == p1)
+            int start = input.IndexOf('\"');
+            if (-1 == start)
             {
                 input = input.Replace(" ", "");
                 input = input.Replace("}", "");
                 return true;
             }
 
-            int p2 = input.LastIndexOf('\"');
+            int end = input.LastIndexOf('\"');
             // 过滤错误的数据
-            if ( (p1 == p2) || (-1 == p2))
+            if ( (start == end) || (-1 == end))
             {
                 // With only one quote, as when the split consumed the closing quote, take
                 // everything after it to the end.
-                p2 = input.Length;
+                end = input.Length;
             }
 
-            input = input.Substring(p1 + 1, p2 - p1 - 1);
+            input = input.Substring(start + 1, end - start - 1);
             return true;
         }
     }
