@@ -271,10 +271,7 @@ namespace AetherHelperLib
             }
             string numberstring = filename.Substring(index + 1, index_end - index - 1);
             int result = 0;
-            bool isnumber;
-
-            isnumber = int.TryParse(numberstring, out result);
-            if (isnumber)
+            if (int.TryParse(numberstring, out result))
             {
                 return filename.Substring(0, index);
             }
