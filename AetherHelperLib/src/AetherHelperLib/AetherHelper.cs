@@ -89,11 +89,11 @@ namespace AetherHelperLib
             return appconfig.ReadSettings("TalnerelWebUrl");
         }
 
-        private bool IsSearchFoldersAccessible(List<string> foldername)
+        private bool IsSearchFoldersAccessible(List<string> folders)
         {
             try
             {
-                foreach(string folder in foldername)
+                foreach(string folder in folders)
                     if(Directory.Exists(folder) == false)
                         return false;
             }
@@ -511,7 +511,7 @@ namespace AetherHelperLib
                     }
                 }
                 else
-                    return -108;
+                    return CompanionErrors.ERR_DIRECTORY_EXIST;
             }
             catch { }
 
@@ -828,14 +828,14 @@ namespace AetherHelperLib
             }
             catch { }
 
-            ZipFileOperations wfo = new ZipFileOperations();
-            return wfo.ZipFile(sourceFolder);
+            ZipFileOperations zfo = new ZipFileOperations();
+            return zfo.ZipFile(sourceFolder);
         }
 
         public int UnzipFile(string zipFile, string targetFile)
         {
-            ZipFileOperations wfo = new ZipFileOperations();
-            return wfo.UnzipFile(zipFile, targetFile);
+            ZipFileOperations zfo = new ZipFileOperations();
+            return zfo.UnzipFile(zipFile, targetFile);
         }
 
         public int GetPrinterList(ref List<string> results)

@@ -23,9 +23,9 @@ namespace AetherHelperLib
         /// </summary>
         public int HttpGetSynchronous(string url) {
             try {
-                HttpWebRequest b = (HttpWebRequest)WebRequest.Create(url);
-                b.UserAgent = userAgent;
-                b.GetResponse().Close();
+                HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url);
+                request.UserAgent = userAgent;
+                request.GetResponse().Close();
                 return 0;
             }
             catch {
@@ -38,9 +38,9 @@ namespace AetherHelperLib
         /// discarded.
         /// </summary>
         private void FinishWebRequest(IAsyncResult result) {
-            var w = result.AsyncState as HttpWebRequest;
+            var request = result.AsyncState as HttpWebRequest;
             try {
-                w.EndGetResponse(result).Close();
+                request.EndGetResponse(result).Close();
             }
             catch {
             }
@@ -52,9 +52,9 @@ namespace AetherHelperLib
         /// </summary>
         public int HttpGetAsynchronous(string url) {
             try {
-                HttpWebRequest b = (HttpWebRequest)WebRequest.Create(url);
-                b.UserAgent = userAgent;
-                b.BeginGetResponse(new AsyncCallback(FinishWebRequest), b);
+                HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url);
+                request.UserAgent = userAgent;
+                request.BeginGetResponse(new AsyncCallback(FinishWebRequest), request);
                 return 0;
             }
             catch {
@@ -67,24 +67,24 @@ namespace AetherHelperLib
         /// </summary>
         public int HttpPostSynchronous(string url, string message) {
             try {
-                HttpWebRequest b = (HttpWebRequest)WebRequest.Create(url);
-                b.UserAgent = userAgent;
-                b.Method = "POST";
+                HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url);
+                request.UserAgent = userAgent;
+                request.Method = "POST";
                 byte[] bytes = Encoding.UTF8.GetBytes(message);
-                b.ContentType = "application/x-www-form-urlencoded";
+                request.ContentType = "application/x-www-form-urlencoded";
                 // ContentLength counts UTF-8 bytes, not characters, so a message with non-ASCII
                 // text still matches the body length.
-                b.ContentLength = bytes.Length;
-                Stream e = b.GetRequestStream();
-                e.Write(bytes, 0, bytes.Length);
-                e.Close();
-                WebResponse w = (WebResponse)b.GetResponse();
-                e = w.GetResponseStream();
-                StreamReader r = new StreamReader(e);
-                String resp = r.ReadToEnd();
-                r.Close();
-                e.Close();
-                w.Close();
+                request.ContentLength = bytes.Length;
+                Stream stream = request.GetRequestStream();
+                stream.Write(bytes, 0, bytes.Length);
+                stream.Close();
+                WebResponse response = request.GetResponse();
+                stream = response.GetResponseStream();
+                StreamReader reader = new StreamReader(stream);
+                String resp = reader.ReadToEnd();
+                reader.Close();
+                stream.Close();
+                response.Close();
                 return 0;
             }
             catch {
@@ -100,10 +100,10 @@ namespace AetherHelperLib
         {
             try
             {
-                HttpWebRequest httpWebRequest1 = (HttpWebRequest)asynchronousResult.AsyncState;
-                httpWebRequest1.UserAgent = userAgent;
+                HttpWebRequest httpWebRequest = (HttpWebRequest)asynchronousResult.AsyncState;
+                httpWebRequest.UserAgent = userAgent;
                 // End the operation
-                HttpWebResponse httpResponse = (HttpWebResponse)httpWebRequest1.EndGetResponse(asynchronousResult);
+                HttpWebResponse httpResponse = (HttpWebResponse)httpWebRequest.EndGetResponse(asynchronousResult);
                 Stream responseStream = httpResponse.GetResponseStream();
                 StreamReader streamRead = new StreamReader(responseStream);
                 streamRead.ReadToEnd();
@@ -179,12 +179,12 @@ namespace AetherHelperLib
         /// send failures after this point are never reported.
         /// </summary>
         public int HttpPostAsynchronous(string url, string message) {
-                HttpWebRequest b = (HttpWebRequest)WebRequest.Create(url);
-                b.UserAgent = userAgent;
-                b.ContentType = "text/plain;charset=utf-8";
-                b.Method = "POST";
-                var pp = new PostAsyncParams(b, message);
-                b.BeginGetRequestStream(new AsyncCallback(GetRequestStreamCallback), pp);
+                HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url);
+                request.UserAgent = userAgent;
+                request.ContentType = "text/plain;charset=utf-8";
+                request.Method = "POST";
+                var postParams = new PostAsyncParams(request, message);
+                request.BeginGetRequestStream(new AsyncCallback(GetRequestStreamCallback), postParams);
 
             return 0;
         }
@@ -197,15 +197,15 @@ namespace AetherHelperLib
         {
             try
             {
-                HttpWebRequest b = (HttpWebRequest)WebRequest.Create(url);
-                b.UserAgent = userAgent;
-                WebResponse w = (WebResponse)b.GetResponse();
-                Stream e = w.GetResponseStream();
-                StreamReader r = new StreamReader(e);
-                String result = r.ReadToEnd();
-                e.Close();
-                r.Close();
-                w.Close();
+                HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url);
+                request.UserAgent = userAgent;
+                WebResponse response = request.GetResponse();
+                Stream stream = response.GetResponseStream();
+                StreamReader reader = new StreamReader(stream);
+                String result = reader.ReadToEnd();
+                stream.Close();
+                reader.Close();
+                response.Close();
                 return result;
             }
             catch (Exception e)
@@ -228,11 +228,9 @@ namespace AetherHelperLib
                     if (url.Contains("/rw_list?index=") || url.Contains("/rw_wake?index=") || url.Contains("/rw_state?index="))
                     {
                         var httpError = "[" + ((int)httpWebResponse.StatusCode) + "]" + Reader.ReadToEnd();
-                        var jsonError = "{\"error\":\"" + httpError + "\"}";
-                        return jsonError;
+                        return "{\"error\":\"" + httpError + "\"}";
                     }
-                    var result = Reader.ReadToEnd();
-                    return result;
+                    return Reader.ReadToEnd();
                 }
 
             }
@@ -249,21 +247,21 @@ namespace AetherHelperLib
         {
             try
             {
-                HttpWebRequest b = (HttpWebRequest)WebRequest.Create(url);
-                b.UserAgent = userAgent;
+                HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url);
+                request.UserAgent = userAgent;
                 // Each entry is set by indexer, so a later key replaces an earlier value;
                 // restricted headers make the setter throw, and the catch returns null.
                 foreach (KeyValuePair<string, string> t in header)
                 {
-                    b.Headers[t.Key] = t.Value;
+                    request.Headers[t.Key] = t.Value;
                 }
-                WebResponse w = (WebResponse)b.GetResponse();
-                Stream e = w.GetResponseStream();
-                StreamReader r = new StreamReader(e);
-                String result = r.ReadToEnd();
-                e.Close();
-                r.Close();
-                w.Close();
+                WebResponse response = request.GetResponse();
+                Stream stream = response.GetResponseStream();
+                StreamReader reader = new StreamReader(stream);
+                String result = reader.ReadToEnd();
+                stream.Close();
+                reader.Close();
+                response.Close();
                 return result;
             }
             catch (WebException e) {
@@ -281,22 +279,22 @@ namespace AetherHelperLib
         {
             try
             {
-                HttpWebRequest b = (HttpWebRequest)WebRequest.Create(url);
-                b.UserAgent = userAgent;
-                b.Method = "POST";
+                HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url);
+                request.UserAgent = userAgent;
+                request.Method = "POST";
                 byte[] bytes = Encoding.UTF8.GetBytes(message);
-                b.ContentType = "application/x-www-form-urlencoded";
-                b.ContentLength = bytes.Length;
-                Stream e = b.GetRequestStream();
-                e.Write(bytes, 0, bytes.Length);
-                e.Close();
-                WebResponse w = (WebResponse)b.GetResponse();
-                e = w.GetResponseStream();
-                StreamReader r = new StreamReader(e);
-                String resp = r.ReadToEnd();
-                r.Close();
-                e.Close();
-                w.Close();
+                request.ContentType = "application/x-www-form-urlencoded";
+                request.ContentLength = bytes.Length;
+                Stream stream = request.GetRequestStream();
+                stream.Write(bytes, 0, bytes.Length);
+                stream.Close();
+                WebResponse response = request.GetResponse();
+                stream = response.GetResponseStream();
+                StreamReader reader = new StreamReader(stream);
+                String resp = reader.ReadToEnd();
+                reader.Close();
+                stream.Close();
+                response.Close();
                 return resp;
             }
             catch
@@ -313,26 +311,26 @@ namespace AetherHelperLib
         {
             try
             {
-                HttpWebRequest b = (HttpWebRequest)WebRequest.Create(url);
-                b.UserAgent = userAgent;
-                b.Method = "POST";
+                HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url);
+                request.UserAgent = userAgent;
+                request.Method = "POST";
                 foreach (KeyValuePair<string, string> t in header)
                 {
-                    b.Headers[t.Key] = t.Value;
+                    request.Headers[t.Key] = t.Value;
                 }
                 byte[] bytes = Encoding.UTF8.GetBytes(message);
-                b.ContentType = "application/json";
-                b.ContentLength = bytes.Length;
-                Stream e = b.GetRequestStream();
-                e.Write(bytes, 0, bytes.Length);
-                e.Close();
-                WebResponse w = (WebResponse)b.GetResponse();
-                e = w.GetResponseStream();
-                StreamReader r = new StreamReader(e);
-                String resp = r.ReadToEnd();
-                r.Close();
-                e.Close();
-                w.Close();
+                request.ContentType = "application/json";
+                request.ContentLength = bytes.Length;
+                Stream stream = request.GetRequestStream();
+                stream.Write(bytes, 0, bytes.Length);
+                stream.Close();
+                WebResponse response = request.GetResponse();
+                stream = response.GetResponseStream();
+                StreamReader reader = new StreamReader(stream);
+                String resp = reader.ReadToEnd();
+                reader.Close();
+                stream.Close();
+                response.Close();
                 return resp;
             }
             catch (WebException e) {
@@ -352,9 +350,9 @@ namespace AetherHelperLib
         {
             try
             {
-                HttpWebRequest b = (HttpWebRequest)WebRequest.Create(url);
-                b.UserAgent = userAgent;
-                b.Method = "POST";
+                HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url);
+                request.UserAgent = userAgent;
+                request.Method = "POST";
 
                 // Header failures are swallowed, so the request is still sent with whatever
                 // headers were set before the failing one.
@@ -364,7 +362,7 @@ namespace AetherHelperLib
                     {
                         foreach (KeyValuePair<string, string> t in header)
                         {
-                            b.Headers[t.Key] = t.Value;
+                            request.Headers[t.Key] = t.Value;
                         }
                     }
                 }
@@ -380,20 +378,20 @@ namespace AetherHelperLib
                 // Drops the trailing separator; an empty formparams gives an empty body.
                 var data = SendString.TrimEnd('&');
                 byte[] bytes = Encoding.UTF8.GetBytes(data);
-                b.ContentType = "application/x-www-form-urlencoded";
-                b.ContentLength = bytes.Length;
+                request.ContentType = "application/x-www-form-urlencoded";
+                request.ContentLength = bytes.Length;
 
-                Stream e = b.GetRequestStream();
-                e.Write(bytes, 0, bytes.Length);
-                e.Close();
+                Stream stream = request.GetRequestStream();
+                stream.Write(bytes, 0, bytes.Length);
+                stream.Close();
 
-                WebResponse w = (WebResponse)b.GetResponse();
-                e = w.GetResponseStream();
-                StreamReader r = new StreamReader(e);
-                String resp = r.ReadToEnd();
-                r.Close();
-                e.Close();
-                w.Close();
+                WebResponse response = request.GetResponse();
+                stream = response.GetResponseStream();
+                StreamReader reader = new StreamReader(stream);
+                String resp = reader.ReadToEnd();
+                reader.Close();
+                stream.Close();
+                response.Close();
                 return resp;
             }
             catch
@@ -403,10 +401,10 @@ namespace AetherHelperLib
         }
         
         /// <summary>
-        /// Listener signature for file transfers: errror is 0 or -1, and complete is true only on
+        /// Listener signature for file transfers: error is 0 or -1, and complete is true only on
         /// the final call, which passes 0 for both byte counts.
         /// </summary>
-        public delegate void AetherHttpTransactionStatus(string transid, int errror, long bytesreceived, long totalbytes, bool complete);
+        public delegate void AetherHttpTransactionStatus(string transid, int error, long bytesreceived, long totalbytes, bool complete);
 
         /// <summary>
         /// Starts a background download and returns 0 at once; a transid already in webclients
@@ -462,8 +460,7 @@ namespace AetherHelperLib
         /// after a failure or cancel.
         /// </summary>
         private void web_client_DownloadFileCompleted(object sender, AsyncCompletedEventArgs e) {
-            TransactionParams triparam = null;
-            triparam = (TransactionParams)e.UserState;
+            TransactionParams triparam = (TransactionParams)e.UserState;
             try
             {
                 Int32 error_ = 0;
@@ -638,8 +635,7 @@ namespace AetherHelperLib
         /// </summary>
         private void web_client_UploadFileCompleted(object sender, UploadFileCompletedEventArgs e)
         {
-            TransactionParams triparam = null;
-            triparam = (TransactionParams)e.UserState;
+            TransactionParams triparam = (TransactionParams)e.UserState;
             try
             {
                 Int32 error_ = 0;
@@ -710,9 +706,7 @@ namespace AetherHelperLib
         /// </summary>
         private void web_client_UploadFileCompleted4Dropbox(global::Dropbox.AsyncCompletedEventArgs4Dropbox e)
         {
-            TransactionParams triparam = null;
-
-            triparam = (TransactionParams)e.UserState;
+            TransactionParams triparam = (TransactionParams)e.UserState;
 
             try
             {

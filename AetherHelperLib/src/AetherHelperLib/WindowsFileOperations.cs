@@ -271,10 +271,7 @@ namespace AetherHelperLib
             }
             string numberstring = filename.Substring(index + 1, index_end - index - 1);
             int result = 0;
-            bool isnumber;
-
-            isnumber = int.TryParse(numberstring, out result);
-            if (isnumber)
+            if (int.TryParse(numberstring, out result))
             {
                 return filename.Substring(0, index);
             }
@@ -445,8 +442,7 @@ namespace AetherHelperLib
                 DateTime dtStart = new DateTime(1970, 1, 1, 0, 0, 0);
                 FileInfo info = new FileInfo(filepath);
                 TimeSpan ts = info.LastWriteTime - dtStart;
-                string time = ((UInt64)ts.TotalSeconds).ToString();
-                return time;
+                return ((UInt64)ts.TotalSeconds).ToString();
             }
             catch (System.Exception)
             {
