@@ -853,7 +853,7 @@ namespace AetherHelperLib
             }
             catch { }
 
-            PrinterOperartions printer = new PrinterOperartions();
+            PrinterOperations printer = new PrinterOperations();
             return printer.GetPrinterList(ref results);            
         }
 
@@ -871,7 +871,7 @@ namespace AetherHelperLib
             }
             catch { }
 
-            PrinterOperartions printer = new PrinterOperartions();
+            PrinterOperations printer = new PrinterOperations();
             return printer.PrintFile(filepath,printername);
         }        
 	}

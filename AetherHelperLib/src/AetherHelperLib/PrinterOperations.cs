@@ -7,7 +7,7 @@ using System.Diagnostics;
 
 namespace AetherHelperLib
 {
-    public class PrinterOperartions
+    public class PrinterOperations
     {
         [DllImport("winspool.drv", EntryPoint = "AddPrinterConnection")]
         public static extern bool AddPrinterConnection(string pName);
