@@ -2061,7 +2061,7 @@ namespace PocketCloudDesktopApp
             Task.Factory.StartNew(() =>
             {
                 string vncPort = "0";
-                if (MiscellStuff.VncChocice == true)
+                if (MiscellStuff.VncChoice == true)
                 {
                     vncPort = MiscellStuff.VncPort;
                 }

@@ -609,14 +609,14 @@ namespace PocketCloudDesktopApp.DataSource
             set { _IsThisUserAdmin = value; }
         }
 
-        static bool _VncChocie = false;
-        public static bool VncChocice
+        static bool _VncChoice = false;
+        public static bool VncChoice
         {
-            get { return _VncChocie; }
-            set { _VncChocie = value; }
+            get { return _VncChoice; }
+            set { _VncChoice = value; }
         }
 
-        public static bool VncChociceConfig
+        public static bool VncChoiceConfig
         {
             get
             {
@@ -885,7 +885,7 @@ namespace PocketCloudDesktopApp.DataSource
             DisableSleep = DisableSleepConfig;
             EnabledRemoteWake = RemoteWakeEnabledConfig;
             VncPort = VncPortConfig;
-            VncChocice = VncChociceConfig;
+            VncChoice = VncChoiceConfig;
         }
 
 

@@ -402,7 +402,7 @@ namespace PocketCloudDesktopApp.Miscellaneous
                 //check for vnc
                 int port = 0;
 
-                if (DataSource.MiscellStuff.VncChociceConfig)
+                if (DataSource.MiscellStuff.VncChoiceConfig)
                 {
                     // A port that is not a number counts as 0, an invalid port.
                     int.TryParse(DataSource.MiscellStuff.VncPortConfig, out port);

@@ -25,7 +25,7 @@ namespace PocketCloudDesktopApp.UserControls
         /// </summary>
         void SettingsControlAdvanced_Loaded(object sender, RoutedEventArgs e)
         {
-            MyThirdPartyVnc.IsChecked = MiscellStuff.VncChocice;
+            MyThirdPartyVnc.IsChecked = MiscellStuff.VncChoice;
             MyVncPort.Text = MiscellStuff.VncPort;
             bool powerStatus = Utils.IsPowerSupplyOn;
             MyCheckInsomnia.IsChecked = MiscellStuff.DisableSleep;
@@ -90,7 +90,7 @@ namespace PocketCloudDesktopApp.UserControls
             {
                 // The VNC choice is saved before the port is checked, so it stays stored even when
                 // validation then fails.
-                MiscellStuff.VncChocice = MyThirdPartyVnc.IsChecked.Value;
+                MiscellStuff.VncChoice = MyThirdPartyVnc.IsChecked.Value;
                 // The port is checked only when a third-party server is selected; otherwise the
                 // stored port stays as it was.
                 if (MyThirdPartyVnc.IsChecked.Value)

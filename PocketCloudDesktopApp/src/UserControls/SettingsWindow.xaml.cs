@@ -234,7 +234,7 @@ namespace PocketCloudDesktopApp.UserControls
         {
              // The defaults are written to the settings object at once, before any comparison.
              // Nothing in this method saves them.
-             DataSource.MiscellStuff.VncChocice = false;    //No custom application port - use RDP and or VNC       
+             DataSource.MiscellStuff.VncChoice = false;    //No custom application port - use RDP and or VNC       
              DataSource.MiscellStuff.VncPort  = "5900";    //Default Port for incoming VNC Connections
              DataSource.MiscellStuff.IsKeepSignedIn  = true;  //Keep signed in
              DataSource.MiscellStuff.LaunchApp  = true;  //Do Launch PocketCloudDesktopApp as Default action
@@ -252,7 +252,7 @@ namespace PocketCloudDesktopApp.UserControls
              // false and counts as a change.
              if (MySettingsGeneral.MyLaunchPocketCloud.IsChecked != DataSource.MiscellStuff.LaunchApp)
                  bFoundChange = true;
-             if (MySettingsAdvanced.MyThirdPartyVnc.IsChecked != DataSource.MiscellStuff.VncChocice)
+             if (MySettingsAdvanced.MyThirdPartyVnc.IsChecked != DataSource.MiscellStuff.VncChoice)
                  bFoundChange = true;
              if (MySettingsAdvanced.MyVncPort.Text != DataSource.MiscellStuff.VncPort)
                  bFoundChange = true;
@@ -279,7 +279,7 @@ namespace PocketCloudDesktopApp.UserControls
             if (bFoundChange == true)
             {
                 MySettingsGeneral.MyLaunchPocketCloud.IsChecked = DataSource.MiscellStuff.LaunchApp;
-                MySettingsAdvanced.MyThirdPartyVnc.IsChecked = DataSource.MiscellStuff.VncChocice;
+                MySettingsAdvanced.MyThirdPartyVnc.IsChecked = DataSource.MiscellStuff.VncChoice;
                 MySettingsAdvanced.MyVncPort.Text = DataSource.MiscellStuff.VncPort;
                 MySettingsAdvanced.MyCheckInsomnia.IsChecked = DataSource.MiscellStuff.DisableSleep;
                 MySettingsSupport.MyEnableDebug.IsChecked = DataSource.MiscellStuff.IsDebugEnable;
