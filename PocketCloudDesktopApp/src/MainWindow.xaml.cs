@@ -1760,7 +1760,7 @@ namespace PocketCloudDesktopApp
             TalnerelMessage("[AddOrModifyViaPresence] COMPUTER " + devicename + " - (" + uniqueid + ") is handled.");
 
             //Activity manager expanded view based refresh - alexp-1014
-            TheMiscellStuff.BroweseAfterWakeEvent(computer);
+            TheMiscellStuff.BrowseAfterWakeEvent(computer);
             TheMiscellStuff.SearchAfterWakeEvent(computer);
         }
         #endregion

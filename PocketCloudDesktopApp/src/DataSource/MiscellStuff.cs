@@ -684,8 +684,8 @@ namespace PocketCloudDesktopApp.DataSource
             {
                 // Read from the local machine registry; any nonzero DWORD enables debug, and a
                 // missing value reads as 0.
-                int debugenbale = Utils.GetDWORDFromRegistry(Registry.LocalMachine, @"SOFTWARE\Talnerel\PocketCloud", "DebugEnable", 0);
-                if (debugenbale != 0)
+                int debugEnabled = Utils.GetDWORDFromRegistry(Registry.LocalMachine, @"SOFTWARE\Talnerel\PocketCloud", "DebugEnable", 0);
+                if (debugEnabled != 0)
                     return true;
                 else
                     return false;
@@ -990,7 +990,7 @@ namespace PocketCloudDesktopApp.DataSource
             }
         }
 
-        public void BroweseAfterWakeEvent(ItemComputer computer)
+        public void BrowseAfterWakeEvent(ItemComputer computer)
         {
             // Returns without raising anything when no browse is pending.
             if (computer.HasPendingBrowse() == false)
