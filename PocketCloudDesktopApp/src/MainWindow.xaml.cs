@@ -1866,7 +1866,7 @@ namespace PocketCloudDesktopApp
                         ulong freeSpace = 0;
                         TheAetherControlComponent.GetCloudBinStuff(out totalSpace, out freeSpace);
                         TheMiscellStuff.CloudTotalSpace = totalSpace;
-                        TheMiscellStuff.CloudFreeSpace = freeSpace;
+                        TheMiscellStuff.CloudUsedSpace = freeSpace;
                         TalnerelMessage("[GetCloudBinStorageTask] Got cloud usafe info: " + freeSpace + "/" + totalSpace);
                         TheMiscellStuff.CollectionChanged = ("(GetCloudBinStorageTask)Yes|NoSerialize");
                     }

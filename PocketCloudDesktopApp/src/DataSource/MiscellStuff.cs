@@ -467,13 +467,13 @@ namespace PocketCloudDesktopApp.DataSource
                 _CloudTotalSpace = value;
             }
         }
-        private ulong _CloudFreeSpace = 0;
-        public ulong CloudFreeSpace
+        private ulong _CloudUsedSpace = 0;
+        public ulong CloudUsedSpace
         {
-            get { return _CloudFreeSpace; }
+            get { return _CloudUsedSpace; }
             set
             {
-                _CloudFreeSpace = value;
+                _CloudUsedSpace = value;
                 // Only a change to this field raises the cloud event; set CloudTotalSpace first so
                 // handlers read a matching pair.
                 OnPropertyChangedCloudBinObtained("[Cloudbin]");
@@ -496,12 +496,12 @@ namespace PocketCloudDesktopApp.DataSource
 
             get
             {
-                // The free-space field is scaled as the used amount onto the TotalRectLen bar, so
+                // The used space is scaled onto the TotalRectLen bar, so
                 // 536870912 of 1073741824 gives 0.5 * 200 = 100.
-                _CloudUsedRectLen = (int)((double)(_CloudFreeSpace) / (double)(_CloudTotalSpace) * TotalRectLen);
+                _CloudUsedRectLen = (int)((double)(_CloudUsedSpace) / (double)(_CloudTotalSpace) * TotalRectLen);
                 // This also covers a zero total: 0 of 0 would divide to NaN, but 0 >= 0 sets the
                 // bar to full, TotalRectLen.
-                if (_CloudFreeSpace >= _CloudTotalSpace)
+                if (_CloudUsedSpace >= _CloudTotalSpace)
                     _CloudUsedRectLen = TotalRectLen;
                 // Negative results are clamped to 0, so the returned length stays within 0 to TotalRectLen.
                 if (_CloudUsedRectLen <= 0)
@@ -524,16 +524,16 @@ namespace PocketCloudDesktopApp.DataSource
                 string str = " ";
                 // This check runs before the zero-total check, so a total of 0 with any nonzero
                 // value shows all-space-used, not retrieving.
-                if (_CloudFreeSpace > _CloudTotalSpace) //overused or not created
+                if (_CloudUsedSpace > _CloudTotalSpace) //overused or not created
                 {
                     return Properties.Resources.Inf_AllSpaceUsed;
                 }
 
-                ulong availspace = this.CloudFreeSpace;
+                ulong usedSpace = this.CloudUsedSpace;
 
-                // The free-space value is shown as the used amount, e.g. "512 MB of 1 GB used."
+                // The used space is shown, e.g. "512 MB of 1 GB used."
                 // (exact text depends on Utils.SizeFormatKMG).
-                str = Utils.SizeFormatKMG(availspace) + " of " + Utils.SizeFormatKMG(_CloudTotalSpace) + " used.";
+                str = Utils.SizeFormatKMG(usedSpace) + " of " + Utils.SizeFormatKMG(_CloudTotalSpace) + " used.";
                 return str;
             }
         }
@@ -541,7 +541,7 @@ namespace PocketCloudDesktopApp.DataSource
         {
             get
             {
-                return Utils.SizeFormatKMG(_CloudFreeSpace);
+                return Utils.SizeFormatKMG(_CloudUsedSpace);
             }
         }
         public string CloudTotalSpaceStr
@@ -558,21 +558,21 @@ namespace PocketCloudDesktopApp.DataSource
                 string str = " ";
                 // Same order as CloudUsageLabel: the all-used case wins before the both-zero case
                 // below.
-                if (_CloudFreeSpace > _CloudTotalSpace) //overused or not created
+                if (_CloudUsedSpace > _CloudTotalSpace) //overused or not created
                 {
                     return Properties.Resources.Inf_AllSpaceUsed;
                 }
                 // Both fields at zero means no figures have arrived yet, since the total defaults
                 // to 1073741824 and only reaches 0 when it is set.
-                if (_CloudFreeSpace == 0 && _CloudTotalSpace == 0)
+                if (_CloudUsedSpace == 0 && _CloudTotalSpace == 0)
                 {
                     return Properties.Resources.Inf_Retrieving;
                 }
 
-                ulong availspace = this.CloudFreeSpace;
+                ulong usedSpace = this.CloudUsedSpace;
                 // Utils.AsPercentage gets a nonzero total here, because a zero total with a
                 // nonzero value was caught above and 0 of 0 returned early.
-                str = Utils.AsPercentage(availspace, _CloudTotalSpace) + " of " + Utils.SizeFormatKMG(_CloudTotalSpace) + " used.";
+                str = Utils.AsPercentage(usedSpace, _CloudTotalSpace) + " of " + Utils.SizeFormatKMG(_CloudTotalSpace) + " used.";
                 return str;
             }
         }

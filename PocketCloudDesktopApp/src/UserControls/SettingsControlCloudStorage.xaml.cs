@@ -34,7 +34,7 @@ namespace PocketCloudDesktopApp.UserControls
             {
                 // Usage is drawn only when free space is already known; otherwise CloudBinObtained
                 // triggers the drawing later.
-                if (MainWindow.TheMainWindow.TheMiscellStuff.CloudFreeSpace > 0)
+                if (MainWindow.TheMainWindow.TheMiscellStuff.CloudUsedSpace > 0)
                     this.UpdateCloudBinUI();
                 // Any exception here is swallowed so that a missing main window state does not
                 // break loading.
