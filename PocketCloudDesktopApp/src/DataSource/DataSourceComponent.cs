@@ -109,7 +109,7 @@ namespace PocketCloudDesktopApp.DataSource
         public DataSourceComponent()
         {
             m_myComputersList = new DataSourceComputers(true); // computer list in treepanel
-            IntiActivityHistory(); // in my folder
+            InitActivityHistory(); // in my folder
             InitShareHistory();  // in my folder
 
         }
@@ -732,7 +732,7 @@ namespace PocketCloudDesktopApp.DataSource
         /// Replaces the whole activity list. Views bound to the old instance keep showing it until
         /// they rebind.
         /// </summary>
-        public void IntiActivityHistory()
+        public void InitActivityHistory()
         {
             m_myActivityList = new DataSourceActivities();
         }
@@ -759,7 +759,7 @@ namespace PocketCloudDesktopApp.DataSource
         /// The first activity for the item decides the answer. A later duplicate entry for the same
         /// item is never examined.
         /// </summary>
-        public bool IsAliveOnActivittyList(string guid)
+        public bool IsAliveOnActivityList(string guid)
         {
             foreach (var activity in MyActivityList.Collection)
             {
