@@ -631,8 +631,7 @@ namespace PocketCloudDesktopApp.DataSource
                     item.Category = ItemCategory.COMPUTER;
                     item.ComputerPresence = state;
                     item.SetCompanionVersionStatus();
-                    string waketime = MyComputerList.AddOrModifyComputer(item);
-                    return waketime;
+                    return MyComputerList.AddOrModifyComputer(item);
                 }
             }
             catch (Exception e)
