@@ -29,23 +29,23 @@ namespace PocketCloudDesktopApp.DataSource
     /// </summary>
     private void PopulateDeviceButtons()
     {
-      ItemComputer toClone0 = new ItemComputer("Cloud Storages", ItemCategory.LABEL, null, null);
-      Collection.Add(toClone0);
+      ItemComputer cloudLabel = new ItemComputer("Cloud Storages", ItemCategory.LABEL, null, null);
+      Collection.Add(cloudLabel);
 
-      ItemComputer toClone1 = new ItemComputer("My Cloudbin", ItemCategory.CLOUBIN, TalnerelImages.CloudLogo, TalnerelImages.CloudBack);
-      Collection.Add(toClone1);
+      ItemComputer cloudbin = new ItemComputer("My Cloudbin", ItemCategory.CLOUBIN, TalnerelImages.CloudLogo, TalnerelImages.CloudBack);
+      Collection.Add(cloudbin);
 
-      ItemComputer toClone2 = new ItemComputer("Dropbox", ItemCategory.DROPBOX, TalnerelImages.DropboxLogo, TalnerelImages.DropboxBack);
-      Collection.Add(toClone2);
+      ItemComputer dropbox = new ItemComputer("Dropbox", ItemCategory.DROPBOX, TalnerelImages.DropboxLogo, TalnerelImages.DropboxBack);
+      Collection.Add(dropbox);
 
-      ItemComputer toClone3 = new ItemComputer("This Device", ItemCategory.LABEL, null, null);
-      Collection.Add(toClone3);
+      ItemComputer thisDeviceLabel = new ItemComputer("This Device", ItemCategory.LABEL, null, null);
+      Collection.Add(thisDeviceLabel);
 
-      ItemComputer toClone4 = new ItemComputer(Miscellaneous.Utils.ThisDeviceName, ItemCategory.THISDEVICE, TalnerelImages.WindowLogo, TalnerelImages.WindowBack);
-      Collection.Add(toClone4);
+      ItemComputer thisDevice = new ItemComputer(Miscellaneous.Utils.ThisDeviceName, ItemCategory.THISDEVICE, TalnerelImages.WindowLogo, TalnerelImages.WindowBack);
+      Collection.Add(thisDevice);
 
-      ItemComputer toClone5 = new ItemComputer("Remote Devices", ItemCategory.LABEL, null, null);
-      Collection.Add(toClone5);
+      ItemComputer remoteLabel = new ItemComputer("Remote Devices", ItemCategory.LABEL, null, null);
+      Collection.Add(remoteLabel);
     }
 
     /// <summary>
@@ -62,16 +62,14 @@ namespace PocketCloudDesktopApp.DataSource
           return;
         }
 
-        // Despite its name, this list holds the COMPUTER entries that are carried over after the
-        // rebuild.
-        List<ItemComputer> notComputers = new List<ItemComputer>();
+        List<ItemComputer> computers = new List<ItemComputer>();
 
         // Keep only the remote computers.
         foreach (ItemComputer item in Collection)
         {
           if (item.Category == ItemCategory.COMPUTER)
           {
-            notComputers.Add(item);
+            computers.Add(item);
           }
         }
 
@@ -81,7 +79,7 @@ namespace PocketCloudDesktopApp.DataSource
         // "Remote Devices" label.
         PopulateDeviceButtons();
 
-        foreach (ItemComputer item in notComputers)
+        foreach (ItemComputer item in computers)
         {
           Collection.Add(item);
         }
@@ -347,13 +345,13 @@ namespace PocketCloudDesktopApp.DataSource
 
       for (Int32 i = 0; i < 5; i++)
       {
-        String a = rand.Next(101, 201).ToString();
-        String b = "Computer (" + (i + 1) + ")";
-        item = new ItemComputer(a, b);
+        String id = rand.Next(101, 201).ToString();
+        String title = "Computer (" + (i + 1) + ")";
+        item = new ItemComputer(id, title);
         item.Subtitle = "Ola! This is Computer (" + (i + 1) + ")";
         // Both branches set the same image and category; only the Content text depends on whether
         // the Id is even.
-        if ((Convert.ToInt32(a) % 2) == 0)
+        if ((Convert.ToInt32(id) % 2) == 0)
         {
           item.Image = TalnerelImages.WindowLogo;
           item.Category = ItemCategory.COMPUTER;
