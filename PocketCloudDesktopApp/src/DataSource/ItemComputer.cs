@@ -1277,7 +1277,7 @@ namespace PocketCloudDesktopApp.DataSource
                 MainWindow.TheMainWindow.TalnerelMessage("[AppendResultToSearchHistory] New {kos}");
                 DictionarySearchHistory.Add(kos, searchResult);
             }
-            TotalSeachItems_ = totalcount;
+            TotalSearchItems_ = totalcount;
         }
 
         public void UpdateItemIconsInBrowsingHistory()
@@ -1725,7 +1725,7 @@ namespace PocketCloudDesktopApp.DataSource
             {
                 return message;
             }
-            message = "(" + searchItems.Collection.Count() + "/" + TotalSeachItems_ + ")";
+            message = "(" + searchItems.Collection.Count() + "/" + TotalSearchItems_ + ")";
             return message;
         }
         //================================================
@@ -1744,16 +1744,16 @@ namespace PocketCloudDesktopApp.DataSource
         }
         //================================================
         [NonSerialized]
-        private uint TotalSeachItems_ = 0;
-        public uint TotalSeachItems
+        private uint TotalSearchItems_ = 0;
+        public uint TotalSearchItems
         {
             get
             {
-                return TotalSeachItems_;
+                return TotalSearchItems_;
             }
             set
             {
-                TotalSeachItems_ = value;
+                TotalSearchItems_ = value;
             }
         }
         //================================================
@@ -1803,8 +1803,8 @@ namespace PocketCloudDesktopApp.DataSource
                 {
                     // Singular only when there is exactly one: 1 gives "1 item", and 0 gives "0
                     // items".
-                    string itemlabel = (TotalSeachItems != 1) ? "s" : "";
-                    return TotalSeachItems.ToString() + " item" + itemlabel;
+                    string itemlabel = (TotalSearchItems != 1) ? "s" : "";
+                    return TotalSearchItems.ToString() + " item" + itemlabel;
                 }
                 else if (
                     CurrentSearchStatus == SearchStatusType.BEING_SEARCHED
