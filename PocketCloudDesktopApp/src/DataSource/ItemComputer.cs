@@ -989,37 +989,37 @@ namespace PocketCloudDesktopApp.DataSource
         /// </summary>
         public Item GetContainingFolder(string id)
         {
-            string right_index = "";
-            foreach (string index_value in this.BrowsingHistory.Keys)
+            string parentFolderId = "";
+            foreach (string folderId in this.BrowsingHistory.Keys)
             {
-                DataSourceCommon<Item> h = this.BrowsingHistory[index_value];
-                foreach (Item x in h.Collection)
+                DataSourceCommon<Item> listing = this.BrowsingHistory[folderId];
+                foreach (Item item in listing.Collection)
                 {
-                    if (x.Id == id)
+                    if (item.Id == id)
                     {
-                        right_index = index_value;
+                        parentFolderId = folderId;
                         break;
                     }
                 }
                 // The inner break leaves only the item loop, so this check is needed to stop the
                 // outer loop as well.
-                if (!string.IsNullOrEmpty(right_index))
+                if (!string.IsNullOrEmpty(parentFolderId))
                 {
                     break;
                 }
             }
 
-            if (string.IsNullOrEmpty(right_index))
+            if (string.IsNullOrEmpty(parentFolderId))
                 return null;
 
-            foreach (string index_value in this.BrowsingHistory.Keys)
+            foreach (string folderId in this.BrowsingHistory.Keys)
             {
-                DataSourceCommon<Item> h = this.BrowsingHistory[index_value];
-                foreach (Item x in h.Collection)
+                DataSourceCommon<Item> listing = this.BrowsingHistory[folderId];
+                foreach (Item item in listing.Collection)
                 {
-                    if (x.Id == right_index)
+                    if (item.Id == parentFolderId)
                     {
-                        return x;
+                        return item;
                     }
                 }
             }
@@ -1509,24 +1509,24 @@ namespace PocketCloudDesktopApp.DataSource
         //================================================
         public DataSourceCommon<Item> GetCurrentPreviewList()
         {
-            DataSourceCommon<Item> c = GetCurrentFileFolderList();
-            DataSourceCommon<Item> p = new DataSourceCommon<Item>();
+            DataSourceCommon<Item> fileFolderList = GetCurrentFileFolderList();
+            DataSourceCommon<Item> previewList = new DataSourceCommon<Item>();
             List<string> validpics = Utils.GetFileTypeExtensionList(Utils.FileExtType.IMAGEFILES);
-            if (c == null)
+            if (fileFolderList == null)
             {
-                return p;
+                return previewList;
             }
-            foreach (Item f in c.Collection)
+            foreach (Item item in fileFolderList.Collection)
             {
                 if (
-                    f.IsFile 
-                    && Utils.IsOfExtension(f.Filename, Utils.FileExtType.IMAGEFILES) 
+                    item.IsFile 
+                    && Utils.IsOfExtension(item.Filename, Utils.FileExtType.IMAGEFILES) 
                     )
                 {
-                    p.Collection.Add(f);
+                    previewList.Collection.Add(item);
                 }
             }
-            return p;
+            return previewList;
         }
         //================================================
         public bool IsAtComputerLevel()
