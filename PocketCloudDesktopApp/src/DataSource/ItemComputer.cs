@@ -20,27 +20,27 @@ namespace PocketCloudDesktopApp.DataSource
         {
             add
             {
-                PropertyChangedEventHandler handler1 = mRootfoldersChanged;
-                PropertyChangedEventHandler handler2;
+                PropertyChangedEventHandler current = mRootfoldersChanged;
+                PropertyChangedEventHandler expected;
                 do
                 {
-                    handler2 = handler1;
-                    PropertyChangedEventHandler handler3 = (PropertyChangedEventHandler)Delegate.Combine(handler2, value);
-                    handler1 = System.Threading.Interlocked.CompareExchange(ref mRootfoldersChanged, handler3, handler2);
+                    expected = current;
+                    PropertyChangedEventHandler updated = (PropertyChangedEventHandler)Delegate.Combine(expected, value);
+                    current = System.Threading.Interlocked.CompareExchange(ref mRootfoldersChanged, updated, expected);
                 }
-                while (handler1 != handler2);
+                while (current != expected);
             }
             remove
             {
-                PropertyChangedEventHandler handler1 = mRootfoldersChanged;
-                PropertyChangedEventHandler handler2;
+                PropertyChangedEventHandler current = mRootfoldersChanged;
+                PropertyChangedEventHandler expected;
                 do
                 {
-                    handler2 = handler1;
-                    PropertyChangedEventHandler handler3 = (PropertyChangedEventHandler)Delegate.Remove(handler2, value);
-                    handler1 = System.Threading.Interlocked.CompareExchange(ref mRootfoldersChanged, handler3, handler2);
+                    expected = current;
+                    PropertyChangedEventHandler updated = (PropertyChangedEventHandler)Delegate.Remove(expected, value);
+                    current = System.Threading.Interlocked.CompareExchange(ref mRootfoldersChanged, updated, expected);
                 }
-                while (handler1 != handler2);
+                while (current != expected);
             }
         }
 
@@ -51,27 +51,27 @@ namespace PocketCloudDesktopApp.DataSource
         {
             add
             {
-                PropertyChangedEventHandler handler1 = mBrowsingFileFolder;
-                PropertyChangedEventHandler handler2;
+                PropertyChangedEventHandler current = mBrowsingFileFolder;
+                PropertyChangedEventHandler expected;
                 do
                 {
-                    handler2 = handler1;
-                    PropertyChangedEventHandler handler3 = (PropertyChangedEventHandler)Delegate.Combine(handler2, value);
-                    handler1 = System.Threading.Interlocked.CompareExchange(ref mBrowsingFileFolder, handler3, handler2);
+                    expected = current;
+                    PropertyChangedEventHandler updated = (PropertyChangedEventHandler)Delegate.Combine(expected, value);
+                    current = System.Threading.Interlocked.CompareExchange(ref mBrowsingFileFolder, updated, expected);
                 }
-                while (handler1 != handler2);
+                while (current != expected);
             }
             remove
             {
-                PropertyChangedEventHandler handler1 = mBrowsingFileFolder;
-                PropertyChangedEventHandler handler2;
+                PropertyChangedEventHandler current = mBrowsingFileFolder;
+                PropertyChangedEventHandler expected;
                 do
                 {
-                    handler2 = handler1;
-                    PropertyChangedEventHandler handler3 = (PropertyChangedEventHandler)Delegate.Remove(handler2, value);
-                    handler1 = System.Threading.Interlocked.CompareExchange(ref mBrowsingFileFolder, handler3, handler2);
+                    expected = current;
+                    PropertyChangedEventHandler updated = (PropertyChangedEventHandler)Delegate.Remove(expected, value);
+                    current = System.Threading.Interlocked.CompareExchange(ref mBrowsingFileFolder, updated, expected);
                 }
-                while (handler1 != handler2);
+                while (current != expected);
             }
         }
 
@@ -82,27 +82,27 @@ namespace PocketCloudDesktopApp.DataSource
         {
             add
             {
-                PropertyChangedEventHandler handler1 = mStaleImageDownloaded;
-                PropertyChangedEventHandler handler2;
+                PropertyChangedEventHandler current = mStaleImageDownloaded;
+                PropertyChangedEventHandler expected;
                 do
                 {
-                    handler2 = handler1;
-                    PropertyChangedEventHandler handler3 = (PropertyChangedEventHandler)Delegate.Combine(handler2, value);
-                    handler1 = System.Threading.Interlocked.CompareExchange(ref mStaleImageDownloaded, handler3, handler2);
+                    expected = current;
+                    PropertyChangedEventHandler updated = (PropertyChangedEventHandler)Delegate.Combine(expected, value);
+                    current = System.Threading.Interlocked.CompareExchange(ref mStaleImageDownloaded, updated, expected);
                 }
-                while (handler1 != handler2);
+                while (current != expected);
             }
             remove
             {
-                PropertyChangedEventHandler handler1 = mStaleImageDownloaded;
-                PropertyChangedEventHandler handler2;
+                PropertyChangedEventHandler current = mStaleImageDownloaded;
+                PropertyChangedEventHandler expected;
                 do
                 {
-                    handler2 = handler1;
-                    PropertyChangedEventHandler handler3 = (PropertyChangedEventHandler)Delegate.Remove(handler2, value);
-                    handler1 = System.Threading.Interlocked.CompareExchange(ref mStaleImageDownloaded, handler3, handler2);
+                    expected = current;
+                    PropertyChangedEventHandler updated = (PropertyChangedEventHandler)Delegate.Remove(expected, value);
+                    current = System.Threading.Interlocked.CompareExchange(ref mStaleImageDownloaded, updated, expected);
                 }
-                while (handler1 != handler2);
+                while (current != expected);
             }
         }
 
@@ -113,27 +113,27 @@ namespace PocketCloudDesktopApp.DataSource
         {
             add
             {
-                PropertyChangedEventHandler handler1 = mSnapShotDownloaded;
-                PropertyChangedEventHandler handler2;
+                PropertyChangedEventHandler current = mSnapShotDownloaded;
+                PropertyChangedEventHandler expected;
                 do
                 {
-                    handler2 = handler1;
-                    PropertyChangedEventHandler handler3 = (PropertyChangedEventHandler)Delegate.Combine(handler2, value);
-                    handler1 = System.Threading.Interlocked.CompareExchange(ref mSnapShotDownloaded, handler3, handler2);
+                    expected = current;
+                    PropertyChangedEventHandler updated = (PropertyChangedEventHandler)Delegate.Combine(expected, value);
+                    current = System.Threading.Interlocked.CompareExchange(ref mSnapShotDownloaded, updated, expected);
                 }
-                while (handler1 != handler2);
+                while (current != expected);
             }
             remove
             {
-                PropertyChangedEventHandler handler1 = mSnapShotDownloaded;
-                PropertyChangedEventHandler handler2;
+                PropertyChangedEventHandler current = mSnapShotDownloaded;
+                PropertyChangedEventHandler expected;
                 do
                 {
-                    handler2 = handler1;
-                    PropertyChangedEventHandler handler3 = (PropertyChangedEventHandler)Delegate.Remove(handler2, value);
-                    handler1 = System.Threading.Interlocked.CompareExchange(ref mSnapShotDownloaded, handler3, handler2);
+                    expected = current;
+                    PropertyChangedEventHandler updated = (PropertyChangedEventHandler)Delegate.Remove(expected, value);
+                    current = System.Threading.Interlocked.CompareExchange(ref mSnapShotDownloaded, updated, expected);
                 }
-                while (handler1 != handler2);
+                while (current != expected);
             }
         }
 
