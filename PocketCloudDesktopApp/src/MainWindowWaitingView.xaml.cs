@@ -20,7 +20,7 @@ namespace PocketCloudDesktopApp
 
         void ButtonSupport_Click(object sender, RoutedEventArgs e)
         {
-            Miscellaneous.Utils.RundDiagnostics();
+            Miscellaneous.Utils.RunDiagnostics();
         }
 
         void ButtonBegin_Click(object sender, RoutedEventArgs e)

@@ -877,7 +877,7 @@ namespace PocketCloudDesktopApp.DataSource
         /// </summary>
         public static void LoadConfigValues()
         {
-            IsThisUserAdmin = Utils.UserHasAdminPrivilage();
+            IsThisUserAdmin = Utils.UserHasAdminPrivilege();
             IsDebugEnable = IsDebugEnableConfig;
             IsKeepSignedIn = IsKeepSignedInConfig;
             IsRememberMe = IsRememberMeInConfig;

@@ -244,11 +244,11 @@ namespace PocketCloudDesktopApp.FileBrowser
 
             if (ItemActivity != null && ItemActivity.TransferItem.Exists())
             {
-                Miscellaneous.Utils.LaucnhExe("explorer.exe", "/select," + ItemActivity.TransferItem.LocalPath());
+                Miscellaneous.Utils.LaunchExe("explorer.exe", "/select," + ItemActivity.TransferItem.LocalPath());
             }
             else
             {
-                Miscellaneous.Utils.LaucnhExe("explorer.exe", Miscellaneous.Utils.AppDownloadArea);
+                Miscellaneous.Utils.LaunchExe("explorer.exe", Miscellaneous.Utils.AppDownloadArea);
             }
         }
 
@@ -283,11 +283,11 @@ namespace PocketCloudDesktopApp.FileBrowser
                     // The path is built by plain concatenation, so AppDownloadArea and
                     // DownloadLocation must already carry their trailing separators.
                     string file = Miscellaneous.Utils.AppDownloadArea + transferItem.DownloadLocation + transferItem.FilenameOnly;
-                    Miscellaneous.Utils.LaucnhExe("explorer.exe", file);
+                    Miscellaneous.Utils.LaunchExe("explorer.exe", file);
                 }
                 else // upload
                 {
-                    Miscellaneous.Utils.LaucnhExe("explorer.exe", transferItem.Pathname);
+                    Miscellaneous.Utils.LaunchExe("explorer.exe", transferItem.Pathname);
                 }
 
             }

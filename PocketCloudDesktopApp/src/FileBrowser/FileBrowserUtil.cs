@@ -635,7 +635,7 @@ namespace PocketCloudDesktopApp.FileBrowser
                 }
                 else
                 {
-                    Utils.LaucnhExe("explorer.exe", item.LocalPath());
+                    Utils.LaunchExe("explorer.exe", item.LocalPath());
                 }
             }
         }
@@ -1924,7 +1924,7 @@ namespace PocketCloudDesktopApp.FileBrowser
             else
             {
                 RefreshActionBar();
-                Utils.LaucnhExe("explorer.exe", item.LocalPath());
+                Utils.LaunchExe("explorer.exe", item.LocalPath());
             }
         }
         private void PreviewFileReady(object sender, PropertyChangedEventArgs e)
@@ -1938,7 +1938,7 @@ namespace PocketCloudDesktopApp.FileBrowser
                 Item preview = act.TransferItem;
                 if (preview.Exists())
                 {
-                    Utils.LaucnhExe("explorer.exe", preview.LocalPath());
+                    Utils.LaunchExe("explorer.exe", preview.LocalPath());
                 }
             }
         }

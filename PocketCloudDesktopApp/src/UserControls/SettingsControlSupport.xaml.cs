@@ -36,7 +36,7 @@ namespace PocketCloudDesktopApp.UserControls
 
         private void MyOpenDiagnostics_Click(object sender, RoutedEventArgs e)
         {
-            Utils.LaucnhExe(@"notepad.exe", Utils.DiagnosticFile);
+            Utils.LaunchExe(@"notepad.exe", Utils.DiagnosticFile);
         }
 
         private void MyEnableDebug_Click(object sender, RoutedEventArgs e)
@@ -68,7 +68,7 @@ namespace PocketCloudDesktopApp.UserControls
             {
                 string sysInfo = Utils.GetSystemInformation();
                 File.WriteAllText(Utils.SystemInfoFile, sysInfo);
-                Utils.LaucnhExe(@"notepad.exe", Utils.SystemInfoFile);
+                Utils.LaunchExe(@"notepad.exe", Utils.SystemInfoFile);
             }
             catch
             {
@@ -123,11 +123,11 @@ namespace PocketCloudDesktopApp.UserControls
             // Selects the log in Explorer when it exists, otherwise opens its folder.
             if (File.Exists(Utils.DiagnosticFile))
             {
-                Utils.LaucnhExe("explorer.exe", "/select," + Utils.DiagnosticFile);
+                Utils.LaunchExe("explorer.exe", "/select," + Utils.DiagnosticFile);
             }
             else
             {
-                Utils.LaucnhExe("explorer.exe", Utils.DiagnosticFileFolder);
+                Utils.LaunchExe("explorer.exe", Utils.DiagnosticFileFolder);
             }
         }
     }
