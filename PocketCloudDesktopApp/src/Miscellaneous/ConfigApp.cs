@@ -200,7 +200,7 @@ namespace PocketCloudDesktopApp.Miscellaneous
                     return true; //no need for vnc registry settings if RDP is supported.
                 }
 
-                if (OSInfo.Arch == VER_SUITENAME) //wow
+                if (OSInfo.Arch == 64) //wow
                 {
                     if (RfbPort <= 5900 || RfbPortWow <= 5900)
                     {
