@@ -492,7 +492,7 @@ namespace PocketCloudDesktopApp.Miscellaneous
                     return !VerifyVersionInfo( 
                         ref osvi, 
                         VER_SUITENAME, 
-                        (UInt64)dwlConditions); 
+                        dwlConditions); 
                      
                 }
             }
