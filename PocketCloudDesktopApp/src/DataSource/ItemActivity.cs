@@ -175,7 +175,7 @@ namespace PocketCloudDesktopApp.DataSource
                 {
                     // The percentage comes from the incoming value; for example 60 of 200 bytes
                     // gives 30.
-                    ProgressCurrentValue_ = (double)((double)value / (double)totalToDownload_) * (double)100;
+                    ProgressCurrentValue_ = (double)value / totalToDownload_ * 100;
                 }
                 else
                 {
