@@ -175,13 +175,13 @@ namespace PocketCloudDesktopApp.DataSource
                 {
                     // The percentage comes from the incoming value; for example 60 of 200 bytes
                     // gives 30.
-                    ProgressCurrentValue_ = (double)value / totalToDownload_ * 100;
+                    progressCurrentValue_ = (double)value / totalToDownload_ * 100;
                 }
                 else
                 {
                     // A zero or negative total cannot be divided by, so the bar stays at zero
                     // until the size is known.
-                    ProgressCurrentValue_ = 0;
+                    progressCurrentValue_ = 0;
                 }
 
                 if (currentDownloaded_ != value)
@@ -275,19 +275,19 @@ namespace PocketCloudDesktopApp.DataSource
         {
             get
             {
-                string Description = FilesizeStr;
+                string sizeText = FilesizeStr;
                 if (status_ == ActivityStatus.Pending)
                 {
                     if (totalToDownload_ == 0)
-                        Description = "Preparing...";
+                        sizeText = "Preparing...";
                     else
-                        Description = Util.SizeFormatKMGFull((ulong)CurrentDownloaded) + " of " + Util.SizeFormatKMGFull((ulong)totalToDownload_);
+                        sizeText = Util.SizeFormatKMGFull((ulong)CurrentDownloaded) + " of " + Util.SizeFormatKMGFull((ulong)totalToDownload_);
                 }
                 else if (TransferItem.Category == ItemCategory.FOLDER)
                 {
-                    Description = "";
+                    sizeText = "";
                 }
-                return Description;
+                return sizeText;
             }
         }
 
@@ -411,11 +411,11 @@ namespace PocketCloudDesktopApp.DataSource
             }
         }
 
-        private double ProgressCurrentValue_ = 0;
+        private double progressCurrentValue_ = 0;
         public double ProgressCurrentValue
         {
-            get { return ProgressCurrentValue_; }
-            set { ProgressCurrentValue_ = value; }
+            get { return progressCurrentValue_; }
+            set { progressCurrentValue_ = value; }
         }
 
         /// <summary>
