@@ -67,8 +67,8 @@ namespace PocketCloudDesktopApp.DataSource
         private DateTime _ModificationDate;
         private bool _IsChecked = false;
         [NonSerialized] private UInt32 _TotalCount = new UInt32();
-        [NonSerialized] private System.Windows.FontWeight ItemFontWeight_ = FontWeights.Regular;
-        [NonSerialized] private int m_TotalCountBrowseHistory_ = 0;
+        [NonSerialized] private System.Windows.FontWeight _ItemFontWeight = FontWeights.Regular;
+        [NonSerialized] private int _TotalCountBrowseHistory = 0;
         [NonSerialized] private UInt32 _FetchedCount = 0;
         [NonSerialized] private bool _FileFolderListDownloadOnProgress = false;
         [NonSerialized] private string _FilePropertySize = string.Empty;
@@ -216,49 +216,49 @@ namespace PocketCloudDesktopApp.DataSource
 
 	public string TitleFolder {
 		get {
-			String strTemp = "";
+			String title = "";
 			// These titles are fixed keys for well-known folders and are replaced by localized
 			// labels; "Normal" shows the file name part of the path instead.
 			if (_Title.Equals("Normal"))
 			{
-				strTemp = this.FilenameOnly;
+				title = this.FilenameOnly;
 			}
 			else if (_Title.Equals("Desktop"))
 			{
-				strTemp = PocketCloudDesktopApp.Properties.Resources.Lbl_FolderDesktop;
+				title = PocketCloudDesktopApp.Properties.Resources.Lbl_FolderDesktop;
 			}
 			else if (_Title.Equals("MyDocuments"))
 			{
-				strTemp = PocketCloudDesktopApp.Properties.Resources.Lbl_FolderMyDocuments;
+				title = PocketCloudDesktopApp.Properties.Resources.Lbl_FolderMyDocuments;
 			}
 			else if (_Title.Equals("MyMusic"))
 			{
-				strTemp = PocketCloudDesktopApp.Properties.Resources.Lbl_FolderMyMusic;
+				title = PocketCloudDesktopApp.Properties.Resources.Lbl_FolderMyMusic;
 			}
 			else if (_Title.Equals("MyVideo"))
 			{
-				strTemp = PocketCloudDesktopApp.Properties.Resources.Lbl_FolderMyVideos;
+				title = PocketCloudDesktopApp.Properties.Resources.Lbl_FolderMyVideos;
 			}
 			else if (_Title.Equals("MyVideos"))
 			{
-				strTemp = PocketCloudDesktopApp.Properties.Resources.Lbl_FolderMyVideos;
+				title = PocketCloudDesktopApp.Properties.Resources.Lbl_FolderMyVideos;
 			}
 			else if (_Title.Equals("MyPicture"))
 			{
-				strTemp = PocketCloudDesktopApp.Properties.Resources.Lbl_FolderMyPictures;
+				title = PocketCloudDesktopApp.Properties.Resources.Lbl_FolderMyPictures;
 			}
 			else if (_Title.Equals("MyPictures"))
 			{
-				strTemp = PocketCloudDesktopApp.Properties.Resources.Lbl_FolderMyPictures;
+				title = PocketCloudDesktopApp.Properties.Resources.Lbl_FolderMyPictures;
 			}
 			else
-				strTemp = _Title;
+				title = _Title;
 
 			// An empty result (empty title, or "Normal" with no name) falls back to the full path.
-			if (string.IsNullOrEmpty(strTemp))
-				strTemp = _Pathname;
+			if (string.IsNullOrEmpty(title))
+				title = _Pathname;
 
-			return strTemp; 
+			return title; 
 		}
 	}
 
@@ -652,8 +652,8 @@ namespace PocketCloudDesktopApp.DataSource
         #region ItemFontWeight
         public System.Windows.FontWeight ItemFontWeight
         {
-            get { return ItemFontWeight_; }
-            set { ItemFontWeight_ = value;  } 
+            get { return _ItemFontWeight; }
+            set { _ItemFontWeight = value;  } 
         }
 #endregion
 
@@ -708,8 +708,8 @@ namespace PocketCloudDesktopApp.DataSource
         }
         public int TotalCountBrowseHistory
         {
-            get { return m_TotalCountBrowseHistory_; }
-            set { m_TotalCountBrowseHistory_ = value; }
+            get { return _TotalCountBrowseHistory; }
+            set { _TotalCountBrowseHistory = value; }
         }
         public UInt32 FetchedCount
         {
