@@ -296,7 +296,7 @@ namespace PocketCloudDesktopApp.DataSource
 	}
 #endregion
 
-#region Ordninal
+#region Ordinal
 	public int Ordinal 
 	{
 		get { return _Ordinal; }
@@ -421,7 +421,7 @@ namespace PocketCloudDesktopApp.DataSource
 	}
 #endregion
 
-#region Descripition
+#region Description
 	public string Description {
 		get { return _Description; }
 		set { _Description = value; }
@@ -435,7 +435,7 @@ namespace PocketCloudDesktopApp.DataSource
 	}
 #endregion
 
-#region Pathname
+#region Filename
 	public string Filename {
 		get { return _Filename; }
 		set { _Filename = value; }
