@@ -2106,7 +2106,7 @@ namespace PocketCloudDesktopApp
             TheMainWindow.TalnerelMessage("[SaveFileViaService] Path: " + path + " Content: " + jason);
             Task.Factory.StartNew(() =>
             {
-                TheAetherControlComponent.SaveJasonToFile(path, jason);
+                TheAetherControlComponent.SaveJsonToFile(path, jason);
             });
         }
 

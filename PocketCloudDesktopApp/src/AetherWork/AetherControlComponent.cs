@@ -272,7 +272,7 @@ namespace PocketCloudDesktopApp.AetherWork
             Call("DisableFirstTimeLaunchFlagAether", () => Aether.DisableFirstTimeLaunchFlag());
         }
 
-        public void SaveJasonToFile(string path, string json)
+        public void SaveJsonToFile(string path, string json)
         {
             Call("SaveJasonToFile", () => Aether.SaveToFile(path, json));
         }
@@ -689,7 +689,7 @@ namespace PocketCloudDesktopApp.AetherWork
         /// The modification time as DateTime.ToString("G"), which is how the callers compare it;
         /// "" when it cannot be had.
         /// </summary>
-        public string GetLatestModiificationDate(string computerId, string path)
+        public string GetLatestModificationDate(string computerId, string path)
         {
             IFileInfoRecord info = null;
             int err = Call("GetLatestModiificationDate", () => FileExplorer.GetFileInfo(computerId, path, out info), -1);

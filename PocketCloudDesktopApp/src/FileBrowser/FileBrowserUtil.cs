@@ -616,7 +616,7 @@ namespace PocketCloudDesktopApp.FileBrowser
             else
             {
                 //Is modified?
-                string modTimeStr = MainWindow.TheMainWindow.TheAetherControlComponent.GetLatestModiificationDate(
+                string modTimeStr = MainWindow.TheMainWindow.TheAetherControlComponent.GetLatestModificationDate(
                     item.ComputerId, item.Pathname);
                 // Both timestamps are compared as "G" strings, which is current-culture,
                 // second-precision text. An empty remote value counts as unchanged.
@@ -690,7 +690,7 @@ namespace PocketCloudDesktopApp.FileBrowser
                     // as unchanged.
                     if (computer.Category == ItemCategory.COMPUTER && !computer.IsAtComputerLevel())
                     {
-                        latestModTime = MainWindow.TheMainWindow.TheAetherControlComponent.GetLatestModiificationDate(
+                        latestModTime = MainWindow.TheMainWindow.TheAetherControlComponent.GetLatestModificationDate(
                             visitedFolder.ComputerId, visitedFolder.Pathname);
                     }
                     string modTimeOrg = visitedFolder.ModificationDate.ToString("G");
