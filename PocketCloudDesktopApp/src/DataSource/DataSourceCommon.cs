@@ -46,10 +46,10 @@ namespace PocketCloudDesktopApp.DataSource
 
         public void RemoveAll()
         {
-            int index = this.itemCollection.Count();
+            int count = this.itemCollection.Count();
             // Removing from the end avoids shifting the remaining items, and each removal raises
             // its own Remove notification, unlike Clear, which raises a single Reset.
-            for (int i = index - 1; i >= 0; i--)
+            for (int i = count - 1; i >= 0; i--)
                 this.itemCollection.RemoveAt(i);
         }
 
