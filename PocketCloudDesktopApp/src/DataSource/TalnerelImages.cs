@@ -60,13 +60,13 @@ namespace PocketCloudDesktopApp.DataSource
         /// Loads the picture at the given pack URI (e.g. "/PocketCloudDesktopApp;component/Images/files.png")
         /// into imagesource; on failure imagesource stays as it was.
         /// </summary>
-        public static void LoadBitmapImage(ref ImageSource imagesource, string imageLocale)
+        public static void LoadBitmapImage(ref ImageSource imagesource, string imageUri)
         {
             try
             {
                 var bitmapImage = new BitmapImage();
                 bitmapImage.BeginInit();
-                bitmapImage.UriSource = new Uri(imageLocale, UriKind.RelativeOrAbsolute);
+                bitmapImage.UriSource = new Uri(imageUri, UriKind.RelativeOrAbsolute);
                 bitmapImage.EndInit();
                 imagesource = bitmapImage;
             }
@@ -74,7 +74,7 @@ namespace PocketCloudDesktopApp.DataSource
             {
                 if (MainWindow.TheMainWindow != null)
                 {
-                    MainWindow.TheMainWindow.TalnerelMessage("[?LoadBitmapImage] " + imageLocale + ": " + e.Message);
+                    MainWindow.TheMainWindow.TalnerelMessage("[?LoadBitmapImage] " + imageUri + ": " + e.Message);
                 }
             }
         }
