@@ -53,7 +53,7 @@ namespace PocketCloudDesktopApp.Miscellaneous
          private static AppConfiguration m_appconfig = new AppConfiguration();
          private static AetherHttpHelper m_httphelper = new AetherHttpHelper();
 
-         private static CompanionInstallerClass m_comp_class = new CompanionInstallerClass();
+         private static CompanionInstallerClass m_companionInstaller = new CompanionInstallerClass();
 
 
         public static bool IsUpgradeAvailable( )
@@ -72,12 +72,12 @@ namespace PocketCloudDesktopApp.Miscellaneous
                 if (string.IsNullOrEmpty(responsestr))
                     return false;
 
-                object tmp = new CompanionInstallerClass();
-                AppConfiguration.GetObjectFromJson(responsestr, ref tmp);
+                object parsed = new CompanionInstallerClass();
+                AppConfiguration.GetObjectFromJson(responsestr, ref parsed);
 
-                m_comp_class = (CompanionInstallerClass)tmp;
+                m_companionInstaller = (CompanionInstallerClass)parsed;
  
-                Version version = new Version(m_comp_class.version);
+                Version version = new Version(m_companionInstaller.version);
 
                 Version currentversion = Assembly.GetExecutingAssembly().GetName().Version;
                 if (version > currentversion)
@@ -101,10 +101,10 @@ namespace PocketCloudDesktopApp.Miscellaneous
             {
                 MainWindow.TheMainWindow.Dispatcher.BeginInvoke(new Action(() =>
                 {
-                    MainWindow.TheMainWindow.TalnerelMessage("Downloading:  " + m_comp_class.binarypath);
+                    MainWindow.TheMainWindow.TalnerelMessage("Downloading:  " + m_companionInstaller.binarypath);
                     MainWindow.TheMainWindow.MyMainWindowComputer.HideStrayWindows();
                     MainWindow.TheMainWindow.Hide();
-                    m_waiting = new RemoteWindowWaiting(null, "Downloading...\n" + Path.GetFileName(m_comp_class.binarypath), false);
+                    m_waiting = new RemoteWindowWaiting(null, "Downloading...\n" + Path.GetFileName(m_companionInstaller.binarypath), false);
                     m_waiting.Show();
                     m_waiting.Topmost = true;
                 }));
@@ -137,7 +137,7 @@ namespace PocketCloudDesktopApp.Miscellaneous
 
         private static void BeginUpgradeTaskImpl()
         {
-            if (!DownloadWindowsCompanion(m_comp_class.binarypath, m_comp_class.version))
+            if (!DownloadWindowsCompanion(m_companionInstaller.binarypath, m_companionInstaller.version))
             {
                 CloseSpinner();
                 MainWindow.TheMainWindow.ShowMainApp();
