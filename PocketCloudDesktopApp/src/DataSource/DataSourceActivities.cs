@@ -35,14 +35,14 @@ namespace PocketCloudDesktopApp.DataSource
         /// </summary>
         public void AddDownloadItem(string tranId, string fileName, ItemComputer transferOriginComputer, ItemComputer transferTargetComputer, ItemActivity.TransferType fileTransferType, Item downloadItem, Item downloadItemFolder, ItemActivity.LaunchType launchAfterwards, ItemActivity.PreviewDownloadType downloadType,PropertyChangedEventHandler previewHandler,string origTran)
         {
-            ItemActivity ret = new ItemActivity(tranId, fileName, transferOriginComputer, transferTargetComputer, fileTransferType, 0, ItemActivity.ActivityStatus.Pending, downloadItem, downloadItemFolder, launchAfterwards, downloadType, null);
+            ItemActivity newActivity = new ItemActivity(tranId, fileName, transferOriginComputer, transferTargetComputer, fileTransferType, 0, ItemActivity.ActivityStatus.Pending, downloadItem, downloadItemFolder, launchAfterwards, downloadType, null);
             // The preview handler is attached only for preview launches, so other downloads never
             // call it.
             if (launchAfterwards == ItemActivity.LaunchType.Launch2_PreviewLaunch)
             {
-                ret.ItemActivityPreviewReady += previewHandler;
+                newActivity.ItemActivityPreviewReady += previewHandler;
             }
-            bool Replaced = false;
+            bool replaced = false;
             if (origTran != null)
             {
                 // The lock and the search use the main window's activity list, not this instance's
@@ -55,16 +55,16 @@ namespace PocketCloudDesktopApp.DataSource
                         {
                             int index = MainWindow.TheMainWindow.TheDataSourceComponent.MyActivityList.Collection.TheCollection.IndexOf(activity);
                             MainWindow.TheMainWindow.TheDataSourceComponent.MyActivityList.Collection.Remove(activity);
-                            MainWindow.TheMainWindow.TheDataSourceComponent.MyActivityList.Collection.Insert(index, ret);
-                            Replaced = true;
+                            MainWindow.TheMainWindow.TheDataSourceComponent.MyActivityList.Collection.Insert(index, newActivity);
+                            replaced = true;
                             break;
                         }
                     }
                 }
             }
-            if (Replaced == false)
+            if (replaced == false)
             {
-                Collection.Add(ret);
+                Collection.Add(newActivity);
             }
             OnPropertyChangedActivity("AddDownloadItem|txn=" + tranId
                                                  +"|Item="+downloadItem.Id
@@ -77,8 +77,8 @@ namespace PocketCloudDesktopApp.DataSource
         /// </summary>
         public void AddUploadItem(string tranId, string fileName, ItemComputer transferOriginComputer, ItemComputer transferTargetComputer, ItemActivity.TransferType fileTransferType, Item uploadItem, Item targetFolderItem, ItemActivity.LaunchType launchAfterwards,string storageFile, string origTran)
         {
-            ItemActivity ret = new ItemActivity(tranId, fileName, transferOriginComputer, transferTargetComputer, fileTransferType, 0, ItemActivity.ActivityStatus.Pending, uploadItem, targetFolderItem, launchAfterwards, ItemActivity.PreviewDownloadType.Download0_Silent, storageFile);
-            bool Replaced = false;
+            ItemActivity newActivity = new ItemActivity(tranId, fileName, transferOriginComputer, transferTargetComputer, fileTransferType, 0, ItemActivity.ActivityStatus.Pending, uploadItem, targetFolderItem, launchAfterwards, ItemActivity.PreviewDownloadType.Download0_Silent, storageFile);
+            bool replaced = false;
             if (origTran != null)
             {
                 lock (MainWindow.TheMainWindow.TheDataSourceComponent.MyActivityList.Collection)
@@ -89,16 +89,16 @@ namespace PocketCloudDesktopApp.DataSource
                         {
                             int index = MainWindow.TheMainWindow.TheDataSourceComponent.MyActivityList.Collection.TheCollection.IndexOf(activity);
                             MainWindow.TheMainWindow.TheDataSourceComponent.MyActivityList.Collection.Remove(activity);
-                            MainWindow.TheMainWindow.TheDataSourceComponent.MyActivityList.Collection.Insert(index, ret);
-                            Replaced = true;
+                            MainWindow.TheMainWindow.TheDataSourceComponent.MyActivityList.Collection.Insert(index, newActivity);
+                            replaced = true;
                             break;
                         }
                     }
                 }
             }
-            if (Replaced == false)
+            if (replaced == false)
             {
-                Collection.Add(ret);
+                Collection.Add(newActivity);
             }
             OnPropertyChangedActivity("AddUploadItem|txn=" + tranId
                                                  + "|Item=" + uploadItem.Id
