@@ -203,7 +203,7 @@ namespace PocketCloudDesktopApp.DataSource
           Collection.TheCollection.Clear();
 
           // Sort only the computers, in alphabetical order, and assign an ordial to them as well.
-          onlyComputers.Sort(ComparisonByGmail);
+          onlyComputers.Sort(ComparisonByTitle);
 
           Int32 ord = 0;
           // Put the LABEL names first.
@@ -242,7 +242,7 @@ namespace PocketCloudDesktopApp.DataSource
     /// Ordinal comparison, so case matters and uppercase letters sort before lowercase: "Zeta"
     /// comes before "alpha".
     /// </summary>
-    private static Int32 ComparisonByGmail(ItemComputer a, ItemComputer b)
+    private static Int32 ComparisonByTitle(ItemComputer a, ItemComputer b)
     {
       return (String.Compare(a.Title, b.Title, StringComparison.Ordinal));
     }
