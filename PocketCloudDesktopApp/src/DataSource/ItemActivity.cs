@@ -77,7 +77,7 @@ namespace PocketCloudDesktopApp.DataSource
             }
         }
 
-        public bool isActivityPreviewReady()
+        public bool IsActivityPreviewReady()
         {
             if (ItemActivityPreviewReady == null)
             {

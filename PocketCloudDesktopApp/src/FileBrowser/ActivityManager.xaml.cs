@@ -318,7 +318,7 @@ namespace PocketCloudDesktopApp.FileBrowser
                                     bool isStreaming = false;
                                     // A retry streams the download when the activity had a preview
                                     // ready.
-                                    if (activityItem.isActivityPreviewReady()) isStreaming = true;
+                                    if (activityItem.IsActivityPreviewReady()) isStreaming = true;
                                     fileBrowser.DownloadFileOnDemand(activityItem.TransferItem, isStreaming, activityItem.Id, "TryAgain_Click");
                                     break;
                                 }
