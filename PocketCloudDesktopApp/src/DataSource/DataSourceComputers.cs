@@ -301,7 +301,7 @@ namespace PocketCloudDesktopApp.DataSource
     /// Searches the main window's computer list rather than this instance, and returns the first
     /// DROPBOX entry or null.
     /// </summary>
-    public ItemComputer findDropBoxComputer()
+    public ItemComputer FindDropBoxComputer()
     {
       ItemComputer itemComputer = null;
       foreach (var item in MainWindow.TheMainWindow.TheDataSourceComponent.MyComputerList.Collection)

@@ -329,7 +329,7 @@ namespace PocketCloudDesktopApp.FileBrowser
                                     // registered computer.
                                     if (activityItem.TransferItemFolder.ComputerId == "")
                                     {
-                                        computer = MainWindow.TheMainWindow.TheDataSourceComponent.MyComputerList.findDropBoxComputer();
+                                        computer = MainWindow.TheMainWindow.TheDataSourceComponent.MyComputerList.FindDropBoxComputer();
                                     }
                                     else
                                         computer = MainWindow.TheMainWindow.TheDataSourceComponent.GetComputer(activityItem.TransferItemFolder.ComputerId);

@@ -1242,7 +1242,7 @@ namespace PocketCloudDesktopApp.FileBrowser
                         ItemComputer tComputer = null;
                         if (IsDropBox())
                         {
-                            tComputer = MainWindow.TheMainWindow.TheDataSourceComponent.MyComputerList.findDropBoxComputer();
+                            tComputer = MainWindow.TheMainWindow.TheDataSourceComponent.MyComputerList.FindDropBoxComputer();
                         }
                         if (IsRemoteComputer())
                         {
@@ -1335,7 +1335,7 @@ namespace PocketCloudDesktopApp.FileBrowser
                         ItemComputer tComputer = null;
                         if (IsDropBox())
                         {
-                            tComputer = MainWindow.TheMainWindow.TheDataSourceComponent.MyComputerList.findDropBoxComputer();
+                            tComputer = MainWindow.TheMainWindow.TheDataSourceComponent.MyComputerList.FindDropBoxComputer();
                         }
                         if (IsRemoteComputer())
                         {
@@ -1408,7 +1408,7 @@ namespace PocketCloudDesktopApp.FileBrowser
                 {
                     DeleteRefrActionBar(item);
 
-                    ItemComputer tComputer = MainWindow.TheMainWindow.TheDataSourceComponent.MyComputerList.findDropBoxComputer();
+                    ItemComputer tComputer = MainWindow.TheMainWindow.TheDataSourceComponent.MyComputerList.FindDropBoxComputer();
                     Item visitedFolder = m_DisplayedComputer.GetVisitedFolder();
                     DataSourceCommon<Item> targetFolderContents = tComputer.GetFileFolderList(visitedFolder);
                     if (targetFolderContents != null)
@@ -1883,7 +1883,7 @@ namespace PocketCloudDesktopApp.FileBrowser
                         ItemComputer tComputer = null;
                         if (IsDropBox())
                         {
-                            tComputer = MainWindow.TheMainWindow.TheDataSourceComponent.MyComputerList.findDropBoxComputer();
+                            tComputer = MainWindow.TheMainWindow.TheDataSourceComponent.MyComputerList.FindDropBoxComputer();
                         }
                         else
                         {
