@@ -14,124 +14,124 @@ namespace PocketCloudDesktopApp.DataSource
     public class ItemComputer : Item
     {
         [NonSerialized]
-        PropertyChangedEventHandler mRootfoldersChanged;
+        PropertyChangedEventHandler m_RootfoldersChanged;
 
         public event PropertyChangedEventHandler RootfoldersChanged
         {
             add
             {
-                PropertyChangedEventHandler current = mRootfoldersChanged;
+                PropertyChangedEventHandler current = m_RootfoldersChanged;
                 PropertyChangedEventHandler expected;
                 do
                 {
                     expected = current;
                     PropertyChangedEventHandler updated = (PropertyChangedEventHandler)Delegate.Combine(expected, value);
-                    current = System.Threading.Interlocked.CompareExchange(ref mRootfoldersChanged, updated, expected);
+                    current = System.Threading.Interlocked.CompareExchange(ref m_RootfoldersChanged, updated, expected);
                 }
                 while (current != expected);
             }
             remove
             {
-                PropertyChangedEventHandler current = mRootfoldersChanged;
+                PropertyChangedEventHandler current = m_RootfoldersChanged;
                 PropertyChangedEventHandler expected;
                 do
                 {
                     expected = current;
                     PropertyChangedEventHandler updated = (PropertyChangedEventHandler)Delegate.Remove(expected, value);
-                    current = System.Threading.Interlocked.CompareExchange(ref mRootfoldersChanged, updated, expected);
+                    current = System.Threading.Interlocked.CompareExchange(ref m_RootfoldersChanged, updated, expected);
                 }
                 while (current != expected);
             }
         }
 
         [NonSerialized]
-        PropertyChangedEventHandler mBrowsingFileFolder;
+        PropertyChangedEventHandler m_FileFoldersCollectionChanged;
 
         public event PropertyChangedEventHandler FileFoldersCollectionChanged
         {
             add
             {
-                PropertyChangedEventHandler current = mBrowsingFileFolder;
+                PropertyChangedEventHandler current = m_FileFoldersCollectionChanged;
                 PropertyChangedEventHandler expected;
                 do
                 {
                     expected = current;
                     PropertyChangedEventHandler updated = (PropertyChangedEventHandler)Delegate.Combine(expected, value);
-                    current = System.Threading.Interlocked.CompareExchange(ref mBrowsingFileFolder, updated, expected);
+                    current = System.Threading.Interlocked.CompareExchange(ref m_FileFoldersCollectionChanged, updated, expected);
                 }
                 while (current != expected);
             }
             remove
             {
-                PropertyChangedEventHandler current = mBrowsingFileFolder;
+                PropertyChangedEventHandler current = m_FileFoldersCollectionChanged;
                 PropertyChangedEventHandler expected;
                 do
                 {
                     expected = current;
                     PropertyChangedEventHandler updated = (PropertyChangedEventHandler)Delegate.Remove(expected, value);
-                    current = System.Threading.Interlocked.CompareExchange(ref mBrowsingFileFolder, updated, expected);
+                    current = System.Threading.Interlocked.CompareExchange(ref m_FileFoldersCollectionChanged, updated, expected);
                 }
                 while (current != expected);
             }
         }
 
         [NonSerialized]
-        PropertyChangedEventHandler mStaleImageDownloaded;
+        PropertyChangedEventHandler m_ImageDownloadCompleted;
 
         public event PropertyChangedEventHandler ImageDownloadCompleted
         {
             add
             {
-                PropertyChangedEventHandler current = mStaleImageDownloaded;
+                PropertyChangedEventHandler current = m_ImageDownloadCompleted;
                 PropertyChangedEventHandler expected;
                 do
                 {
                     expected = current;
                     PropertyChangedEventHandler updated = (PropertyChangedEventHandler)Delegate.Combine(expected, value);
-                    current = System.Threading.Interlocked.CompareExchange(ref mStaleImageDownloaded, updated, expected);
+                    current = System.Threading.Interlocked.CompareExchange(ref m_ImageDownloadCompleted, updated, expected);
                 }
                 while (current != expected);
             }
             remove
             {
-                PropertyChangedEventHandler current = mStaleImageDownloaded;
+                PropertyChangedEventHandler current = m_ImageDownloadCompleted;
                 PropertyChangedEventHandler expected;
                 do
                 {
                     expected = current;
                     PropertyChangedEventHandler updated = (PropertyChangedEventHandler)Delegate.Remove(expected, value);
-                    current = System.Threading.Interlocked.CompareExchange(ref mStaleImageDownloaded, updated, expected);
+                    current = System.Threading.Interlocked.CompareExchange(ref m_ImageDownloadCompleted, updated, expected);
                 }
                 while (current != expected);
             }
         }
 
         [NonSerialized]
-        PropertyChangedEventHandler mSnapShotDownloaded;
+        PropertyChangedEventHandler m_SnapShotDownloadCompleted;
 
         public event PropertyChangedEventHandler SnapShotDownloadCompleted
         {
             add
             {
-                PropertyChangedEventHandler current = mSnapShotDownloaded;
+                PropertyChangedEventHandler current = m_SnapShotDownloadCompleted;
                 PropertyChangedEventHandler expected;
                 do
                 {
                     expected = current;
                     PropertyChangedEventHandler updated = (PropertyChangedEventHandler)Delegate.Combine(expected, value);
-                    current = System.Threading.Interlocked.CompareExchange(ref mSnapShotDownloaded, updated, expected);
+                    current = System.Threading.Interlocked.CompareExchange(ref m_SnapShotDownloadCompleted, updated, expected);
                 }
                 while (current != expected);
             }
             remove
             {
-                PropertyChangedEventHandler current = mSnapShotDownloaded;
+                PropertyChangedEventHandler current = m_SnapShotDownloadCompleted;
                 PropertyChangedEventHandler expected;
                 do
                 {
                     expected = current;
                     PropertyChangedEventHandler updated = (PropertyChangedEventHandler)Delegate.Remove(expected, value);
-                    current = System.Threading.Interlocked.CompareExchange(ref mSnapShotDownloaded, updated, expected);
+                    current = System.Threading.Interlocked.CompareExchange(ref m_SnapShotDownloadCompleted, updated, expected);
                 }
                 while (current != expected);
             }
@@ -141,26 +141,26 @@ namespace PocketCloudDesktopApp.DataSource
         //============================================
         protected void OnPropertyChangedCollectionItems(string propertyName)
         {
-            if (mBrowsingFileFolder != null)
-                mBrowsingFileFolder(this, new PropertyChangedEventArgs(propertyName));
+            if (m_FileFoldersCollectionChanged != null)
+                m_FileFoldersCollectionChanged(this, new PropertyChangedEventArgs(propertyName));
         }
 
         protected void OnPropertyChangedRootFolders(string propertyName)
         {
-            if (mRootfoldersChanged != null)
-                mRootfoldersChanged(this, new PropertyChangedEventArgs(propertyName));
+            if (m_RootfoldersChanged != null)
+                m_RootfoldersChanged(this, new PropertyChangedEventArgs(propertyName));
         }
 
         protected void OnPropertyChangedImageDownloadCompleted(string propertyName)
         {
-            if (mStaleImageDownloaded != null)
-                mStaleImageDownloaded(this, new PropertyChangedEventArgs(propertyName));
+            if (m_ImageDownloadCompleted != null)
+                m_ImageDownloadCompleted(this, new PropertyChangedEventArgs(propertyName));
         }
 
         protected void OnPropertyChangedSnapShotDownloadCompleted(string propertyName)
         {
-            if (mSnapShotDownloaded != null)
-                mSnapShotDownloaded(this, new PropertyChangedEventArgs(propertyName));
+            if (m_SnapShotDownloadCompleted != null)
+                m_SnapShotDownloadCompleted(this, new PropertyChangedEventArgs(propertyName));
         }
 
 
