@@ -521,7 +521,6 @@ namespace PocketCloudDesktopApp.DataSource
         {
             get
             {
-                string str = " ";
                 // This check runs before the zero-total check, so a total of 0 with any nonzero
                 // value shows all-space-used, not retrieving.
                 if (_CloudUsedSpace > _CloudTotalSpace) //overused or not created
@@ -529,12 +528,9 @@ namespace PocketCloudDesktopApp.DataSource
                     return Properties.Resources.Inf_AllSpaceUsed;
                 }
 
-                ulong usedSpace = this.CloudUsedSpace;
-
                 // The used space is shown, e.g. "512 MB of 1 GB used."
                 // (exact text depends on Utils.SizeFormatKMG).
-                str = Utils.SizeFormatKMG(usedSpace) + " of " + Utils.SizeFormatKMG(_CloudTotalSpace) + " used.";
-                return str;
+                return Utils.SizeFormatKMG(_CloudUsedSpace) + " of " + Utils.SizeFormatKMG(_CloudTotalSpace) + " used.";
             }
         }
         public string CloudUsageStr
@@ -555,7 +551,6 @@ namespace PocketCloudDesktopApp.DataSource
         {
             get
             {
-                string str = " ";
                 // Same order as CloudUsageLabel: the all-used case wins before the both-zero case
                 // below.
                 if (_CloudUsedSpace > _CloudTotalSpace) //overused or not created
@@ -569,11 +564,9 @@ namespace PocketCloudDesktopApp.DataSource
                     return Properties.Resources.Inf_Retrieving;
                 }
 
-                ulong usedSpace = this.CloudUsedSpace;
                 // Utils.AsPercentage gets a nonzero total here, because a zero total with a
                 // nonzero value was caught above and 0 of 0 returned early.
-                str = Utils.AsPercentage(usedSpace, _CloudTotalSpace) + " of " + Utils.SizeFormatKMG(_CloudTotalSpace) + " used.";
-                return str;
+                return Utils.AsPercentage(_CloudUsedSpace, _CloudTotalSpace) + " of " + Utils.SizeFormatKMG(_CloudTotalSpace) + " used.";
             }
         }
 
