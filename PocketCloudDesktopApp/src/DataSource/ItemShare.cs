@@ -100,7 +100,7 @@ namespace PocketCloudDesktopApp.DataSource
         {
                 // ToLocalTime treats an Unspecified date as UTC, so the time given to the
                 // constructor is expected in UTC.
-                get { var modifiedTime = ModificationDate; return modifiedTime.ToLocalTime().ToShortDateString(); }             
+                get { return ModificationDate.ToLocalTime().ToShortDateString(); }             
         }
 
         private ImageSource _image;
