@@ -1329,7 +1329,7 @@ namespace PocketCloudDesktopApp.DataSource
             }
 
             // retrieve selected folder
-            Item selectedFolder = FolderNavigation.Collection.ElementAt(lastindex); ;
+            Item selectedFolder = FolderNavigation.Collection.ElementAt(lastindex);
 
             // retrieve the folder collections
             DataSourceCommon<Item> fileFolderList = null;
