@@ -1511,7 +1511,6 @@ namespace PocketCloudDesktopApp.DataSource
         {
             DataSourceCommon<Item> fileFolderList = GetCurrentFileFolderList();
             DataSourceCommon<Item> previewList = new DataSourceCommon<Item>();
-            List<string> validpics = Utils.GetFileTypeExtensionList(Utils.FileExtType.IMAGEFILES);
             if (fileFolderList == null)
             {
                 return previewList;
