@@ -157,7 +157,7 @@ namespace PocketCloudDesktopApp.Miscellaneous
                 startInfo.WindowStyle = ProcessWindowStyle.Hidden;
                 startInfo.FileName = programpath;
                 startInfo.Arguments = "-laad " + selfpath;
-                Process proc = Process.Start(startInfo);
+                Process.Start(startInfo);
             }
             catch (System.Exception ex)
             {
