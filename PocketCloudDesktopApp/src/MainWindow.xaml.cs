@@ -1760,7 +1760,7 @@ namespace PocketCloudDesktopApp
             TalnerelMessage("[AddOrModifyViaPresence] COMPUTER " + devicename + " - (" + uniqueid + ") is handled.");
 
             //Activity manager expanded view based refresh - alexp-1014
-            TheMiscellStuff.BroweseAfterWakeEvent(computer);
+            TheMiscellStuff.BrowseAfterWakeEvent(computer);
             TheMiscellStuff.SearchAfterWakeEvent(computer);
         }
         #endregion
@@ -1866,7 +1866,7 @@ namespace PocketCloudDesktopApp
                         ulong freeSpace = 0;
                         TheAetherControlComponent.GetCloudBinStuff(out totalSpace, out freeSpace);
                         TheMiscellStuff.CloudTotalSpace = totalSpace;
-                        TheMiscellStuff.CloudFreeSpace = freeSpace;
+                        TheMiscellStuff.CloudUsedSpace = freeSpace;
                         TalnerelMessage("[GetCloudBinStorageTask] Got cloud usafe info: " + freeSpace + "/" + totalSpace);
                         TheMiscellStuff.CollectionChanged = ("(GetCloudBinStorageTask)Yes|NoSerialize");
                     }
@@ -2061,7 +2061,7 @@ namespace PocketCloudDesktopApp
             Task.Factory.StartNew(() =>
             {
                 string vncPort = "0";
-                if (MiscellStuff.VncChocice == true)
+                if (MiscellStuff.VncChoice == true)
                 {
                     vncPort = MiscellStuff.VncPort;
                 }
@@ -2106,7 +2106,7 @@ namespace PocketCloudDesktopApp
             TheMainWindow.TalnerelMessage("[SaveFileViaService] Path: " + path + " Content: " + json);
             Task.Factory.StartNew(() =>
             {
-                TheAetherControlComponent.SaveJasonToFile(path, json);
+                TheAetherControlComponent.SaveJsonToFile(path, json);
             });
         }
 

@@ -14,126 +14,126 @@ namespace PocketCloudDesktopApp.DataSource
     public class ItemComputer : Item
     {
         [NonSerialized]
-        PropertyChangedEventHandler mRootfoldersChanged;
+        PropertyChangedEventHandler m_RootfoldersChanged;
 
         public event PropertyChangedEventHandler RootfoldersChanged
         {
             add
             {
-                PropertyChangedEventHandler handler1 = mRootfoldersChanged;
-                PropertyChangedEventHandler handler2;
+                PropertyChangedEventHandler current = m_RootfoldersChanged;
+                PropertyChangedEventHandler expected;
                 do
                 {
-                    handler2 = handler1;
-                    PropertyChangedEventHandler handler3 = (PropertyChangedEventHandler)Delegate.Combine(handler2, value);
-                    handler1 = System.Threading.Interlocked.CompareExchange(ref mRootfoldersChanged, handler3, handler2);
+                    expected = current;
+                    PropertyChangedEventHandler updated = (PropertyChangedEventHandler)Delegate.Combine(expected, value);
+                    current = System.Threading.Interlocked.CompareExchange(ref m_RootfoldersChanged, updated, expected);
                 }
-                while (handler1 != handler2);
+                while (current != expected);
             }
             remove
             {
-                PropertyChangedEventHandler handler1 = mRootfoldersChanged;
-                PropertyChangedEventHandler handler2;
+                PropertyChangedEventHandler current = m_RootfoldersChanged;
+                PropertyChangedEventHandler expected;
                 do
                 {
-                    handler2 = handler1;
-                    PropertyChangedEventHandler handler3 = (PropertyChangedEventHandler)Delegate.Remove(handler2, value);
-                    handler1 = System.Threading.Interlocked.CompareExchange(ref mRootfoldersChanged, handler3, handler2);
+                    expected = current;
+                    PropertyChangedEventHandler updated = (PropertyChangedEventHandler)Delegate.Remove(expected, value);
+                    current = System.Threading.Interlocked.CompareExchange(ref m_RootfoldersChanged, updated, expected);
                 }
-                while (handler1 != handler2);
+                while (current != expected);
             }
         }
 
         [NonSerialized]
-        PropertyChangedEventHandler mBrowsingFileFolder;
+        PropertyChangedEventHandler m_FileFoldersCollectionChanged;
 
         public event PropertyChangedEventHandler FileFoldersCollectionChanged
         {
             add
             {
-                PropertyChangedEventHandler handler1 = mBrowsingFileFolder;
-                PropertyChangedEventHandler handler2;
+                PropertyChangedEventHandler current = m_FileFoldersCollectionChanged;
+                PropertyChangedEventHandler expected;
                 do
                 {
-                    handler2 = handler1;
-                    PropertyChangedEventHandler handler3 = (PropertyChangedEventHandler)Delegate.Combine(handler2, value);
-                    handler1 = System.Threading.Interlocked.CompareExchange(ref mBrowsingFileFolder, handler3, handler2);
+                    expected = current;
+                    PropertyChangedEventHandler updated = (PropertyChangedEventHandler)Delegate.Combine(expected, value);
+                    current = System.Threading.Interlocked.CompareExchange(ref m_FileFoldersCollectionChanged, updated, expected);
                 }
-                while (handler1 != handler2);
+                while (current != expected);
             }
             remove
             {
-                PropertyChangedEventHandler handler1 = mBrowsingFileFolder;
-                PropertyChangedEventHandler handler2;
+                PropertyChangedEventHandler current = m_FileFoldersCollectionChanged;
+                PropertyChangedEventHandler expected;
                 do
                 {
-                    handler2 = handler1;
-                    PropertyChangedEventHandler handler3 = (PropertyChangedEventHandler)Delegate.Remove(handler2, value);
-                    handler1 = System.Threading.Interlocked.CompareExchange(ref mBrowsingFileFolder, handler3, handler2);
+                    expected = current;
+                    PropertyChangedEventHandler updated = (PropertyChangedEventHandler)Delegate.Remove(expected, value);
+                    current = System.Threading.Interlocked.CompareExchange(ref m_FileFoldersCollectionChanged, updated, expected);
                 }
-                while (handler1 != handler2);
+                while (current != expected);
             }
         }
 
         [NonSerialized]
-        PropertyChangedEventHandler mStaleImageDownloaded;
+        PropertyChangedEventHandler m_ImageDownloadCompleted;
 
         public event PropertyChangedEventHandler ImageDownloadCompleted
         {
             add
             {
-                PropertyChangedEventHandler handler1 = mStaleImageDownloaded;
-                PropertyChangedEventHandler handler2;
+                PropertyChangedEventHandler current = m_ImageDownloadCompleted;
+                PropertyChangedEventHandler expected;
                 do
                 {
-                    handler2 = handler1;
-                    PropertyChangedEventHandler handler3 = (PropertyChangedEventHandler)Delegate.Combine(handler2, value);
-                    handler1 = System.Threading.Interlocked.CompareExchange(ref mStaleImageDownloaded, handler3, handler2);
+                    expected = current;
+                    PropertyChangedEventHandler updated = (PropertyChangedEventHandler)Delegate.Combine(expected, value);
+                    current = System.Threading.Interlocked.CompareExchange(ref m_ImageDownloadCompleted, updated, expected);
                 }
-                while (handler1 != handler2);
+                while (current != expected);
             }
             remove
             {
-                PropertyChangedEventHandler handler1 = mStaleImageDownloaded;
-                PropertyChangedEventHandler handler2;
+                PropertyChangedEventHandler current = m_ImageDownloadCompleted;
+                PropertyChangedEventHandler expected;
                 do
                 {
-                    handler2 = handler1;
-                    PropertyChangedEventHandler handler3 = (PropertyChangedEventHandler)Delegate.Remove(handler2, value);
-                    handler1 = System.Threading.Interlocked.CompareExchange(ref mStaleImageDownloaded, handler3, handler2);
+                    expected = current;
+                    PropertyChangedEventHandler updated = (PropertyChangedEventHandler)Delegate.Remove(expected, value);
+                    current = System.Threading.Interlocked.CompareExchange(ref m_ImageDownloadCompleted, updated, expected);
                 }
-                while (handler1 != handler2);
+                while (current != expected);
             }
         }
 
         [NonSerialized]
-        PropertyChangedEventHandler mSnapShotDownloaded;
+        PropertyChangedEventHandler m_SnapShotDownloadCompleted;
 
         public event PropertyChangedEventHandler SnapShotDownloadCompleted
         {
             add
             {
-                PropertyChangedEventHandler handler1 = mSnapShotDownloaded;
-                PropertyChangedEventHandler handler2;
+                PropertyChangedEventHandler current = m_SnapShotDownloadCompleted;
+                PropertyChangedEventHandler expected;
                 do
                 {
-                    handler2 = handler1;
-                    PropertyChangedEventHandler handler3 = (PropertyChangedEventHandler)Delegate.Combine(handler2, value);
-                    handler1 = System.Threading.Interlocked.CompareExchange(ref mSnapShotDownloaded, handler3, handler2);
+                    expected = current;
+                    PropertyChangedEventHandler updated = (PropertyChangedEventHandler)Delegate.Combine(expected, value);
+                    current = System.Threading.Interlocked.CompareExchange(ref m_SnapShotDownloadCompleted, updated, expected);
                 }
-                while (handler1 != handler2);
+                while (current != expected);
             }
             remove
             {
-                PropertyChangedEventHandler handler1 = mSnapShotDownloaded;
-                PropertyChangedEventHandler handler2;
+                PropertyChangedEventHandler current = m_SnapShotDownloadCompleted;
+                PropertyChangedEventHandler expected;
                 do
                 {
-                    handler2 = handler1;
-                    PropertyChangedEventHandler handler3 = (PropertyChangedEventHandler)Delegate.Remove(handler2, value);
-                    handler1 = System.Threading.Interlocked.CompareExchange(ref mSnapShotDownloaded, handler3, handler2);
+                    expected = current;
+                    PropertyChangedEventHandler updated = (PropertyChangedEventHandler)Delegate.Remove(expected, value);
+                    current = System.Threading.Interlocked.CompareExchange(ref m_SnapShotDownloadCompleted, updated, expected);
                 }
-                while (handler1 != handler2);
+                while (current != expected);
             }
         }
 
@@ -141,26 +141,26 @@ namespace PocketCloudDesktopApp.DataSource
         //============================================
         protected void OnPropertyChangedCollectionItems(string propertyName)
         {
-            if (mBrowsingFileFolder != null)
-                mBrowsingFileFolder(this, new PropertyChangedEventArgs(propertyName));
+            if (m_FileFoldersCollectionChanged != null)
+                m_FileFoldersCollectionChanged(this, new PropertyChangedEventArgs(propertyName));
         }
 
         protected void OnPropertyChangedRootFolders(string propertyName)
         {
-            if (mRootfoldersChanged != null)
-                mRootfoldersChanged(this, new PropertyChangedEventArgs(propertyName));
+            if (m_RootfoldersChanged != null)
+                m_RootfoldersChanged(this, new PropertyChangedEventArgs(propertyName));
         }
 
         protected void OnPropertyChangedImageDownloadCompleted(string propertyName)
         {
-            if (mStaleImageDownloaded != null)
-                mStaleImageDownloaded(this, new PropertyChangedEventArgs(propertyName));
+            if (m_ImageDownloadCompleted != null)
+                m_ImageDownloadCompleted(this, new PropertyChangedEventArgs(propertyName));
         }
 
         protected void OnPropertyChangedSnapShotDownloadCompleted(string propertyName)
         {
-            if (mSnapShotDownloaded != null)
-                mSnapShotDownloaded(this, new PropertyChangedEventArgs(propertyName));
+            if (m_SnapShotDownloadCompleted != null)
+                m_SnapShotDownloadCompleted(this, new PropertyChangedEventArgs(propertyName));
         }
 
 
@@ -989,37 +989,37 @@ namespace PocketCloudDesktopApp.DataSource
         /// </summary>
         public Item GetContainingFolder(string id)
         {
-            string right_index = "";
-            foreach (string index_value in this.BrowsingHistory.Keys)
+            string parentFolderId = "";
+            foreach (string folderId in this.BrowsingHistory.Keys)
             {
-                DataSourceCommon<Item> h = this.BrowsingHistory[index_value];
-                foreach (Item x in h.Collection)
+                DataSourceCommon<Item> listing = this.BrowsingHistory[folderId];
+                foreach (Item item in listing.Collection)
                 {
-                    if (x.Id == id)
+                    if (item.Id == id)
                     {
-                        right_index = index_value;
+                        parentFolderId = folderId;
                         break;
                     }
                 }
                 // The inner break leaves only the item loop, so this check is needed to stop the
                 // outer loop as well.
-                if (!string.IsNullOrEmpty(right_index))
+                if (!string.IsNullOrEmpty(parentFolderId))
                 {
                     break;
                 }
             }
 
-            if (string.IsNullOrEmpty(right_index))
+            if (string.IsNullOrEmpty(parentFolderId))
                 return null;
 
-            foreach (string index_value in this.BrowsingHistory.Keys)
+            foreach (string folderId in this.BrowsingHistory.Keys)
             {
-                DataSourceCommon<Item> h = this.BrowsingHistory[index_value];
-                foreach (Item x in h.Collection)
+                DataSourceCommon<Item> listing = this.BrowsingHistory[folderId];
+                foreach (Item item in listing.Collection)
                 {
-                    if (x.Id == right_index)
+                    if (item.Id == parentFolderId)
                     {
-                        return x;
+                        return item;
                     }
                 }
             }
@@ -1277,7 +1277,7 @@ namespace PocketCloudDesktopApp.DataSource
                 MainWindow.TheMainWindow.TalnerelMessage("[AppendResultToSearchHistory] New {kos}");
                 DictionarySearchHistory.Add(kos, searchResult);
             }
-            TotalSeachItems_ = totalcount;
+            TotalSearchItems_ = totalcount;
         }
 
         public void UpdateItemIconsInBrowsingHistory()
@@ -1329,7 +1329,7 @@ namespace PocketCloudDesktopApp.DataSource
             }
 
             // retrieve selected folder
-            Item selectedFolder = FolderNavigation.Collection.ElementAt(lastindex); ;
+            Item selectedFolder = FolderNavigation.Collection.ElementAt(lastindex);
 
             // retrieve the folder collections
             DataSourceCommon<Item> fileFolderList = null;
@@ -1509,24 +1509,23 @@ namespace PocketCloudDesktopApp.DataSource
         //================================================
         public DataSourceCommon<Item> GetCurrentPreviewList()
         {
-            DataSourceCommon<Item> c = GetCurrentFileFolderList();
-            DataSourceCommon<Item> p = new DataSourceCommon<Item>();
-            List<string> validpics = Utils.GetFileTypeExtensionList(Utils.FileExtType.IMAGEFILES);
-            if (c == null)
+            DataSourceCommon<Item> fileFolderList = GetCurrentFileFolderList();
+            DataSourceCommon<Item> previewList = new DataSourceCommon<Item>();
+            if (fileFolderList == null)
             {
-                return p;
+                return previewList;
             }
-            foreach (Item f in c.Collection)
+            foreach (Item item in fileFolderList.Collection)
             {
                 if (
-                    f.IsFile 
-                    && Utils.IsOfExtension(f.Filename, Utils.FileExtType.IMAGEFILES) 
+                    item.IsFile 
+                    && Utils.IsOfExtension(item.Filename, Utils.FileExtType.IMAGEFILES) 
                     )
                 {
-                    p.Collection.Add(f);
+                    previewList.Collection.Add(item);
                 }
             }
-            return p;
+            return previewList;
         }
         //================================================
         public bool IsAtComputerLevel()
@@ -1725,7 +1724,7 @@ namespace PocketCloudDesktopApp.DataSource
             {
                 return message;
             }
-            message = "(" + searchItems.Collection.Count() + "/" + TotalSeachItems_ + ")";
+            message = "(" + searchItems.Collection.Count() + "/" + TotalSearchItems_ + ")";
             return message;
         }
         //================================================
@@ -1744,16 +1743,16 @@ namespace PocketCloudDesktopApp.DataSource
         }
         //================================================
         [NonSerialized]
-        private uint TotalSeachItems_ = 0;
-        public uint TotalSeachItems
+        private uint TotalSearchItems_ = 0;
+        public uint TotalSearchItems
         {
             get
             {
-                return TotalSeachItems_;
+                return TotalSearchItems_;
             }
             set
             {
-                TotalSeachItems_ = value;
+                TotalSearchItems_ = value;
             }
         }
         //================================================
@@ -1803,8 +1802,8 @@ namespace PocketCloudDesktopApp.DataSource
                 {
                     // Singular only when there is exactly one: 1 gives "1 item", and 0 gives "0
                     // items".
-                    string itemlabel = (TotalSeachItems != 1) ? "s" : "";
-                    return TotalSeachItems.ToString() + " item" + itemlabel;
+                    string itemlabel = (TotalSearchItems != 1) ? "s" : "";
+                    return TotalSearchItems.ToString() + " item" + itemlabel;
                 }
                 else if (
                     CurrentSearchStatus == SearchStatusType.BEING_SEARCHED

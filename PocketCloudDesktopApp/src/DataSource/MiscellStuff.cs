@@ -467,13 +467,13 @@ namespace PocketCloudDesktopApp.DataSource
                 _CloudTotalSpace = value;
             }
         }
-        private ulong _CloudFreeSpace = 0;
-        public ulong CloudFreeSpace
+        private ulong _CloudUsedSpace = 0;
+        public ulong CloudUsedSpace
         {
-            get { return _CloudFreeSpace; }
+            get { return _CloudUsedSpace; }
             set
             {
-                _CloudFreeSpace = value;
+                _CloudUsedSpace = value;
                 // Only a change to this field raises the cloud event; set CloudTotalSpace first so
                 // handlers read a matching pair.
                 OnPropertyChangedCloudBinObtained("[Cloudbin]");
@@ -496,12 +496,12 @@ namespace PocketCloudDesktopApp.DataSource
 
             get
             {
-                // The free-space field is scaled as the used amount onto the TotalRectLen bar, so
+                // The used space is scaled onto the TotalRectLen bar, so
                 // 536870912 of 1073741824 gives 0.5 * 200 = 100.
-                _CloudUsedRectLen = (int)((double)(_CloudFreeSpace) / (double)(_CloudTotalSpace) * TotalRectLen);
+                _CloudUsedRectLen = (int)((double)(_CloudUsedSpace) / (double)(_CloudTotalSpace) * TotalRectLen);
                 // This also covers a zero total: 0 of 0 would divide to NaN, but 0 >= 0 sets the
                 // bar to full, TotalRectLen.
-                if (_CloudFreeSpace >= _CloudTotalSpace)
+                if (_CloudUsedSpace >= _CloudTotalSpace)
                     _CloudUsedRectLen = TotalRectLen;
                 // Negative results are clamped to 0, so the returned length stays within 0 to TotalRectLen.
                 if (_CloudUsedRectLen <= 0)
@@ -521,27 +521,23 @@ namespace PocketCloudDesktopApp.DataSource
         {
             get
             {
-                string str = " ";
                 // This check runs before the zero-total check, so a total of 0 with any nonzero
                 // value shows all-space-used, not retrieving.
-                if (_CloudFreeSpace > _CloudTotalSpace) //overused or not created
+                if (_CloudUsedSpace > _CloudTotalSpace) //overused or not created
                 {
                     return Properties.Resources.Inf_AllSpaceUsed;
                 }
 
-                ulong availspace = this.CloudFreeSpace;
-
-                // The free-space value is shown as the used amount, e.g. "512 MB of 1 GB used."
+                // The used space is shown, e.g. "512 MB of 1 GB used."
                 // (exact text depends on Utils.SizeFormatKMG).
-                str = Utils.SizeFormatKMG(availspace) + " of " + Utils.SizeFormatKMG(_CloudTotalSpace) + " used.";
-                return str;
+                return Utils.SizeFormatKMG(_CloudUsedSpace) + " of " + Utils.SizeFormatKMG(_CloudTotalSpace) + " used.";
             }
         }
         public string CloudUsageStr
         {
             get
             {
-                return Utils.SizeFormatKMG(_CloudFreeSpace);
+                return Utils.SizeFormatKMG(_CloudUsedSpace);
             }
         }
         public string CloudTotalSpaceStr
@@ -555,25 +551,22 @@ namespace PocketCloudDesktopApp.DataSource
         {
             get
             {
-                string str = " ";
                 // Same order as CloudUsageLabel: the all-used case wins before the both-zero case
                 // below.
-                if (_CloudFreeSpace > _CloudTotalSpace) //overused or not created
+                if (_CloudUsedSpace > _CloudTotalSpace) //overused or not created
                 {
                     return Properties.Resources.Inf_AllSpaceUsed;
                 }
                 // Both fields at zero means no figures have arrived yet, since the total defaults
                 // to 1073741824 and only reaches 0 when it is set.
-                if (_CloudFreeSpace == 0 && _CloudTotalSpace == 0)
+                if (_CloudUsedSpace == 0 && _CloudTotalSpace == 0)
                 {
                     return Properties.Resources.Inf_Retrieving;
                 }
 
-                ulong availspace = this.CloudFreeSpace;
                 // Utils.AsPercentage gets a nonzero total here, because a zero total with a
                 // nonzero value was caught above and 0 of 0 returned early.
-                str = Utils.AsPercentage(availspace, _CloudTotalSpace) + " of " + Utils.SizeFormatKMG(_CloudTotalSpace) + " used.";
-                return str;
+                return Utils.AsPercentage(_CloudUsedSpace, _CloudTotalSpace) + " of " + Utils.SizeFormatKMG(_CloudTotalSpace) + " used.";
             }
         }
 
@@ -609,14 +602,14 @@ namespace PocketCloudDesktopApp.DataSource
             set { _IsThisUserAdmin = value; }
         }
 
-        static bool _VncChocie = false;
-        public static bool VncChocice
+        static bool _VncChoice = false;
+        public static bool VncChoice
         {
-            get { return _VncChocie; }
-            set { _VncChocie = value; }
+            get { return _VncChoice; }
+            set { _VncChoice = value; }
         }
 
-        public static bool VncChociceConfig
+        public static bool VncChoiceConfig
         {
             get
             {
@@ -684,8 +677,8 @@ namespace PocketCloudDesktopApp.DataSource
             {
                 // Read from the local machine registry; any nonzero DWORD enables debug, and a
                 // missing value reads as 0.
-                int debugenbale = Utils.GetDWORDFromRegistry(Registry.LocalMachine, @"SOFTWARE\Talnerel\PocketCloud", "DebugEnable", 0);
-                if (debugenbale != 0)
+                int debugEnabled = Utils.GetDWORDFromRegistry(Registry.LocalMachine, @"SOFTWARE\Talnerel\PocketCloud", "DebugEnable", 0);
+                if (debugEnabled != 0)
                     return true;
                 else
                     return false;
@@ -877,7 +870,7 @@ namespace PocketCloudDesktopApp.DataSource
         /// </summary>
         public static void LoadConfigValues()
         {
-            IsThisUserAdmin = Utils.UserHasAdminPrivilage();
+            IsThisUserAdmin = Utils.UserHasAdminPrivilege();
             IsDebugEnable = IsDebugEnableConfig;
             IsKeepSignedIn = IsKeepSignedInConfig;
             IsRememberMe = IsRememberMeInConfig;
@@ -885,7 +878,7 @@ namespace PocketCloudDesktopApp.DataSource
             DisableSleep = DisableSleepConfig;
             EnabledRemoteWake = RemoteWakeEnabledConfig;
             VncPort = VncPortConfig;
-            VncChocice = VncChociceConfig;
+            VncChoice = VncChoiceConfig;
         }
 
 
@@ -990,7 +983,7 @@ namespace PocketCloudDesktopApp.DataSource
             }
         }
 
-        public void BroweseAfterWakeEvent(ItemComputer computer)
+        public void BrowseAfterWakeEvent(ItemComputer computer)
         {
             // Returns without raising anything when no browse is pending.
             if (computer.HasPendingBrowse() == false)

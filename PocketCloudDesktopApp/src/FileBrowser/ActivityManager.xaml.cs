@@ -242,11 +242,11 @@ namespace PocketCloudDesktopApp.FileBrowser
 
             if (lastActivity != null && lastActivity.TransferItem.Exists())
             {
-                Miscellaneous.Utils.LaucnhExe("explorer.exe", "/select," + lastActivity.TransferItem.LocalPath());
+                Miscellaneous.Utils.LaunchExe("explorer.exe", "/select," + lastActivity.TransferItem.LocalPath());
             }
             else
             {
-                Miscellaneous.Utils.LaucnhExe("explorer.exe", Miscellaneous.Utils.AppDownloadArea);
+                Miscellaneous.Utils.LaunchExe("explorer.exe", Miscellaneous.Utils.AppDownloadArea);
             }
         }
 
@@ -281,11 +281,11 @@ namespace PocketCloudDesktopApp.FileBrowser
                     // The path is built by plain concatenation, so AppDownloadArea and
                     // DownloadLocation must already carry their trailing separators.
                     string file = Miscellaneous.Utils.AppDownloadArea + transferItem.DownloadLocation + transferItem.FilenameOnly;
-                    Miscellaneous.Utils.LaucnhExe("explorer.exe", file);
+                    Miscellaneous.Utils.LaunchExe("explorer.exe", file);
                 }
                 else // upload
                 {
-                    Miscellaneous.Utils.LaucnhExe("explorer.exe", transferItem.Pathname);
+                    Miscellaneous.Utils.LaunchExe("explorer.exe", transferItem.Pathname);
                 }
 
             }
@@ -316,7 +316,7 @@ namespace PocketCloudDesktopApp.FileBrowser
                                     bool isStreaming = false;
                                     // A retry streams the download when the activity had a preview
                                     // ready.
-                                    if (activityItem.isActivityPreviewReady()) isStreaming = true;
+                                    if (activityItem.IsActivityPreviewReady()) isStreaming = true;
                                     fileBrowser.DownloadFileOnDemand(activityItem.TransferItem, isStreaming, activityItem.Id, "TryAgain_Click");
                                     break;
                                 }
@@ -327,7 +327,7 @@ namespace PocketCloudDesktopApp.FileBrowser
                                     // registered computer.
                                     if (activityItem.TransferItemFolder.ComputerId == "")
                                     {
-                                        computer = MainWindow.TheMainWindow.TheDataSourceComponent.MyComputerList.findDropBoxComputer();
+                                        computer = MainWindow.TheMainWindow.TheDataSourceComponent.MyComputerList.FindDropBoxComputer();
                                     }
                                     else
                                         computer = MainWindow.TheMainWindow.TheDataSourceComponent.GetComputer(activityItem.TransferItemFolder.ComputerId);

@@ -616,7 +616,7 @@ namespace PocketCloudDesktopApp.FileBrowser
             else
             {
                 //Is modified?
-                string modTimeStr = MainWindow.TheMainWindow.TheAetherControlComponent.GetLatestModiificationDate(
+                string modTimeStr = MainWindow.TheMainWindow.TheAetherControlComponent.GetLatestModificationDate(
                     item.ComputerId, item.Pathname);
                 // Both timestamps are compared as "G" strings, which is current-culture,
                 // second-precision text. An empty remote value counts as unchanged.
@@ -635,7 +635,7 @@ namespace PocketCloudDesktopApp.FileBrowser
                 }
                 else
                 {
-                    Utils.LaucnhExe("explorer.exe", item.LocalPath());
+                    Utils.LaunchExe("explorer.exe", item.LocalPath());
                 }
             }
         }
@@ -690,7 +690,7 @@ namespace PocketCloudDesktopApp.FileBrowser
                     // as unchanged.
                     if (computer.Category == ItemCategory.COMPUTER && !computer.IsAtComputerLevel())
                     {
-                        latestModTime = MainWindow.TheMainWindow.TheAetherControlComponent.GetLatestModiificationDate(
+                        latestModTime = MainWindow.TheMainWindow.TheAetherControlComponent.GetLatestModificationDate(
                             visitedFolder.ComputerId, visitedFolder.Pathname);
                     }
                     string modTimeOrg = visitedFolder.ModificationDate.ToString("G");
@@ -1242,7 +1242,7 @@ namespace PocketCloudDesktopApp.FileBrowser
                         ItemComputer tComputer = null;
                         if (IsDropBox())
                         {
-                            tComputer = MainWindow.TheMainWindow.TheDataSourceComponent.MyComputerList.findDropBoxComputer();
+                            tComputer = MainWindow.TheMainWindow.TheDataSourceComponent.MyComputerList.FindDropBoxComputer();
                         }
                         if (IsRemoteComputer())
                         {
@@ -1335,7 +1335,7 @@ namespace PocketCloudDesktopApp.FileBrowser
                         ItemComputer tComputer = null;
                         if (IsDropBox())
                         {
-                            tComputer = MainWindow.TheMainWindow.TheDataSourceComponent.MyComputerList.findDropBoxComputer();
+                            tComputer = MainWindow.TheMainWindow.TheDataSourceComponent.MyComputerList.FindDropBoxComputer();
                         }
                         if (IsRemoteComputer())
                         {
@@ -1408,7 +1408,7 @@ namespace PocketCloudDesktopApp.FileBrowser
                 {
                     DeleteRefrActionBar(item);
 
-                    ItemComputer tComputer = MainWindow.TheMainWindow.TheDataSourceComponent.MyComputerList.findDropBoxComputer();
+                    ItemComputer tComputer = MainWindow.TheMainWindow.TheDataSourceComponent.MyComputerList.FindDropBoxComputer();
                     Item visitedFolder = m_DisplayedComputer.GetVisitedFolder();
                     DataSourceCommon<Item> targetFolderContents = tComputer.GetFileFolderList(visitedFolder);
                     if (targetFolderContents != null)
@@ -1881,7 +1881,7 @@ namespace PocketCloudDesktopApp.FileBrowser
                         ItemComputer tComputer = null;
                         if (IsDropBox())
                         {
-                            tComputer = MainWindow.TheMainWindow.TheDataSourceComponent.MyComputerList.findDropBoxComputer();
+                            tComputer = MainWindow.TheMainWindow.TheDataSourceComponent.MyComputerList.FindDropBoxComputer();
                         }
                         else
                         {
@@ -1922,7 +1922,7 @@ namespace PocketCloudDesktopApp.FileBrowser
             else
             {
                 RefreshActionBar();
-                Utils.LaucnhExe("explorer.exe", item.LocalPath());
+                Utils.LaunchExe("explorer.exe", item.LocalPath());
             }
         }
         private void PreviewFileReady(object sender, PropertyChangedEventArgs e)
@@ -1936,7 +1936,7 @@ namespace PocketCloudDesktopApp.FileBrowser
                 Item preview = act.TransferItem;
                 if (preview.Exists())
                 {
-                    Utils.LaucnhExe("explorer.exe", preview.LocalPath());
+                    Utils.LaunchExe("explorer.exe", preview.LocalPath());
                 }
             }
         }

@@ -157,7 +157,7 @@ namespace PocketCloudDesktopApp.Miscellaneous
                 startInfo.WindowStyle = ProcessWindowStyle.Hidden;
                 startInfo.FileName = programpath;
                 startInfo.Arguments = "-laad " + selfpath;
-                Process proc = Process.Start(startInfo);
+                Process.Start(startInfo);
             }
             catch (System.Exception ex)
             {
@@ -200,7 +200,7 @@ namespace PocketCloudDesktopApp.Miscellaneous
                     return true; //no need for vnc registry settings if RDP is supported.
                 }
 
-                if (OSInfo.Arch == VER_SUITENAME) //wow
+                if (OSInfo.Arch == 64) //wow
                 {
                     if (RfbPort <= 5900 || RfbPortWow <= 5900)
                     {
@@ -402,7 +402,7 @@ namespace PocketCloudDesktopApp.Miscellaneous
                 //check for vnc
                 int port = 0;
 
-                if (DataSource.MiscellStuff.VncChociceConfig)
+                if (DataSource.MiscellStuff.VncChoiceConfig)
                 {
                     // A port that is not a number counts as 0, an invalid port.
                     int.TryParse(DataSource.MiscellStuff.VncPortConfig, out port);
@@ -492,7 +492,7 @@ namespace PocketCloudDesktopApp.Miscellaneous
                     return !VerifyVersionInfo( 
                         ref osvi, 
                         VER_SUITENAME, 
-                        (UInt64)dwlConditions); 
+                        dwlConditions); 
                      
                 }
             }
