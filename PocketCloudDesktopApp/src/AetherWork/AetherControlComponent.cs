@@ -274,7 +274,7 @@ namespace PocketCloudDesktopApp.AetherWork
 
         public void SaveJsonToFile(string path, string json)
         {
-            Call("SaveJasonToFile", () => Aether.SaveToFile(path, json));
+            Call("SaveJsonToFile", () => Aether.SaveToFile(path, json));
         }
         #endregion
 
@@ -692,7 +692,7 @@ namespace PocketCloudDesktopApp.AetherWork
         public string GetLatestModificationDate(string computerId, string path)
         {
             IFileInfoRecord info = null;
-            int err = Call("GetLatestModiificationDate", () => FileExplorer.GetFileInfo(computerId, path, out info), -1);
+            int err = Call("GetLatestModificationDate", () => FileExplorer.GetFileInfo(computerId, path, out info), -1);
             DateTime modified;
             if (err != 0 || info == null || !DateTime.TryParse(info.ModifiedDateTime, out modified))
             {
