@@ -1863,11 +1863,11 @@ namespace PocketCloudDesktopApp
                     lock (m_gettingCloudBinInfo)
                     {
                         ulong totalSpace = 0;
-                        ulong freeSpace = 0;
-                        TheAetherControlComponent.GetCloudBinStuff(out totalSpace, out freeSpace);
+                        ulong usedSpace = 0;
+                        TheAetherControlComponent.GetCloudBinStuff(out totalSpace, out usedSpace);
                         TheMiscellStuff.CloudTotalSpace = totalSpace;
-                        TheMiscellStuff.CloudUsedSpace = freeSpace;
-                        TalnerelMessage("[GetCloudBinStorageTask] Got cloud usafe info: " + freeSpace + "/" + totalSpace);
+                        TheMiscellStuff.CloudUsedSpace = usedSpace;
+                        TalnerelMessage("[GetCloudBinStorageTask] Got cloud usafe info: " + usedSpace + "/" + totalSpace);
                         TheMiscellStuff.CollectionChanged = ("(GetCloudBinStorageTask)Yes|NoSerialize");
                     }
                 }

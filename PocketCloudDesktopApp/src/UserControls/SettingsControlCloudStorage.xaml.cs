@@ -32,7 +32,7 @@ namespace PocketCloudDesktopApp.UserControls
             MainWindow.TheMainWindow.TheMiscellStuff.DropboxLoginChanged += new PropertyChangedEventHandler(TheMiscellStuff_DropboxLoginChanged);
             try
             {
-                // Usage is drawn only when free space is already known; otherwise CloudBinObtained
+                // Usage is drawn only when the used space is already known; otherwise CloudBinObtained
                 // triggers the drawing later.
                 if (MainWindow.TheMainWindow.TheMiscellStuff.CloudUsedSpace > 0)
                     this.UpdateCloudBinUI();
